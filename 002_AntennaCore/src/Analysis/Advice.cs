@@ -8,7 +8,7 @@ namespace AntennaCore.Analysis;
 /// <param name="Title">A short headline.</param>
 /// <param name="Evidence">What the advisor measured, including the math.</param>
 /// <param name="ToDo">What to change to act on it.</param>
-public sealed record Advice(Rating Rating, string Title, string Evidence, string ToDo)
+public sealed record Advice(Rating Rating, string Title, string Evidence, string ToDo = "")
 {
     /// <summary>What applying this advice does.
     /// <see cref="AdviceAction.None"/> is the default.</summary>

@@ -90,8 +90,10 @@ public sealed class AntennaGeometry
     /// <param name="full">Also the board fit, the ground size, gaps, overlap
     /// shares and floating strips. Without it only the part that decides
     /// between candidates is computed.</param>
+    /// <param name="estimateEffective">Measure the longest traces for the effective permittivity
+    /// (TraceLength); without it the summed trace length gives the estimate.</param>
     public static AntennaGeometry? Of(EvaluatedModel m, string feedName,
-                                      double targetHz, bool full = true)
+                                      double targetHz, bool full = true, bool estimateEffective = true)
     {
         // An unknown name falls back to the first feed; null only when the model has no feeds.
         var feed = m.Feeds.FirstOrDefault(f => f.Name == feedName) ?? m.Feeds.FirstOrDefault();
@@ -239,7 +241,7 @@ public sealed class AntennaGeometry
 
         // The longest few traces, measured by following current along them;
         // the first that gives a result supplies the estimate.
-        foreach (var t in traces.OrderByDescending(t => Strip(t.Polygon).Length).Take(3))
+        foreach (var t in estimateEffective ? traces.OrderByDescending(t => Strip(t.Polygon).Length).Take(3) : [])
         {
             // Traces with no point found inside them are skipped.
             if (InteriorPoint(t.Polygon) is not { } c) continue;

@@ -46,7 +46,7 @@ public sealed class DesignAnalysis {
     public double? TargetDb { get; set; }
 
     /// <summary>The band to share, or null when none is named.</summary>
-    public (double LoHz, double HiHz)? Band { get; set; }
+    public (double LowHz, double HighHz)? Band { get; set; }
 
     /// <summary>True when the working dip is on target.</summary>
     public bool OnFrequency { get; set; }

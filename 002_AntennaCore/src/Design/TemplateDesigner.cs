@@ -48,7 +48,7 @@ public static class TemplateDesigner
         {
             // Interactive design: a coarse random sample, a millisecond, enough to reposition a shape while it is edited
             var fq = Enumerable.Range(0, 120).Select(_ => free.Select(_ => rng.NextDouble()).ToArray())
-                .Select(u => model.Predict(Values(u)).F).MinBy(hz => Math.Abs(Math.Log(hz) - lnT));
+                .Select(u => model.Predict(Values(u)).Hz).MinBy(hz => Math.Abs(Math.Log(hz) - lnT));
             // Returns no values, only the predicted frequency and whether it is within 1 %.
             return new DesignProposal(new Dictionary<string, double>(), fq, 0, 0, true, null,
                 Math.Abs(fq / targetHz - 1) <= .01);

@@ -173,12 +173,12 @@ public static partial class GeometryBuilder
             FeedMode mode = f.Mode is FeedMode.InPlaneTop or FeedMode.InPlaneBottom ? FeedMode.InPlane : f.Mode;
             string feedSignal = !string.IsNullOrWhiteSpace(f.Layer) ? f.Layer
                 : f.Mode == FeedMode.InPlaneBottom ? bottomLayer : topLayer;
-            // Start is evaluated in every mode. In Z mode it is also the stop point, so X2 and Y2
+            // Start is evaluated in every mode. In Vertical mode it is also the stop point, so X2 and Y2
             // are never read for a vertical port.
             Point2 start = new(Number(scope, f.Name + ".X", f.X, result.Errors), Number(scope, f.Name + ".Y", f.Y, result.Errors));
             Point2 stop;
             double? z1, z2;
-            if (mode == FeedMode.Z)
+            if (mode == FeedMode.Vertical)
             {
                 // A vertical port: from the signal layer to the ground layer
                 stop = start;

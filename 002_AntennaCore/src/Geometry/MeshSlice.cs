@@ -1,3 +1,4 @@
+using AntennaCore.Model;
 using AntennaCore.OpenEms;
 
 namespace AntennaCore.Geometry;

@@ -148,7 +148,7 @@ public static class PadFinder
                 && box.MaxY >= q.Y - reach && box.MinY <= q.Y + reach)
             .Select(p => new PathD(p.Select(v => new PointD(v.X, v.Y)))).ToList();
         if (near.Count == 0) return null;
-        var cut = Clipper.Intersect(near,
+        var cut = Clipper.Intersect(new PathsD(near),
             new PathsD { new() { new(q.X - reach, q.Y - reach), new(q.X + reach, q.Y - reach),
                 new(q.X + reach, q.Y + reach), new(q.X - reach, q.Y + reach) } },
             FillRule.NonZero, 4);

@@ -176,8 +176,7 @@ public static class TraceImpedance
                                                         : ew / lambda4 > 1 ? "longer than λ/4: resonant below this frequency" : "shorter than λ/4: resonant above this frequency")}") }
                     : [],
             ];
-            radiatingResult.Steps = radiating;
-            return (radiatingResult, null);
+            return (radiatingResult with { Steps = radiating }, null);
         }
 
         var steps = new List<(string, string)> { ("Width w", across is null ? $"{s:0.###} mm (the narrowest chord through the point)" : $"{s:0.###} mm (between the two points you chose)") };

@@ -79,7 +79,7 @@ public class HostBoard
 
         // Every evaluated layer: metals by name, dielectrics with their material.
         foreach (var layer in layout.Layers)
-            host.Stackup.Add(layer.Kind == EvaluatedLayerKind.Metal
+            host.Stackup.Add(layer.Kind == StackKind.Metal
                 ? new StackLayer { Name = layer.Name, Kind = StackKind.Metal }
                 : new StackLayer
                 {

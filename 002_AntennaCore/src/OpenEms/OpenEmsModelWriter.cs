@@ -57,7 +57,7 @@ public static class OpenEmsModelWriter
         {
             var name = "volume_" + volume.Name;
             XElement material;
-            if (volume.Material == MaterialKind.Metal)
+            if (volume.Material == VolumeMaterial.Metal)
             {
                 material = new XElement("Metal", new XAttribute("ID", nyquistSteps++), new XAttribute("Name", name),
                     Fill(150, 150, 160, 200));
@@ -74,7 +74,7 @@ public static class OpenEmsModelWriter
             }
 
             // metal beats dielectric where they meet
-            var priority = volume.Material == MaterialKind.Metal ? 10 : 0;
+            var priority = volume.Material == VolumeMaterial.Metal ? 10 : 0;
             // Source order matters: a triangle mesh wins over a cylinder, and a cylinder wins over
             // the box list.
             material.Add(new XElement("Primitives",
@@ -580,7 +580,7 @@ public static class OpenEmsModelWriter
         double[] start;
         double[] stop;
         int dir;
-        if (f.Mode == FeedMode.FromCopperToPlane)
+        if (f.Mode == FeedMode.Vertical)
         {
             start = new[] { f.Start.X, f.Start.Y, f.Z1 };
             stop = new[] { f.Start.X, f.Start.Y, f.Z2 };

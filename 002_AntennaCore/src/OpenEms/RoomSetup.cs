@@ -7,28 +7,10 @@ public enum RxPolarisation
     Copolar,
     /// <summary>At right angles to the transmitter.</summary>
     Crosspolar,
+    Vertical,
+    HorizontalX,
+    HorizontalY,
 }
-
-/// <summary>How reflective a surface is taken to be.</summary>
-public enum RoomMaterial
-{
-    /// <summary>
-    /// These members have no explicit values, so each one's number follows its position. Inserting
-    /// or reordering members renumbers those after them.
-    /// </summary>
-    Metal,
-    Concrete,
-    Glass,
-    SandFilledFr4,
-    /// <summary>Anechoic foam.</summary>
-    Absorber,
-}
-
-/// <summary>A box-shaped obstacle in the room.</summary>
-/// <param name="Dx">Along x, metres.</param>
-/// <param name="Dy">Along y, metres.</param>
-/// <param name="Dz">Along z, metres.</param>
-public sealed record RoomObstacle(double Dx, double Dy, double Dz);
 
 /// <summary>The room a propagation case is run in: its size, where the receiving
 /// antenna is and how it lies, what the surfaces are made of, and whether

@@ -54,7 +54,7 @@ namespace AntennaCore.Tuning
             return new GaussianProcess(x, values, l, chol, Solve(chol, ys), mean, scale, noise);
         }
 
-        public (double, double) Predict(double[] p)
+        public (double Mean, double Sd) Predict(double[] p)
         {
             var n = _x.Length;
             var k = new double[n];
