@@ -41,8 +41,8 @@ public static class Earcut
                 (best, bestD) = (k, d);
             }
             if (best < 0) best = outer.IndexOf(outer.MinBy(o => (X(o) - X(h)) * (X(o) - X(h)) + (Y(o) - Y(h)) * (Y(o) - Y(h))));
-            var splice = new List<int> { outer[best] };
-            for (int k = 0; k <= hole.Count; k++) splice.Add(hole[(hi + k) % hole.Count]);
+            // outer[best] -> round the hole back to its start -> outer[best] again
+            var splice = Enumerable.Range(0, hole.Count + 1).Select(k => hole[(hi + k) % hole.Count]).Append(outer[best]).ToList();
             outer.InsertRange(best + 1, splice);
         }
 
