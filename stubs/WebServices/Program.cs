@@ -19,6 +19,7 @@ public static class Program
         var app = builder.Build();
         string data = app.Configuration["data"] ?? Path.Combine(Path.GetTempPath(), "SelroRen-WebServices");
         Licence.Map(app);
+        Relay.Map(app);
         Reports.Map(app, data, app.Configuration["latest"] ?? Path.Combine(AppContext.BaseDirectory, "latest.json"));
         return app;
     }
