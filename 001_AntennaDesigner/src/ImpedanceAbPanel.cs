@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Layout;
-using AntennaCore.Exchange;
 using AntennaCore.Model;
 using AntennaCore.OpenEms;
 using AntennaCore.Remote;
@@ -33,20 +32,20 @@ public sealed partial class ImpedanceAbPanel : UserControl
     private readonly TextBlock _status;
     private readonly TextBlock _result;
     private readonly ScottPlot.Avalonia.AvaPlot _plot;
+    private readonly Button _run, _stop;
     private DataTips? _tips;
 
     private CancellationTokenSource? _cts;
 
-    public ImpedanceAbPanel(ImpedanceProbe probe, Antenna antenna,
-        string openEms, (string Url, string Key)? remote, string folder)
+    public ImpedanceAbPanel(ImpedanceProbe probe, string openEms,
+        (string Url, string Key)? remote, string folder, double designHz)
     {
         _probe = probe;
         _openEms = openEms;
         _remote = remote;
         _folder = folder;
-        // Dip at the mid-band tuning frequency, so the point marked on the curve is the
-        // one that matters.
-        _designHz = antenna.TuningMidHz();
+        // The design frequency, so the point marked on the curve is the one that matters.
+        _designHz = designHz;
 
         _speed = new ComboBox { Width = 220, SelectedIndex = 1 };
         _speed.Items.Add("Fast estimate (a few minutes)");

@@ -71,6 +71,8 @@ public abstract partial class Orbit3DView : UserControl
         _area.Children.Add(_picture);
         _area.Children.Add(_colorBar);
         Readout = Note(4);
+        Readout.VerticalAlignment = VerticalAlignment.Top;
+        Readout.HorizontalAlignment = HorizontalAlignment.Right;
         _area.Children.Add(Readout);
         Info = Note(12);
         _area.Children.Add(Info);
@@ -142,6 +144,21 @@ public abstract partial class Orbit3DView : UserControl
         _colorBar.SizeChanged += (_, _) => DrawColorBar();
         Content = _area;
     }
+
+    /// <summary>A view whose mouse gestures are told in <paramref name="hint"/>, shown as the tooltip.</summary>
+    protected Orbit3DView(string hint) : this() => ToolTip.SetTip(_area, hint);
+
+    /// <summary>An overlay line of text along the bottom of the viewport that lets the mouse through.</summary>
+    private static TextBlock Note(double margin) => new()
+    {
+        Margin = new Thickness(margin),
+        FontSize = 12,
+        Foreground = Brushes.DimGray,
+        TextWrapping = TextWrapping.Wrap,
+        IsHitTestVisible = false,
+        HorizontalAlignment = HorizontalAlignment.Left,
+        VerticalAlignment = VerticalAlignment.Bottom,
+    };
 
     protected abstract string ImageSuffix { get; }
 
@@ -443,7 +460,7 @@ public abstract partial class Orbit3DView : UserControl
         return new GeometryModel3D(mesh, material) { BackMaterial = material };
     }
 
-    internal Camera Camera { get; private set; } = null!;
+    internal Camera Camera { get; private set; }
 
     // Focus pull toward/away from the cursor: repaint, then re-project the labels.
 

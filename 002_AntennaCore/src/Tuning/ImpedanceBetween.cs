@@ -12,7 +12,14 @@ public sealed record ImpedanceProbe(
     Point2 A,
     Point2 B,
     string Layer,
-    bool Snapped);
+    bool Snapped)
+{
+    /// <summary>The gap from A to B in the board plane, mm.</summary>
+    public double Width => Math.Sqrt((B.X - A.X) * (B.X - A.X) + (B.Y - A.Y) * (B.Y - A.Y));
+
+    /// <summary>The impedance of the probe port that Prepare inserts, ohm.</summary>
+    public double DriveOhms => 50;
+}
 
 /// <summary>Impedance between two picked points, measured with a 50 ohm probe port.</summary>
 public static class ImpedanceBetween
