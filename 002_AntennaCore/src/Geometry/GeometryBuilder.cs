@@ -30,6 +30,10 @@ public static partial class GeometryBuilder
     public static readonly string[] DrawnFields =
         ["Left", "Right", "Bottom", "Top", "SizeX", "SizeY", "EndX", "EndY"];
 
+    /// <summary>Whether a shape answers this drawn field: EndX and EndY only a meander, none the host board.</summary>
+    public static bool IsAvailable(ShapeDef s, string field) =>
+        DrawnFields.Contains(field) && s.Kind != ShapeKind.HostBoard && (field is not ("EndX" or "EndY") || s.Kind == ShapeKind.Meander);
+
     /// <summary>Number of segments in the polygon of a circle.</summary>
     public const int CircleSegments = 32;
 

@@ -126,6 +126,21 @@ public class AntennaProject
         return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes))[..16];
     }
 
+    /// <summary>
+    /// The design a new window starts with: a printed quarter-wave monopole for the default 2–3 GHz
+    /// sweep on a 30 × 50 mm two-layer board, its arm 1 mm above the top ground and fed across that gap.
+    /// </summary>
+    public static AntennaProject CreateDefault() => new()
+    {
+        Shapes =
+        [
+            new() { Name = "Board", Kind = ShapeKind.Rectangle, Layer = ShapeDef.BoardLayer, Length = "30", Width = "50" },
+            new() { Name = "Ground", Kind = ShapeKind.Rectangle, Y = "-10", Length = "30", Width = "30" },
+            new() { Name = "Arm", Kind = ShapeKind.Rectangle, Y = "15", Length = "18", Width = "1.5", Rotation = "90" },
+        ],
+        Feeds = [new() { Name = "Feed", Mode = FeedMode.InPlane, Layer = "Top", Y = "5", Y2 = "6" }],
+    };
+
     public static ObservableCollection<StackLayer> TwoLayerStackup(string thickness, string epsilonR, string lossTangent) =>
     [
         new StackLayer { Name = "Top",       Kind = StackKind.Metal },

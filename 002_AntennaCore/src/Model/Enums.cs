@@ -25,3 +25,6 @@ public enum SimulationPreset { Fast, Standard, Accurate, Custom }
 
 /// <summary>The openEMS boundary condition around the model.</summary>
 public enum BoundaryType { PML_8, MUR_1 }
+
+/// <summary>Which fixed dimensions of a shape "parameters from shapes" turns into parameters.</summary>
+public enum ShapeDimension { Position, Size, Rotation }

@@ -62,6 +62,9 @@ public class HostBoard
         };
     }
 
+    /// <summary>A project file (.json) as the host board.</summary>
+    public static HostBoard OpenFile(string path) => FromProject(AntennaProject.Load(path), path);
+
     /// <summary>Builds a host straight from an already-parsed drawn project: evaluate the
     /// geometry once (layer stack + resolved shapes + vias + holes + volumes) and pour it
     /// into the HostBoard's own lists. Throws when the project does not evaluate.</summary>

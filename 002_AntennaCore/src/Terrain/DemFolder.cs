@@ -60,6 +60,56 @@ public sealed partial class DemFolder
         Problems = problems;
     }
 
+    /// <summary>
+    /// Everything the folder and its subfolders hold: each loose GeoTIFF by the bounds in its header,
+    /// each GeoTIFF in a tarball by the cell its name gives (or, without one, by its header). A file
+    /// that cannot be read is listed in <see cref="Problems"/>.
+    /// </summary>
+    public static DemFolder Open(string folder)
+    {
+        var sources = new List<Source>();
+        var problems = new List<string>();
+        bool Tiff(string name) => name.EndsWith(".tif", StringComparison.OrdinalIgnoreCase) || name.EndsWith(".tiff", StringComparison.OrdinalIgnoreCase);
+        Source FromHeader(string path, string? entry, (double west, double north, double east, double south) b) =>
+            new(path, entry, b.west, b.south, b.east, b.north);
+        string[] files;
+        try { files = Directory.GetFiles(folder, "*", SearchOption.AllDirectories); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
+        {
+            return new DemFolder(sources, [folder + ": " + ex.Message]);
+        }
+        foreach (var file in files.Order(StringComparer.Ordinal))
+        {
+            try
+            {
+                if (Tiff(file))
+                    sources.Add(FromHeader(file, null, GeoTiff.Bounds(file)));
+                else if (IsArchive(file))
+                {
+                    using var tar = new TarReader(OpenArchive(file), leaveOpen: false);
+                    for (var entry = tar.GetNextEntry(); entry != null; entry = tar.GetNextEntry())
+                    {
+                        if (entry.DataStream is not { } data || !Tiff(entry.Name)) continue;
+                        if (CellOf(entry.Name) is { } cell)
+                            sources.Add(new Source(file, entry.Name, cell.Lon, cell.Lat, cell.Lon + 1, cell.Lat + 1));
+                        else
+                        {
+                            using var bytes = new MemoryStream();
+                            data.CopyTo(bytes);
+                            sources.Add(FromHeader(file, entry.Name, GeoTiff.Bounds(bytes.ToArray())));
+                        }
+                    }
+                }
+            }
+            catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException
+                                           or ArgumentOutOfRangeException or IndexOutOfRangeException or FormatException)
+            {
+                problems.Add(Path.GetFileName(file) + ": " + ex.Message);
+            }
+        }
+        return new DemFolder(sources, problems);
+    }
+
     private static bool IsArchive(string file)
     {
         var l = file.ToLowerInvariant();
