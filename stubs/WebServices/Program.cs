@@ -1,7 +1,8 @@
 // Stand-in for the maker's web services, which cannot be had: an ASP.NET minimal API that listens on
 // 127.0.0.1 only (the port from --urls, default 5080). Each group of routes has a file of its own and
-// is mapped here. Settings: --latest (the version file, default latest.json beside the program) and
-// --data (where what is sent is stored, default <temp>/SelroRen-WebServices).
+// is mapped here. Settings: --latest (the version file, default latest.json beside the program),
+// --data (where what is sent is stored, default <temp>/SelroRen-WebServices) and --buildings (the
+// buildings file, default buildings.json beside the program).
 using System.Net;
 
 namespace WebServices;
@@ -21,6 +22,7 @@ public static class Program
         Licence.Map(app);
         Relay.Map(app);
         Reports.Map(app, data, app.Configuration["latest"] ?? Path.Combine(AppContext.BaseDirectory, "latest.json"));
+        Buildings.Map(app, app.Configuration["buildings"] ?? Path.Combine(AppContext.BaseDirectory, "buildings.json"));
         return app;
     }
 }
