@@ -103,7 +103,7 @@ public partial class MainWindow
             else
             {
                 result = await Busy("Importing " + Path.GetFileName(file),
-                    () => AntennaCore.Import.BoardFiles.ReadFile(file));
+                    () => PcbImporter.ImportFile(file));
                 // The import result is kept for its warnings, which are logged below. A project
                 // file has none.
                 host = HostBoard.FromImport(result, file);

@@ -191,7 +191,7 @@ internal sealed class CsxScript
     }
 
     internal MValue Variable(string name) => _vars.TryGetValue(name, out var v) ? v
-        : name switch { "pi" => MValue.Of(Math.PI), "eps" => MValue.Of(2.220446049250313E-16), "inf" or "Inf" => MValue.Of(double.PositiveInfinity), _ => null! };
+        : name switch { "pi" => MValue.Of(Math.PI), "eps" => MValue.Of(2.220446049250313E-16), "inf" or "Inf" => MValue.Of(double.PositiveInfinity), "true" => MValue.Of(1), "false" => MValue.Of(0), _ => null! };
 
     internal static MValue Map(MValue a, Func<double, double> f) => new() { Rows = a.Rows, Cols = a.Cols, V = a.V.Select(f).ToArray() };
 
@@ -482,11 +482,9 @@ internal sealed class CsxScript
             return list;
         }
 
-        private bool Space() => _pos < text.Length && char.IsWhiteSpace(text[_pos]);
-
-        private void Skip()
+            private void Skip()
         {
-            while (Space())
+            while (_pos < text.Length && char.IsWhiteSpace(text[_pos]))
                 _pos++;
         }
 
@@ -499,9 +497,9 @@ internal sealed class CsxScript
         /// <summary>In a matrix, "a -b" is two elements and "a - b" one.</summary>
         private bool Binary(string op)
         {
-            bool spaced = Space();
             if (!Peek(op))
                 return false;
+            bool spaced = _pos > 0 && char.IsWhiteSpace(text[_pos - 1]);
             if (_matrix > 0 && spaced && _pos + op.Length < text.Length && !char.IsWhiteSpace(text[_pos + op.Length]))
                 return false;
             _pos += op.Length;
