@@ -58,7 +58,13 @@ public static class PcbImporter
         {
             case ".brd":
             case ".fbrd":
-                return Build(EagleReader.Read(LoadXml(File.ReadAllBytes(path), file), file), name, file);
+                {
+                    // KiCad 3 and older wrote .brd boards too.
+                    byte[] bytes = File.ReadAllBytes(path);
+                    if (System.Text.Encoding.ASCII.GetString(bytes, 0, Math.Min(12, bytes.Length)) == "PCBNEW-BOARD")
+                        return Build(KiCadReader.Read("PCBNEW-BOARD", file), name, file);
+                    return Build(EagleReader.Read(LoadXml(bytes, file), file), name, file);
+                }
             case ".f3z":
                 {
                     using var zip = ZipFile.OpenRead(path);
