@@ -83,7 +83,7 @@ public sealed class DesignAdvisorWindow : Window
         return b;
     }
 
-    private static IBrush Brush(Rating r) => new SolidColorBrush(r switch
+    internal static IBrush Brush(Rating r) => new SolidColorBrush(r switch
     {
         Rating.Good => Color.FromRgb(46, 158, 68),
         Rating.Fair => Color.FromRgb(224, 138, 0),
