@@ -172,8 +172,10 @@ public sealed class RemoteGpuAgent
         {
             // Fetching the spec uses the agent's token, so a server stop cannot arrive before the
             // lease exists.
+            JobChanged?.Invoke(new AgentJob(job, null!));
             leaseHolder = new AgentJob(job, await api.GetJobAsync(job.Token, stop));
             job = leaseHolder.Job;
+            JobChanged?.Invoke(leaseHolder);
             await SendProgressAsync(jobCts.Token); // starts the watch AND hands it back, which can end the job without a solver run
             // A stop received before the run goes through the same "cancelled" path.
             if (jobCts.IsCancellationRequested) throw new OperationCanceledException(jobCts.Token);
@@ -195,7 +197,7 @@ public sealed class RemoteGpuAgent
             await Task.WhenAll(simTask, runWith);
             var artifacts = new Dictionary<string, string>();
             Directory.CreateDirectory(dir); // a third-party solver can remove WorkDir while it shuts down
-            foreach (string name in new[] { "ant.h5", "results.txt", "openems.log" })
+            foreach (string name in simTask.Result.Files)
             {
                 string src = Path.Combine(job.Spec.WorkDir, name);
                 string dst = Path.Combine(dir, name);
@@ -204,6 +206,7 @@ public sealed class RemoteGpuAgent
                 File.Move(src, dst, overwrite: true);
                 artifacts[name] = dst;
             }
+            await api.ResultsAsync(job.Token, artifacts, stop);
             // simTask has completed here, so Result does not block.
             detail = simTask.Result.Summary;
             ended = "done";
@@ -224,7 +227,7 @@ public sealed class RemoteGpuAgent
             reportCts.Cancel();
         }
         // leaseHolder is null when fetching the spec failed.
-        JobEnded?.Invoke(leaseHolder ?? new AgentJob(job, null!), ended == "done" ? dir : null, detail, watch.Elapsed);
+        JobEnded?.Invoke(leaseHolder ?? new AgentJob(job, null!), ended, detail, watch.Elapsed);
         // Sends the lines logged since the last drain, with the end state.
         try { await api.EndAsync(job.Token, ended, detail, log.ToString(), stop); }
         catch (OperationCanceledException) { } catch (Exception) { } // the server's own lease reclaims the job
@@ -232,4 +235,7 @@ public sealed class RemoteGpuAgent
     }
 
     private void Say(string text) => Message?.Invoke(text);
+
+    private static string DescribeJob(RemoteJobSpec spec) =>
+        $"{spec.CellCount / 1e6:0.00} M cells, {spec.Simulation.FStartGHz} to {spec.Simulation.FStopGHz} GHz" + (spec.Simulation.FarField ? ", far field" : "");
 }

@@ -1,0 +1,123 @@
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using AntennaCore.Geometry;
+using AntennaCore.Licensing;
+using AntennaCore.Model;
+using AntennaCore.OpenEms;
+using AntennaCore.Remote;
+
+namespace AntennaCore.Tests;
+
+/// <summary>Remote runs: RemoteGpuRunner -> the relay in stubs/WebServices, hosted here -> RemoteGpuAgent -> the real solver.</summary>
+public sealed class RemoteTests : IDisposable
+{
+    static readonly string Exe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/openems/openEMS"));
+    readonly Microsoft.AspNetCore.Builder.WebApplication _server = WebServices.Program.Build(["--urls", "http://127.0.0.1:0"]);
+    readonly CancellationTokenSource _stop = new();
+    readonly string _url;
+
+    public RemoteTests()
+    {
+        _server.StartAsync().Wait();
+        _url = _server.Urls.First();
+        Environment.SetEnvironmentVariable("SELROREN_AGENT_SETTINGS", Path.Combine(Directory.CreateTempSubdirectory().FullName, "agent.json"));
+        new AgentSettings { Server = _url, OpenEms = Exe }.Save();
+    }
+
+    public void Dispose()
+    {
+        _stop.Cancel();
+        _server.StopAsync().Wait();
+    }
+
+    /// <summary>A 9 mm monopole over a 20 x 15 mm ground, coarsely meshed.</summary>
+    static (AntennaProject, EvaluatedModel) Monopole()
+    {
+        var p = new AntennaProject { Name = "Monopole", Stackup = AntennaProject.TwoLayerStackup("0.8", "2.2", "0") };
+        p.Shapes.Add(new ShapeDef { Name = "Board", Layer = ShapeDef.BoardLayer, Length = "20", Width = "30" });
+        p.Shapes.Add(new ShapeDef { Name = "Ground", Y = "-7.5", Length = "20", Width = "15" });
+        p.Shapes.Add(new ShapeDef { Name = "Arm", Y = "5.5", Length = "1", Width = "9" });
+        p.Feeds.Add(new FeedDef { Mode = FeedMode.InPlane, X2 = "0", Y2 = "1" });
+        p.Simulation = new SimulationSettings
+        {
+            FStartGHz = 4, FStopGHz = 8, FrequencyPoints = 81, FineResolution = 2, MinResolution = 0.5, SubstrateCells = 1, GradingRatio = 1.5,
+            MaxTimesteps = 1500, EndCriteriaDb = -30, Threads = 1, FarFieldStepDeg = 10, CurrentDistribution = false,
+        };
+        return (p, GeometryBuilder.Build(p).Model!);
+    }
+
+    /// <summary>This PC's agent, paired with the relay and running, and a user key for a designer.</summary>
+    async Task<(RemoteGpuAgent Agent, string UserKey)> StartAgent()
+    {
+        var text = await AgentPairing.ExportUserKeyAsync(default);
+        var agent = new RemoteGpuAgent(AgentSettings.Load(), Exe);
+        _ = Task.Run(() => agent.RunAsync(_stop.Token));
+        return (agent, Regex.Match(text, "Key: (\\S+)").Groups[1].Value);
+    }
+
+    static Task<SimulationOutput> Run(string server, string key, SimulationSettings sim, IProgress<SimulationProgress>? progress = null, CancellationToken ct = default)
+    {
+        var (p, model) = Monopole();
+        return new RemoteGpuRunner(server, key).RunAsync(model, sim ?? p.Simulation, Directory.CreateTempSubdirectory().FullName, p.Name, progress, ct, p);
+    }
+
+    [Fact]
+    public async Task RemoteRunComesBackAsS11WithItsDip()
+    {
+        var (agent, key) = await StartAgent();
+        var seen = new List<string>();
+        agent.JobChanged += j => seen.Add(j.Spec?.Project?.Name ?? "none");
+        agent.JobEnded += (_, status, _, _) => seen.Add(status!);
+        var output = await Run(_url, key, Monopole().Item1.Simulation);
+
+        var (hz, db, _, _) = output.Results.Resonance();
+        Assert.InRange(hz, 4.5e9, 7.5e9);
+        Assert.True(db < -10, $"S11 {db} dB at {hz} Hz");
+        Assert.True(output.FarField!.PeakGain().GainDbi > 0);
+        Assert.Equal(["none", "Monopole", "done"], seen);
+    }
+
+    [Fact]
+    public async Task StopFromTheDesignerEndsTheAgentsRunAsCancelled()
+    {
+        var (agent, key) = await StartAgent();
+        var ended = new TaskCompletionSource<string>();
+        agent.JobEnded += (_, status, _, _) => ended.TrySetResult(status!);
+        var sim = Monopole().Item1.Simulation;
+        (sim.MaxTimesteps, sim.EndCriteriaDb) = (1000000, -300);
+        using var cts = new CancellationTokenSource();
+        var run = Run(_url, key, sim, new Progress<SimulationProgress>(p => { if (p.State?.Phase == SimulationPhase.Excitation) cts.Cancel(); }), cts.Token);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
+        Assert.Equal("cancelled", await ended.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+    }
+
+    [Fact]
+    public async Task WrongKeyIsRefusedWithTheServersMessage()
+    {
+        var e = await Assert.ThrowsAsync<RemoteGpuException>(() => Run(_url, "lwu_0", null!));
+        Assert.Contains("key is not known", e.Message);
+    }
+
+    [Fact]
+    public async Task UnreachableServerGivesTheOfflineError()
+    {
+        var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        // The designer's Offline advice is for an HttpRequestException with no status code.
+        var e = await Assert.ThrowsAsync<HttpRequestException>(() => Run($"127.0.0.1:{port}", "lwu_0", null!));
+        Assert.Null(e.StatusCode);
+    }
+
+    [Fact]
+    public async Task PairingGivesAnAgentKeyOfTheFormTheAgentChecks()
+    {
+        var settings = AgentSettings.Load();
+        Assert.True(await AgentPairing.EnsurePairedAsync(settings, default));
+        Assert.Matches("^lwg_[a-f0-9]{40}$", AgentSettings.Load().Key);
+        Assert.Equal("trial:" + MachineId.Current(), settings.Owner);
+    }
+}
