@@ -13,7 +13,7 @@ namespace AntennaCore.OpenEms;
 /// there, follows its output, pauses and stops it, and reads the port probes, the far field, the
 /// currents and the wave field back.
 /// </summary>
-public sealed class OpenEmsRunner(string exe)
+public sealed partial class OpenEmsRunner(string exe)
 {
     public string Exe { get; } = exe;
     public bool UseGpu { get; init; }
