@@ -1,6 +1,6 @@
 // Stand-in for OpenStreetMap's Overpass API, for the building footprints the range tool draws and counts:
 // it answers an Overpass query for the buildings in a box, in Overpass's JSON, with the buildings of its
-// data file (a few made-up buildings, default buildings.json beside the program) that have a corner in it.
+// data file (a few made-up buildings, default buildings.json beside the program) that reach into it.
 using System.Globalization;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -24,8 +24,13 @@ public static class Buildings
         if (!m.Success) return Results.BadRequest("The query names no box (south,west,north,east).");
         double[] b = [.. Enumerable.Range(1, 4).Select(i => double.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture))];
         var all = JsonNode.Parse(File.ReadAllText(file))!["elements"]!.AsArray();
-        var found = all.Where(e => e!["geometry"]!.AsArray().Any(p =>
-            (double)p!["lat"]! is var lat && (double)p["lon"]! is var lon && lat >= b[0] && lat <= b[2] && lon >= b[1] && lon <= b[3]));
+        // A building whose extent overlaps the box, as Overpass takes a way that crosses it.
+        var found = all.Where(e =>
+        {
+            var lat = e!["geometry"]!.AsArray().Select(p => (double)p!["lat"]!).ToList();
+            var lon = e["geometry"]!.AsArray().Select(p => (double)p!["lon"]!).ToList();
+            return lat.Max() >= b[0] && lat.Min() <= b[2] && lon.Max() >= b[1] && lon.Min() <= b[3];
+        });
         return Results.Json(new JsonObject { ["version"] = 0.6, ["elements"] = new JsonArray([.. found.Select(e => e!.DeepClone())]) });
     }
 }

@@ -16,7 +16,7 @@ public static class OsmBuildings
 
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
 
-    /// <summary>The buildings with a corner in the box; null when nothing could be read.</summary>
+    /// <summary>The buildings in or across the box; null when nothing could be read.</summary>
     public static BuildingSet? InBox(double south, double west, double north, double east)
     {
         string box = string.Join(",", new[] { south, west, north, east }.Select(v => v.ToString("0.#######", CultureInfo.InvariantCulture)));
