@@ -599,11 +599,11 @@ public sealed class GeometryView : Control
     protected override void OnPointerReleased(PointerReleasedEventArgs e)
     {
         base.OnPointerReleased(e);
+        e.Pointer.Capture(null);
         if (_gesture == Gesture.None) return;
         var up = World(e.GetPosition(this));
         var gesture = _gesture;
         _gesture = Gesture.None;
-        e.Pointer.Capture(null);
         switch (gesture)
         {
             case Gesture.Empty when !_dragged: EmptyClicked?.Invoke(); break;
