@@ -83,14 +83,6 @@ public sealed class DesignAdvisorWindow : Window
         return b;
     }
 
-    internal static IBrush Brush(Rating r) => new SolidColorBrush(r switch
-    {
-        Rating.Good => Color.FromRgb(46, 158, 68),
-        Rating.Fair => Color.FromRgb(224, 138, 0),
-        Rating.Poor => Color.FromRgb(211, 47, 47),
-        _ => Color.FromRgb(110, 110, 110),
-    });
-
     private static string Word(Rating r) => r switch { Rating.Good => "Good", Rating.Fair => "Check", Rating.Poor => "To fix", _ => "Info" };
 
     private static TextBlock Text(string text, double top = 0) => new() { Text = text, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, top, 0, 0) };
@@ -98,14 +90,14 @@ public sealed class DesignAdvisorWindow : Window
     private void Fill(DesignAnalysis a)
     {
         _verdict.Text = a.Verdict;
-        _verdict.Foreground = Brush(a.VerdictRating);
+        _verdict.Foreground = ResultsReportWindow.Brush(a.VerdictRating);
         foreach (var advice in a.Items)
         {
             var card = new StackPanel { Children =
             {
                 new TextBlock { TextWrapping = TextWrapping.Wrap, FontWeight = FontWeight.SemiBold, Inlines =
                 {
-                    new Avalonia.Controls.Documents.Run("[" + Word(advice.Rating) + "] ") { Foreground = Brush(advice.Rating) },
+                    new Avalonia.Controls.Documents.Run("[" + Word(advice.Rating) + "] ") { Foreground = ResultsReportWindow.Brush(advice.Rating) },
                     new Avalonia.Controls.Documents.Run(advice.Title),
                 } },
             } };

@@ -57,7 +57,7 @@ public sealed class ResultsReportWindow : Window
                 Light(f.Rating, 14),
                 new TextBlock { Text = f.Name, FontWeight = FontWeight.SemiBold },
                 new TextBlock { Text = f.Value },
-                new TextBlock { Text = Word(f.Rating), Foreground = DesignAdvisorWindow.Brush(f.Rating) },
+                new TextBlock { Text = Word(f.Rating), Foreground = Brush(f.Rating) },
                 new TextBlock { Text = f.Note, TextWrapping = TextWrapping.Wrap, Foreground = Brushes.DimGray },
             ];
             for (int c = 0; c < cells.Length; c++)
@@ -76,9 +76,18 @@ public sealed class ResultsReportWindow : Window
         return new ScrollViewer { Content = panel };
     }
 
+    /// <summary>The traffic-light colour of a rating; grey when unrated.</summary>
+    internal static IBrush Brush(Rating r) => new SolidColorBrush(r switch
+    {
+        Rating.Good => Color.FromRgb(46, 158, 68),
+        Rating.Fair => Color.FromRgb(224, 138, 0),
+        Rating.Poor => Color.FromRgb(211, 47, 47),
+        _ => Color.FromRgb(110, 110, 110),
+    });
+
     private static string Word(Rating r) => r == Rating.Unknown ? "not rated" : r.ToString();
 
-    private static Ellipse Light(Rating r, double size) => new() { Width = size, Height = size, Fill = DesignAdvisorWindow.Brush(r) };
+    private static Ellipse Light(Rating r, double size) => new() { Width = size, Height = size, Fill = Brush(r) };
 
     /// <summary>The scores (0 at the centre, 1 at the rim) on one spoke per figure, over rings at a half and at the full score.</summary>
     private static Control Radar(List<PerformanceReport.Figure> figures)

@@ -1,3 +1,10 @@
+using System.Numerics;
+using AntennaCore.Import;
+using AntennaCore.Model;
+using AntennaCore.OpenEms;
+using Avalonia.Controls;
+using Avalonia.LogicalTree;
+
 namespace AntennaDesigner.Tests;
 
 public class WindowTests
@@ -18,20 +25,20 @@ public class DesignerWindowTests
     [Fact]
     public void ProjectPropertiesReturnChangedValuesAndCancelReturnsNothing() => Ui.Run(async () =>
     {
-        var owner = new Avalonia.Controls.Window();
+        var owner = new Window();
         owner.Show();
-        var w = new ProjectPropertiesWindow("Old", "", AntennaCore.Model.LengthUnit.Millimeters, 0.5, 1, "", "");
+        var w = new ProjectPropertiesWindow("Old", "", LengthUnit.Millimeters, 0.5, 1, "", "");
         var shown = w.ShowDialog<bool?>(owner);
-        w.First<Avalonia.Controls.TextBox>().Text = "New";
-        w.First<Avalonia.Controls.TextBox>(b => b.Text == "0.5").Text = "0,25";
-        w.First<Avalonia.Controls.ComboBox>().SelectedItem = AntennaCore.Model.LengthUnit.Mil;
+        w.First<TextBox>().Text = "New";
+        w.First<TextBox>(b => b.Text == "0.5").Text = "0,25";
+        w.First<ComboBox>().SelectedItem = LengthUnit.Mil;
         w.Click("OK");
         Assert.True(await shown);
-        Assert.Equal(("New", AntennaCore.Model.LengthUnit.Mil, 0.25, 1.0), (w.ProjectName, w.Units, w.GridMm, w.EdgeMm));
+        Assert.Equal(("New", LengthUnit.Mil, 0.25, 1.0), (w.ProjectName, w.Units, w.GridMm, w.EdgeMm));
 
-        w = new ProjectPropertiesWindow("Old", "", AntennaCore.Model.LengthUnit.Millimeters, 0.5, 1, "", "");
+        w = new ProjectPropertiesWindow("Old", "", LengthUnit.Millimeters, 0.5, 1, "", "");
         shown = w.ShowDialog<bool?>(owner);
-        w.First<Avalonia.Controls.TextBox>().Text = "New";
+        w.First<TextBox>().Text = "New";
         w.Click("Cancel");
         Assert.NotEqual(true, await shown);
         Assert.Equal("Old", w.ProjectName);
@@ -42,12 +49,45 @@ public class DesignerWindowTests
     {
         var w = new SmithMatch.MainForm();
         w.Show();
-        var z = new System.Numerics.Complex(20, -35);
+        var z = new Complex(20, -35);
         w.AddLoad(z, 2.4e9, 50);
-        Assert.Equal("Z = 20.0 − j35.0 Ω at 2.4 GHz", w.First<Avalonia.Controls.ListBox>().SelectedItem!.ToString());
-        var nets = Avalonia.LogicalTree.LogicalExtensions.GetLogicalDescendants(w).OfType<Avalonia.Controls.TextBox>()
-            .Where(b => b.IsReadOnly).Select(b => AntennaCore.OpenEms.MatchingNetwork.Parse(b.Text!)).ToList();
+        Assert.Equal("Z = 20.0 − j35.0 Ω at 2.4 GHz", w.First<ListBox>().SelectedItem!.ToString());
+        var nets = w.GetLogicalDescendants().OfType<TextBox>()
+            .Where(b => b.IsReadOnly).Select(b => MatchingNetwork.Parse(b.Text!)).ToList();
         Assert.NotEmpty(nets);
         Assert.All(nets, n => Assert.True((n.Transform(z, 2.4e9) - 50).Magnitude < 0.5));
+    });
+
+    [Fact]
+    public void ResultsReportShowsTheRatingsOfKnownResults() => Ui.Run(() =>
+    {
+        // A −20 dB dip at the 2.4 GHz target and no far field.
+        var f = Enumerable.Range(0, 21).Select(i => 2e9 + i * 0.04e9).ToArray();
+        var results = new PortResults { FrequencyHz = f, Zin = f.Select(x => new Complex(61.1, (x - 2.4e9) / 2e6)).ToArray(), Z0 = 50 };
+        bool analyzed = false;
+        var w = new ResultsReportWindow(PerformanceReport.Compute(results, null, 2.4e9, true), results, "Monopole", "", false, _ => { }, () => analyzed = true);
+        w.Show();
+        var texts = w.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+        Assert.Equal(("-20.0 dB", "Good"), (texts[texts.IndexOf("Match") + 1], texts[texts.IndexOf("Match") + 2]));
+        Assert.Equal("not rated", texts[texts.IndexOf("Efficiency") + 2]);
+        w.Click("Analyze...");
+        Assert.True(analyzed);
+    });
+
+    [Fact]
+    public void GerberLayersMapASet() => Ui.Run(async () =>
+    {
+        var owner = new Window();
+        owner.Show();
+        var set = new GerberSet();
+        set.Files.Add(new GerberFile { Name = "b-F_Cu.gbr", Role = GerberRole.Copper, Order = 1 });
+        set.Files.Add(new GerberFile { Name = "b-B.gbr" });
+        var w = new GerberLayersWindow(set);
+        var shown = w.ShowDialog<bool?>(owner);
+        var combo = w.GetLogicalDescendants().OfType<ComboBox>().Last();
+        combo.SelectedItem = combo.Items.First(c => c!.ToString() == "Copper bottom");
+        w.Click("Import");
+        Assert.True(await shown);
+        Assert.Equal((GerberRole.Copper, 1, GerberRole.Copper, GerberBoardImporter.BottomOrder), (set.Files[0].Role, set.Files[0].Order, set.Files[1].Role, set.Files[1].Order));
     });
 }

@@ -39,7 +39,7 @@ public sealed class GerberSet
 /// <summary>Reads a Gerber set (Gerber RS-274X and Excellon drill files) into an antenna project.</summary>
 public static class GerberBoardImporter
 {
-    private const int BottomOrder = 1000;
+    public const int BottomOrder = 1000;
 
     /// <summary>Reads the files: given one by one, a folder, a zip, or the job file of a folder.</summary>
     public static GerberSet Read(List<string> paths)
