@@ -83,13 +83,15 @@ public sealed class App : Application
     {
         // AutoReset: each signal wakes one wait, and signals sent before the wait resumes merge
         // into a single raise. The name opens the existing event if one is already there.
-        var signal = new EventWaitHandle(false, EventResetMode.AutoReset, ShowEventName);
+        // Named events exist on Windows only; elsewhere a '--show' launch connects to a pipe of that name.
+        var signal = OperatingSystem.IsWindows() ? new EventWaitHandle(false, EventResetMode.AutoReset, ShowEventName) : null;
         // Background, so this endless loop does not hold the process open at shutdown.
         var thread = new Thread(() =>
         {
             while (true)
             {
-                signal.WaitOne();
+                if (signal is not null) signal.WaitOne();
+                else using (var pipe = new System.IO.Pipes.NamedPipeServerStream(ShowEventName)) pipe.WaitForConnection();
                 // WaitOne blocks this thread, so window calls are posted to the UI thread.
                 Avalonia.Threading.Dispatcher.UIThread.Post(ShowMain);
             }

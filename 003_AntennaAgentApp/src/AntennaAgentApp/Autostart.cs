@@ -28,6 +28,7 @@ internal static class Autostart
     {
         get
         {
+            if (!OperatingSystem.IsWindows()) return false; // the Run key is Windows' own
             using RegistryKey? key = Registry.CurrentUser.OpenSubKey(RunKey);
             return key?.GetValue(ValueName) is string;
         }
@@ -35,6 +36,7 @@ internal static class Autostart
 
     public static void Set(bool on)
     {
+        if (!OperatingSystem.IsWindows()) return;
         using RegistryKey key = Registry.CurrentUser.CreateSubKey(RunKey)!;
         if (on) key.SetValue(ValueName, Command);
         else if (key.GetValue(ValueName) is not null) key.DeleteValue(ValueName);

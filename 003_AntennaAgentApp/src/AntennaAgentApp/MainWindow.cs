@@ -450,7 +450,7 @@ public sealed class MainWindow : Window
         {
             Title = "openEMS.exe",
             AllowMultiple = false,
-            FileTypeFilter = [new FilePickerFileType("openEMS") { Patterns = ["openEMS.exe"] }],
+            FileTypeFilter = [new FilePickerFileType("openEMS") { Patterns = [OpenEmsRunner.ExeName("openEMS")] }],
         });
         // TryGetLocalPath is null for a file without a local path; such a pick leaves the field
         // unchanged.
@@ -631,9 +631,10 @@ public sealed class MainWindow : Window
             Directory.CreateDirectory(ReceivedFolder);
             // The file is selected only if it still exists; otherwise the folder is opened, which
             // CreateDirectory made sure of.
-            System.Diagnostics.Process.Start(file != null && File.Exists(file)
+            // Elsewhere than Windows the desktop's file manager opens the folder, with nothing selected.
+            System.Diagnostics.Process.Start(OperatingSystem.IsWindows() && file != null && File.Exists(file)
                 ? new System.Diagnostics.ProcessStartInfo("explorer.exe", "/select,\"" + file + "\"")
-                : new System.Diagnostics.ProcessStartInfo("explorer.exe", "\"" + ReceivedFolder + "\""));
+                : new System.Diagnostics.ProcessStartInfo(OperatingSystem.IsWindows() ? "explorer.exe" : "xdg-open", "\"" + ReceivedFolder + "\""));
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
         {
