@@ -90,7 +90,7 @@ public class App : Application
         var pending = ErrorReport.TakePending();
         // Shown only once the main window is up, as its owner, and here the user may carry on.
         if (pending is not null)
-            await ErrorWindow.ShowAsync(main, pending, mayContinue: true);
+            await ErrorWindow.ShowAsync(main, pending, fromLastRun: true);
     }
 
     /// <summary>
@@ -161,7 +161,7 @@ public class App : Application
         _showingError = true;
         try
         {
-            if (await ErrorWindow.ShowAsync(desktop.MainWindow, report, mayContinue: false))
+            if (await ErrorWindow.ShowAsync(desktop.MainWindow, report, fromLastRun: false))
                 desktop.Shutdown();
         }
         catch (System.Exception shown)

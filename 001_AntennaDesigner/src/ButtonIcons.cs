@@ -3,6 +3,8 @@ using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Media;
 
+using Path = Avalonia.Controls.Shapes.Path;
+
 namespace AntennaDesigner;
 
 /// <summary>Small on-brand vector icons for buttons, matching the app logo's motifs: gold 4-point

@@ -131,6 +131,12 @@ internal static class DialogKit
         return sp;
     }
 
+    /// <summary>The background of a floating card, such as the tour's.</summary>
+    public static readonly IBrush PanelBrush = Brushes.White;
+
+    /// <summary>The soft drop shadow under a floating card.</summary>
+    public static readonly BoxShadows Shadow = BoxShadows.Parse("0 4 18 0 #48000000");
+
     /// <summary>Cancel button that closes the window with 'false'.</summary>
     public static Button CancelButton(Window w, string text, Thickness padding, Thickness margin)
     {
@@ -141,10 +147,11 @@ internal static class DialogKit
     }
 
     /// <summary>Common modal-dialog setup: title, width, centred on the owner, auto-size height, own icon.</summary>
-    public static void Dialog(Window w, string title, double width, bool sizeToHeight = true)
+    public static void Dialog(Window w, string title, double width, bool sizeToHeight = true, bool resizable = true)
     {
         w.Title = title;
         w.Width = width;
+        w.CanResize = resizable;
         // When this is false, the caller sets the height itself.
         if (sizeToHeight)
             w.SizeToContent = SizeToContent.Height;

@@ -113,8 +113,8 @@ public sealed class LayerMapWindow : Window
 		// The loop runs over a copy, because shapes are removed from the list inside it.
 		foreach (var shape in imported.Shapes.ToList())
 		{
-			// The outline and TraceStep shapes are never moved or dropped.
-			if (shape.Layer == "Board" || shape.Kind == ShapeKind.TraceStep) continue;
+			// The outline is never moved or dropped.
+			if (shape.Layer == "Board") continue;
 
 			if (To(shape.Layer) is { } moved)
 				shape.Layer = moved;

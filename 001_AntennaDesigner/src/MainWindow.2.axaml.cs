@@ -8,7 +8,6 @@ using Avalonia.Layout;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using ObnoTec = SelroRen.Ui;
 using SP = ScottPlot;
 using SkiaSharp;
 using SpAvalonia = ScottPlot.Avalonia;

@@ -24,7 +24,6 @@ using AntennaCore.Model.Primitives;
 using AntennaCore.OpenEms;
 using ScottPlot;
 using ScottPlot.DataViews;
-using DataTips = AntennaDesigner.ObnoTec.PlotDataTips;
 
 namespace AntennaDesigner;
 

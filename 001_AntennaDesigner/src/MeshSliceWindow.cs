@@ -243,7 +243,7 @@ public sealed class MeshSliceWindow : Window
 
             // The board and the other filled cells, then the STL body cells.
             foreach (var r in s.Rects)
-                dc.FillRectangle(r.Fill == SliceFill.Board ? Board
+                dc.FillRectangle(r.Fill == SliceFill.Dielectric ? Board
                                  : r.Fill == SliceFill.Metal ? MetalCell : Plastic,
                     new Rect(S(r.U0, r.Z1), S(r.U1, r.Z0)));
             // Each rectangle runs from (U0, Z1) at the top left to (U1, Z0) at the bottom right,
@@ -350,7 +350,7 @@ public sealed class MeshSliceWindow : Window
             }
             var along = s.Across == 'X' ? 'y' : 'x';
             Hover?.Invoke(FormattableString.Invariant(
-                $"{along} = {u:0.###} mm, z = {z:0.###} mm: cell " +
+                $"{along} = {u:0.###} mm, z = {z:0.###} mm: cell ") + FormattableString.Invariant(
                 $"{s.U[i + 1] - s.U[i]:0.###} × {s.Z[k + 1] - s.Z[k]:0.###} mm"));
         }
 

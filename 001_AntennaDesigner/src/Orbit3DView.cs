@@ -34,7 +34,7 @@ public abstract partial class Orbit3DView : UserControl
     private readonly Grid _area;
     private readonly List<(TextBlock, Point3D)> _labels3D = [];
     private (double, double, string)? _bar;
-    private double _az, _el, _zoom = 1, _homeAz, _homeEl;
+    private double _az = DefaultAz, _el = DefaultEl, _zoom = 1, _homeAz = DefaultAz, _homeEl = DefaultEl;
     private Point? _dragFrom;
     private ViewCube? _cube;
     private bool _dragged;

@@ -78,9 +78,9 @@ internal sealed class RoomCutaway : ZoomPanControl
                 // A person's pick box is the figure's width plus 3 px on each side. It runs from 4
                 // px below the feet to 3 px above the head, all in pixels at the current scale.
                 double half = Math.Max(o.SizeX, o.SizeY) * _k * 0.6 + 3,
-                       top = Math.Min(o.Height, _setup.Height) * _k + 3;
+                       head = Math.Min(o.Height, _setup.Height) * _k + 3;
                 if (at.X >= foot.X - half && at.X <= foot.X + half
-                    && at.Y <= foot.Y + 4 && at.Y >= foot.Y - top)
+                    && at.Y <= foot.Y + 4 && at.Y >= foot.Y - head)
                     (_grabbed, _grabZ, _grabStart) = (i, 0, (o.X, o.Y));
                 continue;
             }
@@ -574,7 +574,7 @@ internal sealed class RoomCutaway : ZoomPanControl
         // Absorber arm, since the first matching arm wins.
         string what = m.Kind switch
         {
-            MaterialKind.PerfectConductor => "Metal: reflects all the power, at any angle (a perfect conductor).",
+            MaterialKind.Metal => "Metal: reflects all the power, at any angle (a perfect conductor).",
             MaterialKind.Absorber when ReferenceEquals(m, RoomMaterial.Open) => "None (open): there is no surface here, nothing reflects (outdoors: open sky or open space).",
             MaterialKind.Absorber => "Absorber: takes all the power, nothing reflects (the walls of an anechoic chamber).",
             _ => Describe(m, hz),
@@ -591,15 +591,15 @@ internal sealed class RoomCutaway : ZoomPanControl
         // Conductivity comes from the loss part: σ = −Im(εr)·2πf·ε0. At 5.8 GHz, 2πf·ε0 ≈ 0.323
         // S/m, so Im(εr) = −0.155 gives about 0.05 S/m.
         double sigma = -eps.Imaginary * 2 * Math.PI * hz * 8.8541878128e-12;
-        var r = m.Reflection(hz, 1).Gamma;
+        var r = m.Reflection(hz, 1).TE;
         // The power fraction is the squared magnitude, so |Γ| = 0.224 gives 5%, or −13.0 dB.
         double head = r.Magnitude * r.Magnitude;
         // Invariant formatting keeps the decimal point from following the user's locale. The 1e-12
         // floor makes a zero reflection read −120 dB rather than negative infinity.
-        return FormattableString.Invariant($"{m.Name}: relative permittivity {eps.Real:0.##}, " +
-            $"conductivity {sigma:0.###} S/m at {hz / 1e9:0.###} GHz ({m.Source}). ") +
-            FormattableString.Invariant($"Head-on it reflects {head:P0} of the power ({10 * Math.Log10(Math.Max(head, 1e-12)):0.0} dB); " +
-            $"more at grazing angles, ") + "the rest goes into it.";
+        return FormattableString.Invariant($"{m.Name}: relative permittivity {eps.Real:0.##}, ") +
+            FormattableString.Invariant($"conductivity {sigma:0.###} S/m at {hz / 1e9:0.###} GHz ({m.Source}). ") +
+            FormattableString.Invariant($"Head-on it reflects {head:P0} of the power ({10 * Math.Log10(Math.Max(head, 1e-12)):0.0} dB); ") +
+            FormattableString.Invariant($"more at grazing angles, ") + "the rest goes into it.";
     }
 
     private Point Screen(double x, double y, double z)
@@ -764,7 +764,7 @@ internal sealed class RoomCutaway : ZoomPanControl
                 // A person is drawn as a figure and skips the box.
                 if (o.Kind == ObstacleKind.Person) { DrawPerson(dc, o, Math.Min(o.Height, s.Height)); continue; }
                 var colour = o.Kind == ObstacleKind.Person ? Color.FromRgb(232, 160, 128)
-                    : o.Material.Kind == MaterialKind.PerfectConductor ? Color.FromRgb(144, 152, 164)
+                    : o.Material.Kind == MaterialKind.Metal ? Color.FromRgb(144, 152, 164)
                     : (o.Material == RoomMaterial.Wood || o.Material == RoomMaterial.Floorboard)
                         ? Color.FromRgb(200, 154, 96) : Color.FromRgb(228, 224, 216);
                 // The box, clipped to the room: the two sides that face the

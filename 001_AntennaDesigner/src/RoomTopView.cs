@@ -97,7 +97,7 @@ internal sealed class RoomTopView : ZoomPanControl
             var pen = new Pen(Brushes.Black, 1.2, dashStyle: blocks ? null : new DashStyle(new[] { 4d, 3d }, 0));
             // The ellipse fills the clipped box. An ellipse at the room's edge is drawn inside
             // that box, not cut off.
-            if (ob.Kind == ObstacleKind.Ellipse) dc.DrawEllipse(fill, pen, r.Center, r.Width / 2, r.Height / 2);
+            if (ob.Kind == ObstacleKind.Person) dc.DrawEllipse(fill, pen, r.Center, r.Width / 2, r.Height / 2);
             else dc.DrawRectangle(fill, pen, r);
         }
     }

@@ -50,6 +50,7 @@ public sealed partial class RoomViewWindow : Window
     private readonly string _projectName;
     private Grid _pictures = null!;
     private TextBlock _gifLabel = null!;
+    private readonly Button _picture, _gif, _gifStop;
     private const double ViewAzimuth = 0;
     private readonly DispatcherTimer _hideSlice = new() { Interval = TimeSpan.FromSeconds(1.5) };
     private readonly Canvas _legend = new() { Height = 34 };
@@ -526,8 +527,8 @@ public sealed partial class RoomViewWindow : Window
             FontSize = 12,
             Text = Inv($"Power received in a {view._setup.Width:0.#} × {view._setup.Depth:0.#} × {view._setup.Height:0.#} m room (concrete floor and ceiling, ") +
                 Inv($"plasterboard walls, one reflection per surface, averaged), the antenna standing at {view._setup.Z:0.##} m, ") +
-                Inv($"{view._setup.TxPowerDbm:0} dBm transmitted, receiver {view._setup.RxGainDbi:0} dBi. " +
-                    $"Pattern at {farField.FrequencyHz / 1e9:0.###} GHz."),
+                Inv($"{view._setup.TxPowerDbm:0} dBm transmitted, receiver {view._setup.RxGainDbi:0} dBi. ") +
+                    Inv($"Pattern at {farField.FrequencyHz / 1e9:0.###} GHz."),
         });
         page.Children.Add(pictures);
         return page;
@@ -575,6 +576,53 @@ public sealed partial class RoomViewWindow : Window
         await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Render);
         await Task.Delay(500);
         await WriteGif(path);
+    }
+
+    /// <summary>
+    /// The antenna turned a full 360° about the vertical in 72 steps, the cutaway recoloured at each
+    /// step on the scale it has now, written as a GIF. Stop ends it without writing.
+    /// </summary>
+    private async Task WriteGif(string path)
+    {
+        const int count = 72, delayMs = 50;
+        double yaw = Value("Yaw");
+        var frames = new List<Bitmap>();
+        _gifStopped = false;
+        _gif.IsEnabled = _picture.IsEnabled = false;
+        _gifBusy.IsVisible = true;
+        _lockedScale = _cutaway.Scale;
+        try
+        {
+            for (int i = 0; i < count && !_gifStopped; i++)
+            {
+                double turn = yaw + 360.0 * i / count;
+                _inputs["Yaw"].Value = (decimal)(turn > 360 ? turn - 360 : turn);
+                var frame = Pictures.Snapshot(_pictures, 1);
+                MainWindow.Watermark(frame);
+                frames.Add(frame);
+                _gifBar.Value = i + 1;
+                _gifText.Text = $"GIF: frame {i + 1} of {count}";
+                // Lets the window paint the progress and take a click on Stop.
+                await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Background);
+            }
+            if (!_gifStopped)
+            {
+                _gifText.Text = "GIF: writing the file...";
+                await Task.Run(() => GifWriter.Write(path, frames, delayMs));
+            }
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            await Dialogs.Show(this, e.Message, "Save GIF", icon: MsgIcon.Error);
+        }
+        finally
+        {
+            foreach (var f in frames) f.Dispose();
+            _lockedScale = null;
+            _inputs["Yaw"].Value = (decimal)yaw;
+            _gifBusy.IsVisible = false;
+            _gif.IsEnabled = _picture.IsEnabled = true;
+        }
     }
 
     /// <summary>
@@ -1006,10 +1054,10 @@ public sealed partial class RoomViewWindow : Window
             if (where == "Floor") pz = 0;
             ShowPoint(where, px, py, pz);
         }
-        _summary.Text = Inv($"Slice at {_planeZ:0.00} m: {covered:P0} of the room above the sensitivity " +
-            $"({_setup.SensitivityDbm:0} dBm); ") +
-            Inv($"weakest {weakest:0.0} dBm, strongest {strongest:0.0} dBm. Margin at the weakest point: " +
-            $"{weakest - _setup.SensitivityDbm:0.0} dB.");
+        _summary.Text = Inv($"Slice at {_planeZ:0.00} m: {covered:P0} of the room above the sensitivity ") +
+            Inv($"({_setup.SensitivityDbm:0} dBm); ") +
+            Inv($"weakest {weakest:0.0} dBm, strongest {strongest:0.0} dBm. Margin at the weakest point: ") +
+            Inv($"{weakest - _setup.SensitivityDbm:0.0} dB.");
         if (_setup.Interference)
         {
             // What the phase adds over the average: the dips of the standing waves.

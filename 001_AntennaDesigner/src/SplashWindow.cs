@@ -17,7 +17,7 @@ public sealed class SplashWindow : Window
     public SplashWindow()
     {
         // No system frame. The Border set below draws the edge instead.
-        SystemDecorations = SystemDecorations.None;
+        SystemDecorations = WindowDecorations.None;
         CanResize = false;
         ShowInTaskbar = false;
         // Keeps the splash above other windows while startup runs.

@@ -24,6 +24,7 @@ public sealed partial class TourOverlay : Grid
     private readonly Dim _dim;
     private readonly Border _card;
     private readonly TextBlock _title, _text, _count;
+    private readonly Button _next, _back, _skip, _template;
     /// <summary>
     /// -1 means the tour has not started: Place and the resize handler do nothing until Start calls
     /// Go(0).

@@ -25,6 +25,7 @@ public sealed partial class ValidateWindow : Window
     private int _row;
     private readonly Grid _table = new()
         { ColumnDefinitions = new ColumnDefinitions("150,100,*") };
+    private readonly Button _again;
     private readonly TextBlock _summary = new() { Margin = new Thickness(0, 8, 0, 0),
         TextWrapping = TextWrapping.Wrap };
 
@@ -88,7 +89,7 @@ public sealed partial class ValidateWindow : Window
         // The totals come from the returned list. Any fail outranks warnings, so 1 fail and 3
         // warnings reads "1 test failed: fix it before a run."
         int fails = list.Count(c => c.Status == CheckStatus.Fail);
-        int warns = list.Count(c => c.Status == CheckStatus.Warn);
+        int warns = list.Count(c => c.Status == CheckStatus.Warning);
         _summary.Text = fails > 0 ? $"{fails} test{(fails == 1 ? "" : "s")} failed: fix {(fails == 1 ? "it" : "them")} before a run."
             : warns > 0 ? $"All tests pass, with {warns} warning{(warns == 1 ? "" : "s")}: the design can run, check {(warns == 1 ? "it" : "them")} first."
             : "All tests passed: the design is ready to run.";
@@ -126,7 +127,7 @@ public sealed partial class ValidateWindow : Window
         var (color, text, mark) = s switch
         {
             CheckStatus.Pass => (Color.FromRgb(46, 158, 68), "Pass", "M 4.5,8.2 L 7,10.7 L 11.6,5.6"),
-            CheckStatus.Warn => (Color.FromRgb(224, 138, 0), "Warning", "M 8,4 L 8,9 M 8,11.3 L 8,11.6"),
+            CheckStatus.Warning => (Color.FromRgb(224, 138, 0), "Warning", "M 8,4 L 8,9 M 8,11.3 L 8,11.6"),
             _ => (Color.FromRgb(211, 47, 47), "Fail", "M 5.5,5.5 L 10.5,10.5 M 10.5,5.5 L 5.5,10.5"),
         };
         var fill = new SolidColorBrush(color);

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Themes.Fluent;
+using Avalonia.LogicalTree;
 
 namespace AntennaDesigner.Tests;
 
@@ -28,6 +29,16 @@ public static class Ui
     public static T Run<T>(Func<T> body) => Session.Dispatch(body, CancellationToken.None).GetAwaiter().GetResult();
 
     public static void Run(Func<Task> body) => Session.Dispatch(body, CancellationToken.None).GetAwaiter().GetResult();
+
+    /// <summary>Lets the UI thread run until the condition holds (at most 20 s).</summary>
+    public static async Task Until(Func<bool> done)
+    {
+        for (var t = 0; !done(); t += 20)
+        {
+            Assert.True(t < 20000, "timed out");
+            await Task.Delay(20);
+        }
+    }
 }
 
 public static class Find

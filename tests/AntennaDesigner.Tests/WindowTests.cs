@@ -1,4 +1,6 @@
 using System.Numerics;
+using AntennaCore.Analysis;
+using AntennaCore.Geometry;
 using AntennaCore.Import;
 using AntennaCore.Model;
 using AntennaCore.OpenEms;
@@ -17,6 +19,70 @@ public class WindowTests
         w.Click("+");
         w.Click("OK");
         Assert.Equal("0, 0; 5, 0; 10, 0; W, 4", w.Result);
+    });
+
+    [Fact]
+    public void ValidateListsTheChecksAndSumsThemUp() => Ui.Run(async () =>
+    {
+        var project = Fixtures.Monopole();
+        var w = new ValidateWindow(() => (step, found) => DesignValidator.Check(project, step, found));
+        w.Show();
+        var again = w.First<Button>(b => b.Content as string == "Check again");
+        await Ui.Until(() => again.IsEnabled);
+        var expected = DesignValidator.Check(project);
+        Assert.All(expected, c => w.First<TextBlock>(t => t.Text == c.Test));
+        Assert.Matches("test|pass", w.First<TextBlock>(t => t.Text?.Contains("test") == true).Text!);
+    });
+
+    [Fact]
+    public void MeshSliceCutsTheMesh() => Ui.Run(() =>
+    {
+        var model = Fixtures.Model();
+        var mesh = MeshGenerator.Generate(model, new AntennaProject().Simulation);
+        var w = new MeshSliceWindow(() => (model, mesh), 'X', 15);
+        w.Show();
+        var slice = MeshSlice.Cut(model, mesh, 'X', 15);
+        w.First<TextBlock>(t => t.Text?.StartsWith($"{slice.U.Length} y lines × {slice.Z.Length} z lines") == true);
+    });
+
+    [Fact]
+    public void TraceImpedanceShowsTheLinesZ0() => Ui.Run(() =>
+    {
+        var (result, _) = TraceImpedance.At(Fixtures.Model(), new Point2(15, 30));
+        var w = new TraceImpedanceWindow();
+        w.Show();
+        w.Show(result!);
+        w.First<TextBlock>(t => t.Text == $"Z0 ≈ {result!.Z0:0.#} Ω");
+    });
+
+    [Fact]
+    public void RfCalculatorConvertsReturnLossAndFillsTheBoardPermittivity() => Ui.Run(() =>
+    {
+        var w = new RfCalculatorWindow(() => 4.4);
+        w.Show();
+        var boxes = w.GetLogicalDescendants().OfType<TextBox>().ToList();
+        boxes[0].Text = "20";
+        Assert.Equal("1.222", boxes[1].Text);
+        w.Click("From board");
+        Assert.Contains(boxes, b => b.Text == "2.7");
+    });
+
+    [Fact]
+    public void LayerMapPutsTheImportedCopperOnTheDesignsLayers() => Ui.Run(async () =>
+    {
+        var imported = new AntennaProject();
+        imported.Stackup.Clear();
+        imported.Shapes.Add(new ShapeDef { Name = "a", Layer = "F.Cu" });
+        imported.Shapes.Add(new ShapeDef { Name = "b", Layer = "B.Cu" });
+        var w = new LayerMapWindow(imported, Fixtures.Monopole(), "board.kicad_pcb");
+        var owner = new Window();
+        owner.Show();
+        var shown = w.ShowDialog<bool?>(owner);
+        w.GetLogicalDescendants().OfType<ComboBox>().Last().SelectedItem = LayerMapWindow.LeaveOut;
+        w.Click("Import");
+        Assert.True(await shown);
+        LayerMapWindow.Apply(imported, w.Map);
+        Assert.Equal("Top", Assert.Single(imported.Shapes).Layer);
     });
 }
 
