@@ -156,4 +156,36 @@ public class DesignerWindowTests
         Assert.True(await shown);
         Assert.Equal((GerberRole.Copper, 1, GerberRole.Copper, GerberBoardImporter.BottomOrder), (set.Files[0].Role, set.Files[0].Order, set.Files[1].Role, set.Files[1].Order));
     });
+
+    [Fact]
+    public void AdvisorListsAdviceAndHandsBackTheChosenAction() => Ui.Run(async () =>
+    {
+        var p = Fixtures.Monopole();
+        var f = Enumerable.Range(0, 11).Select(i => 2e9 + i * 0.2e9).ToArray();
+        // A negative resistance: the run stopped too early, which the advisor offers to mend.
+        var results = new PortResults { FrequencyHz = f, Zin = f.Select((_, i) => new Complex(i == 5 ? -3 : 30 + i, 10)).ToArray(), Z0 = 50 };
+        var w = new DesignAdvisorWindow(p, results, true, null, Path.GetTempPath());
+        Advice? handed = null;
+        w.ActionChosen += (_, _) => handed = w.Chosen;
+        w.Show();
+        await Ui.Until(() => w.Ready);
+        var fast = p.Simulation.IsFast;
+        w.Click(fast ? "Use Standard" : "Set −40 dB");
+        Assert.Equal("The simulation stopped too early", handed?.Title);
+        Assert.Equal(fast ? AdviceAction.UseStandard : AdviceAction.SetEndCriteriaAccurate, handed!.Action);
+    });
+
+    [Fact]
+    public void RemoteWindowReturnsItsSettings() => Ui.Run(async () =>
+    {
+        var owner = new Window();
+        owner.Show();
+        var w = new RemoteGpuWindow(false, "", "", false);
+        var shown = w.ShowDialog<bool?>(owner);
+        w.ImportKey("SelroRen user key: ...\r\n\r\nServer: http://127.0.0.1:5080\r\nKey: lwu_123\r\n");
+        w.GetLogicalDescendants().OfType<CheckBox>().Last().IsChecked = true;
+        w.Click("OK");
+        Assert.True(await shown);
+        Assert.Equal((true, "http://127.0.0.1:5080", "lwu_123", true), (w.RemoteEnabled, w.Server, w.Key, w.ShareGpu));
+    });
 }
