@@ -109,8 +109,8 @@ public partial class MainWindow : Window
     /// changes - the volume's parameter variables keep their values.</summary>
     void ApplyVolumeMove(Board3DView.VolumeMove m)
     {
-        var v = _project.Volumes.FirstOrDefault(v => v.Name == m.Host);
-        var evaluated = _model?.Volumes.FirstOrDefault(c => c.Name == m.Host);
+        var v = _project.Volumes.FirstOrDefault(v => v.Name == m.Name);
+        var evaluated = _model?.Volumes.FirstOrDefault(c => c.Name == m.Name);
         // The centre below takes Min/Max over Boxes, which would throw on an empty list, so a
         // volume with no evaluated boxes is ignored.
         if (v is null || evaluated is null || evaluated.Boxes.Count == 0) return;

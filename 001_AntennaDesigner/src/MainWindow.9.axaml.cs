@@ -181,7 +181,7 @@ public partial class MainWindow : Window
                 if (Arg("--move-volume") is { } mv && Board3D.SelectedVolume is { } mvn)
                 {
                     double[] mp = mv.Split(",").Select(q => double.Parse(q, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-                    ApplyVolumeMove(new Board3DView.VolumeMove(mvn, mp[0], mp[1], mp[2]));
+                    ApplyVolumeMove(new Board3DView.VolumeMove(mvn, mp[0], mp[1], mp[2], '\0', 0));
                     await Settle();
                 }
                 if (Arg("--zoom-at") is { } za)                       // zoom the 3D view in at a world point
