@@ -22,10 +22,65 @@ public sealed partial class GroundWindow : Window {
     private readonly GroundWindow.GroundMap _map;
     private readonly TextBox _points, _size;
     private readonly TextBlock _status;
+    private readonly Button _ok;
 
     public bool Applied { get; private set; }
     public List<Point2> Posts { get; }
     public double Size { get; private set; }
+
+    /// <summary>
+    /// Grounds from a metal volume to the copper of <paramref name="layerName"/> above it (or, when
+    /// <paramref name="below"/>, the bottom copper it lies under): contacts are proposed near its
+    /// corners, and a click on the map adds or removes one.
+    /// </summary>
+    public GroundWindow(string volumeName, Bounds volume, List<IReadOnlyList<Point2>> copperAbove, string layerName, bool below,
+        IEnumerable<IReadOnlyList<Point2>> board, IEnumerable<IReadOnlyList<Point2>> milling, (IBrush Fill, IPen Pen) style) {
+        _volume = volume;
+        _copper = copperAbove.Select(c => (c, AntennaCore.Geometry.Bounds.Of(c))).ToList();
+        _board.AddRange(board);
+        _slots.AddRange(milling);
+        (_copperFill, _copperPen) = style;
+        Posts = [];
+        DialogKit.Dialog(this, "Grounds for " + volumeName, 720, sizeToHeight: false);
+        Height = 640;
+
+        _map = new GroundMap(this) { ClipToBounds = true };
+        _points = new TextBox { MinWidth = 300 };
+        ToolTip.SetTip(_points, "The grounds as x, y in mm, separated by ; (press Enter)");
+        _points.KeyDown += (_, e) => { if (e.Key == Key.Enter) ReadPoints(); };
+        _points.LostFocus += (_, _) => ReadPoints();
+        _size = new TextBox { Text = "1", Width = 60 };
+        ToolTip.SetTip(_size, "The side of each square contact, mm");
+        _size.KeyDown += (_, e) => { if (e.Key == Key.Enter) Changed(); };
+        _size.LostFocus += (_, _) => Changed();
+        _status = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = Brushes.Gray };
+        var find = new Button { Content = "Find contacts" };
+        ToolTip.SetTip(find, "A contact on the copper near each corner of the volume");
+        find.Click += (_, _) => FindContacts();
+        var fit = new Button { Content = "Fit" };
+        fit.Click += (_, _) => _map.Fit();
+        _ok = new Button { Content = "Add the grounds", IsDefault = true, Padding = new Thickness(14, 3) };
+        _ok.Click += (_, _) => Apply();
+        var cancel = new Button { Content = "Cancel", IsCancel = true, Padding = new Thickness(12, 3) };
+        cancel.Click += (_, _) => Close();
+
+        var intro = Label($"{volumeName} is joined to the copper of {layerName} {(below ? "above it" : "under it")} by square metal grounds. "
+            + "Click a pad on the map to ground it, click a ground to remove it; drag to move the map, wheel to zoom.");
+        var fields = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Margin = new Thickness(0, 8) };
+        var pointsLabel = Label("Grounds:");
+        var sizeLabel = Label("Size (mm):");
+        fields.Children.AddRange([pointsLabel, _points, sizeLabel, _size, find, fit]);
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0) };
+        buttons.Children.AddRange([_ok, cancel]);
+        var top = new StackPanel { Children = { intro, fields } };
+        var bottom = new StackPanel { Children = { _status, buttons } };
+        DockPanel.SetDock(top, Dock.Top);
+        DockPanel.SetDock(bottom, Dock.Bottom);
+        Content = new DockPanel { Margin = new Thickness(12), Children = { top, bottom, new Border { BorderBrush = Brushes.LightGray, BorderThickness = new Thickness(1), Child = _map } } };
+        FindContacts();
+
+        static TextBlock Label(string text) => new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
+    }
 
     internal void ZoomMap(double factor) => _map.ZoomBy(factor);
 

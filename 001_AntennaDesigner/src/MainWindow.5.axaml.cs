@@ -401,7 +401,7 @@ public partial class MainWindow : Window
             EditorTabs.SelectedItem = ShapesTab;
             ShapesGrid.ScrollIntoView(row, null);
         }
-        Geometry.HighlightShapes = new AvaList<string> { u.Name };
+        Geometry.HighlightShapes = new Avalonia.Collections.AvaloniaList<string> { u.Name };
         var b = u.Bounds;
         Geometry.FocusOn((b.MinX + b.MaxX) / 2, (b.MinY + b.MaxY) / 2,
             Math.Max(Math.Max(b.Width, b.Height) * 1.6, 3));

@@ -150,8 +150,8 @@ public partial class MainWindow : Window
 				double h = dlg.Size / 2;
 				// The bar covers the box around the post and feed points, widened by half the post
 				// size, e.g. (0,0) to (4,0) with size 1 gives 5 by 1, centred at (2,0).
-				double x0 = Math.Min(t.P.X, t.F.X) - h, x1 = Math.Max(t.P.X, t.F.X) + h;
-				double y0 = Math.Min(t.P.Y, t.F.Y) - h, y1 = Math.Max(t.P.Y, t.F.Y) + h;
+				double x0 = Math.Min(t.From.X, t.To.X) - h, x1 = Math.Max(t.From.X, t.To.X) + h;
+				double y0 = Math.Min(t.From.Y, t.To.Y) - h, y1 = Math.Max(t.From.Y, t.To.Y) + h;
 				var bar = MakeGround(gn + "_tab", (x0 + x1) / 2, (y0 + y1) / 2, x1 - x0, y1 - y0, tabBase, Atr(extra));
 				_project.Volumes.Insert(++idx, bar);
 				made.Add(bar);

@@ -36,6 +36,7 @@ public sealed partial class OptimizeWindow : Window
     private readonly WrapPanel _freqItems;
     private readonly List<TextBox> _freqBoxes = [];
     private readonly DataGrid _grid;
+    private readonly Button _start, _stop, _apply;
     private CancellationTokenSource? _cts;
     private OptimizeSample? _best;
     private bool _closeWhenDone;
@@ -50,6 +51,104 @@ public sealed partial class OptimizeWindow : Window
 
     /// <summary>One run in the table: its values, the goal and the measurements at the target.</summary>
     public sealed record Row(int Run, string Step, string Values, string Goal, string Resonance, string S11, string Vswr, bool Best);
+
+    public OptimizeWindow(AntennaProject project, string openEms, string folder, (string Host, string Token)? remote = null)
+    {
+        _project = project;
+        _openEms = openEms;
+        _folder = folder;
+        _remote = remote;
+        Title = "Optimize";
+        Width = 880;
+        Height = 640;
+        Icon = StudioShell.AppIcon();
+        CanResize = true;
+
+        // Only parameters with a constant value can be varied: Start begins from that value.
+        var parameters = new StackPanel { Spacing = 2 };
+        foreach (var p in project.Parameters.Where(p => ProjectTuning.ConstantValue(project, p.Name).HasValue))
+        {
+            var (low, high) = ProjectTuning.Bounds(project, p.Name, 0.3);
+            var use = new CheckBox { Content = p.Name, MinWidth = 150 };
+            ToolTip.SetTip(use, string.IsNullOrWhiteSpace(p.Description) ? p.Name : p.Description);
+            use.Click += (_, _) => UpdateCount();
+            var from = Box(low.ToString("0.###", CultureInfo.InvariantCulture));
+            var to = Box(high.ToString("0.###", CultureInfo.InvariantCulture));
+            _params.Add((use, p.Name, from, to));
+            parameters.Children.Add(Line(use, Caption("from"), from, Caption("to"), to));
+        }
+
+        var sweep = project.Simulation;
+        _goal = new ComboBox { ItemsSource = new[] { "Best match at the target", "Best worst match in a band", "A matched resonance at each of several frequencies" }, SelectedIndex = 0 };
+        _goal.SelectionChanged += (_, _) => UpdateGoal();
+        _target = Box((sweep.FarFieldFrequencyHz / 1e9).ToString("0.###", CultureInfo.InvariantCulture));
+        _bandLow = Box(sweep.FStartGHz.ToString("0.###", CultureInfo.InvariantCulture));
+        _bandHigh = Box(sweep.FStopGHz.ToString("0.###", CultureInfo.InvariantCulture));
+        _targetLine = Line(Caption("Target (GHz):"), _target);
+        _bandLine = Line(Caption("Band from"), _bandLow, Caption("to"), _bandHigh, Caption("GHz"));
+        _freqItems = new WrapPanel();
+        var addFrequency = new Button { Content = "+", Padding = new Avalonia.Thickness(8, 0) };
+        ToolTip.SetTip(addFrequency, "Another frequency");
+        addFrequency.Click += (_, _) => AddFrequency("");
+        _freqLine = Line(Caption("Frequencies (GHz):"), _freqItems, addFrequency);
+        AddFrequency(sweep.FStartGHz.ToString("0.###", CultureInfo.InvariantCulture));
+        AddFrequency(sweep.FStopGHz.ToString("0.###", CultureInfo.InvariantCulture));
+        _method = new ComboBox { ItemsSource = new[] { "Bayesian", "Hill climb", "SADEA" }, SelectedIndex = 0 };
+        ToolTip.SetTip(_method, $"Bayesian and hill climb take up to {MaxParameters} parameters, SADEA up to {MaxParametersSadea}.");
+        _speed = new ComboBox { ItemsSource = new[] { "Fast estimate", "Standard", "Accurate", "Custom" }, SelectedIndex = 0 };
+        _runs = Box("40");
+        _status = new TextBlock { TextWrapping = TextWrapping.Wrap, Opacity = 0.8 };
+
+        _grid = new DataGrid { ItemsSource = _rows, IsReadOnly = true, CanUserResizeColumns = true, AutoGenerateColumns = true };
+        // The weight is set both ways because rows are reused.
+        _grid.LoadingRow += (_, e) =>
+            e.Row.FontWeight = e.Row.DataContext is Row r && r.Best ? FontWeight.Bold : FontWeight.Normal;
+
+        _start = new Button { Content = "Start", IsDefault = true, Padding = new Avalonia.Thickness(14, 5) };
+        _stop = new Button { Content = "Stop", IsEnabled = false };
+        _apply = new Button { Content = "Use these values", IsEnabled = false };
+        var close = new Button { Content = "Close" };
+        _start.Click += async (_, _) => await Start();
+        // The run under way finishes; the following runs are skipped.
+        _stop.Click += (_, _) => { _cts?.Cancel(); _stop.IsEnabled = false; _status.Text = "Stopping after the current run..."; };
+        _apply.Click += (_, _) => { AppliedValues = _best?.Values; Close(true); };
+        close.Click += (_, _) => Close(false);
+        // Closing while a run goes stops it; Start closes the window once the run under way ends.
+        Closing += (_, e) =>
+        {
+            if (_cts is not { } cts)
+                return;
+            cts.Cancel();
+            e.Cancel = true;
+            _status.Text = "Stopping after the current run, then the window closes...";
+            _closeWhenDone = true;
+        };
+
+        var form = new StackPanel
+        {
+            Spacing = 8,
+            Margin = new Avalonia.Thickness(14),
+            Children =
+            {
+                new TextBlock { Text = "Parameters to vary, and their ranges:", FontWeight = FontWeight.SemiBold },
+                new ScrollViewer { Content = parameters, MaxHeight = 170 },
+                Line(Caption("Goal:"), _goal),
+                _targetLine, _bandLine, _freqLine,
+                Line(Caption("Method:"), _method, Caption("speed:"), _speed, Caption("runs at most:"), _runs),
+                Line(_start, _stop, _apply, close),
+            },
+        };
+        DockPanel.SetDock(form, Dock.Top);
+        var status = new Border
+        {
+            Padding = new Avalonia.Thickness(14, 8), BorderBrush = StudioShell.Border(), BorderThickness = new Avalonia.Thickness(0, 1, 0, 0),
+            Child = _status,
+        };
+        DockPanel.SetDock(status, Dock.Bottom);
+        Content = new DockPanel { Background = StudioShell.Surface(), Children = { form, status, _grid } };
+        UpdateGoal();
+        UpdateCount();
+    }
 
     private static TextBox Box(string text = "") => new()
     {
@@ -246,13 +345,13 @@ public sealed partial class OptimizeWindow : Window
         {
             OffBoard = onBoard ? values => BoardFit.OffBoard(project, values, clearance) : null,
             Parameters = ranges,
-            Goal = bandTarget ? OptimizeGoal.WorstBandLoss : pointsGoal ? OptimizeGoal.WorstTargetLoss : OptimizeGoal.AtTarget,
+            Goal = bandTarget ? OptimizeGoal.WorstInBand : pointsGoal ? OptimizeGoal.WorstAtTargets : OptimizeGoal.S11AtFrequency,
             TargetHz = target * 1e9,
             TargetsHz = targetSources.Select(t => t * 1e9).ToList(),
             BandLowHz = bandLow * 1e9,
             BandHighHz = bandHigh * 1e9,
             MaxRuns = maxRuns,
-            Method = _method.SelectedIndex switch { 1 => OptimizeMethod.HillClimb, 2 => OptimizeMethod.Sadea, _ => OptimizeMethod.Bayesian }
+            Method = _method.SelectedIndex switch { 1 => OptimizeMethod.Search, 2 => OptimizeMethod.Sadea, _ => OptimizeMethod.Bayesian }
         };
         // Each chosen parameter starts from its current value in the project.
         var values = chosen.ToDictionary(p => p.Name, p => ProjectTuning.ConstantValue(_project, p.Name)!.Value);
@@ -286,7 +385,8 @@ public sealed partial class OptimizeWindow : Window
         {
             // Points the progress text at the run that comes next.
             run = s.Run + 1;
-            _rows.Add(ToRow(s, ranges, false));
+            // The last sample can arrive after the optimiser has returned its best run.
+            _rows.Add(ToRow(s, ranges, s.Run == _best?.Run));
             _grid.ScrollIntoView(_rows[^1], null);
         });
         string presetName = _speed.SelectedIndex switch { 3 => "custom", 2 => "accurate", 1 => "standard", _ => "fast" };

@@ -105,7 +105,7 @@ public sealed partial class RangeWindow : Window
             // The radiator's gain from the simulation, as the antenna sits in the room: realized (with the mismatch),
             // best toward the horizon and averaged over it, turned the way the room view turns it.
             var simulated = HorizonGain.Of(farField, orientation, mismatch);
-            _simulated = (simulated.Best, simulated.Average);
+            _simulated = (simulated.PeakDbi, simulated.MeanDbi);
         }
 
         var form = new StackPanel { Width = 360, Margin = new Thickness(12) };
@@ -141,14 +141,14 @@ public sealed partial class RangeWindow : Window
         Row("Antenna gain (dBi)", Num("Gr", 3, -10, 20, 0.5, "0.##"), "A gateway's whip or collinear: 2 to 6 dBi");
         // The receivers come first and "Typed in" comes last, at index LoRaSensitivities.Length.
         // Update moves the selection there when the box no longer matches a preset.
-        _sens.ItemsSource = LinkRange.LoRaSensitivities.Select(s => $"{s.Name}: {s.Dbm} dBm").Append("Typed in").ToArray();
+        _sens.ItemsSource = LinkRange.LoRaSensitivities.Select(s => $"{s.Name}: {s.SensitivityDbm} dBm").Append("Typed in").ToArray();
         _sens.SelectedIndex = LinkRange.DefaultReceiver;
         _sens.SelectionChanged += (_, _) =>
         {
             // Choosing "Typed in" keeps whatever is in the box. Setting Value also fires the box's
             // ValueChanged, so Update runs twice here.
             if (_sens.SelectedIndex < LinkRange.LoRaSensitivities.Length)
-                _in["Sens"].Value = (decimal)LinkRange.LoRaSensitivities[_sens.SelectedIndex].Dbm;
+                _in["Sens"].Value = (decimal)LinkRange.LoRaSensitivities[_sens.SelectedIndex].SensitivityDbm;
             Update();
         };
         Row("Receiver", _sens,
@@ -370,7 +370,7 @@ public sealed partial class RangeWindow : Window
         // "Typed in". That fires SelectionChanged and a nested Update; at the "Typed in" index the
         // handler leaves the value alone, so the cycle ends there.
         if (_sens.SelectedIndex >= 0 && _sens.SelectedIndex < LinkRange.LoRaSensitivities.Length
-            && Math.Abs(V("Sens") - LinkRange.LoRaSensitivities[_sens.SelectedIndex].Dbm) > 1e-9)
+            && Math.Abs(V("Sens") - LinkRange.LoRaSensitivities[_sens.SelectedIndex].SensitivityDbm) > 1e-9)
             _sens.SelectedIndex = LinkRange.LoRaSensitivities.Length;
 
         // Worked example with the defaults and a typed 2.15 dBi: EIRP = 14 − 0 + 2.15 = 16.15 dBm,

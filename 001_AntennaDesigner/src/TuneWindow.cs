@@ -35,6 +35,12 @@ public sealed partial class TuneWindow : Window
     private readonly TextBlock _status;
     private readonly ObservableCollection<Row> _rows = new();
     private readonly DataGrid _grid;
+    private readonly Button _start, _stop, _apply;
+
+    /// <summary>Words in a parameter's description that mark it as the one setting the resonance, and
+    /// words that mark a lesser candidate.</summary>
+    private static readonly string[] Strong = ["length", "arm", "resonan", "meander", "long"],
+        Weak = ["width", "size", "stub", "gap", "feed"];
     private CancellationTokenSource? _cts;
     private TuneSample? _best;
     /// <summary>Stop takes effect after the run in progress, so a close requested while a run is under way
@@ -76,6 +82,13 @@ public sealed partial class TuneWindow : Window
         _status.Text = "Set by the design advisor: check the ranges, then Start.";
     }
 
+    /// <summary>Tunes any parameter with a constant value.</summary>
+    public TuneWindow(AntennaProject project, string openEms, string folder, (string Url, string Token)? remote)
+        : this(project, folder, openEms,
+            project.Parameters.Where(p => ProjectTuning.ConstantValue(project, p.Name).HasValue).Select(p => p.Name).ToArray(), remote)
+    {
+    }
+
     public TuneWindow(AntennaProject project, string folder, string openEms,
         IReadOnlyCollection<string> tunable, (string Url, string Token)? remote = null)
     {
@@ -114,11 +127,11 @@ public sealed partial class TuneWindow : Window
         _status = new TextBlock { Text = "The column to start from is what is left when closed.", Opacity = 0.8 };
         _grid = new DataGrid
         {
-            ItemsSource = _rows, IsReadOnly = true, CanUserResizeColumns = true, SelectionMode = DataGridSelectionMode.Single,
+            ItemsSource = _rows, IsReadOnly = true, CanUserResizeColumns = true, SelectionMode = DataGridSelectionMode.Single, AutoGenerateColumns = true,
         };
         // Both weights are set because prepared rows can be reused; leaving out the Normal branch
         // would let bold carry over to other runs.
-        _grid.RowPrepared += (_, e) =>
+        _grid.LoadingRow += (_, e) =>
             e.Row.FontWeight = e.Row.DataContext is Row r && r.Best ? FontWeight.Bold : FontWeight.Normal;
 
         _start = new Button { Content = "Start", Padding = new Thickness(14, 5), IsDefault = true };
@@ -375,7 +388,8 @@ public sealed partial class TuneWindow : Window
             // The sample is reported when a run ends, so the next run's number is one more: after
             // run 3, the status shows "Run 4".
             runNumber = s.Run + 1;
-            _rows.Add(ToRow(s, match, false));
+            // The last sample can arrive after the tuning has returned its best run.
+            _rows.Add(ToRow(s, match, s.Run == _best?.Run));
             _grid.ScrollIntoView(_rows[^1], null);
         });
         if (_remote != null) _status.Text = "Run 1: sent to the remote PC...";

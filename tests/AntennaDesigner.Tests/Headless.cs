@@ -28,14 +28,14 @@ public static class Ui
 
     public static T Run<T>(Func<T> body) => Session.Dispatch(body, CancellationToken.None).GetAwaiter().GetResult();
 
-    public static void Run(Func<Task> body) => Session.Dispatch(body, CancellationToken.None).GetAwaiter().GetResult();
+    public static void Run(Func<Task> body) => Session.Dispatch(async () => { await body(); return 0; }, CancellationToken.None).GetAwaiter().GetResult();
 
-    /// <summary>Lets the UI thread run until the condition holds (at most 20 s).</summary>
-    public static async Task Until(Func<bool> done)
+    /// <summary>Lets the UI thread run until the condition holds (at most the given seconds).</summary>
+    public static async Task Until(Func<bool> done, int seconds = 20)
     {
         for (var t = 0; !done(); t += 20)
         {
-            Assert.True(t < 20000, "timed out");
+            Assert.True(t < seconds * 1000, "timed out");
             await Task.Delay(20);
         }
     }

@@ -1,0 +1,75 @@
+using AntennaCore.Geometry;
+using AntennaCore.Model;
+using AntennaCore.OpenEms;
+using Avalonia.Controls;
+using ScottPlot;
+
+namespace AntennaDesigner.Tests;
+
+public class ToolWindowTests
+{
+    [Fact]
+    public void PolarChartPlacesAKnownCutOnTheDbRings() => Ui.Run(() =>
+    {
+        var cut = new PatternCut(PatternPlane.ZeroPhi, [0, 90, 180, 270], [0, -10, -40, -50], [-3, -20, -45, -50], [-6, -10, -60, -60]);
+        var (_, horizontal, total) = Charts.PolarChart.Draw(new Plot(), cut, 0);
+        // θ 0 at the top at the top level, θ 90 a quarter in from the rim, 40 dB down at the centre.
+        var points = total.Data.GetScatterPoints().Select(p => (Math.Round(p.X, 6), Math.Round(p.Y, 6))).ToList();
+        Assert.Equal([(0, 1), (0.75, 0), (0, 0), (0, 0), (0, 1)], points);
+        Assert.Equal(0.85, horizontal.Data.GetScatterPoints()[0].Y, 6);
+        Assert.Equal("θ 90°\nTotal -10.0 dBi\nVertical (θ) -20.0 dBi\nHorizontal (φ) -10.0 dBi", Charts.PolarChart.Tip(cut, 1));
+    });
+
+    [Fact]
+    public void TemplateListCreatesTheChosenTemplate() => Ui.Run(async () =>
+    {
+        var owner = new Window();
+        owner.Show();
+        var w = new TemplateWindow([("Monopole", "monopole", Fixtures.Monopole)]);
+        var shown = w.ShowDialog<bool?>(owner);
+        w.First<ListBox>().SelectedIndex = 0;
+        w.Click("Create");
+        Assert.True(await shown);
+        Assert.NotEmpty(w.Chosen!().Shapes);
+    });
+
+    [Fact]
+    public void RangeFollowsTheTransmitPower() => Ui.Run(() =>
+    {
+        var w = new RangeWindow(null, 1, null, "Monopole", new AppSettings(), RangeTool.Range);
+        w.Show();
+        var banner = w.First<TextBlock>(t => t.Text?.StartsWith("Range over smooth ground: ") == true);
+        var before = banner.Text;
+        w.First<NumericUpDown>(n => n.Value == 14).Value = -30;
+        Assert.StartsWith("Range over smooth ground: ", banner.Text);
+        Assert.NotEqual(before, banner.Text);
+    });
+
+    [Fact]
+    public void GroundFindsContactsOnTheCopperAroundAVolume() => Ui.Run(() =>
+    {
+        IReadOnlyList<Point2> pour = [new(0, 0), new(20, 0), new(20, 20), new(0, 20)];
+        var w = new GroundWindow("Can", new Bounds(5, 5, 15, 15), [pour], "Top", false, [], [], GeometryView.LayerStyle(0, 2));
+        w.Show();
+        Assert.Equal(4, w.Posts.Count);
+        Assert.All(w.Posts, p => Assert.True(w.OnCopper(p)));
+        w.Click("Add the grounds");
+        Assert.True(w.Applied);
+    });
+
+    [Fact]
+    public void ShapeParametersNameTheFieldsAndLinkTouchingShapes() => Ui.Run(() =>
+    {
+        var project = Fixtures.Monopole();
+        var arm = project.Shapes.First(s => s.Name == "Arm");
+        // The arm runs from y 19 to 37; the cap sits on its end.
+        var cap = new ShapeDef { Name = "Cap", Kind = ShapeKind.Rectangle, Layer = "Top", X = "15", Y = "38", Length = "6", Width = "2" };
+        project.Shapes.Add(cap);
+        var w = new ShapeParametersWindow(project, [arm, cap]);
+        w.Show();
+        w.Click("OK");
+        Assert.Contains(w.Result, p => p.Name == "Cap_Length" && p.Value == "6");
+        var link = Assert.Single(w.Links);
+        Assert.Equal((cap, arm, false, 1), (link.Shape, link.To, link.AlongX, link.Sign));
+    });
+}

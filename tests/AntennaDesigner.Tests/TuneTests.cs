@@ -1,0 +1,44 @@
+using AntennaCore.Model;
+using Avalonia.Controls;
+
+namespace AntennaDesigner.Tests;
+
+/// <summary>Tuning with the real solver (Debian's openEMS through stubs/openems) on a tiny monopole.</summary>
+public class TuneTests
+{
+    static readonly string Exe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/openems/openEMS"));
+
+    [Fact]
+    public void TuneRunsTheSolverAndOffersTheBestRun() => Ui.Run(async () =>
+    {
+        var p = new AntennaProject { Stackup = AntennaProject.TwoLayerStackup("0.8", "2.2", "0") };
+        p.Parameters.Add(new Parameter { Name = "arm", Expression = "9" });
+        p.Shapes.Add(new ShapeDef { Name = "Board", Layer = ShapeDef.BoardLayer, Length = "20", Width = "30" });
+        p.Shapes.Add(new ShapeDef { Name = "Ground", Y = "-7.5", Length = "20", Width = "15" });
+        p.Shapes.Add(new ShapeDef { Name = "Arm", Y = "1 + arm / 2", Length = "1", Width = "arm" });
+        p.Feeds.Add(new FeedDef { Mode = FeedMode.InPlane, X2 = "0", Y2 = "1" });
+        p.Simulation = new SimulationSettings
+        {
+            FStartGHz = 4, FStopGHz = 9, FrequencyPoints = 51, FineResolution = 2, MinResolution = 0.5, SubstrateCells = 1,
+            GradingRatio = 1.5, MaxTimesteps = 1500, EndCriteriaDb = -30, Threads = 1,
+        };
+        var w = new TuneWindow(p, Exe, Fixtures.Temp("tune"), null);
+        w.Show();
+        w.First<TextBox>(t => t.Text == "9").Text = "6";
+        w.First<TextBox>(t => t.Text == "8").Text = "2";
+        var range = w.GetLogicalDescendants().OfType<TextBox>().Where(t => t.Text == "").ToList();
+        (range[0].Text, range[1].Text) = ("6", "12");
+        w.First<ComboBox>(c => c.SelectedItem as string == "Fast estimate").SelectedIndex = 3;
+        var start = w.First<Button>(b => b.Content as string == "Start");
+        w.Click("Start");
+        await Ui.Until(() => !start.IsEnabled);
+        await Ui.Until(() => start.IsEnabled, 300);
+        var grid = w.First<DataGrid>();
+        var rows = grid.ItemsSource!.Cast<TuneWindow.Row>().ToList();
+        Assert.Equal(2, rows.Count);
+        Assert.Single(rows, r => r.Best);
+        Assert.NotEmpty(grid.Columns);
+        w.Click("Use these values");
+        Assert.InRange(w.AppliedValues!["arm"], 6, 12);
+    });
+}
