@@ -86,7 +86,7 @@ public partial class MainWindow : Window
         button.SetValue(ToolTip.TipProperty, "More tabs", BindingPriority.Template);
 
         var path = new Avalonia.Controls.Shapes.Path();
-        path.SetValue(Avalonia.Controls.Shapes.Path.DataProperty, Geometry.Parse(arrow), BindingPriority.Template);
+        path.SetValue(Avalonia.Controls.Shapes.Path.DataProperty, Avalonia.Media.Geometry.Parse(arrow), BindingPriority.Template);
         path.SetValue(Avalonia.Controls.Shapes.Shape.FillProperty, TabArrowBrush, BindingPriority.Template);
         button.Content = path;
         return button;
@@ -136,7 +136,7 @@ public partial class MainWindow : Window
 
     IDataTemplate CreateShapeLayerCellTemplate() => CreateCellTextTemplate("Layer");
 
-    IDataTemplate CreateShapeLayerEditTemplate() => CreateLayerEditTemplate("LayerNames");
+    IDataTemplate CreateShapeLayerEditTemplate() => CreateLayerEditTemplate("LayerChoices");
 
     IDataTemplate CreateKindCellTemplate() => CreateCellTextTemplate("Kind");
 
@@ -165,5 +165,5 @@ public partial class MainWindow : Window
 
     IDataTemplate CreateFeedLayerCellTemplate() => CreateCellTextTemplate("Layer");
 
-    IDataTemplate CreateFeedLayerEditTemplate() => CreateLayerEditTemplate("FeedLayerNames");
+    IDataTemplate CreateFeedLayerEditTemplate() => CreateLayerEditTemplate("MetalChoices");
 }

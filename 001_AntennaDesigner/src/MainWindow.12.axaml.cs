@@ -50,7 +50,7 @@ public partial class MainWindow
         var c = CellCombo(path);
         // This resolves only once the combo is attached under a MainWindow in the visual tree, so
         // the list stays empty until then.
-        c.Bind(ItemsControl.ItemsSourceProperty, new Binding("LayerNames")
+        c.Bind(ItemsControl.ItemsSourceProperty, new Binding("MetalChoices")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(MainWindow) }
         });

@@ -15,7 +15,6 @@ using Avalonia.Platform.Storage;
 using AntennaCore.Geometry;
 using AntennaCore.Model;
 using AntennaCore.OpenEms;
-using AntennaCore.Touchstone;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -153,6 +152,14 @@ public partial class MainWindow : Window
         {
             await ObnoTec.Dialogs.Show(this, ex.Message, "Save picture", ObnoTec.MsgButtons.OK, ObnoTec.MsgIcon.Error);
         }
+    }
+
+    /// <summary>Saves the animation of the 3-D view on show as a GIF.</summary>
+    private async void Gif_Click(object? sender, RoutedEventArgs e)
+    {
+        if (Shown3DView() is not { } view) return;
+        var path = await ObnoTec.Dialogs.SaveFile(this, "Save animation", "GIF animation (*.gif)|*.gif", view.ImageName + ".gif");
+        if (path != null) await SaveGif(view, path);
     }
 
     /// <summary>
@@ -420,7 +427,7 @@ public partial class MainWindow : Window
     {
         if (_model == null)
             return null;
-        bool board = s.Kind == ShapeKind.Board;
+        bool board = s.Kind == ShapeKind.ImportedBoard;
         // A part counts when it has the shape's name or that name followed by "[". With the
         // bracket, "Patch" takes "Patch[1]" but not "Patch2".
         var points = _model.Shapes.Where(e => (e.Name == s.Name || e.Name.StartsWith(s.Name + "[", StringComparison.Ordinal))
@@ -431,12 +438,12 @@ public partial class MainWindow : Window
         string F(double v) => (Math.Round(v, 2) + 0.0).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
         if (points.Count == 0)
             return null;
-        var box = Bounds.Of(points);
+        var box = AntennaCore.Geometry.Bounds.Of(points);
         var text = $"{s.Name}: {F(box.MaxX - box.MinX)} × {F(box.MaxY - box.MinY)} mm"
             + $" · left {F(box.MinX)}, right {F(box.MaxX)}, bottom {F(box.MinY)}, top {F(box.MaxY)}";
         if (_model.MeanderEnds.TryGetValue(s.Name, out var end))
             text += $" · end {F(end.X)}, {F(end.Y)}";
-        if (s.Kind == ShapeKind.Module)
+        if (s.Kind == ShapeKind.HostBoard)
             return text + "   (X, Y: where the module's 0, 0 is on the host)";
         return text + $"   (in a formula: {s.Name}.Left, .SizeX{(s.Kind == ShapeKind.Meander ? ", .EndY" : "")}...)";
     }

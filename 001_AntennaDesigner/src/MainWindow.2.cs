@@ -33,7 +33,7 @@ public partial class MainWindow : Window
         // Pending cell edits are committed and the model rebuilt first, so the bounds and
         // placements read below match what is drawn.
         CommitEdits();
-        Rebuild(skipExport: false);
+        Rebuild(live: false);
         List<object> picked = SelectedInOrder();
         if (picked.Count < 2)
         {
@@ -51,7 +51,7 @@ public partial class MainWindow : Window
             picked = new List<object> { picked[1], picked[0] };
         // With firstStays the target is the first item's bounds; otherwise it is the box around
         // every picked item that has bounds. No bounds means nothing moves.
-        Bounds? group = firstStays ? DrawnBounds(picked[0]) : Arrange.Around(picked.Select(DrawnBounds).OfType<Bounds>());
+        Bounds? group = firstStays ? DrawnBounds(picked[0]) : AntennaCore.Geometry.Arrange.Around(picked.Select(DrawnBounds).OfType<Bounds>());
         if (group == null) return;
         List<object> others = firstStays ? picked.Skip(1).ToList() : picked;
         // Movable items with no drawn bounds are left out of both lists, so they neither move nor
@@ -71,7 +71,7 @@ public partial class MainWindow : Window
         for (int k = 0; k < movable.Count; k++)
             PlaceItem(movable[k].Item, placements[movable[k].Item], positions[k].dx, positions[k].dy);
         MarkDirty();
-        Rebuild(skipExport: false);
+        Rebuild(live: false);
         _history.EndGroup();
         RefreshShapesGrid();
         if (movable.Any(m => m.Item is FeedDef)) RefreshGrid(FeedsGrid);
@@ -90,17 +90,17 @@ public partial class MainWindow : Window
         // A right click on an unselected shape turns that shape alone; on a selected one, the
         // whole selection turns.
         if (!ShapesGrid.SelectedItems.Contains(shape)) SelectShape(name);
-        if (shape != null && shape.Kind == ShapeKind.Board && shape.Locked)
+        if (shape != null && shape.Kind == ShapeKind.HostBoard && shape.Locked)
         {
             StatusText.Text = shape.Name + " (the host board) is locked: untick its Lock in the Shapes table to turn it with a right click";
             return;
         }
         // The turnable among the selection: those whose rotation is a constant.
         List<ShapeDef> selected = ShapesGrid.SelectedItems.OfType<ShapeDef>().ToList();
-        // ConstantRotation has no value when the rotation is a formula; those shapes are listed,
+        // RotationValue has no value when the rotation is a formula; those shapes are listed,
         // not turned.
-        List<string> locked = selected.Where(s => !ConstantRotation(s).HasValue).Select(s => s.Name).ToList();
-        List<ShapeDef> movable = selected.Where(s => ConstantRotation(s).HasValue).ToList();
+        List<string> locked = selected.Where(s => !RotationValue(s).HasValue).Select(s => s.Name).ToList();
+        List<ShapeDef> movable = selected.Where(s => RotationValue(s).HasValue).ToList();
         if (movable.Count == 0)
         {
             StatusText.Text = string.Join(", ", locked) + ": the rotation is a formula (" + shape.Rotation + "); edit it in the Shapes tab";
@@ -110,13 +110,13 @@ public partial class MainWindow : Window
         foreach (ShapeDef s in movable)
         {
             // Turned by 90°, kept within 0..360.
-            double rotation = ((ConstantRotation(s)!.Value + 90) % 360 + 360) % 360;
+            double rotation = ((RotationValue(s)!.Value + 90) % 360 + 360) % 360;
             // Rounding to six places drops float noise such as 89.99999999999, and adding 0.0
             // turns a negative zero into 0, so the text reads "90" or "0".
             s.Rotation = (Math.Round(rotation, 6) + 0.0).ToString("0.######", CultureInfo.InvariantCulture);
         }
         MarkDirty();
-        Rebuild(skipExport: false);
+        Rebuild(live: false);
         _history.EndGroup();
         RefreshShapesGrid();
         UpdateHandles();
@@ -149,7 +149,7 @@ public partial class MainWindow : Window
         MarkDirty();
         RefreshGrid(ParametersGrid);
         RefreshShapesGrid();
-        Rebuild(skipExport: false);
+        Rebuild(live: false);
         _history.EndGroup();
         if (result.Count == 0)
             StatusText.Text = string.Join("; ", window.Links.Select(l => l.Shape.Name + " now follows " + l.To.Name));
@@ -207,7 +207,7 @@ public partial class MainWindow : Window
 
     /// <summary>The property under a grid column (the binding path the tables' columns are made with).</summary>
     private static string? ColumnProperty(DataGridColumn? col)
-        => (col as DataGridBoundColumn)?.Binding is Avalonia.Data.Binding b ? b.Path : col?.SortMemberPath;
+        => (col as DataGridBoundColumn)?.Binding is Avalonia.Data.ReflectionBinding b ? b.Path : col?.SortMemberPath;
 
     /// <summary>Shows the value of the formula in the cell under the pointer as the cell's tip (not for the
     /// name, description or value columns).</summary>
@@ -248,7 +248,7 @@ public partial class MainWindow : Window
                         : ExpressionEvaluator.Evaluate(part, Lookup).ToString("0.############", CultureInfo.InvariantCulture));
                 return "= " + string.Join("; ", parts);
             }
-            return "= " + FormatNumber(ExpressionEvaluator.Evaluate(formula, Lookup));
+            return "= " + FormatLength(ExpressionEvaluator.Evaluate(formula, Lookup));
         }
         catch (Exception ex) when (ex is ExpressionException or FormatException or ArgumentException)
         {

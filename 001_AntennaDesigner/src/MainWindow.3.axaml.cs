@@ -14,17 +14,9 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
-using AntennaCore.Espresso;
 using AntennaCore.Expressions;
 using AntennaCore.Geometry;
-using AntennaCore.HFSS;
-using AntennaCore.IO;
-using AntennaCore.MoM;
-using AntennaCore.Materials;
 using AntennaCore.Model;
-using AntennaCore.Ringdown;
-using AntennaCore.Simulation;
-using AntennaCore.Spice;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
@@ -35,7 +27,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using AntennaDesigner.Export;
 using App = Avalonia.Application;
 using SkiaSharp;
 
@@ -49,18 +40,19 @@ public partial class MainWindow : Window
     {
         // With no built model there is nothing evaluated to measure, so every item yields null.
         if (_model is null) return null;
-        // One definition can expand into several evaluated elements, matched by Host against the
-        // definition's Name. A feed in Line mode adds only its Start point, and a hole is measured
+        bool Of(string name, string row) => name == row || name.StartsWith(row + "[", StringComparison.Ordinal);
+        // One definition can expand into several evaluated elements, matched by their name: the
+        // definition's Name, or that name followed by "[". A feed in Line mode adds only its Start point, and a hole is measured
         // as the square around the first matching hole's diameter.
         return item switch
         {
-            ShapeDef d => BoundsOf(_model.Shapes.Where(e => e.Host == d.Name).SelectMany(e => e.Polygon)),
-            VolumeDef d => Arrange.Around(_model.Volumes.Where(e => e.Host == d.Name)
+            ShapeDef d => BoundsOf(_model.Shapes.Where(e => Of(e.Name, d.Name)).SelectMany(e => e.Polygon)),
+            VolumeDef d => AntennaCore.Geometry.Arrange.Around(_model.Volumes.Where(e => Of(e.Name, d.Name))
                     .SelectMany(e => e.OutlineBoxes).Select(b => new Bounds(b.MinX, b.MinY, b.MaxX, b.MaxY))),
-            FeedDef d => BoundsOf(_model.Feeds.Where(e => e.Host == d.Name)
-                .SelectMany<EvaluatedFeed, Point2>(e => e.Mode == FeedMode.Line ? [e.Start] : [e.Start, e.Stop])),
-            ViaDef d => BoundsOf(_model.Vias.Where(e => e.Host == d.Name).Select(e => e.Position)),
-            HoleDef d => _model.Holes.FirstOrDefault(e => e.Host == d.Name) is { } h
+            FeedDef d => BoundsOf(_model.Feeds.Where(e => Of(e.Name, d.Name))
+                .SelectMany<EvaluatedFeed, Point2>(e => e.Mode == FeedMode.Vertical ? [e.Start] : [e.Start, e.Stop])),
+            ViaDef d => BoundsOf(_model.Vias.Where(e => Of(e.Name, d.Name)).Select(e => e.Position)),
+            HoleDef d => _model.Holes.FirstOrDefault(e => Of(e.Name, d.Name)) is { } h
                 ? new Bounds(h.Position.X - h.Diameter / 2, h.Position.Y - h.Diameter / 2,
                     h.Position.X + h.Diameter / 2, h.Position.Y + h.Diameter / 2)
                 : null,
@@ -82,11 +74,12 @@ public partial class MainWindow : Window
         {
             // The moving items are measured as one group, and each of them gets the same offset,
             // so the group moves rigidly and keeps its internal spacing.
-            var group = Arrange.Around(moving.Select(m => m.Item2));
-            var (dx, dy) = Arrange.Join(reference, group);
+            var group = AntennaCore.Geometry.Arrange.Around(moving.Select(m => m.Item2));
+            var (dx, dy) = AntennaCore.Geometry.Arrange.Join(reference, group);
             return moving.Select(_ => (dx, dy)).ToList();
-        }, join: true);
+        }, firstStays: true);
 
+#if false // a second Transform_Click, for a TransformDialog that exists nowhere: out of the build (README)
     async void Transform_Click(object? sender, RoutedEventArgs e)
     {
         var dlg = new TransformDialog(ShapesGrid.SelectedItems.OfType<ShapeDef>().ToList(), _project,
@@ -104,6 +97,7 @@ public partial class MainWindow : Window
             ? $", Y = {dlg.Board.Y} (flush with the package's Z axis, to Y = 0)" : "")
             + $", Rot = {dlg.Board.Rotation}";
     }
+#endif
 
     /// <summary>Apply an arrow move/turn to the volume being dragged. Only that one
     /// changes - the volume's parameter variables keep their values.</summary>
@@ -116,6 +110,12 @@ public partial class MainWindow : Window
         if (v is null || evaluated is null || evaluated.Boxes.Count == 0) return;
         CommitEdits();
         var values = _model!.ParameterValues;
+        // A position with its parameters' values; null when it does not evaluate.
+        double? Dbl(string expr)
+        {
+            try { return ExpressionEvaluator.Evaluate(expr, n => values.TryGetValue(n, out var p) ? p : throw new ExpressionException(n)); }
+            catch (ExpressionException) { return null; }
+        }
         // If Dbl yields nothing for any of X, Y or Z, the move is dropped even though pending
         // edits have already been committed.
         if (Dbl(v.X) is not { } x || Dbl(v.Y) is not { } y || Dbl(v.Z) is not { } z) return;
@@ -130,7 +130,7 @@ public partial class MainWindow : Window
             // Shifts below 1e-9 leave the text exactly as it was, so an axis with no movement is
             // not rewritten.
             if (Math.Abs(cx) < 1e-9) return expr;
-            if (Num(expr) is { } d) return Str(d + cx);
+            if (ConstantValue(expr) is { } d) return FormatLength(d + cx);
             // Symbolic X/Y: keep the expression (e.g. "p2 + abs(p7 - p14) + p15") whose
             // pieces move with the parameters, and stack the nudge on as a number.
             var off = Regex.Match(expr, @"^(.*\S)\s*([+-])\s*(\d+(?:\.\d+)?)$");
@@ -146,14 +146,14 @@ public partial class MainWindow : Window
             // Rounding to six places stops float dust such as 1e-17 from leaving a trailing " + 0"
             // term.
             delta = Math.Round(delta, 6);
-            return delta == 0 ? parts : $"{parts} {(delta < 0 ? "-" : "+")} {Str(Math.Abs(delta))}";
+            return delta == 0 ? parts : $"{parts} {(delta < 0 ? "-" : "+")} {FormatLength(Math.Abs(delta))}";
         }
 
         // An Axis of 0 means a plain translation by Dx/Dy/Dz. Any other value is a turn.
         if (m.Axis == 0)
         {
             v.X = Shift(v.X, m.Dx); v.Y = Shift(v.Y, m.Dy); v.Z = Shift(v.Z, m.Dz);
-            status = $"{v.Name} moved by {Str(m.Dx)}, {Str(m.Dy)}, {Str(m.Dz)} mm";
+            status = $"{v.Name} moved by {FormatLength(m.Dx)}, {FormatLength(m.Dy)}, {FormatLength(m.Dz)} mm";
         }
         else
         {
@@ -190,13 +190,13 @@ public partial class MainWindow : Window
             {
                 // A mesh can only be turned when its yaw is a plain number. A formula yaw is
                 // reported and the view is refreshed to undo the drag.
-                if (Num(v.Rotation) is not { } zYaw)
+                if (ConstantValue(v.Rotation) is not { } zYaw)
                 { StatusText.Text = v.Name + ": Rot° is a formula (" + v.Rotation + ")"; Board3D.Refresh(); return; }
                 if (string.IsNullOrEmpty(v.MeshData)) return;
                 var np = RotateAbout(x, y, z);
                 // A turn about Z only changes the yaw, wrapped into 0..360. For example, 350 + 20
                 // gives 10, and 0 − 30 gives 330.
-                if (axisIndex == 2) v.Rotation = Str(((zYaw + m.Degrees) % 360 + 360) % 360);
+                if (axisIndex == 2) v.Rotation = FormatLength(((zYaw + m.Degrees) % 360 + 360) % 360);
                 else
                 {
                     double s = zYaw * Math.PI / 180;
@@ -212,7 +212,7 @@ public partial class MainWindow : Window
             }
             else if (v.Shape == VolumeShape.Box)
             {
-                if (Num(v.Length) is not { } lx || Num(v.Width) is not { } ly || Num(v.Height) is not { } lz)
+                if (ConstantValue(v.Length) is not { } lx || ConstantValue(v.Width) is not { } ly || ConstantValue(v.Height) is not { } lz)
                 { StatusText.Text = v.Name + ": its size is a formula, it can only move"; Board3D.Refresh(); return; }
                 // Boxes stay axis-aligned, so they only take turns that are multiples of 90°. Any
                 // other angle returns with nothing changed.
@@ -228,11 +228,11 @@ public partial class MainWindow : Window
                     (lx, ly, lz) = axisIndex switch { 0 => (lx, lz, ly), 1 => (lz, ly, lx), _ => (ly, lx, lz) };
                 }
                 MoveVolume(np.Item1, np.Item2, np.Item3 - lz / 2);
-                v.Length = Str(lx); v.Width = Str(ly); v.Height = Str(lz);
+                v.Length = FormatLength(lx); v.Width = FormatLength(ly); v.Height = FormatLength(lz);
             }
             else if (v.Shape == VolumeShape.Cylinder)
             {
-                if (Num(v.Length) is not { } lr || Num(v.Height) is not { } lz)
+                if (ConstantValue(v.Length) is not { } lr || ConstantValue(v.Height) is not { } lz)
                 { StatusText.Text = v.Name + ": its size is a formula, it can only move"; Board3D.Refresh(); return; }
                 if (Math.Abs(Math.Round(m.Degrees / 90) * 90 - m.Degrees) > 1e-9) return;
                 bool swap = (int)Math.Round(m.Degrees / 90) % 2 != 0;
@@ -248,10 +248,10 @@ public partial class MainWindow : Window
                 v.Axis = axis == 'Z' ? null : axis.ToString();
             }
             else return;
-            status = $"{v.Name} turned by {Str(m.Degrees)}° about {m.Axis}";
+            status = $"{v.Name} turned by {FormatLength(m.Degrees)}° about {m.Axis}";
         }
 
-        void MoveVolume(double px, double py, double pz) { v.X = Str(px); v.Y = Str(py); v.Z = Str(pz); }
+        void MoveVolume(double px, double py, double pz) { v.X = FormatLength(px); v.Y = FormatLength(py); v.Z = FormatLength(pz); }
         // Marking dirty and rebuilding sit inside one history group.
         _history.BeginGroup();
         MarkDirty();
@@ -271,7 +271,7 @@ public partial class MainWindow : Window
         // The property is read from SortMemberPath when it is set, and otherwise from the bound
         // column's binding path.
         var path = string.IsNullOrEmpty(e.Column.SortMemberPath)
-            ? ((e.Column as DataGridBoundColumn)?.Binding as Binding)?.Path
+            ? ((e.Column as DataGridBoundColumn)?.Binding as ReflectionBinding)?.Path
             : e.Column.SortMemberPath;
         if (path is "Name" or "Enabled" or "Locked" or "X" or "Y" or "Rotation") return;
         e.Cancel = true;
@@ -398,6 +398,6 @@ public partial class MainWindow : Window
         // Unlike Join, each moving item is aligned on its own against the reference bounds, so
         // items can receive different offsets.
         ArrangeSelection("Align " + preposition, (around, moving) => moving
-            .Select(m => Arrange.Align(kind, around, m.Item2)).ToList());
+            .Select(m => AntennaCore.Geometry.Arrange.Align(kind, around, m.Item2)).ToList());
     }
 }

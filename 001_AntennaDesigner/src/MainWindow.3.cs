@@ -17,7 +17,7 @@ namespace AntennaDesigner
     {
         /// <summary>The trace-impedance probe under the cursor: the line there is described (type, widths, electrical length,
         /// impedance at the simulation frequency) without building a simulation.</summary>
-        private void ProbeTraceImpedance(Point2 at, (Point2 A, Point2 B)? across)
+        private void ProbeTraceImpedance(Point2 at, (Point2 A, Point2 B)? across = null)
         {
             // One window: a second probe refreshes it rather than stacking another.
             void EnsureWindow()
@@ -60,13 +60,13 @@ namespace AntennaDesigner
             }
             // A tag for the line type and its geometry, then the impedance and electrical length at the simulation frequency.
             string kindTag = res.Kind == LineKind.Microstrip ? "microstrip"
-                : res.Kind == LineKind.MonopoleArm ? "monopole arm" : res.Kind == LineKind.CoplanarGrounded ? "grounded CPW" : "CPW";
+                : res.Kind == LineKind.AntennaArm ? "monopole arm" : res.Kind == LineKind.GroundedCoplanar ? "grounded CPW" : "CPW";
             string geom = res.Kind == LineKind.Microstrip ? $", w {res.WidthMm:0.##} mm"
-                : res.Kind == LineKind.MonopoleArm ? $", w {res.WidthMm:0.##} mm, L {res.LengthMm:0.#} mm" : $", w {res.WidthMm:0.##} mm, gap {res.GapMm:0.##} mm";
+                : res.Kind == LineKind.AntennaArm ? $", w {res.WidthMm:0.##} mm, L {res.LengthMm:0.#} mm" : $", w {res.WidthMm:0.##} mm, gap {res.GapMm:0.##} mm";
             // Monopole arms show their length in quarter waves, for example 180° / 90 = 2 × λ/4.
             // Other lines show Z0 and length in degrees at the frequency. With no frequency set,
             // nothing is added.
-            string here = res.FrequencyHz > 0 && res.Kind != LineKind.MonopoleArm
+            string here = res.FrequencyHz > 0 && res.Kind != LineKind.AntennaArm
                 ? $"; {res.Z0AtF:0.#} Ω at {res.FrequencyHz / 1e9:0.##} GHz" + (res.ElectricalDeg > 0 ? $", {res.ElectricalDeg:0}° long" : "")
                 : res.FrequencyHz > 0 && res.ElectricalDeg > 0
                     ? $"; {res.ElectricalDeg / 90:0.##} × λ/4 at {res.FrequencyHz / 1e9:0.##} GHz" : "";
@@ -92,7 +92,7 @@ namespace AntennaDesigner
             // Pending table edits are committed and the model rebuilt, so the probe is prepared
             // from the current values. Any build error stops here.
             CommitEdits();
-            Rebuild(automatic: false);
+            Rebuild(live: false);
             if (HasErrors || _model == null) { await ShowErrors(); return; }
             ImpedanceProbe probe;
             // Prepare reports unusable points as ArgumentException, and its message goes to the
@@ -160,7 +160,7 @@ namespace AntennaDesigner
             // The select tool is switched on only when something was picked.
             if (total > 0) ToolSelect.IsChecked = true;
             StatusText.Text = total == 0 ? "Nothing lies wholly inside the rectangle"
-                : $"Selected {Plural(shapes.Count, "shape")}{(volumes.Count > 0 ? ", " + Plural(volumes.Count, "volume") : "")}{(feeds.Count > 0 ? ", " + Plural(feeds.Count, "feed") : "")}{(vias.Count > 0 ? ", " + Plural(vias.Count, "via") : "")}{(holes.Count > 0 ? ", " + Plural(holes.Count, "hole") : "")}: drag them to move them, or use the arrow keys";
+                : $"Selected {CountOf(shapes.Count, "shape")}{(volumes.Count > 0 ? ", " + CountOf(volumes.Count, "volume") : "")}{(feeds.Count > 0 ? ", " + CountOf(feeds.Count, "feed") : "")}{(vias.Count > 0 ? ", " + CountOf(vias.Count, "via") : "")}{(holes.Count > 0 ? ", " + CountOf(holes.Count, "hole") : "")}: drag them to move them, or use the arrow keys";
             if (_model != null)
             {   // say if vias of an imported board lie inside the rectangle
                 // Normalised because min and max may arrive as any two opposite corners, whichever
@@ -178,7 +178,7 @@ namespace AntennaDesigner
                 // replaced instead of having this appended to it.
                 if (parts.Count > 0)
                     StatusText.Text = (total == 0 ? "" : StatusText.Text + ". ")
-                        + string.Join("; ", parts.Select(g => $"{Plural(g.Count(), "via")} of the imported board {g.Key} {(g.Count() == 1 ? "is" : "are")} part of its row: right click it in the Shapes tab > Ungroup the imported board to select them one by one"));
+                        + string.Join("; ", parts.Select(g => $"{CountOf(g.Count(), "via")} of the imported board {g.Key} {(g.Count() == 1 ? "is" : "are")} part of its row: right click it in the Shapes tab > Ungroup the imported board to select them one by one"));
             }
         }
 

@@ -12,10 +12,6 @@ using AntennaCore.Export;
 using AntennaCore.Geometry;
 using AntennaCore.Import;
 using AntennaCore.Model;
-using AntennaCore.Ade;
-using AntennaCore.Openings;
-using AntennaCore.Project;
-using AntennaCore.Validation;
 using ScottPlot;
 using SmithMatch;
 
@@ -56,7 +52,7 @@ public partial class MainWindow : Window
         // the shape is locked with the reason it gives.
         return s.Kind switch
         {
-            ShapeKind.Rectangle or ShapeKind.Trapezoid
+            ShapeKind.Rectangle
                 => AnyLocked(("X", s.X), ("Y", s.Y), ("Length", s.Length), ("Width", s.Width)),
             ShapeKind.Circle
                 => AnyLocked(("X", s.X), ("Y", s.Y), ("Radius", s.Radius)),
@@ -126,7 +122,7 @@ public partial class MainWindow : Window
         if (ShapesGrid.SelectedItem is not ShapeDef s || ResizeBlockedReason(s) is not null) return;
         _resizeShape = s;
         _resizePoints = [];
-        if (s.Kind is ShapeKind.Rectangle or ShapeKind.Trapezoid)
+        if (s.Kind is ShapeKind.Rectangle)
             _resizeOrigin = [N(s.X), N(s.Y), N(s.Length), N(s.Width)];
         else if (s.Kind == ShapeKind.Circle)
             _resizeOrigin = [N(s.X), N(s.Y), N(s.Radius)];
@@ -171,9 +167,9 @@ public partial class MainWindow : Window
         // How a moved coordinate reads in the sheet: a plain number when it was one, otherwise
         // the same expression plus its signed drag.
         string From(string expr, double from, double delta) => Plain(expr)
-            ? FormatValue(from + delta)
+            ? FormatLength(from + delta)
             : Math.Abs(delta) < 1e-9
-                ? expr.Trim() : $"{expr.Trim()} {(delta > 0 ? "+" : "-")} {FormatValue(Math.Abs(delta))}";
+                ? expr.Trim() : $"{expr.Trim()} {(delta > 0 ? "+" : "-")} {FormatLength(Math.Abs(delta))}";
         double g = _project.GridSize;
         bool free = Geometry.DragModifiers.HasFlag(KeyModifiers.Alt);
         bool symmetric = Geometry.DragModifiers.HasFlag(KeyModifiers.Shift);
@@ -207,7 +203,7 @@ public partial class MainWindow : Window
             }
             MarkDirty();
             StatusText.Text = $"{feed.Name}: other end at X2 = {feed.X2}, Y2 = {feed.Y2}, length "
-                              + $"{FormatValue(Math.Max(Math.Abs(dx), Math.Abs(dy)))} mm";
+                              + $"{FormatLength(Math.Max(Math.Abs(dx), Math.Abs(dy)))} mm";
             // A drag queues only one background Rebuild. Moves made before it runs just update the
             // values.
             if (!_movePending) { _movePending = true; Dispatcher.UIThread.Post(() => { _movePending = false; Rebuild(); }, Avalonia.Threading.DispatcherPriority.Background); }
@@ -224,7 +220,7 @@ public partial class MainWindow : Window
             {
                 // A cylinder keeps its centre. Its diameter is twice the pointer's distance along
                 // the dragged axis, at least one step, and it goes into both Length and Width.
-                vol.Length = vol.Width = FormatValue(Math.Max(2 * (gx != 0 ? Math.Abs(onCorner.X - cx) : Math.Abs(onCorner.Y - cy)), step));
+                vol.Length = vol.Width = FormatLength(Math.Max(2 * (gx != 0 ? Math.Abs(onCorner.X - cx) : Math.Abs(onCorner.Y - cy)), step));
             }
             else
             {
@@ -236,13 +232,13 @@ public partial class MainWindow : Window
                     // 10, length 4 and gx = 1, o = 8, and a pointer at 15 gives length 7 at X =
                     // 11.5.
                     double x = (onCorner.X - o) * gx < step ? o + gx * step : onCorner.X;
-                    vol.Length = FormatValue(Math.Abs(x - o)); vol.X = FormatValue((x + o) / 2);
+                    vol.Length = FormatLength(Math.Abs(x - o)); vol.X = FormatLength((x + o) / 2);
                 }
                 if (gy != 0)
                 {
                     double o = cy - gy * wo / 2;
                     double y = (onCorner.Y - o) * gy < step ? o + gy * step : onCorner.Y;
-                    vol.Width = FormatValue(Math.Abs(y - o)); vol.Y = FormatValue((y + o) / 2);
+                    vol.Width = FormatLength(Math.Abs(y - o)); vol.Y = FormatLength((y + o) / 2);
                 }
             }
             MarkDirty();
@@ -268,15 +264,15 @@ public partial class MainWindow : Window
                     : new(onCorner.X, onCorner.Y);
                 // The first corner becomes the new X, Y and every corner is written relative to
                 // it, so dragging corner 0 moves the origin.
-                r.X = FormatValue(pts[0].X); r.Y = FormatValue(pts[0].Y);
-                r.Points = string.Join("; ", pts.Select(p => FormatValue(p.X - pts[0].X) + ", " + FormatValue(p.Y - pts[0].Y)));
+                r.X = FormatLength(pts[0].X); r.Y = FormatLength(pts[0].Y);
+                r.Points = string.Join("; ", pts.Select(p => FormatLength(p.X - pts[0].X) + ", " + FormatLength(p.Y - pts[0].Y)));
             }
             else
             {
                 // Handles 0..8 form a 3 x 3 grid, and gx and gy are each -1, 0 or 1. For example,
                 // 5 gives (0, 1) and 2 gives (-1, 1). On a rectangle, handle 4 changes nothing.
                 int gx = id / 3 - 1, gy = id % 3 - 1;
-                if (r.Kind is ShapeKind.Rectangle or ShapeKind.Trapezoid)
+                if (r.Kind is ShapeKind.Rectangle)
                 {
                     double cx = _resizeOrigin[0], cy = _resizeOrigin[1];
                     double lo = Math.Abs(_resizeOrigin[2]), wo = Math.Abs(_resizeOrigin[3]);
@@ -289,21 +285,17 @@ public partial class MainWindow : Window
                         double o = cx - gx * ext / 2;            // the far face stays put
                         double x = Math.Abs(onCorner.X - o) < step ? o + gx * step : onCorner.X;
                         if ((x - o) * gx < 0) x = o + gx * step;  // never inside-out
-                        if (swapped) r.Width = FormatValue(Math.Abs(x - o)); else r.Length = FormatValue(Math.Abs(x - o));
-                        r.X = FormatValue((x + o) / 2);
+                        if (swapped) r.Width = FormatLength(Math.Abs(x - o)); else r.Length = FormatLength(Math.Abs(x - o));
+                        r.X = FormatLength((x + o) / 2);
                     }
                     if (gy != 0)
                     {
                         double o = cy - gy * wid / 2;
                         double y = Math.Abs(onCorner.Y - o) < step ? o + gy * step : onCorner.Y;
                         if ((y - o) * gy < 0) y = o + gy * step;
-                        if (swapped) r.Length = FormatValue(Math.Abs(y - o)); else r.Width = FormatValue(Math.Abs(y - o));
-                        r.Y = FormatValue((y + o) / 2);
+                        if (swapped) r.Length = FormatLength(Math.Abs(y - o)); else r.Width = FormatLength(Math.Abs(y - o));
+                        r.Y = FormatLength((y + o) / 2);
                     }
-                    // A trapezoid's Length is raised to its Width, so Length is never the smaller
-                    // of the two.
-                    if (r.Kind == ShapeKind.Trapezoid && TryConst(r.Length, out double tl)
-                        && TryConst(r.Width, out double tw) && tw > tl) r.Length = r.Width;
                 }
                 else
                 {
@@ -311,11 +303,11 @@ public partial class MainWindow : Window
                     double reach = gx != 0 ? Math.Abs(onCorner.X - cx) : Math.Abs(onCorner.Y - cy);
                     // The centre stays put. The radius never drops below half a step, so the
                     // diameter is at least one step.
-                    r.Radius = FormatValue(Math.Max(reach, step / 2));
+                    r.Radius = FormatLength(Math.Max(reach, step / 2));
                 }
             }
             MarkDirty();
-            StatusText.Text = (r.Kind is ShapeKind.Rectangle or ShapeKind.Trapezoid)
+            StatusText.Text = (r.Kind is ShapeKind.Rectangle)
                 ? $"{r.Name}: {r.Length} x {r.Width} mm"
                 : r.Kind == ShapeKind.Circle ? $"{r.Name}: radius {r.Radius} mm"
                 : $"{r.Name}: corner {id + 1} moved";
@@ -348,10 +340,10 @@ public partial class MainWindow : Window
         if (pts.Count > 0 && ConstantPoints(s, out _) is { } o)
         {
             var p0 = pts[0];
-            s.X = FormatNumber(o[0].X + p0.X); s.Y = FormatNumber(o[0].Y + p0.Y);
+            s.X = FormatLength(o[0].X + p0.X); s.Y = FormatLength(o[0].Y + p0.Y);
             pts = pts.Select(p => new Point2(p.X - p0.X, p.Y - p0.Y)).ToList();
         }
-        s.Points = string.Join("; ", pts.Select(p => FormatNumber(p.X) + ", " + FormatNumber(p.Y)));
+        s.Points = string.Join("; ", pts.Select(p => FormatLength(p.X) + ", " + FormatLength(p.Y)));
         MarkDirty();
         Rebuild();
         RefreshShapesGrid();
@@ -509,7 +501,7 @@ public partial class MainWindow : Window
             string path = col.SortMemberPath;
             // A column without a SortMemberPath falls back to its binding path. A column with
             // neither keeps the default sort.
-            if (string.IsNullOrEmpty(path) && col is DataGridBoundColumn b && b.Binding is Avalonia.Data.Binding bind)
+            if (string.IsNullOrEmpty(path) && col is DataGridBoundColumn b && b.Binding is Avalonia.Data.ReflectionBinding bind)
                 path = bind.Path;
             if (!string.IsNullOrEmpty(path))
                 col.CustomSortComparer = new ValueComparer(path);

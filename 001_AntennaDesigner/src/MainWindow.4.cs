@@ -16,7 +16,6 @@ using Avalonia.Markup.Xaml;
 using AntennaCore.Export;
 using AntennaCore.Import;
 using AntennaCore.Model;
-using AntennaCore.Simulation;
 using ObnoTec;
 
 namespace AntennaDesigner;
@@ -304,7 +303,47 @@ public partial class MainWindow : Window
         }
 
         // pdfPath stays null when printing.
-        await WriteReport(choose.Selected, pdfPath);
+        await WriteReport(choose.Selected.ToList(), pdfPath);
+    }
+
+    /// <summary>The chosen pages of <see cref="ReportPages"/>, printed or written to
+    /// <paramref name="pdfPath"/>: the summary, the results report and the room view drawn off
+    /// screen, the others shot from their view tabs.</summary>
+    private async Task WriteReport(IList<int> pages, string? pdfPath)
+    {
+        var shown = ViewTabs.SelectedIndex;
+        var list = new List<ReportPage>();
+        foreach (int page in pages)
+        {
+            Control? drawn = page switch
+            {
+                1 => ProjectSummary(),
+                2 => ResultsReportPanel(),
+                11 => _farField is { } far ? RoomViewWindow.ReportPicture(far, MismatchAt(far.FrequencyHz) ?? 1, _project.Name, _model) : null,
+                _ => null,
+            };
+            if (drawn != null)
+            {
+                list.AddRange(Report.SplitPages(Report.Offscreen(drawn, Report.ContentWidth)).Select(p => new ReportPage(ReportPages[page], p)));
+                continue;
+            }
+            // The other pages follow the view tabs: Geometry, then S11 to Current, then the wave view.
+            int tab = page switch { 0 => 0, >= 3 and <= 9 => page - 2, 10 => 6, _ => -1 };
+            if (tab < 0) continue;
+            ViewTabs.SelectedIndex = tab;
+            if (tab == 6) (page == 10 ? ShowWaveRadio : ShowPatternRadio).IsChecked = true;
+            var content = (Control)((TabItem)ViewTabs.SelectedItem!).Content!;
+            list.Add(new ReportPage(ReportPages[page], await ReportSnapshot(content, page == 10 ? null : (Control?)Shown3DView() ?? (tab == 0 ? Geometry : content))));
+        }
+        ShowPatternRadio.IsChecked = true;
+        ViewTabs.SelectedIndex = shown;
+        if (pdfPath != null)
+        {
+            Report.SavePdf(list, _project.Name, pdfPath);
+            StatusText.Text = "Wrote " + pdfPath;
+        }
+        else if (!Report.Print(list, _project.Name))
+            StatusText.Text = "No page to print";
     }
 
     // A tab is shot at a fixed size of 1000 by 760, then given back its own size.
@@ -408,9 +447,9 @@ public partial class MainWindow : Window
             if (!lists) Note(panel, $"{_project.Shapes.Count} shapes (the list is left out of the report).");
             else Table(["Name", "Kind", "Layer", "X", "Y", "Length", "Width", "Rotation", "On"],
                 _project.Shapes.Select(s => new[] { s.Name,
-                    s.Parts != null ? "Imported board" : s.Kind == ShapeKind.Board ? "Host board" : s.Kind.ToString(), s.Layer, s.X, s.Y,
-                    s.Kind is ShapeKind.Circle or ShapeKind.Polygon or ShapeKind.Board ? "" : s.Length,
-                    s.Kind is ShapeKind.Circle or ShapeKind.Polygon or ShapeKind.Board ? "" : s.Width, s.Rotation, s.Enabled ? "yes" : "no" }));
+                    s.Parts != null ? "Imported board" : s.Kind == ShapeKind.HostBoard ? "Host board" : s.Kind.ToString(), s.Layer, s.X, s.Y,
+                    s.Kind is ShapeKind.Circle or ShapeKind.Polygon or ShapeKind.HostBoard ? "" : s.Length,
+                    s.Kind is ShapeKind.Circle or ShapeKind.Polygon or ShapeKind.HostBoard ? "" : s.Width, s.Rotation, s.Enabled ? "yes" : "no" }));
         }
 
         Heading("Feeds");

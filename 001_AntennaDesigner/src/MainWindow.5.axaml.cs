@@ -18,9 +18,7 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using AntennaCore.Geometry;
 using AntennaCore.Licensing;
-using AntennaCore.Licensing.UI;
 using AntennaCore.Model;
-using AntennaCore.Model.Primitives;
 using AntennaCore.OpenEms;
 using ScottPlot;
 using ScottPlot.DataViews;
@@ -220,10 +218,10 @@ public partial class MainWindow : Window
         // The phases before and after the mesh check and the time stepping have no fraction
         // to show, so the bars run indeterminate then. Both bars move together so whichever
         // one is visible does.
-        bool indeterminate = s.Phase is SimulationPhase.Meshing or SimulationPhase.SettingUp
+        bool indeterminate = s.Phase is SimulationPhase.Preparing or SimulationPhase.Setup
                                       or SimulationPhase.PostProcessing or SimulationPhase.FarField;
         string figure = indeterminate ? "" : $" {s.Fraction:P0}";
-        string left = s.RemainingSeconds is { } rem && s.Phase == SimulationPhase.Simulating
+        string left = s.RemainingSeconds is { } rem && s.Phase == SimulationPhase.Decay
             ? ", about " + Duration(TimeSpan.FromSeconds(rem)) + " left" : "";
         string elapsed = Duration(TimeSpan.FromSeconds(s.ElapsedSeconds));
         foreach (var bar in new[] { SimProgress, ProgressLarge })
@@ -235,7 +233,7 @@ public partial class MainWindow : Window
         }
         SimProgressText.Text = s.PhaseText + figure;
         ProgressTitle.Text = s.PhaseText + figure;
-        ProgressTime.Text = s.Phase == SimulationPhase.CheckingMesh
+        ProgressTime.Text = s.Phase == SimulationPhase.Excitation
             ? elapsed + " elapsed; the time left is known once the energy starts to fall"
             : elapsed + " elapsed" + left;
         ProgressDetail.Text = s.Timestep > 0
@@ -292,7 +290,7 @@ public partial class MainWindow : Window
             // Dashed guide from the last point to where remaining energy reaches the end
             // line, at the solver's current rate; that reached point is the estimated remaining
             // time (redrawn from each new sample, so the estimate moves as the decay steepens).
-            if (s is { RemainingSeconds: { } remaining, Phase: SimulationPhase.Simulating })
+            if (s is { RemainingSeconds: { } remaining, Phase: SimulationPhase.Decay })
             {
                 var guide = plot.Add.Line(s.ElapsedSeconds, -s.DecayDb, s.ElapsedSeconds + remaining, target);
                 guide.LinePattern = LinePattern.Dashed;
@@ -472,7 +470,7 @@ public partial class MainWindow : Window
             _logLength -= (inlines[0] as Run)?.Text?.Length ?? 0;
             inlines.RemoveAt(0);
         }
-        Dispatcher.UIThread.Post(() => LogText.ScrollToEnd(), DispatcherPriority.Background);
+        Dispatcher.UIThread.Post(() => LogScroll.ScrollToEnd(), DispatcherPriority.Background);
     }
 
     /// <summary>The shape's name, underlined, opens it when clicked. The button's padding and
@@ -489,7 +487,7 @@ public partial class MainWindow : Window
             Padding = new Thickness(0), Margin = new Thickness(0), MinHeight = 0,
             Background = Brushes.Transparent, BorderThickness = new Thickness(0),
             Foreground = Brush.Parse(u.Covered ? "#3A6EA5" : "#C0392B"),
-            Cursor = new Cursor(StandardCursorType.Hand),
+            Cursor = new Avalonia.Input.Cursor(StandardCursorType.Hand),
             [ToolTip.TipProperty] = "Show it on the geometry, with the mesh",
         };
         button.Click += (_, _) => ShowUnused(u);

@@ -14,13 +14,10 @@ using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using AntennaCore.Compute;
-using AntennaCore.Fields;
 using AntennaCore.Geometry;
 using AntennaCore.Import;
 using AntennaCore.Model;
 using ObnoTec;
-using AntennaCore.Rf;
 using ScottPlot;
 using ScottPlot.Avalonia;
 
@@ -67,7 +64,7 @@ public partial class MainWindow : Window
         // Heights are written as expressions on the body only when its name is a plain identifier
         // and it is not a polyhedron, so the posts follow later moves of the body; otherwise the
         // numbers are fixed now.
-        var named = Regex.IsMatch(name, @"^[A-Za-z_][A-Za-z0-9_]*$") && host.Shape != VolumeShape.Polyhedron;
+        var named = Regex.IsMatch(name, @"^[A-Za-z_][A-Za-z0-9_]*$") && host.Shape != VolumeShape.Mesh;
         EvaluatedLayer above;
         bool below;
         string baseZ, topZ;
@@ -83,10 +80,10 @@ public partial class MainWindow : Window
             }
             above = layers.First(m => m.Z == top);
             below = false;
-            baseZ = Atr(top);
+            baseZ = FormatLength(top);
             // The post height is the gap, e.g. copper at 1.6 and body bottom at 3.6 give a 2.0
             // post.
-            topZ = named ? $"{name}.Z - {Atr(top)}" : Atr(minZ - top);
+            topZ = named ? $"{name}.Z - {FormatLength(top)}" : FormatLength(minZ - top);
         }
         else if (maxZ <= bottom + 1e-9)
         {
@@ -99,8 +96,8 @@ public partial class MainWindow : Window
             below = true;
             // Under the board the post starts at the body's top face and rises to the bottom
             // copper.
-            baseZ = named ? $"{name}.Z + {name}.Height" : Atr(maxZ);
-            topZ = named ? $"{Atr(bottom)} - ({name}.Z + {name}.Height)" : Atr(bottom - maxZ);
+            baseZ = named ? $"{name}.Z + {name}.Height" : FormatLength(maxZ);
+            topZ = named ? $"{FormatLength(bottom)} - ({name}.Z + {name}.Height)" : FormatLength(bottom - maxZ);
         }
         else
         {
@@ -116,16 +113,34 @@ public partial class MainWindow : Window
         if (!dlg.Applied || dlg.Posts.Count == 0)
             return;
         double cx = (minX + maxX) / 2, cy = (minY + maxY) / 2;
+        // Where a post goes: written on the body when it is named (the delta rounded to 3
+        // decimals), else as a plain number.
+        string Coordinate(string axis, double value, double centre)
+        {
+            var delta = Math.Round(value - centre, 3);
+            return named
+                ? delta == 0 ? name + "." + axis
+                    : $"{name}.{axis} {(delta < 0 ? "-" : "+")} {FormatLength(Math.Abs(delta))}"
+                : FormatLength(value);
+        }
+        // A post or a tab: a box placed through Coordinate, its size rounded to 3 decimals.
+        VolumeDef MakeGround(string gn, double x, double y, double length, double width, string bz, string bh) => new()
+        {
+            Name = gn, Shape = VolumeShape.Box, Material = VolumeMaterial.Metal,
+            X = Coordinate("X", x, cx), Y = Coordinate("Y", y, cy),
+            Length = FormatLength(Math.Round(length, 3)), Width = FormatLength(Math.Round(width, 3)),
+            Z = bz, Height = bh, Wall = "",
+        };
         // This is the tab thickness and how far a tabbed post reaches into the body: a quarter of
         // the body height, at most 0.3, e.g. 0.8 tall gives 0.2 and 2.0 tall gives 0.3.
         var extra = Math.Round(Math.Min(0.3, (maxZ - minZ) / 4), 3);
         var tabBase = below
-            ? (named ? $"{name}.Z + {name}.Height - {Atr(extra)}" : Atr(maxZ - extra))
-            : (named ? $"{name}.Z" : Atr(minZ));
+            ? (named ? $"{name}.Z + {name}.Height - {FormatLength(extra)}" : FormatLength(maxZ - extra))
+            : (named ? $"{name}.Z" : FormatLength(minZ));
         var postBase = below ? tabBase : baseZ;
         var postTop = below
-            ? (named ? $"{Atr(bottom)} - ({name}.Z + {name}.Height) + {Atr(extra)}" : Atr(bottom - maxZ + extra))
-            : (named ? $"{name}.Z - {Atr(top)} + {Atr(extra)}" : Atr(minZ - top + extra));
+            ? (named ? $"{FormatLength(bottom)} - ({name}.Z + {name}.Height) + {FormatLength(extra)}" : FormatLength(bottom - maxZ + extra))
+            : (named ? $"{name}.Z - {FormatLength(top)} + {FormatLength(extra)}" : FormatLength(minZ - top + extra));
 		int idx = _project.Volumes.IndexOf(host);
 		var made = new List<VolumeDef>();
 		int gi = 0;
@@ -152,7 +167,7 @@ public partial class MainWindow : Window
 				// size, e.g. (0,0) to (4,0) with size 1 gives 5 by 1, centred at (2,0).
 				double x0 = Math.Min(t.From.X, t.To.X) - h, x1 = Math.Max(t.From.X, t.To.X) + h;
 				double y0 = Math.Min(t.From.Y, t.To.Y) - h, y1 = Math.Max(t.From.Y, t.To.Y) + h;
-				var bar = MakeGround(gn + "_tab", (x0 + x1) / 2, (y0 + y1) / 2, x1 - x0, y1 - y0, tabBase, Atr(extra));
+				var bar = MakeGround(gn + "_tab", (x0 + x1) / 2, (y0 + y1) / 2, x1 - x0, y1 - y0, tabBase, FormatLength(extra));
 				_project.Volumes.Insert(++idx, bar);
 				made.Add(bar);
 			}
@@ -164,7 +179,7 @@ public partial class MainWindow : Window
         ScheduleRebuild(); StatusText.Text = $@"{dlg.Posts.Count} ground(s) added between {name} and {above.Name}: {string.Join(", ", made.Select(a => a.Name))}.";
     }
 
-    private async void ImportGerber()
+    private async void ImportGerber_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         var files = await ObnoTec.Dialogs.OpenFiles(this,
             "Gerber and drill files: select them all, any one file of their folder, or a zip",
@@ -188,12 +203,12 @@ public partial class MainWindow : Window
             try
             {
                 Cursor = new Avalonia.Input.Cursor(StandardCursorType.Wait);
-                set = await Busy($@"Reading {paths.Count} file{(paths.Count == 1 ? "" : "s")}", () => GerberBoardImporter.Read(paths));
+                set = await RunBusy($@"Reading {paths.Count} file{(paths.Count == 1 ? "" : "s")}", () => GerberBoardImporter.Read(paths));
             }
-            catch (Exception e)
+            catch (Exception ex)
             {
                 Cursor = null;
-                await ObnoTec.Dialogs.Show(this, e.Message, "Import failed", ObnoTec.MsgButtons.OK, ObnoTec.MsgIcon.Error);
+                await ObnoTec.Dialogs.Show(this, ex.Message, "Import failed", ObnoTec.MsgButtons.OK, ObnoTec.MsgIcon.Error);
                 return;
             }
             finally
@@ -203,8 +218,8 @@ public partial class MainWindow : Window
             if (await new GerberLayersWindow(set).ShowDialog<bool?>(this) != true)
                 return;
             var name = GerberBoardImporter.SuggestedName(paths);
-            await RunImport(string.Join(", ", paths), () => GerberBoardImporter.Apply(set, name, _project.FrequencyStart, _project.FrequencyEnd),
-                "Imported. Check the stackup, the board shape, the feed and the frequency range before simulating.", true);
+            await Import(string.Join(", ", paths), () => GerberBoardImporter.Apply(set, name, _project.Simulation.FStartGHz, _project.Simulation.FStopGHz),
+                true, "Imported. Check the stackup, the board shape, the feed and the frequency range before simulating.");
         }
     }
 }

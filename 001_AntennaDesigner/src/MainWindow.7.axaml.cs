@@ -7,7 +7,6 @@ using Avalonia.Rendering;
 using AntennaCore.Export;
 using AntennaCore.Geometry;
 using AntennaCore.Model;
-using AntennaCore.Solver;
 using ScottPlot;
 using ScottPlot.AxisRules;
 using SkiaSharp;
@@ -21,13 +20,12 @@ public partial class MainWindow
 {
     // values for the editor's combo boxes
     public static readonly ShapeKind[] ShapeKinds =
-        Enum.GetValues<ShapeKind>().Where(k => k != ShapeKind.Polygon && k != ShapeKind.Polyline).ToArray();
+        Enum.GetValues<ShapeKind>().Where(k => k != ShapeKind.Polygon).ToArray();
     public static readonly StackKind[] StackKinds = Enum.GetValues<StackKind>();
     public static readonly VolumeMaterial[] VolumeMaterials = Enum.GetValues<VolumeMaterial>();
-    public static readonly VolumeShape[] VolumeShapes =
-        Enum.GetValues<VolumeShape>().Where(s => s != VolumeShape.MultiPyramid).ToArray();
+    public static readonly VolumeShape[] VolumeShapes = Enum.GetValues<VolumeShape>();
     public static readonly BoundaryType[] Boundaries = Enum.GetValues<BoundaryType>();
-    public static readonly FeedMode[] FeedModes = { FeedMode.Vertex, FeedMode.Magnetic };
+    public static readonly FeedMode[] FeedModes = { FeedMode.InPlane, FeedMode.Vertical };
 
     // section names of the simulation report
     private static readonly string[] ReportPages =
@@ -49,6 +47,16 @@ public partial class MainWindow
         // Tabs are rearranged whenever the tool strip changes size, not only once on load.
         TabTools.SizeChanged += (_, _) => ArrangeTabTools(row);
         ArrangeTabTools(row);
+    }
+
+    /// <summary>Puts the tab tools (picture, GIF, fit) at the right end of the tab header row.</summary>
+    private void ArrangeTabTools(DockPanel row)
+    {
+        if (TabTools.Parent == row) return;
+        (TabTools.Parent as Panel)?.Children.Remove(TabTools);
+        DockPanel.SetDock(TabTools, Dock.Right);
+        // Before the scroll viewer, the row's last child, which fills what is left.
+        row.Children.Insert(row.Children.Count - 1, TabTools);
     }
 
     private void OnSelectToolClick() => ToolSelect.IsChecked = true;
@@ -162,7 +170,7 @@ public partial class MainWindow
 
     private async void OnGroundVolumeClick(object? sender, RoutedEventArgs e)
     {
-        await GroundVolume();
+        await AddGrounds();
     }
 
     // Remembers the parameter under a right-click for its context menu

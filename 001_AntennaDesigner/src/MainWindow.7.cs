@@ -22,7 +22,7 @@ public partial class MainWindow
 
     /// <summary>Edits the project's host board: reads one first when the
     /// project has none, then places it.</summary>
-    private async void EditHost()
+    private async void MountHost_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         CommitEdits();
         var h = _project.Host;
@@ -60,8 +60,8 @@ public partial class MainWindow
 
         // The summary is cut at its first " (from", so whatever follows it is dropped from the
         // text.
-        string where = (board.Count > 0 ? $"{Mm(Geometry.Bounds.Of(board.SelectMany(p => p)).Width)} x {Mm(Geometry.Bounds.Of(board.SelectMany(p => p)).Height)} mm, " : "")
-            + $"{h.Stackup.Where(l => l.Kind == StackKind.Copper).Select(l => l.Name).ToList().Count} copper layer{(h.Stackup.Where(l => l.Kind == StackKind.Copper).Select(l => l.Name).ToList().Count == 1 ? "" : "s")} ({string.Join(", ", h.Stackup.Where(l => l.Kind == StackKind.Copper).Select(l => l.Name).ToList())}), "
+        string where = (board.Count > 0 ? $"{Mm(AntennaCore.Geometry.Bounds.Of(board.SelectMany(p => p)).Width)} x {Mm(AntennaCore.Geometry.Bounds.Of(board.SelectMany(p => p)).Height)} mm, " : "")
+            + $"{h.Stackup.Where(l => l.Kind == StackKind.Metal).Select(l => l.Name).ToList().Count} copper layer{(h.Stackup.Where(l => l.Kind == StackKind.Metal).Select(l => l.Name).ToList().Count == 1 ? "" : "s")} ({string.Join(", ", h.Stackup.Where(l => l.Kind == StackKind.Metal).Select(l => l.Name).ToList())}), "
             + h.Parts.Summary.Split(" (from")[0]
             + ((h.Volumes is not null && h.Volumes.Count > 0) ? $", {h.Volumes.Count} volume{(h.Volumes.Count == 1 ? "" : "s")} ({string.Join(", ", h.Volumes.Select(v => v.Name))}), moved with it" : "");
         var info = Path.GetFileName(h.Source) + ": " + where + ". It lies under the design, its top copper against the design's bottom copper.";
@@ -99,10 +99,10 @@ public partial class MainWindow
         try
         {
             if (project)
-                host = await Busy("Reading " + Path.GetFileName(file), () => HostBoard.OpenFile(file));
+                host = await RunBusy("Reading " + Path.GetFileName(file), () => HostBoard.OpenFile(file));
             else
             {
-                result = await Busy("Importing " + Path.GetFileName(file),
+                result = await RunBusy("Importing " + Path.GetFileName(file),
                     () => PcbImporter.ImportFile(file));
                 // The import result is kept for its warnings, which are logged below. A project
                 // file has none.
@@ -135,10 +135,10 @@ public partial class MainWindow
             // A host without a "Board" outline keeps offsets of "0".
             if (hostCopper.Count > 0)
             {
-                Geometry.Bounds hc = Geometry.Bounds.Of(hostCopper);
+                Geometry.Bounds hc = AntennaCore.Geometry.Bounds.Of(hostCopper);
                 // The design outline is used, then its metal bounds, then a zero box at the
                 // origin.
-                Geometry.Bounds mc = mine.Count > 0 ? Geometry.Bounds.Of(mine) : _model?.MetalBounds() ?? new Geometry.Bounds(0, 0, 0, 0);
+                Geometry.Bounds mc = mine.Count > 0 ? AntennaCore.Geometry.Bounds.Of(mine) : _model?.MetalBounds() ?? new Geometry.Bounds(0, 0, 0, 0);
                 // Offset is host centre minus design centre. For example, host X 0..40 (centre 20)
                 // and design X 10..20 (centre 15) give cx = 5.
                 double cx = (hc.MinX + hc.MaxX) / 2 - (mc.MinX + mc.MaxX) / 2, cy = (hc.MinY + hc.MaxY) / 2 - (mc.MinY + mc.MaxY) / 2;
@@ -158,7 +158,7 @@ public partial class MainWindow
         // alive while it runs.
         try
         {
-            var result = await Busy("Importing " + Path.GetFileName(source), import);
+            var result = await RunBusy("Importing " + Path.GetFileName(source), import);
 
             // With a design already there, the board joins it as one row
             // of the Shapes table, positioned by its X, Y and Rotation like

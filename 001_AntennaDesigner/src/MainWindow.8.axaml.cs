@@ -7,10 +7,7 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using AntennaCore.Analysis;
 using AntennaCore.Geometry;
-using AntennaCore.Io;
 using AntennaCore.Model;
-using AntennaCore.Sim;
-using AntennaCore.Units;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -38,7 +35,7 @@ public partial class MainWindow : Window
             {
                 this.StatusText.Text = "Opening " + name + "...";
                 this.BusyProgress.IsVisible = true;
-                this.Cursor = new Cursor(StandardCursorType.Wait);
+                this.Cursor = new Avalonia.Input.Cursor(StandardCursorType.Wait);
                 // An empty callback queued at Background priority waits until pending rendering is
                 // done. That lets the status text and progress bar appear before LoadProject
                 // blocks the UI thread.
@@ -67,7 +64,7 @@ public partial class MainWindow : Window
         Stopwatch clock = Stopwatch.StartNew();
         this.StatusText.Text = what + "...";
         this.BusyProgress.IsVisible = true;
-        this.Cursor = new Cursor(StandardCursorType.Wait);
+        this.Cursor = new Avalonia.Input.Cursor(StandardCursorType.Wait);
         DispatcherTimer ticker = new DispatcherTimer();
         ticker.Interval = TimeSpan.FromSeconds(1.0);
         ticker.Tick += delegate(object? _, EventArgs _)
@@ -124,28 +121,28 @@ public partial class MainWindow : Window
                     // the animation.
                     this.Pattern3D.SeeThrough = true;
                 }
-                await MainWindow.Frame();
+                await MainWindow.LetRenderSettleAsync();
                 this.SavePicture(System.IO.Path.Combine(dir, tabs[i] + ".png"));
             }
             this.Pattern3D.SeeThrough = false;
             this.ViewTabs.SelectedItem = this.Pattern3DTab;
-            await MainWindow.Frame();
+            await MainWindow.LetRenderSettleAsync();
             if (this.Pattern3D.HasScene)
             {
                 await this.SaveGif(this.Pattern3D, System.IO.Path.Combine(dir, "pattern3d.gif"));
             }
             this.ShowWaveRadio.IsChecked = true;
-            await MainWindow.Frame();
+            await MainWindow.LetRenderSettleAsync();
             if (this.Wave3D.HasScene)
             {
                 this.Wave3D.ShowBox = false;
                 this.Wave3D.Zoom = 0.43;
-                await MainWindow.Frame();
+                await MainWindow.LetRenderSettleAsync();
                 this.SavePicture(System.IO.Path.Combine(dir, "wave.png"));
                 await this.SaveGif(this.Wave3D, System.IO.Path.Combine(dir, "wave.gif"));
             }
             this.ShowPatternRadio.IsChecked = true;
-            await MainWindow.Frame();
+            await MainWindow.LetRenderSettleAsync();
             // Every report page except index 1.
             await this.WriteReport(Enumerable.Range(0, MainWindow.ReportPages.Length).Where(k => k != 1).ToList(), System.IO.Path.Combine(dir, "report.pdf"));
             File.WriteAllText(System.IO.Path.Combine(dir, "results.txt"), this.ResonanceText.Text + Environment.NewLine + this.PatternText.Text + Environment.NewLine);

@@ -17,8 +17,6 @@ using AntennaCore.Geometry;
 using AntennaCore.Import;
 using AntennaCore.Model;
 using AntennaCore.OpenEms;
-using AntennaCore.Output;
-using AntennaCore.Project;
 using System.Reflection;
 using ObnoTec;
 
@@ -35,7 +33,7 @@ public partial class MainWindow : Window
         {
             WindowState = WindowState.Normal;
             Width = 1500; Height = 930;            // fixed 1.6:1 window → identical snapshot framing
-            await Settle();    // let the window open and render
+            await LetRenderSettleAsync();    // let the window open and render
             if (a.Contains("--run"))
             {
                 // Created before Run_Click so the run's completion can signal it. There is no
@@ -66,7 +64,7 @@ public partial class MainWindow : Window
                 RefreshLayerChoices();
                 ApplyLayerToggles();
                 Geometry.Fit();
-                await Settle();
+                await LetRenderSettleAsync();
             }
             // --box x1,y1,x2,y2 [--box-from tab,...] — open the listed tabs, then box-select that region.
             if (Arg("--box") is { } boxA)
@@ -84,29 +82,29 @@ public partial class MainWindow : Window
                     {
                         EditorTabs.SelectedItem = EditorTabs.Items.OfType<TabItem>().First(
                             t => (t.Header as string ?? "").StartsWith(first, StringComparison.OrdinalIgnoreCase));
-                        await Settle();
+                        await LetRenderSettleAsync();
                     }
                     BoxSelect(new Point2(x1, y1), new Point2(x2, y2));
-                    await Settle();
-                    await Settle();
+                    await LetRenderSettleAsync();
+                    await LetRenderSettleAsync();
                 }
             }
             // --set-shape Thing.Prop=Value — select that shape, set the property and rebuild.
             if (Arg("--set-shape") is { } ss && ss.Split('=', 2) is { Length: 2 } ssa &&
                 ssa[0].Split('.', 2) is { Length: 2 } sp &&
-                _project.Shapes.FirstOrDefault(s => s.RefDes == sp[0]) is { } ssh &&
+                _project.Shapes.FirstOrDefault(s => s.Name == sp[0]) is { } ssh &&
                 typeof(ShapeDef).GetProperty(sp[1]) is { } ssp)
             {
                 EditorTabs.SelectedItem = ShapesTab;
                 ShapesGrid.SelectedItem = ssh;
-                await Settle();
+                await LetRenderSettleAsync();
                 // Only bool and string properties can be set this way. A property of any other
                 // type makes SetValue throw.
                 ssp.SetValue(ssh, ssp.PropertyType == typeof(bool) ? bool.Parse(ssa[1]) : ssa[1]);
                 RefreshGrid(ShapesGrid);
                 ScheduleRebuild();
-                await Settle();
-                await Settle();
+                await LetRenderSettleAsync();
+                await LetRenderSettleAsync();
             }
             // --left <tab name> — open a specific left-panel tab (e.g. "Simulation").
             if (Arg("--left") is { } leftTab)
@@ -115,7 +113,7 @@ public partial class MainWindow : Window
                 ViewTabs.SelectedIndex = int.Parse(viewIdx, System.Globalization.CultureInfo.InvariantCulture);
             if (Arg("--heights") is { } heightsIdx)
                 CurrentView3D.HeightsIndex = int.Parse(heightsIdx, System.Globalization.CultureInfo.InvariantCulture);
-            await Settle();
+            await LetRenderSettleAsync();
             // --zoom-current x,y,endScale — zoom the current 3D view at a world point in steps down
             // from 1 toward endScale (a zoom sequence capturable in one process).
             if (Arg("--zoom-current") is { } zc)
@@ -127,8 +125,8 @@ public partial class MainWindow : Window
                 // gets no extra step.
                 for (double z = 1.0; z > zv[2] * 1.0001; z *= 0.85)
                     CurrentView3D.ZoomAtPoint(new Avalonia.Point(zv[0], zv[1]), 0.85);
-                await Settle();
-                await Settle();
+                await LetRenderSettleAsync();
+                await LetRenderSettleAsync();
             }
             // Runs only when the log holds unused-shape links.
             if (Arg("--show-unused") is { } showUnused && _unusedShown.Count > 0)
@@ -137,7 +135,7 @@ public partial class MainWindow : Window
                 {
                     ViewTabs.SelectedIndex = 0;
                     View3D.IsChecked = true;
-                    await Settle();
+                    await LetRenderSettleAsync();
                 }
                 var shapeLink = LogText.Inlines!.OfType<InlineUIContainer>()
                     .Select(c => c.Child).OfType<Button>().ToList();
@@ -146,51 +144,51 @@ public partial class MainWindow : Window
                 shapeLink[Math.Min(int.Parse(showUnused, System.Globalization.CultureInfo.InvariantCulture),
                                    shapeLink.Count - 1)]
                     .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-                await Settle();
+                await LetRenderSettleAsync();
             }
             // --length x,y — switch to Trace Length and measure the net at a point.
             if (Arg("--length") is { } lenA)
             {
                 ToolLength.IsChecked = true;
                 string[] lp = lenA.Split(',');
-                await Settle();
+                await LetRenderSettleAsync();
                 MeasureTraceLength(new Point2(double.Parse(lp[0], System.Globalization.CultureInfo.InvariantCulture),
                                               double.Parse(lp[1], System.Globalization.CultureInfo.InvariantCulture)));
             }
-            await Settle();
+            await LetRenderSettleAsync();
             if (Arg("--geo") is { } geoA)                         // switch the 3D view style for the snapshot
             {
                 ViewTabs.SelectedIndex = 0;
                 (geoA == "realistic" ? ViewRealistic : View3D).IsChecked = true;
-                await Settle();
-                await Settle();
+                await LetRenderSettleAsync();
+                await LetRenderSettleAsync();
                 // --select-volume name — select a volume.
                 if (Arg("--select-volume") is { } sv)
                 {
                     SelectVolume(sv);
-                    await Settle();
+                    await LetRenderSettleAsync();
                 }
                 // --turn-volume axis,angle — turn the selected volume.
                 if (Arg("--turn-volume") is { } tv && Board3D.SelectedVolume is { } tvn)
                 {
                     string[] tp = tv.Split(",");
                     ApplyVolumeMove(new Board3DView.VolumeMove(tvn, 0, 0, 0, tp[0][0], double.Parse(tp[1], System.Globalization.CultureInfo.InvariantCulture)));
-                    await Settle();
+                    await LetRenderSettleAsync();
                 }
                 // --move-volume dX,dY,dZ — nudge the selected volume.
                 if (Arg("--move-volume") is { } mv && Board3D.SelectedVolume is { } mvn)
                 {
                     double[] mp = mv.Split(",").Select(q => double.Parse(q, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
                     ApplyVolumeMove(new Board3DView.VolumeMove(mvn, mp[0], mp[1], mp[2], '\0', 0));
-                    await Settle();
+                    await LetRenderSettleAsync();
                 }
                 if (Arg("--zoom-at") is { } za)                       // zoom the 3D view in at a world point
                 {
                     double[] zp = za.Split(',').Select(q => double.Parse(q, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
                     for (double z = 1.0; z > zp[2] * 1.0001; z *= 0.85)
                         Board3D.ZoomAtPoint(new Avalonia.Point(zp[0], zp[1]), 0.85);
-                    await Settle();
-                    await Settle();
+                    await LetRenderSettleAsync();
+                    await LetRenderSettleAsync();
                 }
             }
             // The capture modes below are exclusive. The first match wins, and with none the whole
@@ -198,8 +196,8 @@ public partial class MainWindow : Window
             if (a.Contains("--properties"))
             {
                 ProjectProperties_Click(null!, new RoutedEventArgs());
-                await Settle();
-                await Settle();
+                await LetRenderSettleAsync();
+                await LetRenderSettleAsync();
                 // First throws if the dialog did not open, which sends the run to the error file.
                 ProjectPropertiesWindow pw = OwnedWindows.OfType<ProjectPropertiesWindow>().First();
                 using (RenderTargetBitmap pbmp = pw.Snapshot(1))
@@ -210,11 +208,11 @@ public partial class MainWindow : Window
             {
                 var tw = new TemplateWindow(Templates.All);
                 tw.Show(this);
-                await Settle();
+                await LetRenderSettleAsync();
                 // The frequency defaults to 2.45 when --ghz is absent.
                 await tw.ShowDesignFor(tpl, double.Parse(Arg("--ghz") ?? "2.45", System.Globalization.CultureInfo.InvariantCulture));
-                await Settle();
-                await Settle();
+                await LetRenderSettleAsync();
+                await LetRenderSettleAsync();
                 using (RenderTargetBitmap tbmp = tw.Snapshot(1))
                     tbmp.Save(shot);
                 tw.Close();
@@ -222,8 +220,8 @@ public partial class MainWindow : Window
             else if (a.Contains("--validate"))
             {
                 Validate_Click(null!, new RoutedEventArgs());
-                await Settle();
-                await Settle();
+                await LetRenderSettleAsync();
+                await LetRenderSettleAsync();
                 ValidateWindow vw = OwnedWindows.OfType<ValidateWindow>().First();
                 using (RenderTargetBitmap vbmp = vw.Snapshot(1))
                     vbmp.Save(shot);
@@ -232,8 +230,8 @@ public partial class MainWindow : Window
             else if (a.Contains("--mount") && _project.Host is not null)
             {
                 MountHost_Click(null!, new RoutedEventArgs());
-                await Settle();
-                await Settle();
+                await LetRenderSettleAsync();
+                await LetRenderSettleAsync();
                 HostBoardWindow hw = OwnedWindows.OfType<HostBoardWindow>().First();
                 using (RenderTargetBitmap hmB = hw.Snapshot(1))
                     hmB.Save(shot);
@@ -247,13 +245,13 @@ public partial class MainWindow : Window
                 string oFolder = Path.Combine(SimulationFolder(), "optimize");
                 OptimizeWindow ow = new OptimizeWindow(oClone, null, oFolder);
                 ow.Show(this);
-                await Settle();
+                await LetRenderSettleAsync();
                 // Goal format is "index:a;b;c". "2:x;y" calls ShowGoal(2, ["x", "y"]), and a bare
                 // "2" passes an empty list.
                 ow.ShowGoal(int.Parse(gp[0], System.Globalization.CultureInfo.InvariantCulture),
                             gp.Length > 1 ? gp[1].Split(';') : Array.Empty<string>());
-                await Settle();
-                await Settle();
+                await LetRenderSettleAsync();
+                await LetRenderSettleAsync();
                 using (RenderTargetBitmap oC = ow.Snapshot(1))
                     oC.Save(shot);
                 ow.Close();
@@ -270,12 +268,12 @@ public partial class MainWindow : Window
                     if (aw is not null && aw.Ready) break;
                     await Task.Delay(500);
                 }
-                await Settle();
+                await LetRenderSettleAsync();
                 if (adv == "ai")
                 {
                     aw!.CopyForAi();             // open the AI window onto the auto-generated prompt
-                    await Settle();
-                    await Settle();
+                    await LetRenderSettleAsync();
+                    await LetRenderSettleAsync();
                     AiPromptWindow ai = aw.OwnedWindows.OfType<AiPromptWindow>().First();
                     using (RenderTargetBitmap aB = ai.Snapshot(1))
                         aB.Save(shot);
@@ -292,9 +290,9 @@ public partial class MainWindow : Window
             {
                 EditorTabs.SelectedItem = EditorTabs.Items.OfType<TabItem>().First(t => (t.Header as string ?? "").StartsWith("Volumes", StringComparison.Ordinal));
                 VolumesGrid.SelectedItem = _project.Volumes.First(v => v.Name == gname);
-                GroundVolume();
-                await Settle();
-                await Settle();
+                _ = AddGrounds();
+                await LetRenderSettleAsync();
+                await LetRenderSettleAsync();
                 var ad = OwnedWindows.OfType<GroundWindow>().First();
                 if (Arg("--ground-click") is { } gClicks)       // toggle contacts at x,y;x,y;...
                 {
@@ -305,13 +303,13 @@ public partial class MainWindow : Window
                 }
                 if (a.Contains("--ground-find")) ad.FindContacts();              // direct find-contacts call
                 if (Arg("--ground-zoom") is { } az) ad.ZoomMap(double.Parse(az, System.Globalization.CultureInfo.InvariantCulture));
-                await Settle();
+                await LetRenderSettleAsync();
                 using (RenderTargetBitmap aB = ad.Snapshot(1))
                     aB.Save(shot);
                 // The snapshot is taken before Apply, so the image shows the dialog before its
                 // changes are applied. With --ground-apply the project is saved to the given path
                 // instead of the dialog being closed.
-                if (Arg("--ground-apply") is { } gOut) { ad.Apply(); await Settle(); _project.Save(Path.GetFullPath(gOut)); }
+                if (Arg("--ground-apply") is { } gOut) { ad.Apply(); await LetRenderSettleAsync(); _project.Save(Path.GetFullPath(gOut)); }
                 else ad.Close();
             }
             else if (a.Contains("--thumb3d") && Shown3DView() is { } boardView)
@@ -350,8 +348,8 @@ public partial class MainWindow : Window
                         // Taking the max keeps the full board thickness in frame even when every
                         // volume lies lower.
                         Board3D.FocusOnBox(fineB.MinX - fm, fineB.MinY - fm, 0, fineB.MaxX + fm, fineB.MaxY + fm, Math.Max(footTop, fitModel.TotalThickness));
-                        await Settle();
-                        await Settle();
+                        await LetRenderSettleAsync();
+                        await LetRenderSettleAsync();
                     }
                 }
                 // Captured at scale 2, where every other mode uses 1.

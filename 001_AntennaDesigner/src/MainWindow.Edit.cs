@@ -72,7 +72,7 @@ public partial class MainWindow
         static string N(double v) => (Math.Round(v, 6) + 0).ToString("0.######", CultureInfo.InvariantCulture);
         // The board's stored position goes the opposite way, turned by its rotation in degrees. At
         // 90°, dx = 1 and dy = 0 give X unchanged and Y = origin Y - 1.
-        if (s.Kind == ShapeKind.Board)
+        if (s.Kind == ShapeKind.HostBoard)
         {
             // An empty rotation, or one TryConst cannot read, counts as 0°.
             var a = (TryConst(string.IsNullOrWhiteSpace(s.Rotation) ? "0" : s.Rotation, out var r) ? r : 0) * Math.PI / 180;
@@ -144,8 +144,8 @@ public partial class MainWindow
         // Handles are rebuilt so they follow the moved item.
         UpdateHandles();
         StatusText.Text = ItemName(item) + " snapped to the grid: moved by "
-            + LengthUnits.Format(_project.Units, dx, withUnit: false) + ", "
-            + LengthUnits.Format(_project.Units, dy, withUnit: false) + ' ' + LengthUnits.Symbol(_project.Units);
+            + LengthUnits.Format(_project.Units, dx, withSymbol: false) + ", "
+            + LengthUnits.Format(_project.Units, dy, withSymbol: false) + ' ' + LengthUnits.Symbol(_project.Units);
     }
 
     private static Point2[]? HolePosition(HoleDef h)
@@ -243,7 +243,7 @@ public partial class MainWindow
         // first item at 0.3 and a drag of 0.4 give dx = 0.7.
         if (SnapBox.IsChecked == true && _project.GridSize > 0
             // A host board is not snapped to the grid.
-            && _moveOrigin[0].Item1 is not ShapeDef { Kind: ShapeKind.Board })
+            && _moveOrigin[0].Item1 is not ShapeDef { Kind: ShapeKind.HostBoard })
         {
             // the first selected item (varying origin) reaches the grid
             var o = _moveOrigin[0].Item2[0];
@@ -256,8 +256,8 @@ public partial class MainWindow
             PlaceItem(item, origin, dx, dy);
         MarkDirty();
         StatusText.Text = "Moved by "
-            + LengthUnits.Format(_project.Units, dx, withUnit: false) + ", "
-            + LengthUnits.Format(_project.Units, dy, withUnit: false) + ' ' + LengthUnits.Symbol(_project.Units);
+            + LengthUnits.Format(_project.Units, dx, withSymbol: false) + ", "
+            + LengthUnits.Format(_project.Units, dy, withSymbol: false) + ' ' + LengthUnits.Symbol(_project.Units);
         // At most one rebuild waits at a time. It runs at Background priority after input and
         // drawing. The flag is cleared first, so the next delta can post again.
         if (_movePending)

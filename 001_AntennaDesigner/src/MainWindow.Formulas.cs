@@ -1,5 +1,4 @@
 using AntennaCore.Geometry;
-using AntennaCore.IO;
 using AntennaCore.Model;
 
 namespace AntennaDesigner;
@@ -36,7 +35,7 @@ public partial class MainWindow
         foreach (var p in _project.Parameters.Where(p => !string.IsNullOrWhiteSpace(p.Name)))
             yield return (p.Name.Trim(),
                 values is not null && values.TryGetValue(p.Name.Trim(), out double v)
-                    ? "= " + Nice(v) + (p.Description != "" ? "  " + p.Description : "")
+                    ? "= " + Fmt(v) + (p.Description != "" ? "  " + p.Description : "")
                     : p.Description);
 
         foreach (var s in _project.Shapes.Where(s => !string.IsNullOrWhiteSpace(s.Name)))
@@ -44,16 +43,16 @@ public partial class MainWindow
             var d = s.Name.Trim();
             // Imported and host boards get fixed labels. Every other kind shows its kind and
             // layer.
-            yield return (d, s.Kind == ShapeKind.Antenna ? "imported board"
+            yield return (d, s.Kind == ShapeKind.ImportedBoard ? "imported board"
                 : s.Kind == ShapeKind.HostBoard ? "host board" : s.Kind.ToString().ToLowerInvariant() + " on " + s.Layer);
 
             // Kinds not named here fall back to the general six-field set.
             var own = s.Kind switch
             {
                 ShapeKind.Circle => new[] { "X", "Y", "Radius" },
-                ShapeKind.Line or ShapeKind.Antenna or ShapeKind.HostBoard
+                ShapeKind.ImportedBoard or ShapeKind.HostBoard
                     => new[] { "X", "Y", "Rotation" },
-                ShapeKind.Meander or ShapeKind.Zigzag => new[] { "X", "Y", "Length", "Width", "Pitch", "Folds", "Rotation", "Radius" },
+                ShapeKind.Meander => new[] { "X", "Y", "Length", "Width", "Pitch", "Folds", "Rotation", "Radius" },
                 _ => new[] { "X", "Y", "Length", "Width", "Rotation", "Radius" },
             };
             foreach (var a in own)

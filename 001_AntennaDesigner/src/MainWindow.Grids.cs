@@ -86,7 +86,7 @@ public partial class MainWindow
         if (s.Kind != ShapeKind.Polygon)
         {
             var (x, y) = NewShapeCenter();
-            bool folded = s.Kind is ShapeKind.Meander or ShapeKind.Zigzag;
+            bool folded = s.Kind is ShapeKind.Meander;
             if (folded && double.TryParse(s.Folds, CultureInfo.InvariantCulture, out var folds) &&
                 double.TryParse(s.Pitch, CultureInfo.InvariantCulture, out var pitch))
             {
@@ -138,7 +138,7 @@ public partial class MainWindow
         double unit = NewShapeUnit();
         AddShape(new ShapeDef
         {
-            Kind = ShapeKind.Rect,
+            Kind = ShapeKind.Rectangle,
             Layer = TopMetal,
             Length = Num(4 * unit),
             Width = Num(2 * unit),
@@ -196,7 +196,7 @@ public partial class MainWindow
     {
         // Boards are dropped from the selection so that DuplicateRows never copies them.
         var boards = ShapesGrid.SelectedItems.OfType<ShapeDef>()
-            .Where(s => s.Kind is ShapeKind.Board or ShapeKind.Host).ToList();
+            .Where(s => s.Kind is ShapeKind.ImportedBoard or ShapeKind.HostBoard).ToList();
         foreach (var board in boards)
             ShapesGrid.SelectedItems.Remove(board);
         if (ShapesGrid.SelectedItems.Count > 0)
@@ -221,8 +221,8 @@ public partial class MainWindow
             ShapesGrid.SelectedItems.Clear();
             ShapesGrid.SelectedItems.Add(shape);
         }
-        UngroupMenuItem.IsVisible = shape.Kind == ShapeKind.Board && shape.Parts != null;
-        HostMenuItem.IsVisible = HostFileMenuItem.IsVisible = shape.Kind == ShapeKind.Host;
+        UngroupMenuItem.IsVisible = shape.Kind == ShapeKind.ImportedBoard && shape.Parts != null;
+        HostMenuItem.IsVisible = HostFileMenuItem.IsVisible = shape.Kind == ShapeKind.HostBoard;
         PointsMenuItem.IsVisible = shape.Kind == ShapeKind.Polygon;
     }
 
@@ -279,7 +279,7 @@ public partial class MainWindow
     private async void UngroupBoard_Click(object sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         CommitEdits();
-        var row = ShapesGrid.SelectedItems.OfType<ShapeDef>().FirstOrDefault(s => s.Kind == ShapeKind.Board && s.Parts != null)
+        var row = ShapesGrid.SelectedItems.OfType<ShapeDef>().FirstOrDefault(s => s.Kind == ShapeKind.ImportedBoard && s.Parts != null)
                   ?? (_project.BoardRows.Count() == 1 ? _project.BoardRows.First() : null);
         if (row?.Parts is not { } board)
         {
@@ -335,11 +335,11 @@ public partial class MainWindow
         var points = _model?.On("Board").SelectMany(s => s.Polygon).ToList();
         // Uses the Board-layer outline, otherwise the whole model, otherwise a 20 × 20 square
         // around the origin.
-        var board = points is { Count: > 0 } ? Bounds.Of(points) : _model?.AllBounds() ?? new Bounds(-10, -10, 10, 10);
+        var board = points is { Count: > 0 } ? AntennaCore.Geometry.Bounds.Of(points) : _model?.AllBounds() ?? new Bounds(-10, -10, 10, 10);
         double ground = 0;
         // The first stackup layer adds its thickness only if it is a substrate whose thickness
         // parses and is positive. Otherwise the ground offset stays 0.
-        if (_project.Stackup is [{ Kind: StackKind.Substrate, Thickness: var t }, ..] &&
+        if (_project.Stackup is [{ Kind: StackKind.Dielectric, Thickness: var t }, ..] &&
             double.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out var thickness) && thickness > 0)
             ground = thickness;
         // With no model a total thickness of 1.6 is assumed.
@@ -361,7 +361,7 @@ public partial class MainWindow
         AddVolume(new VolumeDef
         {
             Name = UniqueVolumeName("Box"),
-            Material = VolumeMaterial.PecCopy,
+            Material = VolumeMaterial.Metal,
             X = Mm((board.MinX + board.MaxX) / 2),
             Y = Mm((board.MinY + board.MaxY) / 2),
             Z = Mm(groundZ),
@@ -376,7 +376,7 @@ public partial class MainWindow
         {
             Name = UniqueVolumeName("Cylinder"),
             Shape = VolumeShape.Cylinder,
-            Material = VolumeMaterial.PecCopy,
+            Material = VolumeMaterial.Metal,
             X = Mm((board.MinX + board.MaxX) / 2),
             Y = Mm((board.MinY + board.MaxY) / 2),
             Z = Mm(groundZ),
@@ -410,7 +410,7 @@ public partial class MainWindow
         int open;
         try
         {
-            (mesh, open) = await Busy($"Reading {Path.GetFileName(file)}", () =>
+            (mesh, open) = await RunBusy($"Reading {Path.GetFileName(file)}", () =>
             {
                 var m = TriangleMesh.ReadStl(file);
                 // Open edges are counted on the same background task as the read.
@@ -435,7 +435,7 @@ public partial class MainWindow
         {
             Name = UniqueVolumeName(name == "" || !char.IsLetter(name[0]) ? "Body" : name),
             Shape = VolumeShape.Mesh,
-            Material = VolumeMaterial.PecCopy,
+            Material = VolumeMaterial.Metal,
             X = Mm((board.MinX + board.MaxX) / 2 - (mnx + mxx) / 2),
             Y = Mm((board.MinY + board.MaxY) / 2 - (mny + mxy) / 2),
             Z = "0",

@@ -27,7 +27,7 @@ public partial class MainWindow
 
         // The locked-board message appears only when the board is the one selected shape. In a
         // larger selection, locked shapes are left out of the move without a message.
-        if (shapes.Count == 1 && shapes[0] is { Kind: ShapeKind.Board, Locked: true } b)
+        if (shapes.Count == 1 && shapes[0] is { Kind: ShapeKind.HostBoard, Locked: true } b)
             return $"{b.Name} (the host board) is locked: untick its Lock in the Shapes table to move it with the mouse or the arrow keys.";
 
         // The first item whose position is a formula blocks the whole move, and only its reason is
@@ -81,7 +81,7 @@ public partial class MainWindow
             return null;
         // A point feed has a single point. Any other mode has a start and an end, and both ends
         // must be constants.
-        if (f.Mode == FeedMode.Point)
+        if (f.Mode == FeedMode.Vertical)
             return [new Point2(x.Value, y.Value)];
         var x2 = Const(f.X2);
         var y2 = Const(f.Y2);
@@ -127,13 +127,12 @@ public partial class MainWindow
         ShapeDef? shape = null;
         var handles = new List<ResizeHandle>();
         string? blocked = null;
-        // Handles follow axis-aligned bounds. The shape must therefore be a cylinder, a box or
-        // torus turned by whole quarter turns, or a shape with no rotation. It must also be
-        // unlocked, and the model must be built.
-        if (ShapesGrid.SelectedItems.Count == 1 && ShapesGrid.SelectedItem is ShapeDef { Kind: not ShapeKind.Huygens and not ShapeKind.Ellipse and not ShapeKind.Sphere and not ShapeKind.Board, Locked: false } s
+        // Handles follow axis-aligned bounds. The shape must therefore be a rectangle turned by
+        // whole quarter turns, or a shape with no rotation. It must also be unlocked, and the
+        // model must be built.
+        if (ShapesGrid.SelectedItems.Count == 1 && ShapesGrid.SelectedItem is ShapeDef { Kind: not ShapeKind.HostBoard, Locked: false } s
             && _model is not null
-            && (s.Kind == ShapeKind.Cylinder
-               || s.Kind is ShapeKind.Box or ShapeKind.Torus
+            && (s.Kind is ShapeKind.Rectangle
                    && QuarterTurns(s) is not null
                || IsZeroRotation(s)))
         {
@@ -155,10 +154,9 @@ public partial class MainWindow
                     for (var sx = -1; sx <= 1; sx++)
                         for (var sy = -1; sy <= 1; sy++)
                         {
-                            // The center (id 4) is never a handle. A cylinder keeps only the four
-                            // side handles.
-                            if (sx == 0 && sy == 0 || s.Kind == ShapeKind.Cylinder && sx != 0 && sy != 0)
-                                continue; // a cylinder is resized from its sides only
+                            // The center (id 4) is never a handle.
+                            if (sx == 0 && sy == 0)
+                                continue;
                             handles.Add(new ResizeHandle(HandleId(sx, sy),
                                 new Point2(cx + sx * (b.MaxX - b.MinX) / 2, ct + sy * (b.MaxY - b.MinY) / 2),
                                 CursorOf(sx, sy)));
@@ -170,7 +168,7 @@ public partial class MainWindow
             }
         }
         else if (ShapesGrid.SelectedItems.Count == 0 && FeedsGrid.SelectedItems.Count == 1
-                 && FeedsGrid.SelectedItem is FeedDef { Mode: not FeedMode.Point } feed)
+                 && FeedsGrid.SelectedItem is FeedDef { Mode: not FeedMode.Vertical } feed)
         {
             // Only a feed with two ends gets a handle, placed at its end point.
             var evaluated = _model?.Feeds.FirstOrDefault(x => x.Name == feed.Name);
@@ -179,7 +177,7 @@ public partial class MainWindow
         }
         else if (ShapesGrid.SelectedItems.Count == 0 && FeedsGrid.SelectedItems.Count == 0
                  && VolumesGrid.SelectedItems.Count == 1
-                 && VolumesGrid.SelectedItem is VolumeDef { Shape: not VolumeShape.Ellipse } volume
+                 && VolumesGrid.SelectedItem is VolumeDef volume
                  // Hidden volumes are not drawn: their handles would drag an invisible box
                  && Geometry.ShowVolumes)
         {

@@ -8,6 +8,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using AntennaCore.Export;
 using AntennaCore.Import;
 using AntennaCore.Licensing;
@@ -26,7 +27,7 @@ public partial class MainWindow : Window
         // Awaited one by one, so each import, with any layer dialog it asks, finishes before the
         // next starts. With no file picked, nothing happens.
         foreach (var file in files)
-            await RunImport(file, () => import(file), status, options);
+            await Import(file, () => import(file), options, status);
         // The summary replaces the status of the last import only when more than one file was
         // picked.
         if (files.Length > 1) StatusText.Text = $"{files.Length} files imported into the design: each added file is one row of the Shapes table (X, Y, Rotation move it).";
@@ -152,7 +153,7 @@ public partial class MainWindow : Window
             // Copied to a local so the lambda keeps this model even if _model is replaced while
             // the file is written.
             var model = _model;
-            var triangles = await Busy("Writing the STL file", () => { StlWriter.Write(model, file, _project.Name); return StlWriter.Triangles(model).Count; });
+            var triangles = await RunBusy("Writing the STL file", () => { StlWriter.Write(model, file, _project.Name); return StlWriter.Triangles(model).Count; });
             StatusText.Text = $"Exported {Path.GetFileName(file)}: {triangles} triangles, in mm, z = 0 at the bottom of the board" + (model.HasHost ? " (with the host board)" : "");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { await ObnoTec.Dialogs.Show(this, ex.Message, "Export failed", ObnoTec.MsgButtons.OK, ObnoTec.MsgIcon.Error, "Yes", "No"); }
@@ -286,17 +287,19 @@ public partial class MainWindow : Window
         var focus = FocusManager?.GetFocusedElement() as Visual;
         // Delete and Backspace belong to the text being edited.
         if (focus is TextBox) return false;
+        // Whether the focus is in this view or table.
+        bool Delete(Visual grid) => focus != null && (focus == grid || grid.IsVisualAncestorOf(focus));
         // || stops at the first that returns true. Whichever it is, the selected rows of all five
         // tables are then removed together.
         if (Delete(Geometry) || Delete(ShapesGrid) || Delete(VolumesGrid) || Delete(FeedsGrid) || Delete(ViasGrid) || Delete(HolesGrid))
         {
             // All five selections are read before any row is removed, because removing rows
             // changes what the grids report as selected.
-            var shapes = SelectedRows(ShapesGrid, _project.Shapes, Geometry.HighlightShapes, (ShapeDef x) => x.Name);
-            var volumes = SelectedRows(VolumesGrid, _project.Volumes, Geometry.HighlightVolumes, (VolumeDef x) => x.Name);
-            var feeds = SelectedRows(FeedsGrid, _project.Feeds, Geometry.HighlightFeeds, (FeedDef x) => x.Name);
-            var vias = SelectedRows(ViasGrid, _project.Vias, Geometry.HighlightVias, (ViaDef x) => x.Name);
-            var holes = SelectedRows(HolesGrid, _project.Holes, Geometry.HighlightHoles, (HoleDef x) => x.Name);
+            var shapes = SelectedOrDrawn(ShapesGrid, _project.Shapes, Geometry.HighlightShapes, (ShapeDef x) => x.Name);
+            var volumes = SelectedOrDrawn(VolumesGrid, _project.Volumes, Geometry.HighlightVolumes, (VolumeDef x) => x.Name);
+            var feeds = SelectedOrDrawn(FeedsGrid, _project.Feeds, Geometry.HighlightFeeds, (FeedDef x) => x.Name);
+            var vias = SelectedOrDrawn(ViasGrid, _project.Vias, Geometry.HighlightVias, (ViaDef x) => x.Name);
+            var holes = SelectedOrDrawn(HolesGrid, _project.Holes, Geometry.HighlightHoles, (HoleDef x) => x.Name);
             // The flag is set while rows go and selections are cleared, and the finally resets it
             // even when a removal throws.
             _syncingSelection = true;

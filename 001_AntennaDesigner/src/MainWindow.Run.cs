@@ -8,7 +8,7 @@ namespace AntennaDesigner;
 
 public partial class MainWindow
 {
-    private async void OnRun(object? sender, RoutedEventArgs e)
+    private async void Run_Click(object? sender, RoutedEventArgs e)
     {
         // A non-null token source means a run is already in progress, so a second click is
         // ignored.
@@ -69,23 +69,31 @@ public partial class MainWindow
         // below are updated on the UI thread.
         var progress = new Progress<SimulationProgress>(p =>
         {
-            SimProgress.Value = p.Fraction;
-            var load = RemoteGpuOn || _gpu.IsRunning ? $"\nGPU {_gpu.Load}" : "";
+            // The log line is kept for the Run tab, and a line about copper that openEMS left out
+            // is explained with the shapes it means.
+            if (p.LogLine != null) lock (_log) _log.AppendLine(p.LogLine);
+            if (p.LogLine != null && MeshCoverage.ParseWarning(p.LogLine) is { } flagged)
+                _ = ExplainUnusedAsync(flagged.Name, flagged.Filter, sim);
+            // The machine's load, as the runner measures it.
+            var load = p.Load != null ? $"\n{p.Load}" : "";
             var budget = _runner?.LastMemoryBudget is { } b ? $"\nGPU memory: {b}" : "";
             ProgressLoad.Text = budget + load;
-            StatusText.Text = p.Label;
             LogTab.IsSelected = true;
-            BeginProgress(p.Label, (int)(p.Fraction * 100), null, p.Indeterminate, p.Wide);
-            ObnoTec.Win.SetProgress(p.Fraction);
-            ObnoTec.Win.SetProgressState(ObnoTec.Win.TaskbarProgressState.Normal);
-            ModeText.Text = $"Simulating ({p.Label})";
             StatusIcon.Foreground = StatusBrushes.Run;
+            if (p.State is not { } state) return;
+            // The second argument says whether this report carried an energy value.
+            ShowProgress(state, p.EnergyDb != null);
+            StatusText.Text = state.PhaseText;
+            ObnoTec.Win.SetProgress(state.Fraction);
+            ObnoTec.Win.SetProgressState(ObnoTec.Win.TaskbarProgressState.Normal);
+            ModeText.Text = $"Simulating ({state.PhaseText})";
         });
         // IsFast takes priority over IsQuick when both are set.
         string preset = sim.IsFast ? "fast" : sim.IsQuick ? "standard" : "accurate";
 
         _ = Task.Run(() => AntennaCore.Stats.Becky.Upload(_model, sim, _project.Name,
             preset, _mesh?.Lines, _mesh?.BoxW, _mesh?.BoxH));
+        _ = Task.Run(() => AntennaCore.Licensing.Edition.ReportRun("app " + preset));
 
         try
         {

@@ -13,6 +13,7 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using ObnoTec;
 
 namespace AntennaDesigner;
@@ -121,7 +122,7 @@ public partial class MainWindow
         // Pending edits are committed and the model rebuilt first, so the error check and the
         // cloned project see the values the user just typed.
         CommitEdits();
-        Rebuild(show: false);
+        Rebuild(live: false);
         if (HasErrors) { await ShowErrors(); return; }
         var remote = RemoteGpuOn;
         // A remote run needs no local openEMS. exe! then passes null to the window, which gets the
@@ -179,7 +180,7 @@ public partial class MainWindow
     async void DesignAdvisor_Click(object? sender, RoutedEventArgs e)
     {
         CommitEdits();
-        Rebuild(show: false);
+        Rebuild(live: false);
         if (HasErrors) { await ShowErrors(); return; }
         // An empty hash counts as current, because results without a recorded design hash cannot
         // be compared.
@@ -187,12 +188,54 @@ public partial class MainWindow
         foreach (var open in OwnedWindows.OfType<DesignAdvisorWindow>().ToList()) open.Close();
         var window = new DesignAdvisorWindow(_project.Clone(), _results, resultsCurrent,
             _projectPath, SimulationFolder());
+        window.ActionChosen += (_, _) => { if (window.Chosen is { } advice) ApplyAdvice(advice); };
         window.Closed += (_, _) =>
         {
             FitAll();
             if (window.RunRequested) Run_Click(this, new RoutedEventArgs());
         };
         window.Show(this);
+    }
+
+    /// <summary>Fits the 2-D view and the 3-D board view to the design again.</summary>
+    void FitAll()
+    {
+        Geometry.Fit();
+        Board3D.ResetView();
+    }
+
+    /// <summary>What an advice of the design advisor does when it is chosen: the standard preset,
+    /// the end criteria of -40 dB, a wider sweep, or the tuning window at its suggestion.</summary>
+    async void ApplyAdvice(Advice advice)
+    {
+        var sim = _project.Simulation;
+        switch (advice.Action)
+        {
+            case AdviceAction.UseStandard:
+                PresetBox.SelectedIndex = 1;   // the standard settings to start from
+                StatusText.Text = "Standard preset selected: run the simulation (F5), then open the design advisor again.";
+                return;
+            case AdviceAction.SetEndCriteriaAccurate:
+                // This -40 dB must match the status text below; change both together.
+                sim.EndCriteriaDb = -40;
+                BindSimulationForm();
+                ScheduleRebuild();
+                StatusText.Text = "End criteria set to -40 dB: run the simulation (F5), then open the design advisor again.";
+                return;
+            case AdviceAction.WidenSweep:
+                sim.FStartGHz = advice.SweepStartGHz;
+                // The stop frequency is taken only when it lies above the advised start.
+                if (advice.SweepStopGHz > advice.SweepStartGHz) sim.FStopGHz = advice.SweepStopGHz;
+                BindSimulationForm();
+                ScheduleRebuild();
+                StatusText.Text =
+                    $"The sweep now starts at {advice.SweepStartGHz.ToString("0.###", CultureInfo.InvariantCulture)} GHz: " +
+                    "run the simulation (F5), then open the design advisor again.";
+                return;
+            case AdviceAction.TuneParameter:
+                await OpenTune(advice.Tune!);
+                return;
+        }
     }
 
     /// <summary>
@@ -202,7 +245,7 @@ public partial class MainWindow
     {
         if (_cts != null) return;
         CommitEdits();
-        Rebuild(show: false);
+        Rebuild(live: false);
         if (HasErrors) { await ShowErrors(); return; }
         var remote = RemoteGpuOn;
         var exe = remote ? null : await OpenEmsForRun();
@@ -273,6 +316,17 @@ public partial class MainWindow
         grid.ContextMenu = menu;
     }
 
+    /// <summary>Makes the right-clicked row the selection, unless it is part of it already, so the
+    /// row menu acts on that row.</summary>
+    void MarkCell(object? source)
+    {
+        if ((source as Visual)?.FindAncestorOfType<DataGrid>() is not { } grid
+            || (source as StyledElement)?.DataContext is not { } row
+            || row == grid.DataContext || grid.SelectedItems.Contains(row)) return;
+        grid.SelectedItems.Clear();
+        grid.SelectedItems.Add(row);
+    }
+
     void ParametersMenu_Opening(object? sender, System.ComponentModel.CancelEventArgs e)
     {
         // With no row under the mouse there is nothing to act on, so the menu is not shown.
@@ -322,7 +376,7 @@ public partial class MainWindow
     async void LoadResults_Click(object? sender, RoutedEventArgs e)
     {
         CommitEdits();
-        Rebuild(show: false);
+        Rebuild(live: false);
         // A null model means the rebuild failed, so there is nothing to match the results to.
         if (_model == null) { await ShowErrors(); return; }
         var folder = await Dialogs.PickFolder(this, "Simulation folder (contains port_ut_1 / port_it_1)",

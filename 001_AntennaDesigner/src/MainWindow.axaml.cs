@@ -10,6 +10,8 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Templates;
 using Avalonia.Threading;
 using AntennaCore.Geometry;
 using AntennaCore.Model;
@@ -148,7 +150,7 @@ public partial class MainWindow : Window
     string? _lastRunInfo;
     SmithMatch.MainForm? _smith;
     bool _closeConfirmed;
-    readonly List<(double f, double energy)> _energy = new();
+    readonly List<(double Time, double Db)> _energy = new();
     double _energyTarget;
 
     /// <summary>
@@ -159,4 +161,123 @@ public partial class MainWindow : Window
     const char LinkEnd = '\u0002';
     int _logLength;
     bool _refreshingExcited;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        _settings = AppSettings.Load();
+        string[] args = (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Args ?? [];
+        int capture = Array.IndexOf(args, "--capture");
+        _captureDir = capture >= 0 && capture + 1 < args.Length ? args[capture + 1] : null;
+        _logTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
+        _logTimer.Tick += LogTimer_Tick;
+        _s11Tips = new DataTips(S11Plot);
+        _zTips = new DataTips(ZPlot);
+        _vswrTips = new DataTips(VswrPlot);
+        _smithTips = new DataTips(SmithPlot);
+        _patternTips = [new DataTips(PatternXY), new DataTips(PatternXZ), new DataTips(PatternYZ)];
+
+        // The template columns of the tables, in the order the XAML gives them.
+        void Cells(DataGrid grid, int column, IDataTemplate cell, IDataTemplate edit)
+            => (((DataGridTemplateColumn)grid.Columns[column]).CellTemplate, ((DataGridTemplateColumn)grid.Columns[column]).CellEditingTemplate) = (cell, edit);
+        Cells(ShapesGrid, 1, CreateKindCellTemplate(), CreateKindEditTemplate());
+        Cells(ShapesGrid, 2, CreateShapeLayerCellTemplate(), CreateShapeLayerEditTemplate());
+        Cells(FeedsGrid, 1, CreateModeCellTemplate(), CreateModeEditTemplate());
+        Cells(FeedsGrid, 2, CreateFeedLayerCellTemplate(), CreateFeedLayerEditTemplate());
+        Cells(FeedsGrid, 3, ToLayerCell, ToLayerEditCell);
+        Cells(ViasGrid, 1, FromLayerCell, FromLayerEditCell);
+        Cells(ViasGrid, 2, ToLayerCell, ToLayerEditCell);
+        Cells(VolumesGrid, 2, ShapeCell, ShapeEditCell);
+        Cells(VolumesGrid, 3, MaterialCell, MaterialEditCell);
+        Cells(StackupGrid, 1, KindCell, KindEditCell);
+        foreach (var grid in new[] { ParametersGrid, ShapesGrid, FeedsGrid, ViasGrid, HolesGrid, VolumesGrid, StackupGrid })
+        {
+            SortByValue(grid);
+            grid.AddHandler(TextInputEvent, GridTextInput, RoutingStrategies.Tunnel);
+            grid.AddHandler(KeyDownEvent, GridCopyPaste, RoutingStrategies.Tunnel);
+        }
+        ParametersGrid.AddHandler(PointerPressedEvent, OnParameterRowRightPressed, RoutingStrategies.Tunnel, handledEventsToo: true);
+        ShapesGrid.AddHandler(PointerPressedEvent, OnShapeRowRightPressed, RoutingStrategies.Tunnel, handledEventsToo: true);
+        RowMenu(FeedsGrid, DuplicateFeed_Click, RemoveFeed_Click);
+        RowMenu(ViasGrid, DuplicateVia_Click, RemoveVia_Click);
+        RowMenu(HolesGrid, DuplicateHole_Click, RemoveHole_Click);
+        RowMenu(VolumesGrid, DuplicateVolume_Click, RemoveVolume_Click);
+
+        // The 2-D view reports what is done in it; the window edits the project.
+        Geometry.ShapeClicked += SelectShape;
+        Geometry.VolumeClicked += OnVolumeClicked;
+        Geometry.FeedClicked += SelectFeed;
+        Geometry.ViaClicked += SelectVia;
+        Geometry.HoleClicked += SelectHole;
+        Geometry.EmptyClicked += OnGeometryEmpty;
+        Geometry.ShapeRightClicked += ShapeRightClicked;
+        Geometry.MoveStarted += MoveStarted;
+        Geometry.MoveDelta += MoveDelta;
+        Geometry.MoveEnded += MoveEnded;
+        Geometry.ResizeStarted += ResizeStarted;
+        Geometry.ResizeTo += ResizeTo;
+        Geometry.ResizeEnded += ResizeEnded;
+        Geometry.CornerAdded += AddPolygonCorner;
+        Geometry.CornerRemoved += RemovePolygonCorner;
+        Geometry.BoxSelected += BoxSelect;
+        Geometry.ProbeClicked += OnGeometryClicked;
+        Geometry.ProbeDragged += OnTraceClicked;
+        Geometry.LengthClicked += MeasureTraceLength;
+        Geometry.CursorMoved += OnCursorMoved;
+        Geometry.Nudge += Nudge;
+        Geometry.SelectToolRequested += OnSelectToolClick;
+        Geometry.MoveBlocked = MoveBlockedReason;
+        Geometry.Snap = OnGrid;
+        Board3D.VolumeClicked += OnVolumeClicked;
+        Board3D.VolumeMoved += ApplyVolumeMove;
+        Board3D.SliceChanged += SliceTo;
+        Board3D.SnapSlice = SnapAxis;
+        Board3D.SliceAxisShown += OpenSlice;
+        MatchPanel.ApplyMatch = ApplyMatch;
+        MatchPanel.SendToSmithMatch = SendToSmithMatch;
+
+        ViewTabs.TemplateApplied += TabArrows;
+        ViewTabs.TemplateApplied += OnTabScrollLoaded;
+        ViewTabs.Template = CreateScrollingTabControlTemplate();
+        AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
+        AddHandler(KeyUpEvent, TrackKeyModifiers, RoutingStrategies.Tunnel);
+        AddHandler(PointerPressedEvent, TrackPointerModifiers, RoutingStrategies.Tunnel, handledEventsToo: true);
+
+        ShowReportMenu.IsChecked = _settings.ShowReportAfterRun;
+        UseGpuMenu.IsChecked = _settings.UseGpu;
+        ShowRunTarget();
+        LoadProject(_project);
+        Opened += async (_, _) => await Start(args);
+    }
+
+    /// <summary>What the window does once it is open: a command-line mode (the project named first
+    /// on the command line, --shot, --capture or --room-gif), or the last project, the licence notes
+    /// and, at the first start, the tour.</summary>
+    internal async Task Start(string[] a)
+    {
+        if (a is [var file, ..] && !file.StartsWith('-'))
+            LoadProject(AntennaProject.Load(file), file);
+        int gif = Array.IndexOf(a, "--room-gif");
+        if (a.Contains("--shot")) { await AutoRunAsync(a); return; }
+        if (_captureDir != null) { await CaptureAll(_captureDir); return; }
+        if (gif >= 0 && gif + 1 < a.Length) { await RoomGifMode(a[gif + 1]); return; }
+        if (a.Length == 0 && File.Exists(_settings.LastProject))
+        {
+            try
+            {
+                var project = AntennaProject.Load(_settings.LastProject);
+                if (IsHeavy(project)) { _heavyLast = (project, _settings.LastProject); await AskHeavyLastProject(); }
+                else LoadProject(project, _settings.LastProject);
+            }
+            catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException or InvalidDataException)
+            {
+                StatusText.Text = "The last project could not be opened: " + ex.Message;
+            }
+        }
+        ShowTrialNotice();
+        await ShowTrialWindow();
+        await ShowNewVersionWindow();
+        if (!_settings.TourDone)
+            await StartTour(_projectPath == null);
+    }
 }

@@ -26,7 +26,7 @@ public partial class MainWindow
     // Projects
     // ------------------------------------------------------------------
 
-    private void LoadProject(AntennaProject project, string path)
+    private void LoadProject(AntennaProject project, string? path = null)
     {
         _project = project;
         _projectPath = path;
