@@ -430,7 +430,7 @@ public partial class MainWindow : Window
             ? (Math.Floor(v / g + 1e-6) + 1) * g : (Math.Ceiling(v / g - 1e-6) - 1) * g;
         // Only the first item's first anchor is aligned to the grid. Every item moves by the same
         // offset, so their spacing is kept.
-        var a0 = items[0].Anchors[0];
+        var a0 = items[0].Origin[0];
         double dx = 0, dy = 0;
         // Next's 1e-6 tolerance makes a value already on a line move a full line. With g = 0.5,
         // 1.0 goes to 1.5 or 0.5, and 1.2 goes to 1.5 or 1.0.
@@ -444,9 +444,9 @@ public partial class MainWindow : Window
         MarkDirty();
         Rebuild();
         RefreshShapesGrid();
-        if (items.Any(p => p.Model is FeedDef)) RefreshGrid(FeedsGrid);
-        if (items.Any(p => p.Model is ViaDef)) RefreshGrid(ViasGrid);
-        if (items.Any(p => p.Model is HoleDef)) RefreshGrid(HolesGrid);
+        if (items.Any(p => p.Item is FeedDef)) RefreshGrid(FeedsGrid);
+        if (items.Any(p => p.Item is ViaDef)) RefreshGrid(ViasGrid);
+        if (items.Any(p => p.Item is HoleDef)) RefreshGrid(HolesGrid);
         StatusText.Text = $"Moved by {LengthUnits.Format(_project.Units, dx)}, "
                           + $"{LengthUnits.Format(_project.Units, dy)} {LengthUnits.Symbol(_project.Units)}";
     }

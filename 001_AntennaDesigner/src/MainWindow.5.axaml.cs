@@ -482,7 +482,7 @@ public partial class MainWindow : Window
             Content = new TextBlock
             {
                 Text = u.Name, TextDecorations = TextDecorations.Underline,
-                FontFamily = LogText.FontFamily, FontSize = LogText.FontSize, FontWeight = FontWeight.SemiBold,
+                FontFamily = LogText.FontFamily, FontSize = LogText.FontSize, FontWeight = Avalonia.Media.FontWeight.SemiBold,
             },
             Padding = new Thickness(0), Margin = new Thickness(0), MinHeight = 0,
             Background = Brushes.Transparent, BorderThickness = new Thickness(0),
