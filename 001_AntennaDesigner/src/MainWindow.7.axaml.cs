@@ -50,14 +50,15 @@ public partial class MainWindow
     }
 
     /// <summary>Puts the tab tools (picture, GIF, fit) at the right end of the tab header row.</summary>
-    private void ArrangeTabTools(DockPanel row)
+    private void ArrangeTabTools(DockPanel row) => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
     {
+        // Posted: the template is applied while its panel is measured, which must not change.
         if (TabTools.Parent == row) return;
         (TabTools.Parent as Panel)?.Children.Remove(TabTools);
         DockPanel.SetDock(TabTools, Dock.Right);
         // Before the scroll viewer, the row's last child, which fills what is left.
         row.Children.Insert(row.Children.Count - 1, TabTools);
-    }
+    });
 
     private void OnSelectToolClick() => ToolSelect.IsChecked = true;
 
