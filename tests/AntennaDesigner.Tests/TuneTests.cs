@@ -34,6 +34,8 @@ public class TuneTests
         await Ui.Until(() => !start.IsEnabled);
         await Ui.Until(() => start.IsEnabled, 300);
         var grid = w.First<DataGrid>();
+        // The last run's row is posted to the window and may arrive just after the tuner ends.
+        await Ui.Until(() => grid.ItemsSource!.Cast<TuneWindow.Row>().Count() == 2, 10);
         var rows = grid.ItemsSource!.Cast<TuneWindow.Row>().ToList();
         Assert.Equal(2, rows.Count);
         Assert.Single(rows, r => r.Best);
