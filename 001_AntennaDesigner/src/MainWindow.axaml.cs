@@ -235,6 +235,8 @@ public partial class MainWindow : Window
         Board3D.SliceAxisShown += OpenSlice;
         MatchPanel.ApplyMatch = ApplyMatch;
         MatchPanel.SendToSmithMatch = SendToSmithMatch;
+        // An error report may take the open project along.
+        ErrorWindow.OpenProject = ProjectSnapshot;
 
         ViewTabs.TemplateApplied += TabArrows;
         ViewTabs.TemplateApplied += OnTabScrollLoaded;
