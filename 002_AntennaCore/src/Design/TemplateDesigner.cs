@@ -36,7 +36,7 @@ public static class TemplateDesigner
             return new DesignProposal(spec.Inputs.ToDictionary(i => i.Name, i =>
                 i.Board && board.TryGetValue(i.Name, out var v) ? v : prefer[i.Name]),
                 0, 0, 0, false, "Not possible: " + string.Join("; ", reasons) +
-                ". Use another template or start from this one and tune it with a simulation.");
+                ". Use another template or start from this one and tune it with a simulation.", false);
         }
 
         // The same seed always gives the same proposal.
