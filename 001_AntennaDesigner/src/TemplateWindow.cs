@@ -341,7 +341,7 @@ public sealed class TemplateWindow : Window
         // The design runs in the background, under a window of its steps that cannot be
         // closed before the design ends.
         var work = Task.Run(() => TemplateDesigner.Design(spec, model, f0 * 1e9, board, prefer,
-            quick: true, targetHighHz: fh > 0 ? fh * 1e9 : null));
+            targetHighHz: fh > 0 ? fh * 1e9 : null));
         _proposalText.Text = "";
         var stepsText = new TextBlock { FontSize = 13, LineHeight = 22, MinWidth = 460 };
         var dlg = new Window
