@@ -428,15 +428,7 @@ public sealed class GeometryView : Control
         return null;
     }
 
-    private static bool Contains(IReadOnlyList<Point2> poly, Point2 p)
-    {
-        bool inside = false;
-        for (int i = 0, j = poly.Count - 1; i < poly.Count; j = i++)
-            if ((poly[i].Y > p.Y) != (poly[j].Y > p.Y)
-                && p.X < (poly[j].X - poly[i].X) * (p.Y - poly[i].Y) / (poly[j].Y - poly[i].Y) + poly[i].X)
-                inside = !inside;
-        return inside;
-    }
+    private static bool Contains(IReadOnlyList<Point2> poly, Point2 p) => TraceImpedance.Contains(poly, p);
 
     private static double SegmentDistance(Point p, Point a, Point b)
     {
