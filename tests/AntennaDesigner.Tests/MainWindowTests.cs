@@ -133,6 +133,20 @@ public class MainWindowTests
     });
 
     [Fact]
+    public void NewFromATemplateLoadsTheChosenTemplate() => Ui.Run(async () =>
+    {
+        var w = await Open();
+        Click(w, "New from _template...");
+        await Ui.Until(() => w.OwnedWindows.OfType<TemplateWindow>().Any());
+        var templates = w.OwnedWindows.OfType<TemplateWindow>().Single();
+        templates.First<ListBox>().SelectedIndex = 0;
+        templates.Click("Create");
+        var ifa = Templates.PrintedIfa();
+        await Ui.Until(() => w.Title.Contains(ifa.Name));
+        Assert.Equal(ifa.Shapes.Count, Rows(w.ShapesGrid));
+    });
+
+    [Fact]
     public void OpenAndSaveReloadsEqual() => Ui.Run(async () =>
     {
         var w = await Open();

@@ -21,19 +21,6 @@ public class ToolWindowTests
     });
 
     [Fact]
-    public void TemplateListCreatesTheChosenTemplate() => Ui.Run(async () =>
-    {
-        var owner = new Window();
-        owner.Show();
-        var w = new TemplateWindow([("Monopole", "monopole", Fixtures.Monopole)]);
-        var shown = w.ShowDialog<bool?>(owner);
-        w.First<ListBox>().SelectedIndex = 0;
-        w.Click("Create");
-        Assert.True(await shown);
-        Assert.NotEmpty(w.Chosen!().Shapes);
-    });
-
-    [Fact]
     public void RangeFollowsTheTransmitPower() => Ui.Run(() =>
     {
         var w = new RangeWindow(null, 1, null, "Monopole", new AppSettings(), RangeTool.Range);
