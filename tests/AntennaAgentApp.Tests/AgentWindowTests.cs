@@ -2,6 +2,7 @@ using AntennaCore.Geometry;
 using AntennaCore.Model;
 using AntennaCore.OpenEms;
 using AntennaCore.Remote;
+using AntennaCore.Tests;
 using AntennaDesigner;
 using Avalonia;
 using Avalonia.Controls;
@@ -57,19 +58,12 @@ public sealed class AgentWindowTests : IDisposable
         return (w, await api.UserKeyAsync("2026-01-01", default));
     }
 
-    /// <summary>A 9 mm monopole over a 20 x 15 mm ground, coarsely meshed, sent from a designer.</summary>
+    /// <summary>The tiny project, sent from a designer to run the given steps, without far field and dumps.</summary>
     static Task<SimulationOutput> Send(string server, string key, int steps, CancellationToken ct = default)
     {
-        var p = new AntennaProject { Name = "Monopole", Stackup = AntennaProject.TwoLayerStackup("0.8", "2.2", "0") };
-        p.Shapes.Add(new ShapeDef { Name = "Board", Layer = ShapeDef.BoardLayer, Length = "20", Width = "30" });
-        p.Shapes.Add(new ShapeDef { Name = "Ground", Y = "-7.5", Length = "20", Width = "15" });
-        p.Shapes.Add(new ShapeDef { Name = "Arm", Y = "5.5", Length = "1", Width = "9" });
-        p.Feeds.Add(new FeedDef { Mode = FeedMode.InPlane, X2 = "0", Y2 = "1" });
-        p.Simulation = new SimulationSettings
-        {
-            FStartGHz = 4, FStopGHz = 8, FrequencyPoints = 41, FineResolution = 2, MinResolution = 0.5, SubstrateCells = 1, GradingRatio = 1.5,
-            MaxTimesteps = steps, EndCriteriaDb = -300, Threads = 1, FarField = false, CurrentDistribution = false,
-        };
+        var p = Samples.Tiny();
+        var s = p.Simulation;
+        (s.FrequencyPoints, s.MaxTimesteps, s.EndCriteriaDb, s.FarField, s.CurrentDistribution, s.WaveField) = (41, steps, -300, false, false, false);
         return new RemoteGpuRunner(server, key).RunAsync(GeometryBuilder.Build(p).Model!, p.Simulation, Directory.CreateTempSubdirectory().FullName, p.Name, null, ct, p);
     }
 
@@ -92,10 +86,10 @@ public sealed class AgentWindowTests : IDisposable
         await Send(Url, key, 300);
         var history = First<ListBox>(w);
         await Until(() => history.ItemCount > 0);
-        Assert.Contains("GARRETEC RF Studio Agent: Simulating Monopole", _status);
-        Assert.Contains(_status, s => s.StartsWith("GARRETEC RF Studio Agent: Monopole ") && s.EndsWith('%'));
+        Assert.Contains("GARRETEC RF Studio Agent: Simulating Tiny", _status);
+        Assert.Contains(_status, s => s.StartsWith("GARRETEC RF Studio Agent: Tiny ") && s.EndsWith('%'));
         Assert.Contains("Arm", Drawn(w));
-        Assert.Contains("Monopole: done", history.Items[0]!.ToString());
+        Assert.Contains("Tiny: done", history.Items[0]!.ToString());
         First<GeometryView>(w).SetModel(null, null);
         history.SelectedIndex = 0;
         Assert.Contains("Arm", Drawn(w));
@@ -116,7 +110,7 @@ public sealed class AgentWindowTests : IDisposable
         Click(w, "Stop");
         await Until(() => Status.EndsWith("Stopped"));
         await Until(() => First<ListBox>(w).ItemCount > 0);
-        Assert.Contains("Monopole: failed", First<ListBox>(w).Items[0]!.ToString());
+        Assert.Contains("Tiny: failed", First<ListBox>(w).Items[0]!.ToString());
         cancel.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
     });

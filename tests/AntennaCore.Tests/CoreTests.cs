@@ -10,23 +10,10 @@ namespace AntennaCore.Tests;
 
 public class CoreTests
 {
-    /// <summary>A small printed monopole: a 30 x 40 mm board, ground on the bottom half, a strip on the top fed down to it.</summary>
-    internal static AntennaProject Monopole()
-    {
-        var p = new AntennaProject { Name = "Monopole" };
-        p.Parameters.Add(new Parameter { Name = "arm", Expression = "18" });
-        p.Shapes.Add(new ShapeDef { Name = "Board", Kind = ShapeKind.Rectangle, Layer = ShapeDef.BoardLayer, X = "15", Y = "20", Length = "30", Width = "40" });
-        p.Shapes.Add(new ShapeDef { Name = "Ground", Kind = ShapeKind.Rectangle, Layer = "Bottom", X = "15", Y = "10", Length = "30", Width = "20" });
-        p.Shapes.Add(new ShapeDef { Name = "Arm", Kind = ShapeKind.Rectangle, Layer = "Top", X = "15", Y = "19 + arm / 2", Length = "2", Width = "arm" });
-        p.Feeds.Add(new FeedDef { Name = "Feed", Mode = FeedMode.Vertical, Layer = "Top", ToLayer = "Bottom", X = "15", Y = "19.5" });
-        p.Simulation.FStartGHz = 2; p.Simulation.FStopGHz = 4;
-        return p;
-    }
-
     [Fact]
     public void ProjectBuildsMeshesAndWritesItsModel()
     {
-        var built = GeometryBuilder.Build(Monopole());
+        var built = GeometryBuilder.Build(Samples.Monopole());
         Assert.True(built.Success, string.Join("; ", built.Errors));
         var model = built.Model!;
         var mesh = MeshGenerator.Generate(model, new AntennaProject().Simulation);
@@ -48,7 +35,7 @@ public class RuleTests
         Assert.Equal(7, scope.Eval("b"));
         Assert.Throws<ExpressionException>(() => scope.Eval("nope + 1"));
         Assert.Throws<ExpressionException>(() => scope.Get("c"));
-        var broken = CoreTests.Monopole();
+        var broken = Samples.Monopole();
         broken.Shapes[2].Width = "arm + missing";
         Assert.Contains(GeometryBuilder.Build(broken).Errors, e => e.Contains("missing"));
     }
@@ -60,7 +47,7 @@ public class RuleTests
             Coupling = [new PortCoupling("Feed2", [new(0.1, 0), new(0.2, 0.1)])] };
         var far = new FarFieldResult { FrequencyHz = 2.4e9, ThetaDeg = [0, 90, 180], PhiDeg = [0, 180],
             ETheta = new Complex[3, 2] { { 1, 1 }, { 2, new(0, 2) }, { 1, 1 } }, EPhi = new Complex[3, 2], DirectivityDbi = 3, Efficiency = 0.8 };
-        var p = CoreTests.Monopole();
+        var p = Samples.Monopole();
         p.Results = StoredResults.Capture(port, far, null, null, "series L 4.7 nH; shunt C 1.2 pF", p.DesignHash(), new DateTime(2026, 1, 2));
         var path = Path.GetTempFileName();
         p.Save(path);
@@ -85,9 +72,9 @@ public class RuleTests
     [Fact]
     public void ValidatorFlagsAFeedOffTheCopper()
     {
-        var good = DesignValidator.Check(CoreTests.Monopole());
+        var good = DesignValidator.Check(Samples.Monopole());
         Assert.DoesNotContain(good, c => c.Status == CheckStatus.Fail);
-        var p = CoreTests.Monopole();
+        var p = Samples.Monopole();
         p.Shapes.RemoveAt(0);
         Assert.Contains(DesignValidator.Check(p), c => c.Test == "Check Board Shape" && c.Status == CheckStatus.Fail);
     }
@@ -104,7 +91,7 @@ public class RuleTests
     [Fact]
     public void TraceImpedanceOfAMicrostrip()
     {
-        var p = CoreTests.Monopole();
+        var p = Samples.Monopole();
         p.Shapes.Add(new ShapeDef { Name = "Line", Kind = ShapeKind.Rectangle, Layer = "Top", X = "5.75", Y = "9", Length = "1.5", Width = "12" });
         var (result, error) = TraceImpedance.At(GeometryBuilder.Build(p).Model!, new Point2(5.75, 9));
         Assert.Null(error);
@@ -133,7 +120,7 @@ public class RuleTests
     {
         Bounds Built(string radius, out double area)
         {
-            var p = CoreTests.Monopole();
+            var p = Samples.Monopole();
             p.Shapes.Add(new ShapeDef { Name = "M", Kind = ShapeKind.Meander, Layer = "Top", X = "2", Y = "25", Pitch = "3", Length = "8", Width = "1", Folds = "3", Radius = radius });
             var built = GeometryBuilder.Build(p);
             Assert.True(built.Success, string.Join("; ", built.Errors));

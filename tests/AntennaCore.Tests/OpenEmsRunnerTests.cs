@@ -18,18 +18,9 @@ public class OpenEmsRunnerTests
     /// <summary>A 9 mm arm over a 20 x 15 mm ground, with a speck the mesh misses and a patch on the ground.</summary>
     static (EvaluatedModel Model, SimulationSettings Sim) Monopole()
     {
-        var p = new AntennaProject { Stackup = AntennaProject.TwoLayerStackup("0.8", "2.2", "0") };
-        p.Shapes.Add(new ShapeDef { Name = "Board", Layer = ShapeDef.BoardLayer, Length = "20", Width = "30" });
-        p.Shapes.Add(new ShapeDef { Name = "Ground", Y = "-7.5", Length = "20", Width = "15" });
-        p.Shapes.Add(new ShapeDef { Name = "Arm", Y = "5.5", Length = "1", Width = "9" });
+        var p = Samples.Tiny();
         p.Shapes.Add(new ShapeDef { Name = "Speck", X = "-7.3", Y = "-7.3", Length = "0.2", Width = "0.2" });
         p.Shapes.Add(new ShapeDef { Name = "Patch", X = "5", Y = "-5", Length = "3", Width = "3" });
-        p.Feeds.Add(new FeedDef { Mode = FeedMode.InPlane, X2 = "0", Y2 = "1" });
-        p.Simulation = new SimulationSettings
-        {
-            FStartGHz = 4, FStopGHz = 8, FrequencyPoints = 81, FineResolution = 2, MinResolution = 0.5, SubstrateCells = 1, GradingRatio = 1.5,
-            MaxTimesteps = 1500, EndCriteriaDb = -30, Threads = 1, WaveField = true, FarFieldStepDeg = 10,
-        };
         return (GeometryBuilder.Build(p).Model!, p.Simulation);
     }
 

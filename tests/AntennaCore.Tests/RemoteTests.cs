@@ -31,19 +31,11 @@ public sealed class RemoteTests : IDisposable
         _server.StopAsync().Wait();
     }
 
-    /// <summary>A 9 mm monopole over a 20 x 15 mm ground, coarsely meshed.</summary>
-    static (AntennaProject, EvaluatedModel) Monopole()
+    /// <summary>The tiny project, without its wave and current dumps.</summary>
+    static (AntennaProject, EvaluatedModel) Tiny()
     {
-        var p = new AntennaProject { Name = "Monopole", Stackup = AntennaProject.TwoLayerStackup("0.8", "2.2", "0") };
-        p.Shapes.Add(new ShapeDef { Name = "Board", Layer = ShapeDef.BoardLayer, Length = "20", Width = "30" });
-        p.Shapes.Add(new ShapeDef { Name = "Ground", Y = "-7.5", Length = "20", Width = "15" });
-        p.Shapes.Add(new ShapeDef { Name = "Arm", Y = "5.5", Length = "1", Width = "9" });
-        p.Feeds.Add(new FeedDef { Mode = FeedMode.InPlane, X2 = "0", Y2 = "1" });
-        p.Simulation = new SimulationSettings
-        {
-            FStartGHz = 4, FStopGHz = 8, FrequencyPoints = 81, FineResolution = 2, MinResolution = 0.5, SubstrateCells = 1, GradingRatio = 1.5,
-            MaxTimesteps = 1500, EndCriteriaDb = -30, Threads = 1, FarFieldStepDeg = 10, CurrentDistribution = false,
-        };
+        var p = Samples.Tiny();
+        (p.Simulation.WaveField, p.Simulation.CurrentDistribution) = (false, false);
         return (p, GeometryBuilder.Build(p).Model!);
     }
 
@@ -58,7 +50,7 @@ public sealed class RemoteTests : IDisposable
 
     static Task<SimulationOutput> Run(string server, string key, SimulationSettings sim, IProgress<SimulationProgress>? progress = null, CancellationToken ct = default)
     {
-        var (p, model) = Monopole();
+        var (p, model) = Tiny();
         return new RemoteGpuRunner(server, key).RunAsync(model, sim ?? p.Simulation, Directory.CreateTempSubdirectory().FullName, p.Name, progress, ct, p);
     }
 
@@ -69,13 +61,13 @@ public sealed class RemoteTests : IDisposable
         var seen = new List<string>();
         agent.JobChanged += j => seen.Add(j.Spec?.Project?.Name ?? "none");
         agent.JobEnded += (_, status, _, _) => seen.Add(status!);
-        var output = await Run(_url, key, Monopole().Item1.Simulation);
+        var output = await Run(_url, key, Tiny().Item1.Simulation);
 
         var (hz, db, _, _) = output.Results.Resonance();
         Assert.InRange(hz, 4.5e9, 7.5e9);
         Assert.True(db < -10, $"S11 {db} dB at {hz} Hz");
         Assert.True(output.FarField!.PeakGain().GainDbi > 0);
-        Assert.Equal(["none", "Monopole", "done"], seen);
+        Assert.Equal(["none", "Tiny", "done"], seen);
     }
 
     [Fact]
@@ -84,7 +76,7 @@ public sealed class RemoteTests : IDisposable
         var (agent, key) = await StartAgent();
         var ended = new TaskCompletionSource<string>();
         agent.JobEnded += (_, status, _, _) => ended.TrySetResult(status!);
-        var sim = Monopole().Item1.Simulation;
+        var sim = Tiny().Item1.Simulation;
         (sim.MaxTimesteps, sim.EndCriteriaDb) = (1000000, -300);
         using var cts = new CancellationTokenSource();
         var run = Run(_url, key, sim, new Progress<SimulationProgress>(p => { if (p.State?.Phase == SimulationPhase.Excitation) cts.Cancel(); }), cts.Token);

@@ -1,4 +1,5 @@
 global using Avalonia.LogicalTree;
+global using AntennaCore.Tests;
 using System.Runtime.InteropServices;
 using AntennaCore.Geometry;
 using AntennaCore.Model;
@@ -9,20 +10,7 @@ namespace AntennaDesigner.Tests;
 
 public static class Fixtures
 {
-    /// <summary>A printed monopole: a 30 x 40 mm board, ground on the bottom half, an 18 mm strip on top fed down to it.</summary>
-    public static AntennaProject Monopole()
-    {
-        var p = new AntennaProject { Name = "Monopole" };
-        p.Parameters.Add(new Parameter { Name = "arm", Expression = "18" });
-        p.Shapes.Add(new ShapeDef { Name = "Board", Kind = ShapeKind.Rectangle, Layer = ShapeDef.BoardLayer, X = "15", Y = "20", Length = "30", Width = "40" });
-        p.Shapes.Add(new ShapeDef { Name = "Ground", Kind = ShapeKind.Rectangle, Layer = "Bottom", X = "15", Y = "10", Length = "30", Width = "20" });
-        p.Shapes.Add(new ShapeDef { Name = "Arm", Kind = ShapeKind.Rectangle, Layer = "Top", X = "15", Y = "19 + arm / 2", Length = "2", Width = "arm" });
-        p.Feeds.Add(new FeedDef { Name = "Feed", Mode = FeedMode.Vertical, Layer = "Top", ToLayer = "Bottom", X = "15", Y = "19.5" });
-        p.Simulation.FStartGHz = 2; p.Simulation.FStopGHz = 4;
-        return p;
-    }
-
-    public static EvaluatedModel Model() => GeometryBuilder.Build(Monopole()).Model!;
+    public static EvaluatedModel Model() => GeometryBuilder.Build(Samples.Monopole()).Model!;
 
     public static string Temp(string name) => Path.Combine(Directory.CreateTempSubdirectory("designer").FullName, name);
 

@@ -69,7 +69,7 @@ public class MainWindowTests
     {
         file ??= Fixtures.Temp("monopole.json");
         Picker.Paths.Clear();
-        (project ?? Fixtures.Monopole()).Save(file);
+        (project ?? Samples.Monopole()).Save(file);
         var w = new MainWindow();
         typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(w, DispatchProxy.Create<IStorageProvider, Picker>());
         w.Show();
@@ -90,24 +90,11 @@ public class MainWindowTests
     /// <summary>A file of the repository, from the test's output folder.</summary>
     static string Data(string path) => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../", path));
 
-    /// <summary>A 9 mm arm over a 20 x 15 mm ground with coarse settings: a run takes seconds.</summary>
-    static AntennaProject Tiny()
-    {
-        var p = new AntennaProject { Name = "Tiny", Stackup = AntennaProject.TwoLayerStackup("0.8", "2.2", "0") };
-        p.Shapes.Add(new ShapeDef { Name = "Board", Layer = ShapeDef.BoardLayer, Length = "20", Width = "30" });
-        p.Shapes.Add(new ShapeDef { Name = "Ground", Y = "-7.5", Length = "20", Width = "15" });
-        p.Shapes.Add(new ShapeDef { Name = "Arm", Y = "5.5", Length = "1", Width = "9" });
-        p.Feeds.Add(new FeedDef { Mode = FeedMode.InPlane, X2 = "0", Y2 = "1" });
-        p.Simulation = new SimulationSettings { FStartGHz = 4, FStopGHz = 8, FrequencyPoints = 81, FineResolution = 2, MinResolution = 0.5,
-            SubstrateCells = 1, GradingRatio = 1.5, MaxTimesteps = 1500, EndCriteriaDb = -30, Threads = 1, WaveField = true, FarFieldStepDeg = 10 };
-        return p;
-    }
-
     /// <summary>The tiny project simulated once, by Run in a window, for the tests that need results.</summary>
     static readonly string SimFile = Fixtures.Temp("tiny.json");
     static readonly Lazy<Task<MainWindow>> Simulated = new(async () =>
     {
-        var w = await Open(Tiny(), SimFile);
+        var w = await Open(Samples.Tiny(), SimFile);
         Click(w, "_Run");
         await Ui.Until(() => !w.RunButton.IsEnabled);
         await Ui.Until(() => w.RunButton.IsEnabled, 300);
@@ -158,7 +145,7 @@ public class MainWindowTests
         Picker.Paths.Enqueue(saved);
         Click(w, "_Open...");
         await Ui.Until(() => w.Title.Contains("saved.json"));
-        Assert.Equal(Fixtures.Monopole().ToJson(), AntennaProject.Load(saved).ToJson());
+        Assert.Equal(Samples.Monopole().ToJson(), AntennaProject.Load(saved).ToJson());
         Assert.Equal(3, Rows(w.ShapesGrid));
     });
 
@@ -259,7 +246,7 @@ public class MainWindowTests
     [Fact]
     public void JoinAlignSpreadRotateAndMirror() => Ui.Run(async () =>
     {
-        var w = await Open(Tiny());
+        var w = await Open(Samples.Tiny());
         var shapes = w.ShapesGrid.ItemsSource!.Cast<ShapeDef>().ToList();
         var arm = shapes[2];
         string Where() => string.Join(";", shapes.Select(s => $"{s.X} {s.Y} {s.Rotation}"));
@@ -294,7 +281,7 @@ public class MainWindowTests
         Click(w.OwnedWindows.Single(), "Import");
         await Ui.Until(() => Rows(w.ShapesGrid) == 4);
         var host = Fixtures.Temp("host.json");
-        Fixtures.Monopole().Save(host);
+        Samples.Monopole().Save(host);
         Picker.Paths.Enqueue(host);
         Click(w, "Mount on a _host board...");
         await Ui.Until(() => w.OwnedWindows.OfType<HostBoardWindow>().Any());
@@ -306,7 +293,7 @@ public class MainWindowTests
     public void LoadResultsFromAFolder() => Ui.Run(async () =>
     {
         await Results();
-        var w = await Open(Tiny());
+        var w = await Open(Samples.Tiny());
         Picker.Paths.Enqueue(Path.Combine(Path.GetDirectoryName(SimFile)!, "Tiny_sim"));
         Click(w, "_Load results...");
         await Ui.Until(() => w.ResonanceText.Text != "" && w.PatternText.Text!.Contains("Directivity"));
@@ -315,7 +302,7 @@ public class MainWindowTests
     [Fact]
     public void TuneAndOptimizeStartAndStop() => Ui.Run(async () =>
     {
-        var p = Tiny();
+        var p = Samples.Tiny();
         p.Parameters.Add(new Parameter { Name = "arm", Expression = "9", Description = "arm length" });
         p.Shapes[2].Width = "arm";
         var w = await Open(p);
@@ -345,7 +332,7 @@ public class MainWindowTests
         foreach (var menu in new[] { "Design _advisor...", "_Validate the design...", "RF _calculator", "R_ange...", "_Map coverage...", "_Room view..." })
             Click(w, menu);
         await Ui.Until(() => w.OwnedWindows.Count(o => o is DesignAdvisorWindow or ValidateWindow or RfCalculatorWindow or RangeWindow or RoomViewWindow) == 6);
-        w = await Open(Tiny());
+        w = await Open(Samples.Tiny());
         foreach (var (tool, y) in new[] { (w.ToolZ0, 4.0), (w.ToolLength, 9.7) })
         {
             tool.IsChecked = true;

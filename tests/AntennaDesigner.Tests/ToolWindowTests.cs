@@ -47,7 +47,7 @@ public class ToolWindowTests
     [Fact]
     public void ShapeParametersNameTheFieldsAndLinkTouchingShapes() => Ui.Run(() =>
     {
-        var project = Fixtures.Monopole();
+        var project = Samples.Monopole();
         var arm = project.Shapes.First(s => s.Name == "Arm");
         // The arm runs from y 19 to 37; the cap sits on its end.
         var cap = new ShapeDef { Name = "Cap", Kind = ShapeKind.Rectangle, Layer = "Top", X = "15", Y = "38", Length = "6", Width = "2" };

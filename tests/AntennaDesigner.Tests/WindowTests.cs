@@ -24,7 +24,7 @@ public class WindowTests
     [Fact]
     public void ValidateListsTheChecksAndSumsThemUp() => Ui.Run(async () =>
     {
-        var project = Fixtures.Monopole();
+        var project = Samples.Monopole();
         var w = new ValidateWindow(() => (step, found) => DesignValidator.Check(project, step, found));
         w.Show();
         var again = w.First<Button>(b => b.Content as string == "Check again");
@@ -74,7 +74,7 @@ public class WindowTests
         imported.Stackup.Clear();
         imported.Shapes.Add(new ShapeDef { Name = "a", Layer = "F.Cu" });
         imported.Shapes.Add(new ShapeDef { Name = "b", Layer = "B.Cu" });
-        var w = new LayerMapWindow(imported, Fixtures.Monopole(), "board.kicad_pcb");
+        var w = new LayerMapWindow(imported, Samples.Monopole(), "board.kicad_pcb");
         var owner = new Window();
         owner.Show();
         var shown = w.ShowDialog<bool?>(owner);
@@ -160,7 +160,7 @@ public class DesignerWindowTests
     [Fact]
     public void AdvisorListsAdviceAndHandsBackTheChosenAction() => Ui.Run(async () =>
     {
-        var p = Fixtures.Monopole();
+        var p = Samples.Monopole();
         var f = Enumerable.Range(0, 11).Select(i => 2e9 + i * 0.2e9).ToArray();
         // A negative resistance: the run stopped too early, which the advisor offers to mend.
         var results = new PortResults { FrequencyHz = f, Zin = f.Select((_, i) => new Complex(i == 5 ? -3 : 30 + i, 10)).ToArray(), Z0 = 50 };
