@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Media.Imaging;
 
@@ -57,17 +56,7 @@ public static class GifWriter
     /// <summary>The frame as 0xRRGGBB per pixel, laid over white where it is see-through.</summary>
     private static int[] Pixels(Bitmap frame)
     {
-        var size = frame.PixelSize;
-        var bgra = new uint[size.Width * size.Height];
-        var handle = GCHandle.Alloc(bgra, GCHandleType.Pinned);
-        try
-        {
-            frame.CopyPixels(new PixelRect(size), handle.AddrOfPinnedObject(), bgra.Length * 4, size.Width * 4);
-        }
-        finally
-        {
-            handle.Free();
-        }
+        var bgra = Texture3D.FromBitmap(frame).Pixels;
         var rgb = new int[bgra.Length];
         for (int i = 0; i < bgra.Length; i++)
         {

@@ -55,15 +55,7 @@ internal static class GerberReader
             }
             contour.Clear();
         }
-        double Coord(string s, int whole, int dec)
-        {
-            if (s.Contains('.'))
-                return double.Parse(s, CultureInfo.InvariantCulture) * scale;
-            string digits = s.TrimStart('+', '-');
-            if (trailing)
-                digits = digits.PadRight(whole + dec, '0');
-            return (s.StartsWith('-') ? -1 : 1) * double.Parse(digits, CultureInfo.InvariantCulture) / Math.Pow(10, dec) * scale;
-        }
+        double Coord(string s, int whole, int dec) => Coordinate(s, whole, dec, trailing, scale);
 
         foreach (var (cmd, extended) in Commands(text))
         {
@@ -348,15 +340,7 @@ internal static class GerberReader
                 route = true;
             else if (line.StartsWith("G05") || line.StartsWith("M17"))
                 route = false;
-            double Coord(string s)
-            {
-                if (s.Contains('.'))
-                    return double.Parse(s, CultureInfo.InvariantCulture) * scale;
-                string digits = s.TrimStart('+', '-');
-                if (leading)
-                    digits = digits.PadRight(whole + dec, '0');
-                return (s.StartsWith('-') ? -1 : 1) * double.Parse(digits, CultureInfo.InvariantCulture) / Math.Pow(10, dec) * scale;
-            }
+            double Coord(string s) => Coordinate(s, whole, dec, leading, scale);
             var xy = Regex.Match(line, @"^(?:G0[01])?(?:X([+-]?[\d.]+))?(?:Y([+-]?[\d.]+))?");
             if (xy.Success && (xy.Groups[1].Success || xy.Groups[2].Success))
             {
@@ -369,5 +353,16 @@ internal static class GerberReader
             }
         }
         return hits;
+    }
+
+    /// <summary>A coordinate in mm: a decimal as written, or whole.dec digits, padded on the right where trailing zeros are left out.</summary>
+    static double Coordinate(string s, int whole, int dec, bool padRight, double scale)
+    {
+        if (s.Contains('.'))
+            return double.Parse(s, CultureInfo.InvariantCulture) * scale;
+        string digits = s.TrimStart('+', '-');
+        if (padRight)
+            digits = digits.PadRight(whole + dec, '0');
+        return (s.StartsWith('-') ? -1 : 1) * double.Parse(digits, CultureInfo.InvariantCulture) / Math.Pow(10, dec) * scale;
     }
 }
