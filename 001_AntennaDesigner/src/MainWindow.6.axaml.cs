@@ -209,7 +209,7 @@ namespace AntennaDesigner
                 plot.Plot.ShowLegend();
                 plot.Plot.Axes.AutoScale(); plot.Refresh();
             }
-            DrawSmithGrid();
+            DrawSmithGrid(SmithPlot.Plot);
             SmithPlot.Plot.ShowLegend();
             // Square units keep the grid circles round. The limits show the unit circle with a 0.1
             // margin.
@@ -237,7 +237,7 @@ namespace AntennaDesigner
 
         /// <summary>Normalised impedance grid: constant-resistance circles and
         /// constant-reactance arcs, drawn behind the S11 trace.</summary>
-        private void DrawSmithGrid()
+        internal static void DrawSmithGrid(ScottPlot.Plot plot)
         {
             var grey = ScottPlot.Color.FromHex("#C8C8C8");
             void Curve(IEnumerable<Complex> zs)
@@ -245,7 +245,7 @@ namespace AntennaDesigner
                 // Γ = (z − 1)/(z + 1) for normalised z. z = 1 maps to the centre, z = 0 to Γ = −1,
                 // and z → ∞ to Γ = 1.
                 var gamma = zs.Select(z => (z - 1) / (z + 1)).ToArray();
-                var gr = SmithPlot.Plot.Add.ScatterLine(gamma.Select(g => g.Real).ToArray(),
+                var gr = plot.Add.ScatterLine(gamma.Select(g => g.Real).ToArray(),
                     gamma.Select(g => g.Imaginary).ToArray());
                 gr.Color = grey;
                 gr.LineWidth = 1;

@@ -144,20 +144,7 @@ public sealed class MainForm : Window
     {
         var plot = _chart.Plot;
         plot.Clear();
-        var grey = ScottPlot.Color.FromHex("#C8C8C8");
-        void Curve(IEnumerable<Complex> zs)
-        {
-            var gamma = zs.Select(z => (z - 1) / (z + 1)).ToArray();
-            var line = plot.Add.ScatterLine(gamma.Select(g => g.Real).ToArray(), gamma.Select(g => g.Imaginary).ToArray());
-            line.Color = grey;
-            line.LineWidth = 1;
-        }
-        var xs = Enumerable.Range(-400, 801).Select(i => Math.Sinh(i / 40.0) * 2.0).ToArray();
-        foreach (double r in new[] { 0, 0.2, 0.5, 1, 2, 5 })
-            Curve(xs.Select(x => new Complex(r, x)));
-        var rs = Enumerable.Range(0, 400).Select(i => Math.Sinh(i / 40.0) * 2.0).ToArray();
-        foreach (double x in new[] { 0.2, 0.5, 1, 2, 5, -0.2, -0.5, -1, -2, -5, 0 })
-            Curve(rs.Select(r => new Complex(r, x)));
+        MainWindow.DrawSmithGrid(plot);
         double z0 = (_list.SelectedItem as Load)?.Z0 ?? 50;
         foreach (var load in _loads)
         {
