@@ -76,24 +76,31 @@ public static class GifWriter
         var count = new int[32768];
         foreach (var c in rgb)
             count[Key(c)]++;
-        var boxes = new List<List<int>> { Enumerable.Range(0, 32768).Where(k => count[k] > 0).ToList() };
+        // Each box keeps the axis of its widest side and its score, worked out once when it is made.
+        (List<int> Box, int Axis, long Score) Scored(List<int> box)
+        {
+            int bestAxis = 0;
+            long bestScore = 0, sum = box.Sum(k => (long)count[k]);
+            for (int axis = 0; axis < 3 && box.Count > 1; axis++)
+            {
+                int lo = box.Min(k => k >> (10 - 5 * axis) & 31), hi = box.Max(k => k >> (10 - 5 * axis) & 31);
+                long score = (hi - lo) * sum;
+                if (score > bestScore)
+                    (bestAxis, bestScore) = (axis, score);
+            }
+            return (box, bestAxis, bestScore);
+        }
+        var boxes = new List<(List<int> Box, int Axis, long Score)> { Scored(Enumerable.Range(0, 32768).Where(k => count[k] > 0).ToList()) };
         while (boxes.Count < 256)
         {
-            List<int>? best = null;
-            int bestAxis = 0;
+            int chosen = -1;
             long bestScore = 0;
-            foreach (var box in boxes.Where(b => b.Count > 1))
-            {
-                for (int axis = 0; axis < 3; axis++)
-                {
-                    int lo = box.Min(k => k >> (10 - 5 * axis) & 31), hi = box.Max(k => k >> (10 - 5 * axis) & 31);
-                    long score = (long)(hi - lo) * box.Sum(k => (long)count[k]);
-                    if (score > bestScore)
-                        (best, bestAxis, bestScore) = (box, axis, score);
-                }
-            }
-            if (best is null)
+            for (int i = 0; i < boxes.Count; i++)
+                if (boxes[i].Score > bestScore)
+                    (chosen, bestScore) = (i, boxes[i].Score);
+            if (chosen < 0)
                 break;
+            var (best, bestAxis, _) = boxes[chosen];
             int shift = 10 - 5 * bestAxis;
             best.Sort((a, b) => (a >> shift & 31).CompareTo(b >> shift & 31));
             // The median by pixel count, kept off either end so both halves hold colours.
@@ -101,12 +108,12 @@ public static class GifWriter
             int cut = 1;
             while (cut < best.Count - 1 && (run += count[best[cut - 1]]) < half)
                 cut++;
-            boxes.Remove(best);
-            boxes.Add(best.GetRange(0, cut));
-            boxes.Add(best.GetRange(cut, best.Count - cut));
+            boxes.RemoveAt(chosen);
+            boxes.Add(Scored(best.GetRange(0, cut)));
+            boxes.Add(Scored(best.GetRange(cut, best.Count - cut)));
         }
         // Each box's colour is the pixel-weighted mean of what it holds.
-        return boxes.Select(box =>
+        return boxes.Select(b => b.Box).Select(box =>
         {
             long n = 0, r = 0, g = 0, b = 0;
             foreach (var k in box)
