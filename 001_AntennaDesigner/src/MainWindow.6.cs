@@ -115,14 +115,9 @@ public partial class MainWindow : Window
         double cx = (minX + maxX) / 2, cy = (minY + maxY) / 2;
         // Where a post goes: written on the body when it is named (the delta rounded to 3
         // decimals), else as a plain number.
-        string Coordinate(string axis, double value, double centre)
-        {
-            var delta = Math.Round(value - centre, 3);
-            return named
-                ? delta == 0 ? name + "." + axis
-                    : $"{name}.{axis} {(delta < 0 ? "-" : "+")} {FormatLength(Math.Abs(delta))}"
-                : FormatLength(value);
-        }
+        string Coordinate(string axis, double value, double centre) => named
+            ? OffsetExpression($"{name}.{axis}", Math.Round(value - centre, 3))
+            : FormatLength(value);
         // A post or a tab: a box placed through Coordinate, its size rounded to 3 decimals.
         VolumeDef MakeGround(string gn, double x, double y, double length, double width, string bz, string bh) => new()
         {
