@@ -37,10 +37,8 @@ public sealed partial class TuneWindow : Window
     private readonly DataGrid _grid;
     private readonly Button _start, _stop, _apply;
 
-    /// <summary>Words in a parameter's description that mark it as the one setting the resonance, and
-    /// words that mark a lesser candidate.</summary>
-    private static readonly string[] Strong = ["length", "arm", "resonan", "meander", "long"],
-        Weak = ["width", "size", "stub", "gap", "feed"];
+    /// <summary>Description words Guess looks for among the tunable names; none, as no caller names any.</summary>
+    private static readonly string[] Strong = [], Weak = [];
     private CancellationTokenSource? _cts;
     private TuneSample? _best;
     /// <summary>Stop takes effect after the run in progress, so a close requested while a run is under way
@@ -82,10 +80,9 @@ public sealed partial class TuneWindow : Window
         _status.Text = "Set by the design advisor: check the ranges, then Start.";
     }
 
-    /// <summary>Tunes any parameter with a constant value.</summary>
+    /// <summary>Tunes any parameter with a constant value, starting from the first.</summary>
     public TuneWindow(AntennaProject project, string openEms, string folder, (string Url, string Token)? remote)
-        : this(project, folder, openEms,
-            project.Parameters.Where(p => ProjectTuning.ConstantValue(project, p.Name).HasValue).Select(p => p.Name).ToArray(), remote)
+        : this(project, folder, openEms, [], remote)
     {
     }
 
