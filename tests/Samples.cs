@@ -1,10 +1,25 @@
 using AntennaCore.Model;
+using Microsoft.AspNetCore.Builder;
 
 namespace AntennaCore.Tests;
 
-/// <summary>The projects the test projects share; each of them compiles this file.</summary>
+/// <summary>The projects and set-up the test projects share; each of them compiles this file.</summary>
 public static class Samples
 {
+    /// <summary>The solver stand-in stubs/openems/openEMS, from a test's output folder.</summary>
+    public static readonly string OpenEms = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/openems/openEMS"));
+
+    /// <summary>The services stand-in stubs/WebServices, started on a free port of this machine (its Urls.First()) with these further arguments.</summary>
+    public static WebApplication StartServices(params string[] args)
+    {
+        var server = WebServices.Program.Build(["--urls", "http://127.0.0.1:0", .. args]);
+        server.StartAsync().Wait();
+        return server;
+    }
+
+    /// <summary>A path of this name in a new temporary folder.</summary>
+    public static string Temp(string name) => Path.Combine(Directory.CreateTempSubdirectory().FullName, name);
+
     /// <summary>A printed monopole: a 30 x 40 mm board, ground on the bottom half, an 18 mm strip on top fed down to it.</summary>
     public static AntennaProject Monopole()
     {

@@ -17,15 +17,13 @@ namespace AntennaAgentApp.Tests;
 public sealed class AgentWindowTests : IDisposable
 {
     static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(App));
-    static readonly string Exe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/openems/openEMS"));
-    readonly Microsoft.AspNetCore.Builder.WebApplication _relay = WebServices.Program.Build(["--urls", "http://127.0.0.1:0"]);
+    readonly Microsoft.AspNetCore.Builder.WebApplication _relay = Samples.StartServices();
     readonly List<string> _status = [];
     string Url => _relay.Urls.First();
 
     public AgentWindowTests()
     {
-        _relay.StartAsync().Wait();
-        Environment.SetEnvironmentVariable("SELROREN_AGENT_SETTINGS", Path.Combine(Directory.CreateTempSubdirectory().FullName, "agent.json"));
+        Environment.SetEnvironmentVariable("SELROREN_AGENT_SETTINGS", Samples.Temp("agent.json"));
     }
 
     public void Dispose() => _relay.StopAsync().Wait();
@@ -53,7 +51,7 @@ public sealed class AgentWindowTests : IDisposable
         w.StatusChanged += _status.Add;
         w.Show();
         var fields = w.GetLogicalDescendants().OfType<TextBox>().ToList(); // key, name, openEMS, server
-        (fields[0].Text, fields[2].Text, fields[3].Text) = (key ?? agentKey, Exe, Url);
+        (fields[0].Text, fields[2].Text, fields[3].Text) = (key ?? agentKey, Samples.OpenEms, Url);
         Click(w, "Start");
         return (w, await api.UserKeyAsync("2026-01-01", default));
     }

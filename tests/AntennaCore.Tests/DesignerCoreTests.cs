@@ -77,8 +77,7 @@ public class DesignerCoreTests
     [Fact]
     public void BuildingsInABoxFromTheStandInAndNoneWithoutIt()
     {
-        var server = WebServices.Program.Build(["--urls", "http://127.0.0.1:0"]);
-        server.StartAsync().Wait();
+        var server = Samples.StartServices();
         Environment.SetEnvironmentVariable("SELROREN_OSM", server.Urls.First());
         var set = OsmBuildings.InBox(51.9999, 4.9999, 52.0003, 5.0012)!;
         Assert.Equal((3, 1, 12.0), (set.Items.Count, set.Assumed, set.HeightAt(52.0001, 5.0001, [])));

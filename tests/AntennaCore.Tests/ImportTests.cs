@@ -12,12 +12,6 @@ public class ImportTests
 {
     private static string Data(string file, [CallerFilePath] string here = "") => Path.Combine(Path.GetDirectoryName(here)!, "data", file);
 
-    private static string Temp(string file)
-    {
-        string dir = Directory.CreateTempSubdirectory("import").FullName;
-        return Path.Combine(dir, file);
-    }
-
     [Theory]
     [InlineData("board.brd")]
     [InlineData("board.f3z")]
@@ -59,7 +53,7 @@ public class ImportTests
     [Fact]
     public void GerberZipAndJobFileGiveTheSameBoard()
     {
-        string zip = Temp("board.zip");
+        string zip = Samples.Temp("board.zip");
         ZipFile.CreateFromDirectory(Path.GetDirectoryName(Data("gerber/board.gbrjob"))!, zip);
         Assert.Equal(PcbImporter.ImportFile(Data("gerber/board.gbrjob")).Project.ToJson(), PcbImporter.ImportFile(zip).Project.ToJson());
     }
@@ -84,7 +78,7 @@ public class ImportTests
     [Fact]
     public void AFileThatIsNotABoardIsRefused()
     {
-        string notes = Temp("notes.brd");
+        string notes = Samples.Temp("notes.brd");
         File.WriteAllText(notes, "shopping list");
         Assert.Contains("not XML", Assert.Throws<InvalidDataException>(() => PcbImporter.ImportFile(notes)).Message);
         Assert.Contains("not an openEMS script", Assert.Throws<InvalidDataException>(() => MatlabPcbImporter.ImportFile(notes)).Message);
@@ -102,7 +96,7 @@ public class ImportTests
     /// <summary>The Eagle board inside a Fusion archive.</summary>
     private static string Fusion()
     {
-        string path = Temp("board.f3z");
+        string path = Samples.Temp("board.f3z");
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
         zip.CreateEntryFromFile(Data("board.brd"), "board.fbrd");
         return path;
@@ -111,7 +105,7 @@ public class ImportTests
     /// <summary>The same board as an Altium document: board, net, track, via and pad records.</summary>
     private static string Altium()
     {
-        string path = Temp("board.PcbDoc");
+        string path = Samples.Temp("board.PcbDoc");
         static int U(double mm) => (int)Math.Round(mm / 2.54e-6);
         static byte[] Text(string s) { var b = Encoding.Latin1.GetBytes(s + "\0"); return [.. BitConverter.GetBytes(b.Length), .. b]; }
         static byte[] Rec(byte type, params byte[][] subs) => [type, .. subs.SelectMany(s => BitConverter.GetBytes(s.Length).Concat(s))];

@@ -14,8 +14,7 @@ public sealed class LicensingTests : IDisposable
     public LicensingTests()
     {
         File.WriteAllText(Path.Combine(_data, "latest.json"), """{"version":"99.1","notes":"Faster meshing"}""");
-        _server = WebServices.Program.Build(["--urls", "http://127.0.0.1:0", "--data", _data, "--latest", Path.Combine(_data, "latest.json")]);
-        _server.StartAsync().Wait();
+        _server = Samples.StartServices("--data", _data, "--latest", Path.Combine(_data, "latest.json"));
         Environment.SetEnvironmentVariable("SELROREN_SERVICES", _server.Urls.First());
     }
 

@@ -8,8 +8,6 @@ namespace AntennaCore.Tests;
 /// <summary>Simulations of a tiny printed monopole with the real solver, through the stand-in in stubs/openems.</summary>
 public class OpenEmsRunnerTests
 {
-    static readonly string Exe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/openems/openEMS"));
-
     sealed class Sync(Action<SimulationProgress> report) : IProgress<SimulationProgress>
     {
         public void Report(SimulationProgress value) => report(value);
@@ -30,7 +28,7 @@ public class OpenEmsRunnerTests
         var (model, sim) = Monopole();
         var dir = Directory.CreateTempSubdirectory().FullName;
         var unused = new List<(string, string)>();
-        var output = await new OpenEmsRunner(Exe) { UseGpu = true }.RunAsync(model, sim, dir,
+        var output = await new OpenEmsRunner(Samples.OpenEms) { UseGpu = true }.RunAsync(model, sim, dir,
             new Sync(p => { if (MeshCoverage.ParseWarning(p.LogLine ?? "") is { } w) unused.Add(w); }), default);
 
         var (hz, db, _, _) = output.Results.Resonance();
@@ -48,7 +46,7 @@ public class OpenEmsRunnerTests
         // Loading the folder gives the same results, and the far field again from its dumps.
         Assert.Equal(output.Results.S11dB, OpenEmsRunner.LoadResults(model, sim, dir, 1).S11dB);
         File.Delete(Path.Combine(dir, Nf2ff.ResultFile));
-        var again = await OpenEmsRunner.ComputeFarFieldAsync(Exe, sim, dir, null, default);
+        var again = await OpenEmsRunner.ComputeFarFieldAsync(Samples.OpenEms, sim, dir, null, default);
         Assert.Equal(output.FarField.PeakGain(), again.PeakGain());
     }
 
@@ -68,7 +66,7 @@ public class OpenEmsRunnerTests
         sim.MaxTimesteps = 1000000;
         sim.EndCriteriaDb = -300;
         var dir = Directory.CreateTempSubdirectory().FullName;
-        var runner = new OpenEmsRunner(Exe);
+        var runner = new OpenEmsRunner(Samples.OpenEms);
         Assert.False(runner.SetPaused(true));
         var stepping = new TaskCompletionSource();
         using var cts = new CancellationTokenSource();
@@ -92,7 +90,7 @@ public class OpenEmsRunnerTests
         var (model, sim) = Monopole();
         var dir = Directory.CreateTempSubdirectory().FullName;
         var mesh = OpenEmsRunner.Prepare(model, sim, dir);
-        using var p = Process.Start(new ProcessStartInfo(Exe, [OpenEmsModelWriter.ModelFileName, "--no-simulation"]) { WorkingDirectory = dir, RedirectStandardOutput = true })!;
+        using var p = Process.Start(new ProcessStartInfo(Samples.OpenEms, [OpenEmsModelWriter.ModelFileName, "--no-simulation"]) { WorkingDirectory = dir, RedirectStandardOutput = true })!;
         var log = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
         // Read and set up (0.0.35 answers --no-simulation with exit code 1).

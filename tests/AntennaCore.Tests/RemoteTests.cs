@@ -12,17 +12,15 @@ namespace AntennaCore.Tests;
 /// <summary>Remote runs: RemoteGpuRunner -> the relay in stubs/WebServices, hosted here -> RemoteGpuAgent -> the real solver.</summary>
 public sealed class RemoteTests : IDisposable
 {
-    static readonly string Exe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/openems/openEMS"));
-    readonly Microsoft.AspNetCore.Builder.WebApplication _server = WebServices.Program.Build(["--urls", "http://127.0.0.1:0"]);
+    readonly Microsoft.AspNetCore.Builder.WebApplication _server = Samples.StartServices();
     readonly CancellationTokenSource _stop = new();
     readonly string _url;
 
     public RemoteTests()
     {
-        _server.StartAsync().Wait();
         _url = _server.Urls.First();
-        Environment.SetEnvironmentVariable("SELROREN_AGENT_SETTINGS", Path.Combine(Directory.CreateTempSubdirectory().FullName, "agent.json"));
-        new AgentSettings { Server = _url, OpenEms = Exe }.Save();
+        Environment.SetEnvironmentVariable("SELROREN_AGENT_SETTINGS", Samples.Temp("agent.json"));
+        new AgentSettings { Server = _url, OpenEms = Samples.OpenEms }.Save();
     }
 
     public void Dispose()
@@ -43,7 +41,7 @@ public sealed class RemoteTests : IDisposable
     async Task<(RemoteGpuAgent Agent, string UserKey)> StartAgent()
     {
         var text = await AgentPairing.ExportUserKeyAsync(default);
-        var agent = new RemoteGpuAgent(AgentSettings.Load(), Exe);
+        var agent = new RemoteGpuAgent(AgentSettings.Load(), Samples.OpenEms);
         _ = Task.Run(() => agent.RunAsync(_stop.Token));
         return (agent, Regex.Match(text, "Key: (\\S+)").Groups[1].Value);
     }

@@ -49,8 +49,7 @@ public class TemplateTests
         var (lo, hi) = (s.FStartGHz * 1e9, s.FStopGHz * 1e9);
         s.ChoosePreset(SimulationPreset.Fast);
         (s.FStartGHz, s.FStopGHz, s.Threads, s.CurrentDistribution) = (1, 5, 1, false);
-        var exe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/openems/openEMS"));
-        var output = await new OpenEmsRunner(exe).RunAsync(GeometryBuilder.Build(p).Model!, s, Directory.CreateTempSubdirectory().FullName, null, default);
+        var output = await new OpenEmsRunner(Samples.OpenEms).RunAsync(GeometryBuilder.Build(p).Model!, s, Directory.CreateTempSubdirectory().FullName, null, default);
         Assert.InRange(TemplateModel.Measure(output.Results, -10).hz, lo, hi);
     }
 }

@@ -12,8 +12,6 @@ public static class Fixtures
 {
     public static EvaluatedModel Model() => GeometryBuilder.Build(Samples.Monopole()).Model!;
 
-    public static string Temp(string name) => Path.Combine(Directory.CreateTempSubdirectory("designer").FullName, name);
-
     /// <summary>The picture's pixels as premultiplied 0xAARRGGBB.</summary>
     public static uint[] Pixels(Bitmap b)
     {

@@ -54,20 +54,19 @@ public class MainWindowTests
     static MainWindowTests()
     {
         // The maker's services are the stand-in, here on a free port.
-        var services = WebServices.Program.Build(["--urls", "http://127.0.0.1:0", "--data", Fixtures.Temp("services")]);
-        services.StartAsync().Wait();
+        var services = Samples.StartServices("--data", Samples.Temp("services"));
         Environment.SetEnvironmentVariable("SELROREN_SERVICES", services.Urls.First());
         // The window's settings in a folder of their own: the tour is done, no report after a run.
         var config = Directory.CreateTempSubdirectory("config").FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
         Directory.CreateDirectory(Path.Combine(config, "LW RF Studio"));
-        File.WriteAllText(Path.Combine(config, "LW RF Studio", "settings.json"), $$"""{ "TourDone": true, "ShowReportAfterRun": false, "OpenEmsPath": "{{Data("../stubs/openems/openEMS")}}" }""");
+        File.WriteAllText(Path.Combine(config, "LW RF Studio", "settings.json"), $$"""{ "TourDone": true, "ShowReportAfterRun": false, "OpenEmsPath": "{{Samples.OpenEms}}" }""");
     }
 
     /// <summary>A shown main window on the monopole, opened as the command line opens a project; its pickers answer from Picker.Paths.</summary>
     static async Task<MainWindow> Open(AntennaProject? project = null, string? file = null)
     {
-        file ??= Fixtures.Temp("monopole.json");
+        file ??= Samples.Temp("monopole.json");
         Picker.Paths.Clear();
         (project ?? Samples.Monopole()).Save(file);
         var w = new MainWindow();
@@ -91,7 +90,7 @@ public class MainWindowTests
     static string Data(string path) => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../", path));
 
     /// <summary>The tiny project simulated once, by Run in a window, for the tests that need results.</summary>
-    static readonly string SimFile = Fixtures.Temp("tiny.json");
+    static readonly string SimFile = Samples.Temp("tiny.json");
     static readonly Lazy<Task<MainWindow>> Simulated = new(async () =>
     {
         var w = await Open(Samples.Tiny(), SimFile);
@@ -137,7 +136,7 @@ public class MainWindowTests
     public void OpenAndSaveReloadsEqual() => Ui.Run(async () =>
     {
         var w = await Open();
-        var saved = Fixtures.Temp("saved.json");
+        var saved = Samples.Temp("saved.json");
         Picker.Paths.Enqueue(saved);
         Click(w, "Save _as...");
         await Ui.Until(() => File.Exists(saved));
@@ -280,7 +279,7 @@ public class MainWindowTests
         await Ui.Until(() => w.OwnedWindows.Any());
         Click(w.OwnedWindows.Single(), "Import");
         await Ui.Until(() => Rows(w.ShapesGrid) == 4);
-        var host = Fixtures.Temp("host.json");
+        var host = Samples.Temp("host.json");
         Samples.Monopole().Save(host);
         Picker.Paths.Enqueue(host);
         Click(w, "Mount on a _host board...");
@@ -366,7 +365,7 @@ public class MainWindowTests
     [Fact]
     public void ShotModeWritesItsPicture() => Ui.Run(async () =>
     {
-        var png = Fixtures.Temp("shot.png");
+        var png = Samples.Temp("shot.png");
         var w = new MainWindow();
         w.Show();
         await w.Start(["--shot", png]);

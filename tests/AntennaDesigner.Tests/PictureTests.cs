@@ -26,12 +26,12 @@ public class PictureTests
     public void PictureSavesAsPngAndTwoPagesAsAPdfThatOpens() => Ui.Run(() =>
     {
         using var picture = Pictures.Offscreen(new Border { Height = 80, Background = Brushes.SteelBlue }, 120);
-        var png = Fixtures.Temp("picture.png");
+        var png = Samples.Temp("picture.png");
         Pictures.SavePng(picture, png);
         using (var back = new Bitmap(png))
             Assert.Equal(picture.PixelSize, back.PixelSize);
 
-        var pdf = Fixtures.Temp("report.pdf");
+        var pdf = Samples.Temp("report.pdf");
         Report.SavePdf([new ReportPage("One", picture), new ReportPage("Two", picture)], "Report", pdf);
         var text = Encoding.Latin1.GetString(File.ReadAllBytes(pdf));
         Assert.StartsWith("%PDF-1.", text);
@@ -48,7 +48,7 @@ public class PictureTests
     {
         var colours = new[] { Colors.Red, Colors.Lime, Colors.Blue };
         var frames = colours.Select(c => Pictures.Offscreen(new Border { Height = 30, Background = new SolidColorBrush(c) }, 40, 30, 1)).ToList<Bitmap>();
-        var path = Fixtures.Temp("three.gif");
+        var path = Samples.Temp("three.gif");
         GifWriter.Write(path, frames, 100);
 
         using var codec = SKCodec.Create(path);

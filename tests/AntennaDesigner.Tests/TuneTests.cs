@@ -6,8 +6,6 @@ namespace AntennaDesigner.Tests;
 /// <summary>Tuning with the real solver (Debian's openEMS through stubs/openems) on a tiny monopole.</summary>
 public class TuneTests
 {
-    static readonly string Exe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/openems/openEMS"));
-
     [Fact]
     public void TuneRunsTheSolverAndOffersTheBestRun() => Ui.Run(async () =>
     {
@@ -22,7 +20,7 @@ public class TuneTests
             FStartGHz = 4, FStopGHz = 9, FrequencyPoints = 51, FineResolution = 2, MinResolution = 0.5, SubstrateCells = 1,
             GradingRatio = 1.5, MaxTimesteps = 1500, EndCriteriaDb = -30, Threads = 1,
         };
-        var w = new TuneWindow(p, Exe, Fixtures.Temp("tune"), null);
+        var w = new TuneWindow(p, Samples.OpenEms, Samples.Temp("tune"), null);
         w.Show();
         w.First<TextBox>(t => t.Text == "9").Text = "6";
         w.First<TextBox>(t => t.Text == "8").Text = "2";
