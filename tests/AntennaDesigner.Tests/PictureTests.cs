@@ -17,7 +17,7 @@ public class PictureTests
         new Window { Width = 240, Height = 180, Content = view }.Show();
         view.SetModel(Fixtures.Model());
         using var shot = view.Snapshot(1);
-        var px = Fixtures.Pixels(shot);
+        var px = Texture3D.FromBitmap(shot).Pixels;
         // The renderer's background is (245, 245, 245); the board covers a good part of the view.
         Assert.True(px.Count(p => p != 0xFFF5F5F5) > px.Length / 20);
     });
