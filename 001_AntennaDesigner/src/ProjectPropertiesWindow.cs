@@ -51,7 +51,7 @@ public sealed class ProjectPropertiesWindow : Window
     }
 
     private static double? Number(TextBox box)
-        => double.TryParse((box.Text ?? "").Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) && double.IsFinite(v) ? v : null;
+        => TemplateWindow.ParseNumber(box, out var v) && double.IsFinite(v) ? v : null;
 
     private void Ok()
     {

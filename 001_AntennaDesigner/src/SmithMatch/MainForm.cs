@@ -63,7 +63,7 @@ public sealed class MainForm : Window
     private static StackPanel Labelled(string label, Control box) => new() { Children = { new TextBlock { Text = label, FontSize = 11 }, box } };
 
     private static double? Number(TextBox box)
-        => double.TryParse((box.Text ?? "").Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) && double.IsFinite(v) ? v : null;
+        => TemplateWindow.ParseNumber(box, out var v) && double.IsFinite(v) ? v : null;
 
     private static string Ohms(Complex z)
         => $"{z.Real.ToString("0.0", CultureInfo.InvariantCulture)} {(z.Imaginary < 0 ? "−" : "+")} j{Math.Abs(z.Imaginary).ToString("0.0", CultureInfo.InvariantCulture)} Ω";
