@@ -18,12 +18,10 @@ public class DesignerCoreTests
     }
 
     [Fact]
-    public void NewDefaultProjectBuilds() => Assert.Single(GeometryBuilder.Build(AntennaProject.CreateDefault()).Model!.Feeds);
-
-    [Fact]
     public void ParametersFromShapesRebuildTheSameGeometry()
     {
         var p = AntennaProject.CreateDefault();
+        Assert.Single(GeometryBuilder.Build(p).Model!.Feeds);
         var (ground, arm) = (p.Shapes[1], p.Shapes[2]);
         string before = Outlines(p);
         List<ShapeLink> links = [new(arm, ground, false, 1, 1)];

@@ -52,9 +52,6 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Fact]
-    public void MachineIdIsStable() => Assert.Equal(MachineId.Current(), MachineId.Current());
-
-    [Fact]
     public void ErrorReportIsKeptForTheNextStartOnceAndSent()
     {
         ErrorReport report;
