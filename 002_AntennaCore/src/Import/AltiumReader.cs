@@ -102,8 +102,7 @@ internal static class AltiumReader
         {
             var at = Pt(r, 13);
             string from = Layer(r[29]) ?? b.Layers[0], to = Layer(r[30]) ?? b.Layers[^1];
-            b.AddOnLayers(from, to, [PcbGeometry.Circle(at.x, at.y, I(r, 21) * Unit / 2)], "");
-            b.Vias.Add(("", at.x, at.y, I(r, 25) * Unit, from, to));
+            b.AddThroughHole("", at, I(r, 25) * Unit, from, to, [PcbGeometry.Circle(at.x, at.y, I(r, 21) * Unit / 2)]);
         }
         foreach (bool shaped in new[] { false, true })
             foreach (var r in Records(data(shaped ? "ShapeBasedRegions6" : "Regions6")))
@@ -144,9 +143,7 @@ internal static class AltiumReader
                 b.Drills.Add(PcbGeometry.Circle(at.x, at.y, hole / 2));
                 return;
             }
-            b.AddOnLayers(b.Layers[0], b.Layers[^1], shape, name);
-            b.Vias.Add((name, at.x, at.y, hole, b.Layers[0], b.Layers[^1]));
-            b.AddPad(name, netName, b.Layers[0], at);
+            b.AddThroughHole(name, at, hole, b.Layers[0], b.Layers[^1], shape, netName);
         }
         else if (layerOf(r[o]) is { } l)
         {

@@ -160,10 +160,7 @@ internal static class EagleReader
                     int from = ends.Count == 2 ? ends[0] : used[0], to = ends.Count == 2 ? ends[1] : used[^1];
                     var at = place(new(x, y));
                     string name = e.Name.LocalName == "pad" ? Name() : "";
-                    b.AddOnLayers(layerName(from), layerName(to), [shape], name);
-                    b.Vias.Add((name, at.x, at.y, drill, layerName(from), layerName(to)));
-                    if (name != "")
-                        b.AddPad(name, Net(), layerName(used[0]), at);
+                    b.AddThroughHole(name, at, drill, layerName(from), layerName(to), [shape], name != "" ? Net() : null);
                     break;
                 }
             case "hole":

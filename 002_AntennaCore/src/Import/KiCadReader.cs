@@ -53,8 +53,7 @@ internal static class KiCadReader
                         var at = P(item, "at");
                         var ends = Find(item, "layers")!;
                         string from = Str(ends, 1), to = Str(ends, 2);
-                        b.AddOnLayers(from, to, [PcbGeometry.Circle(at.x, at.y, Num(Find(item, "size"), 1) / 2)], "");
-                        b.Vias.Add(("", at.x, at.y, Num(Find(item, "drill"), 1), from, to));
+                        b.AddThroughHole("", at, Num(Find(item, "drill"), 1), from, to, [PcbGeometry.Circle(at.x, at.y, Num(Find(item, "size"), 1) / 2)]);
                         break;
                     }
                 case "zone":
@@ -119,9 +118,7 @@ internal static class KiCadReader
             string net = Str(Find(item, "net") ?? [], 2).Split('/')[^1], pin = Str(Find(item, "pinfunction") ?? [], 1);
             if (type == "thru_hole")
             {
-                b.AddOnLayers(b.Layers[0], b.Layers[^1], shape, name);
-                b.Vias.Add((name, c.x, c.y, Math.Min(dw, dh), b.Layers[0], b.Layers[^1]));
-                b.AddPad(name, net, b.Layers[0], c);
+                b.AddThroughHole(name, c, Math.Min(dw, dh), b.Layers[0], b.Layers[^1], shape, net);
                 continue;
             }
             foreach (string l in layers.Where(l => b.Layers.Contains(l)))

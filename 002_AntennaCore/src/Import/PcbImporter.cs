@@ -29,13 +29,19 @@ internal sealed class BoardData
     public List<(string Name, string Layer, double X, double Y, bool Feed)> Pads { get; } = [];
     public List<string> Warnings { get; } = [];
 
-    /// <summary>Adds a pad or via ring on every copper layer from one layer to another.</summary>
-    public void AddOnLayers(string from, string to, PathsD paths, string name)
+    /// <summary>
+    /// A plated hole from one layer to another, its ring on every copper layer between; with a net
+    /// it is a pad too, on the top layer.
+    /// </summary>
+    public void AddThroughHole(string name, PointD at, double drill, string from, string to, PathsD ring, string? net = null)
     {
         int a = Layers.IndexOf(from), b = Layers.IndexOf(to);
         if (a > b) (a, b) = (b, a);
         for (int i = Math.Max(a, 0); i <= b; i++)
-            Copper.Add(new CopperItem(Layers[i], paths, true, name));
+            Copper.Add(new CopperItem(Layers[i], ring, true, name));
+        Vias.Add((name, at.x, at.y, drill, from, to));
+        if (net != null)
+            AddPad(name, net, Layers[0], at);
     }
 
     /// <summary>A pad, named as a feed when its pad or net name reads as one.</summary>
