@@ -116,7 +116,7 @@ public static class GerberBoardImporter
             var img = GerberReader.Read(copper[i].Text);
             b.Copper.Add(new CopperItem(b.Layers[i], img.Dark, false, copper[i].Name));
             foreach (var pad in img.Pads)
-                b.AddPad(pad.Name, PcbGeometry.IsFeedPadName(pad.Function) ? pad.Function : pad.Net, b.Layers[i], pad.At);
+                b.AddPad(pad.Name, pad.Net, b.Layers[i], pad.At, pad.Function);
         }
         foreach (var f in set.Files.Where(f => f.Role == GerberRole.Outline))
             b.Outline.AddRange(GerberReader.Read(f.Text).Lines);

@@ -124,7 +124,7 @@ internal static class KiCadReader
             foreach (string l in layers.Where(l => b.Layers.Contains(l)))
                 b.Copper.Add(new CopperItem(l, shape, false, name));
             if (layers.FirstOrDefault(l => b.Layers.Contains(l)) is { } padLayer)
-                b.AddPad(name, PcbGeometry.IsFeedPadName(pin) ? pin : net, padLayer, c);
+                b.AddPad(name, net, padLayer, c, pin);
         }
     }
 

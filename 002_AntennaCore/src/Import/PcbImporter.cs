@@ -44,9 +44,10 @@ internal sealed class BoardData
             AddPad(name, net, Layers[0], at);
     }
 
-    /// <summary>A pad, named as a feed when its pad or net name reads as one.</summary>
-    public void AddPad(string name, string net, string layer, PointD at) =>
-        Pads.Add((name, layer, at.x, at.y, PcbGeometry.IsFeedPadName(name.Split('.')[^1]) || PcbGeometry.IsFeedPadName(net)));
+    /// <summary>A pad, named as a feed when its pad name, net or pin function reads as one.</summary>
+    public void AddPad(string name, string net, string layer, PointD at, string function = "") =>
+        Pads.Add((name, layer, at.x, at.y, PcbGeometry.IsFeedPadName(name.Split('.')[^1]) || PcbGeometry.IsFeedPadName(net)
+            || PcbGeometry.IsFeedPadName(function)));
 }
 
 /// <summary>Imports a PCB file (Eagle, Fusion, KiCad, Altium or a Gerber set) as an antenna project.</summary>
