@@ -128,9 +128,7 @@ internal static class AltiumReader
         var shape = r[o + 49] switch
         {
             1 when Math.Abs(w - h) < 1e-9 => [PcbGeometry.Circle(at.x, at.y, w / 2)],
-            1 => w > h
-                ? Turned(PcbGeometry.Stroke([new(at.x - (w / 2) + (h / 2), at.y), new(at.x + (w / 2) - (h / 2), at.y)], h), at, dir)
-                : Turned(PcbGeometry.Stroke([new(at.x, at.y - (h / 2) + (w / 2)), new(at.x, at.y + (h / 2) - (w / 2))], w), at, dir),
+            1 => new PathsD(PcbGeometry.Obround(at.x, at.y, w, h).Select(p => PcbGeometry.Turn(p, at, dir))),
             _ => new PathsD { PcbGeometry.Rect(at.x, at.y, w, h, dir) },
         };
         if (component < parts.Count && parts[component].GetValueOrDefault("SOURCEDESIGNATOR") is { Length: > 0 } refdes)
@@ -184,12 +182,6 @@ internal static class AltiumReader
             o += 16 * m;
         }
         return PcbGeometry.Difference(PcbGeometry.Union([outline]), cut);
-    }
-
-    private static PathsD Turned(PathsD paths, PointD c, double deg)
-    {
-        double a = deg * Math.PI / 180, cs = Math.Cos(a), sn = Math.Sin(a);
-        return new(paths.Select(p => new PathD(p.Select(q => new PointD(c.x + ((q.x - c.x) * cs) - ((q.y - c.y) * sn), c.y + ((q.x - c.x) * sn) + ((q.y - c.y) * cs))))));
     }
 
     /// <summary>Counter-clockwise arc points from angle sa to ea (degrees) about (cx, cy).</summary>

@@ -243,11 +243,9 @@ internal static class GerberReader
             case "R":
                 return p => [PcbGeometry.Rect(p.x, p.y, A(0), A(1))];
             case "O":
-                return p => A(0) >= A(1)
-                    ? PcbGeometry.Stroke([new(p.x - (A(0) / 2) + (A(1) / 2), p.y), new(p.x + (A(0) / 2) - (A(1) / 2), p.y)], A(1))
-                    : PcbGeometry.Stroke([new(p.x, p.y - (A(1) / 2) + (A(0) / 2)), new(p.x, p.y + (A(1) / 2) - (A(0) / 2))], A(0));
+                return p => PcbGeometry.Obround(p.x, p.y, A(0), A(1));
             case "P":
-                return p => [Turn(PcbGeometry.Circle(p.x, p.y, A(0) / 2, (int)a[1]), p, a.Length > 2 ? a[2] : 0)];
+                return p => [PcbGeometry.Turn(PcbGeometry.Circle(p.x, p.y, A(0) / 2, (int)a[1]), p, a.Length > 2 ? a[2] : 0)];
         }
         if (!macros.TryGetValue(type, out var prims))
             throw new InvalidDataException($"Gerber aperture {type} is not defined");
@@ -281,25 +279,16 @@ internal static class GerberReader
             var o = new PointD(0, 0);
             PathsD piece = (int)v[0] switch
             {
-                1 => [Turn(PcbGeometry.Circle(V(3), V(4), V(2) / 2), o, Deg(5))],
-                20 => new(PcbGeometry.Stroke([new(V(3), V(4)), new(V(5), V(6))], V(2), false).Select(q => Turn(q, o, Deg(7)))),
-                21 => [Turn(PcbGeometry.Rect(V(4), V(5), V(2), V(3)), o, Deg(6))],
-                4 => [Turn(new PathD(Enumerable.Range(0, (int)v[2]).Select(k => new PointD(V(3 + (2 * k)), V(4 + (2 * k))))), o, Deg(5 + (2 * (int)v[2])))],
-                5 => [Turn(PcbGeometry.Circle(V(3), V(4), V(5) / 2, (int)v[2]), o, Deg(6))],
+                1 => [PcbGeometry.Turn(PcbGeometry.Circle(V(3), V(4), V(2) / 2), o, Deg(5))],
+                20 => new(PcbGeometry.Stroke([new(V(3), V(4)), new(V(5), V(6))], V(2), false).Select(q => PcbGeometry.Turn(q, o, Deg(7)))),
+                21 => [PcbGeometry.Turn(PcbGeometry.Rect(V(4), V(5), V(2), V(3)), o, Deg(6))],
+                4 => [PcbGeometry.Turn(new PathD(Enumerable.Range(0, (int)v[2]).Select(k => new PointD(V(3 + (2 * k)), V(4 + (2 * k))))), o, Deg(5 + (2 * (int)v[2])))],
+                5 => [PcbGeometry.Turn(PcbGeometry.Circle(V(3), V(4), V(5) / 2, (int)v[2]), o, Deg(6))],
                 _ => [],
             };
             result = v[1] == 0 ? PcbGeometry.Difference(result, piece) : PcbGeometry.Union([.. result, .. piece]);
         }
         return result;
-    }
-
-    private static PathD Turn(PathD p, PointD about, double deg)
-    {
-        if (deg == 0)
-            return p;
-        double a = deg * Math.PI / 180, cs = Math.Cos(a), sn = Math.Sin(a);
-        return new(p.Select(q => new PointD(about.x + ((q.x - about.x) * cs) - ((q.y - about.y) * sn),
-            about.y + ((q.x - about.x) * sn) + ((q.y - about.y) * cs))));
     }
 
     /// <summary>The hits of an Excellon drill file: centre and diameter in mm.</summary>

@@ -68,6 +68,21 @@ internal static class PcbGeometry
         return p;
     }
 
+    /// <summary>An obround w × h centred at (cx, cy): round at both ends of its longer side.</summary>
+    public static PathsD Obround(double cx, double cy, double w, double h) => w >= h
+        ? Stroke([new(cx - (w / 2) + (h / 2), cy), new(cx + (w / 2) - (h / 2), cy)], h)
+        : Stroke([new(cx, cy - (h / 2) + (w / 2)), new(cx, cy + (h / 2) - (w / 2))], w);
+
+    /// <summary>A path turned by deg degrees (counter-clockwise) about a point; at 0 the path itself.</summary>
+    public static PathD Turn(PathD p, PointD about, double deg)
+    {
+        if (deg == 0)
+            return p;
+        double a = deg * Math.PI / 180, cs = Math.Cos(a), sn = Math.Sin(a);
+        return new(p.Select(q => new PointD(about.x + ((q.x - about.x) * cs) - ((q.y - about.y) * sn),
+            about.y + ((q.x - about.x) * sn) + ((q.y - about.y) * cs))));
+    }
+
     /// <summary>
     /// Points along an arc from (x1,y1) to (x2,y2) with the given bulge angle
     /// (degrees; positive turns counter-clockwise, negative clockwise). 180°
