@@ -1,9 +1,9 @@
 namespace AntennaCore.Export;
 
-using System.Globalization;
 using System.Xml.Linq;
 
 using AntennaCore.Geometry;
+using AntennaCore.Model;
 
 /// <summary>
 /// Writes the evaluated model as an Eagle library (.lbr) with one package, centred at the feed
@@ -94,6 +94,5 @@ public static class EagleLibraryWriter
     public static int LayerNumber(int metalIndex, int metalCount) =>
         metalIndex <= 0 ? Top : metalIndex < metalCount - 1 ? Top + Math.Min(metalIndex, 14) : Bottom;
 
-    private static XAttribute A(string name, double v) =>
-        new(name, (Math.Round(v, 6) + 0).ToString("0.######", CultureInfo.InvariantCulture));
+    private static XAttribute A(string name, double v) => new(name, ImportedBoard.Aft(v));
 }

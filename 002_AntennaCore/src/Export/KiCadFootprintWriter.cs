@@ -1,9 +1,9 @@
 namespace AntennaCore.Export;
 
-using System.Globalization;
 using System.Text;
 
 using AntennaCore.Geometry;
+using AntennaCore.Model;
 
 /// <summary>
 /// Writes the evaluated model as a KiCad footprint (.kicad_mod, mm, y down), centred at the feed
@@ -40,7 +40,7 @@ public static class KiCadFootprintWriter
             {
                 for (int i = 0; i < shape.Polygon.Count; i++)
                 {
-                    Line($"(fp_line (start {Xy(g, shape.Polygon[i])}) (end {Xy(g, shape.Polygon[(i + 1) % shape.Polygon.Count])}) (stroke (width {N(OutlineWidth)}) (type solid)) (layer {Q(kicad)}))");
+                    Line($"(fp_line (start {Xy(g, shape.Polygon[i])}) (end {Xy(g, shape.Polygon[(i + 1) % shape.Polygon.Count])}) (stroke (width {ImportedBoard.Aft(OutlineWidth)}) (type solid)) (layer {Q(kicad)}))");
                 }
             }
         }
@@ -58,13 +58,13 @@ public static class KiCadFootprintWriter
         if (model.Feeds.Count > 0)
         {
             string side = LayerName(g.FeedMetalIndex, g.MetalCount) == "B.Cu" ? "B.Cu" : "F.Cu";
-            Line($"(pad \"1\" smd rect (at {Xy(g, model.Feeds[0].Start)}) (size {N(FeedPadSize)} {N(FeedPadSize)}) (layers {Q(side)}))");
+            Line($"(pad \"1\" smd rect (at {Xy(g, model.Feeds[0].Start)}) (size {ImportedBoard.Aft(FeedPadSize)} {ImportedBoard.Aft(FeedPadSize)}) (layers {Q(side)}))");
         }
 
         foreach (EvaluatedVia via in model.Vias)
         {
-            string d = N(ExportGeometry.PadDiameter(via));
-            Line($"(pad \"2\" thru_hole circle (at {Xy(g, via.Position)}) (size {d} {d}) (drill {N(ExportGeometry.Drill(via))}) (layers \"*.Cu\"))");
+            string d = ImportedBoard.Aft(ExportGeometry.PadDiameter(via));
+            Line($"(pad \"2\" thru_hole circle (at {Xy(g, via.Position)}) (size {d} {d}) (drill {ImportedBoard.Aft(ExportGeometry.Drill(via))}) (layers \"*.Cu\"))");
         }
 
         return sb.Append(")\n").ToString();
@@ -78,10 +78,8 @@ public static class KiCadFootprintWriter
     private static string Xy(ExportGeometry g, Point2 p)
     {
         Point2 local = g.Local(p);
-        return N(local.X) + " " + N(-local.Y);
+        return ImportedBoard.Aft(local.X) + " " + ImportedBoard.Aft(-local.Y);
     }
-
-    private static string N(double v) => (Math.Round(v, 6) + 0).ToString("0.######", CultureInfo.InvariantCulture);
 
     private static string Q(string s) => "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n") + "\"";
 }
