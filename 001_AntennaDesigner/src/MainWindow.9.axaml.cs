@@ -373,12 +373,14 @@ public partial class MainWindow : Window
             Close();
         }
 
-        // Returns the text after the first occurrence of name. Returns null when the switch is
-        // absent or is the last argument. Plain flags are tested with a.Contains instead.
-        string? Arg(string name)
-        {
-            int i = Array.IndexOf(a, name);
-            return i >= 0 && i + 1 < a.Length ? a[i + 1] : null;
-        }
+        string? Arg(string name) => MainWindow.Arg(a, name);
+    }
+
+    // Returns the text after the first occurrence of name. Returns null when the switch is
+    // absent or is the last argument. Plain flags are tested with a.Contains instead.
+    internal static string? Arg(string[] a, string name)
+    {
+        int i = Array.IndexOf(a, name);
+        return i >= 0 && i + 1 < a.Length ? a[i + 1] : null;
     }
 }

@@ -167,8 +167,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         _settings = AppSettings.Load();
         string[] args = (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Args ?? [];
-        int capture = Array.IndexOf(args, "--capture");
-        _captureDir = capture >= 0 && capture + 1 < args.Length ? args[capture + 1] : null;
+        _captureDir = Arg(args, "--capture");
         _logTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
         _logTimer.Tick += LogTimer_Tick;
         _s11Tips = new DataTips(S11Plot);
@@ -259,10 +258,9 @@ public partial class MainWindow : Window
     {
         if (a is [var file, ..] && !file.StartsWith('-'))
             LoadProject(AntennaProject.Load(file), file);
-        int gif = Array.IndexOf(a, "--room-gif");
         if (a.Contains("--shot")) { await AutoRunAsync(a); return; }
         if (_captureDir != null) { await CaptureAll(_captureDir); return; }
-        if (gif >= 0 && gif + 1 < a.Length) { await RoomGifMode(a[gif + 1]); return; }
+        if (Arg(a, "--room-gif") is { } gif) { await RoomGifMode(gif); return; }
         if (a.Length == 0 && File.Exists(_settings.LastProject))
         {
             try
