@@ -1,4 +1,7 @@
+using AntennaCore.Geometry;
 using AntennaCore.Model;
+using AntennaCore.OpenEms;
+using AntennaCore.Remote;
 using Microsoft.AspNetCore.Builder;
 
 namespace AntennaCore.Tests;
@@ -44,5 +47,15 @@ public static class Samples
         p.Simulation = new SimulationSettings { FStartGHz = 4, FStopGHz = 8, FrequencyPoints = 81, FineResolution = 2, MinResolution = 0.5,
             SubstrateCells = 1, GradingRatio = 1.5, MaxTimesteps = 1500, EndCriteriaDb = -30, Threads = 1, WaveField = true, FarFieldStepDeg = 10 };
         return p;
+    }
+
+    /// <summary>The tiny project, without its wave and current dumps (and with tweak's settings), sent from a designer through the relay at server.</summary>
+    public static Task<SimulationOutput> SendTiny(string server, string key, Action<SimulationSettings>? tweak = null,
+        IProgress<SimulationProgress>? progress = null, CancellationToken ct = default)
+    {
+        var p = Tiny();
+        (p.Simulation.WaveField, p.Simulation.CurrentDistribution) = (false, false);
+        tweak?.Invoke(p.Simulation);
+        return new RemoteGpuRunner(server, key).RunAsync(GeometryBuilder.Build(p).Model!, p.Simulation, Directory.CreateTempSubdirectory().FullName, p.Name, progress, ct, p);
     }
 }

@@ -1,5 +1,3 @@
-using AntennaCore.Geometry;
-using AntennaCore.Model;
 using AntennaCore.OpenEms;
 using AntennaCore.Remote;
 using AntennaCore.Tests;
@@ -57,13 +55,8 @@ public sealed class AgentWindowTests : IDisposable
     }
 
     /// <summary>The tiny project, sent from a designer to run the given steps, without far field and dumps.</summary>
-    static Task<SimulationOutput> Send(string server, string key, int steps, CancellationToken ct = default)
-    {
-        var p = Samples.Tiny();
-        var s = p.Simulation;
-        (s.FrequencyPoints, s.MaxTimesteps, s.EndCriteriaDb, s.FarField, s.CurrentDistribution, s.WaveField) = (41, steps, -300, false, false, false);
-        return new RemoteGpuRunner(server, key).RunAsync(GeometryBuilder.Build(p).Model!, p.Simulation, Directory.CreateTempSubdirectory().FullName, p.Name, null, ct, p);
-    }
+    static Task<SimulationOutput> Send(string server, string key, int steps, CancellationToken ct = default) =>
+        Samples.SendTiny(server, key, s => (s.FrequencyPoints, s.MaxTimesteps, s.EndCriteriaDb, s.FarField) = (41, steps, -300, false), null, ct);
 
     static List<string> Drawn(MainWindow w) => First<GeometryView>(w).Inside(new(-50, -50), new(50, 50)).shapes;
 

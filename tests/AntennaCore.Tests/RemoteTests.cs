@@ -1,9 +1,7 @@
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
-using AntennaCore.Geometry;
 using AntennaCore.Licensing;
-using AntennaCore.Model;
 using AntennaCore.OpenEms;
 using AntennaCore.Remote;
 
@@ -29,14 +27,6 @@ public sealed class RemoteTests : IDisposable
         _server.StopAsync().Wait();
     }
 
-    /// <summary>The tiny project, without its wave and current dumps.</summary>
-    static (AntennaProject, EvaluatedModel) Tiny()
-    {
-        var p = Samples.Tiny();
-        (p.Simulation.WaveField, p.Simulation.CurrentDistribution) = (false, false);
-        return (p, GeometryBuilder.Build(p).Model!);
-    }
-
     /// <summary>This PC's agent, paired with the relay and running, and a user key for a designer.</summary>
     async Task<(RemoteGpuAgent Agent, string UserKey)> StartAgent()
     {
@@ -46,12 +36,6 @@ public sealed class RemoteTests : IDisposable
         return (agent, Regex.Match(text, "Key: (\\S+)").Groups[1].Value);
     }
 
-    static Task<SimulationOutput> Run(string server, string key, SimulationSettings sim, IProgress<SimulationProgress>? progress = null, CancellationToken ct = default)
-    {
-        var (p, model) = Tiny();
-        return new RemoteGpuRunner(server, key).RunAsync(model, sim ?? p.Simulation, Directory.CreateTempSubdirectory().FullName, p.Name, progress, ct, p);
-    }
-
     [Fact]
     public async Task RemoteRunComesBackAsS11WithItsDip()
     {
@@ -59,7 +43,7 @@ public sealed class RemoteTests : IDisposable
         var seen = new List<string>();
         agent.JobChanged += j => seen.Add(j.Spec?.Project?.Name ?? "none");
         agent.JobEnded += (_, status, _, _) => seen.Add(status!);
-        var output = await Run(_url, key, Tiny().Item1.Simulation);
+        var output = await Samples.SendTiny(_url, key);
 
         var (hz, db, _, _) = output.Results.Resonance();
         Assert.InRange(hz, 4.5e9, 7.5e9);
@@ -74,10 +58,8 @@ public sealed class RemoteTests : IDisposable
         var (agent, key) = await StartAgent();
         var ended = new TaskCompletionSource<string>();
         agent.JobEnded += (_, status, _, _) => ended.TrySetResult(status!);
-        var sim = Tiny().Item1.Simulation;
-        (sim.MaxTimesteps, sim.EndCriteriaDb) = (1000000, -300);
         using var cts = new CancellationTokenSource();
-        var run = Run(_url, key, sim, new Progress<SimulationProgress>(p => { if (p.State?.Phase == SimulationPhase.Excitation) cts.Cancel(); }), cts.Token);
+        var run = Samples.SendTiny(_url, key, s => (s.MaxTimesteps, s.EndCriteriaDb) = (1000000, -300), new Progress<SimulationProgress>(p => { if (p.State?.Phase == SimulationPhase.Excitation) cts.Cancel(); }), cts.Token);
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
         Assert.Equal("cancelled", await ended.Task.WaitAsync(TimeSpan.FromSeconds(30)));
@@ -86,7 +68,7 @@ public sealed class RemoteTests : IDisposable
     [Fact]
     public async Task WrongKeyIsRefusedWithTheServersMessage()
     {
-        var e = await Assert.ThrowsAsync<RemoteGpuException>(() => Run(_url, "lwu_0", null!));
+        var e = await Assert.ThrowsAsync<RemoteGpuException>(() => Samples.SendTiny(_url, "lwu_0"));
         Assert.Contains("key is not known", e.Message);
     }
 
@@ -98,7 +80,7 @@ public sealed class RemoteTests : IDisposable
         var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         // The designer's Offline advice is for an HttpRequestException with no status code.
-        var e = await Assert.ThrowsAsync<HttpRequestException>(() => Run($"127.0.0.1:{port}", "lwu_0", null!));
+        var e = await Assert.ThrowsAsync<HttpRequestException>(() => Samples.SendTiny($"127.0.0.1:{port}", "lwu_0"));
         Assert.Null(e.StatusCode);
     }
 
