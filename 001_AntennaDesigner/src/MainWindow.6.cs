@@ -179,7 +179,7 @@ public partial class MainWindow : Window
         var files = await ObnoTec.Dialogs.OpenFiles(this,
             "Gerber and drill files: select them all, any one file of their folder, or a zip",
             "Gerber, drill, job or zip files|*.*|Zip archive (*.zip)|*.zip|Gerber job file (*.gbrjob)|*.gbrjob",
-            multi: true);
+            multiple: true);
         if (files.Length == 0)
             return;
         // Any single gerber asks for its own folder.

@@ -93,12 +93,9 @@ internal static class Dialogs
     public static async Task<string?> OpenFile(Window owner, string title, string filter, string? initialDir = null)
         => (await Pick(owner, title, filter, false, initialDir)).FirstOrDefault();
 
-    /// <summary>
-    /// Files to open, none when cancelled. <paramref name="multiple"/> and <paramref name="multi"/>
-    /// both allow several files; either one set to false allows one.
-    /// </summary>
-    public static async Task<string[]> OpenFiles(Window owner, string title, string filter, bool multiple = true, bool multi = true)
-        => await Pick(owner, title, filter, multiple && multi, null);
+    /// <summary>Files to open, none when cancelled; <paramref name="multiple"/> allows several files.</summary>
+    public static async Task<string[]> OpenFiles(Window owner, string title, string filter, bool multiple = true)
+        => await Pick(owner, title, filter, multiple, null);
 
     public static async Task<string?> SaveFile(Window owner, string title, string filter, string defaultName, string? initialDir = null)
     {
