@@ -21,14 +21,8 @@ public sealed partial class OpenEmsRunner
         var clock = Stopwatch.StartNew();
         void Report(string? line) => progress.Report(new SimulationProgress { LogLine = line, State = estimator.Snapshot(clock.Elapsed.TotalSeconds) });
 
-        var (gpu, detail) = GpuEngine.Choose(exe, true, false);
-        List<string> args = [OpenEmsModelWriter.ModelFileName];
-        if (gpu)
-            args.Add("--engine=" + detail);
-        else if (sim.Threads > 0)
-            args.AddRange(["--engine=multithreaded", $"--numThreads={sim.Threads}"]);
         string summary = "openEMS finished";
-        int code = await RunProgramAsync(exe, args, spec.WorkDir, line =>
+        int code = await RunProgramAsync(exe, EngineArgs(GpuEngine.Choose(exe, true, false), sim), spec.WorkDir, line =>
         {
             lock (estimator)
             {

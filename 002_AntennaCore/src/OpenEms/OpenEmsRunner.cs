@@ -123,19 +123,14 @@ public sealed partial class OpenEmsRunner(string exe)
         foreach (var old in Directory.GetFiles(dir, "*.h5"))
             File.Delete(old);
         var mesh = Prepare(model, sim, dir);
-        var (gpu, detail) = GpuEngine.Choose(Exe, UseGpu, false);
-        Report("Engine: " + (gpu ? "GPU " + detail : "CPU (" + detail + ")"));
-        List<string> args = [OpenEmsModelWriter.ModelFileName];
-        if (gpu)
-            args.Add("--engine=" + detail);
-        else if (sim.Threads > 0)
-            args.AddRange(["--engine=multithreaded", $"--numThreads={sim.Threads}"]);
+        var engine = GpuEngine.Choose(Exe, UseGpu, false);
+        Report("Engine: " + (engine.Gpu ? "GPU " + engine.Detail : "CPU (" + engine.Detail + ")"));
 
         string? last = null;
         int code;
         try
         {
-            code = await RunProgramAsync(Exe, args, dir, line =>
+            code = await RunProgramAsync(Exe, EngineArgs(engine, sim), dir, line =>
             {
                 lock (estimator)
                 {
@@ -215,6 +210,18 @@ public sealed partial class OpenEmsRunner(string exe)
             Directory = dir, Mesh = mesh, Results = results, FarField = farField, FarFieldError = farFieldError,
             Currents = currents, CurrentsError = currentsError, Wave = wave,
         };
+    }
+
+    /// <summary>The solver's arguments: the model, and the engine chosen for the run (the CPU's
+    /// threads as the settings ask).</summary>
+    private static List<string> EngineArgs((bool Gpu, string Detail) engine, SimulationSettings sim)
+    {
+        List<string> args = [OpenEmsModelWriter.ModelFileName];
+        if (engine.Gpu)
+            args.Add("--engine=" + engine.Detail);
+        else if (sim.Threads > 0)
+            args.AddRange(["--engine=multithreaded", $"--numThreads={sim.Threads}"]);
+        return args;
     }
 
     /// <summary>
