@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net.Http;
-using System.Reflection;
 using System.Text;
 using System.Text.Json;
 
@@ -13,8 +12,7 @@ namespace AntennaCore.Licensing;
 public static class Online
 {
     /// <summary>The running version, before any '+' suffix.</summary>
-    public static readonly string Version = Assembly.GetExecutingAssembly()
-        .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0] ?? "";
+    public static readonly string Version = Remote.RemoteGpuAgent.Version;
 
     /// <summary>
     /// Base address of the services. A non-empty SELROREN_SERVICES replaces it (README: the local
