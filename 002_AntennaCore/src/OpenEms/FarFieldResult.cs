@@ -46,7 +46,7 @@ public sealed class FarFieldResult
         var points = new List<(double Angle, int Ti, int Pi)>();
         if (plane == PatternPlane.Theta90)
         {
-            int ti = Nearest(ThetaDeg, 90);
+            int ti = Propagation.HorizonGain.Nearest(ThetaDeg, 90);
             for (int j = 0; j < PhiDeg.Length; j++)
                 if (PhiDeg[j] < 360 - 1e-9 || j == 0) points.Add((PhiDeg[j], ti, j));
         }
@@ -64,9 +64,6 @@ public sealed class FarFieldResult
             [.. points.Select(p => GainThetaDbi(p.Ti, p.Pi))],
             [.. points.Select(p => GainPhiDbi(p.Ti, p.Pi))]);
     }
-
-    private static int Nearest(double[] a, double v) =>
-        Enumerable.Range(0, a.Length).MinBy(i => Math.Abs(a[i] - v));
 
     private int NearestPhi(double phi) =>
         Enumerable.Range(0, PhiDeg.Length).MinBy(j => Math.Abs(Math.IEEERemainder(PhiDeg[j] - phi, 360)));

@@ -64,7 +64,7 @@ public static class HorizonGain
     /// <summary>
     /// Linear scan; on a tie the lowest index wins.
     /// </summary>
-    private static int Nearest(double[] values, double v)
+    internal static int Nearest(double[] values, double v)
     {
         var best = 0;
         for (var i = 1; i < values.Length; i++)
