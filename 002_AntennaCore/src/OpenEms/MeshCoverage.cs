@@ -85,7 +85,6 @@ public static partial class MeshCoverage
             return false;
         if (s.IsAxisRect)
             return true;
-        var inside = false;
         var poly = s.Polygon;
         for (int i = 0, j = poly.Count - 1; i < poly.Count; j = i++)
         {
@@ -95,9 +94,7 @@ public static partial class MeshCoverage
             if (Math.Abs(cross) < 1e-9 && p.X >= Math.Min(a.X, c.X) - 1e-9 && p.X <= Math.Max(a.X, c.X) + 1e-9
                 && p.Y >= Math.Min(a.Y, c.Y) - 1e-9 && p.Y <= Math.Max(a.Y, c.Y) + 1e-9)
                 return true;
-            if ((a.Y > p.Y) != (c.Y > p.Y) && p.X < (c.X - a.X) * (p.Y - a.Y) / (c.Y - a.Y) + a.X)
-                inside = !inside;
         }
-        return inside;
+        return TraceImpedance.Contains(poly, p);
     }
 }
