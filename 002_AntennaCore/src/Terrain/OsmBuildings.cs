@@ -66,10 +66,11 @@ public static class OsmBuildings
         if (all is null) return null;
         // Flat metres about the first end: the path runs from (0,0) to b.
         (double X, double Y) b = ((lon2 - lon1) * kx, (lat2 - lat1) * M);
+        var atStart = all.At(lat1, lon1).ToHashSet();
         return new BuildingSet(all.Items.Where(o =>
         {
             var p = Enumerable.Range(0, o.Lat.Length).Select(i => ((o.Lon[i] - lon1) * kx, (o.Lat[i] - lat1) * M)).ToList();
-            return all.At(lat1, lon1).Contains(o) || Enumerable.Range(0, p.Count)
+            return atStart.Contains(o) || Enumerable.Range(0, p.Count)
                 .Any(i => Distance((0, 0), b, p[i], p[(i + 1) % p.Count]) <= withinM);
         }));
     }
