@@ -119,9 +119,7 @@ public sealed partial class OpenEmsRunner(string exe)
 
         Report(null);
         Directory.CreateDirectory(dir);
-        // Field files of an earlier run in this folder must not pass for this run's.
-        foreach (var old in Directory.GetFiles(dir, "*.h5"))
-            File.Delete(old);
+        DeleteFieldFiles(dir);
         var mesh = Prepare(model, sim, dir);
         var engine = GpuEngine.Choose(Exe, UseGpu, false);
         Report("Engine: " + (engine.Gpu ? "GPU " + engine.Detail : "CPU (" + engine.Detail + ")"));
@@ -159,7 +157,7 @@ public sealed partial class OpenEmsRunner(string exe)
         FarFieldResult? farField = null;
         string? farFieldError = null;
         if (!sim.FarField)
-            farFieldError = "The far field is turned off in the simulation settings.";
+            farFieldError = FarFieldOff;
         else if (!Nf2ff.HasDumps(dir))
             farFieldError = "The mesh has too few lines for the far-field box.";
         else
@@ -176,19 +174,7 @@ public sealed partial class OpenEmsRunner(string exe)
             }
         }
 
-        SurfaceCurrentResult? currents = null;
-        string? currentsError = null;
-        if (sim.CurrentDistribution)
-        {
-            try
-            {
-                currents = SurfaceCurrents.Read(dir, model, OpenEmsModelWriter.VoltageProbeName(1));
-            }
-            catch (Exception e) when (e is IOException or InvalidDataException)
-            {
-                currentsError = e.Message;
-            }
-        }
+        var (currents, currentsError) = sim.CurrentDistribution ? ReadCurrents(dir, model) : default;
 
         WaveFieldResult? wave = null;
         if (sim.WaveField && WaveField.HasDump(dir))
@@ -210,6 +196,28 @@ public sealed partial class OpenEmsRunner(string exe)
             Directory = dir, Mesh = mesh, Results = results, FarField = farField, FarFieldError = farFieldError,
             Currents = currents, CurrentsError = currentsError, Wave = wave,
         };
+    }
+
+    /// <summary>Field files of an earlier run in this folder must not pass for this run's.</summary>
+    internal static void DeleteFieldFiles(string dir)
+    {
+        foreach (var old in Directory.GetFiles(dir, "*.h5"))
+            File.Delete(old);
+    }
+
+    internal const string FarFieldOff = "The far field is turned off in the simulation settings.";
+
+    /// <summary>The currents of a run in the folder, or why they could not be read.</summary>
+    internal static (SurfaceCurrentResult? Currents, string? Error) ReadCurrents(string dir, EvaluatedModel model)
+    {
+        try
+        {
+            return (SurfaceCurrents.Read(dir, model, OpenEmsModelWriter.VoltageProbeName(1)), null);
+        }
+        catch (Exception e) when (e is IOException or InvalidDataException)
+        {
+            return (null, e.Message);
+        }
     }
 
     /// <summary>The solver's arguments: the model, and the engine chosen for the run (the CPU's

@@ -16,8 +16,7 @@ public sealed class RemoteGpuRunner(string server, string key)
         IProgress<SimulationProgress>? progress, CancellationToken ct, AntennaProject? project = null)
     {
         var mesh = OpenEmsRunner.Prepare(model, settings, dir);
-        // Field files of an earlier run in this folder must not pass for this run's.
-        foreach (var old in Directory.GetFiles(dir, "*.h5")) File.Delete(old);
+        OpenEmsRunner.DeleteFieldFiles(dir);
         var files = new Dictionary<string, string>
         {
             [OpenEmsModelWriter.ModelFileName] = Path.Combine(dir, OpenEmsModelWriter.ModelFileName),
@@ -59,16 +58,12 @@ public sealed class RemoteGpuRunner(string server, string key)
     /// <summary>The results in the folder the agent's files came back to, as a local run gives them.</summary>
     private static SimulationOutput Collect(EvaluatedModel model, SimulationSettings sim, string dir, Mesh mesh)
     {
-        string probe = OpenEmsModelWriter.VoltageProbeName(1);
         FarFieldResult? farField = null;
-        SurfaceCurrentResult? currents = null;
-        string? farFieldError = sim.FarField ? null : "The far field is turned off in the simulation settings.", currentsError = null;
+        string? farFieldError = sim.FarField ? null : OpenEmsRunner.FarFieldOff;
         if (sim.FarField)
-            try { farField = Nf2ff.Read(dir, probe, OpenEmsModelWriter.CurrentProbeName(1)); }
+            try { farField = Nf2ff.Read(dir, OpenEmsModelWriter.VoltageProbeName(1), OpenEmsModelWriter.CurrentProbeName(1)); }
             catch (Exception e) when (e is IOException or InvalidDataException) { farFieldError = "The remote PC sent no far field: " + e.Message; }
-        if (sim.CurrentDistribution)
-            try { currents = SurfaceCurrents.Read(dir, model, probe); }
-            catch (Exception e) when (e is IOException or InvalidDataException) { currentsError = e.Message; }
+        var (currents, currentsError) = sim.CurrentDistribution ? OpenEmsRunner.ReadCurrents(dir, model) : default;
         return new SimulationOutput
         {
             Directory = dir, Mesh = mesh, Results = OpenEmsRunner.LoadResults(model, sim, dir, 1),
