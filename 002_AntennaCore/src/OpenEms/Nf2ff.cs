@@ -17,9 +17,15 @@ public static class Nf2ff
     /// <summary>A face's dump name, <c>field</c> E or H.</summary>
     public static string DumpName(string field, string face) => $"nf2ff_{field}_{face}";
 
+    /// <summary>A face's dump file in a simulation folder.</summary>
+    public static string DumpFile(string field, string face) => DumpName(field, face) + ".h5";
+
+    /// <summary>The faces whose E and H dumps the folder holds.</summary>
+    public static List<string> DumpedFaces(string folder) =>
+        [.. Faces.Where(f => File.Exists(Path.Combine(folder, DumpFile("E", f))) && File.Exists(Path.Combine(folder, DumpFile("H", f))))];
+
     /// <summary>Whether the folder holds the E and H dumps of at least one face.</summary>
-    public static bool HasDumps(string folder) => Faces.Any(f =>
-        File.Exists(Path.Combine(folder, DumpName("E", f) + ".h5")) && File.Exists(Path.Combine(folder, DumpName("H", f) + ".h5")));
+    public static bool HasDumps(string folder) => DumpedFaces(folder).Count > 0;
 
     /// <summary>
     /// The far field in <c>nf2ff.h5</c>: E_theta and E_phi ([phi][theta], at radius r), the

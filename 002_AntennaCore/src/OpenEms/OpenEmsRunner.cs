@@ -265,19 +265,18 @@ public sealed partial class OpenEmsRunner(string exe)
     public static async Task<FarFieldResult> ComputeFarFieldAsync(string exe, SimulationSettings sim, string folder,
         IProgress<SimulationProgress>? progress, CancellationToken ct)
     {
-        string Dump(string field, string face) => Nf2ff.DumpName(field, face) + ".h5";
-        var faces = Nf2ff.Faces.Where(f => File.Exists(Path.Combine(folder, Dump("E", f))) && File.Exists(Path.Combine(folder, Dump("H", f)))).ToList();
+        var faces = Nf2ff.DumpedFaces(folder);
         if (faces.Count == 0)
             throw new FileNotFoundException($"No far-field dumps (nf2ff_*.h5) in {folder}.");
         double hz;
         try
         {
-            using var dump = H5File.OpenRead(Path.Combine(folder, Dump("E", faces[0])));
+            using var dump = H5File.OpenRead(Path.Combine(folder, Nf2ff.DumpFile("E", faces[0])));
             hz = dump.Group("/FieldData/FD").Attribute("frequency").Read<double[]>()[0];
         }
         catch (Exception e) when (e is not IOException)
         {
-            throw new InvalidDataException($"{Dump("E", faces[0])} is incomplete ({e.Message}); run the simulation again.", e);
+            throw new InvalidDataException($"{Nf2ff.DumpFile("E", faces[0])} is incomplete ({e.Message}); run the simulation again.", e);
         }
 
         var step = sim.FarFieldStepDeg > 0 ? sim.FarFieldStepDeg : 2;
@@ -285,7 +284,7 @@ public sealed partial class OpenEmsRunner(string exe)
             .Select(i => (Math.Min(i * step, to) * Math.PI / 180).ToString("R", CultureInfo.InvariantCulture)));
         // nf2ff takes the planes from the first child elements, so they come before the angles.
         new XElement("nf2ff", new XAttribute("Outfile", Nf2ff.ResultFile), new XAttribute("freq", hz.ToString("R", CultureInfo.InvariantCulture)),
-            faces.Select(f => new XElement("Planes", new XAttribute("E_Field", Dump("E", f)), new XAttribute("H_Field", Dump("H", f)))),
+            faces.Select(f => new XElement("Planes", new XAttribute("E_Field", Nf2ff.DumpFile("E", f)), new XAttribute("H_Field", Nf2ff.DumpFile("H", f)))),
             new XElement("theta", Angles(180)), new XElement("phi", Angles(360))).Save(Path.Combine(folder, "nf2ff.xml"));
 
         var result = Path.Combine(folder, Nf2ff.ResultFile);
