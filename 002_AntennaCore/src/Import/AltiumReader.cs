@@ -4,7 +4,6 @@
  * vias, fills and regions are binary records of a type byte and length-prefixed subrecords, with
  * coordinates in 1/10000 mil and y up. Copper layers are 1 (Top) to 32 (Bottom); 74 is every layer.
  */
-using System.Globalization;
 using System.Text;
 using AntennaCore.Model;
 using Clipper2Lib;
@@ -246,5 +245,5 @@ internal static class AltiumReader
         s.EndsWith("mil", StringComparison.OrdinalIgnoreCase) ? Num(s[..^3]) * 0.0254
         : s.EndsWith("mm", StringComparison.OrdinalIgnoreCase) ? Num(s[..^2]) : Num(s) * 0.0254;
 
-    private static double Num(string s) => double.TryParse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : 0;
+    private static double Num(string s) => PcbGeometry.Parse(s.Trim());
 }

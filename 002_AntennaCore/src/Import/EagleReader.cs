@@ -4,7 +4,6 @@
  * are placed package drawings: each element's package is drawn through its position, rotation
  * and mirroring, and a mirrored part has its top copper on the bottom.
  */
-using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Clipper2Lib;
@@ -192,5 +191,5 @@ internal static class EagleReader
 
     private static string A(XElement e, string name) => (string?)e.Attribute(name) ?? "";
 
-    private static double D(string s) => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : 0;
+    private static double D(string s) => PcbGeometry.Parse(s);
 }

@@ -3,7 +3,6 @@
  * y is turned over. Copper layers are F.Cu, In1.Cu ... and B.Cu; the board outline is drawn on
  * Edge.Cuts. Footprint drawings are local to the footprint; a pad's angle is already the board's.
  */
-using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using AntennaCore.Model;
@@ -245,8 +244,7 @@ internal static class KiCadReader
 
     private static string Str(List<object>? n, int i) => n != null && i < n.Count && n[i] is string s ? s : "";
 
-    private static double Num(List<object>? n, int i) =>
-        double.TryParse(Str(n, i), NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : 0;
+    private static double Num(List<object>? n, int i) => PcbGeometry.Parse(Str(n, i));
 
     /// <summary>The s-expression tree: a list holds atoms (strings) and lists.</summary>
     private static List<object> Parse(string text)

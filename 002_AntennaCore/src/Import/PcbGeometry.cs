@@ -68,6 +68,9 @@ internal static class PcbGeometry
         return p;
     }
 
+    /// <summary>A number as a board file writes it (invariant culture); 0 where it is not one.</summary>
+    public static double Parse(string s) => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : 0;
+
     /// <summary>An obround w × h centred at (cx, cy): round at both ends of its longer side.</summary>
     public static PathsD Obround(double cx, double cy, double w, double h) => w >= h
         ? Stroke([new(cx - (w / 2) + (h / 2), cy), new(cx + (w / 2) - (h / 2), cy)], h)

@@ -203,7 +203,7 @@ public static class PcbImporter
                         layers.Add(new StackLayer { Name = s.Name, Kind = StackKind.Metal });
                 }
                 else if (layers[^1].Kind == StackKind.Dielectric)
-                    layers[^1].Thickness = PcbGeometry.Num(Num(layers[^1].Thickness) + Num(s.Thickness));
+                    layers[^1].Thickness = PcbGeometry.Num(PcbGeometry.Parse(layers[^1].Thickness) + PcbGeometry.Parse(s.Thickness));
                 else
                     layers.Add(new StackLayer { Name = s.Name, Kind = StackKind.Dielectric, Thickness = s.Thickness, EpsilonR = s.EpsilonR, LossTangent = s.LossTangent });
             if (layers.Any(l => l.Kind == StackKind.Dielectric))
@@ -224,7 +224,4 @@ public static class PcbImporter
         }
         return layers;
     }
-
-    private static double Num(string s) =>
-        double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v) ? v : 0;
 }
