@@ -206,15 +206,16 @@ internal sealed class CsxScript
         double k = unit * 1000;                                   // script units → mm
         bool Metal(string n) => _materials.TryGetValue(n, out var m) && m.Metal;
         const double Flat = 1e-6;                                 // mm: thinner than this is a sheet
+        // The height of flat metal: a box thinner than Flat, or a polygon in a z plane; null for the rest.
+        double? FlatZ(string kind, MValue[] a) => kind == "AddBox" && Math.Abs(a[3][2] - a[4][2]) * k < Flat ? a[3][2] * k
+            : kind is "AddPolygon" or "AddLinPoly" && (int)a[3].S == 2 ? a[4].S * k : null;
 
         // Metal layers: the heights of flat metal, top first.
         var heights = new List<double>();
         void Height(double z) { if (!heights.Any(h => Math.Abs(h - z) < 1e-6)) heights.Add(z); }
         foreach (var (kind, prop, a) in _prims.Where(q => Metal(q.Name)))
-            if (kind == "AddBox" && Math.Abs(a[3][2] - a[4][2]) * k < Flat)
-                Height(a[3][2] * k);
-            else if (kind is "AddPolygon" or "AddLinPoly" && (int)a[3].S == 2)
-                Height(a[4].S * k);
+            if (FlatZ(kind, a) is double z)
+                Height(z);
         heights = heights.OrderByDescending(h => h).ToList();
         var layers = GerberSet.LayerNames(heights.Count);
         string? LayerAt(double z) => heights.Count == 0 ? null : layers[heights.IndexOf(heights.MinBy(h => Math.Abs(h - z)))];
@@ -285,10 +286,8 @@ internal sealed class CsxScript
             }
             if (!Metal(prop))
                 continue;
-            if (kind == "AddBox" && Math.Abs(a[3][2] - a[4][2]) * k < Flat)
-                p.Shapes.Add(Named(Rectangle(LayerAt(a[3][2] * k)!, a[3], a[4], k), Unique(prop)));
-            else if (kind is "AddPolygon" or "AddLinPoly" && (int)a[3].S == 2)
-                p.Shapes.Add(Named(Polygon(LayerAt(a[4].S * k)!, a[5], k), Unique(prop)));
+            if (FlatZ(kind, a) is double z)
+                p.Shapes.Add(Named(kind == "AddBox" ? Rectangle(LayerAt(z)!, a[3], a[4], k) : Polygon(LayerAt(z)!, a[5], k), Unique(prop)));
             else if (kind == "AddCylinder" && Math.Abs(a[3][0] - a[4][0]) < 1e-12 && Math.Abs(a[3][1] - a[4][1]) < 1e-12
                      && heights.Count > 1 && LayerAt(Math.Max(a[3][2], a[4][2]) * k) != LayerAt(Math.Min(a[3][2], a[4][2]) * k))
                 p.Vias.Add(new ViaDef
