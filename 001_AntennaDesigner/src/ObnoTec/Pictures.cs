@@ -13,15 +13,7 @@ namespace ObnoTec;
 internal static class Pictures
 {
     /// <summary>The control as it stands, at <paramref name="scale"/> times its on-screen size.</summary>
-    public static RenderTargetBitmap Snapshot(this Control c, double scale)
-    {
-        var size = c.Bounds.Size;
-        var bitmap = new RenderTargetBitmap(
-            new PixelSize(Math.Max(1, (int)Math.Round(size.Width * scale)), Math.Max(1, (int)Math.Round(size.Height * scale))),
-            new Vector(96 * scale, 96 * scale));
-        bitmap.Render(c);
-        return bitmap;
-    }
+    public static RenderTargetBitmap Snapshot(this Control c, double scale) => Render(c, c.Bounds.Width, c.Bounds.Height, scale);
 
     /// <summary>A control that is not shown, laid out <paramref name="width"/> wide as tall as it wants, at twice the size.</summary>
     public static Bitmap Offscreen(Control c, double width)
@@ -36,6 +28,12 @@ internal static class Pictures
         c.Measure(new Size(w, h));
         c.Arrange(new Rect(0, 0, w, h));
         c.UpdateLayout();
+        return Render(c, w, h, scale);
+    }
+
+    /// <summary>The control rendered into a bitmap of w × h at <paramref name="scale"/>, at least one pixel each way.</summary>
+    private static RenderTargetBitmap Render(Control c, double w, double h, double scale)
+    {
         var bitmap = new RenderTargetBitmap(
             new PixelSize(Math.Max(1, (int)Math.Round(w * scale)), Math.Max(1, (int)Math.Round(h * scale))),
             new Vector(96 * scale, 96 * scale));
