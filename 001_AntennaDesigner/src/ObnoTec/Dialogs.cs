@@ -24,16 +24,11 @@ internal static class Dialogs
     public static async Task<MsgResult> Show(Window? owner, string message, string title,
         MsgButtons buttons = MsgButtons.OK, MsgIcon icon = MsgIcon.None, string yesText = "Yes", string noText = "No")
     {
-        var box = new Window
-        {
-            Title = string.IsNullOrEmpty(title) ? DefaultTitle : title,
-            Width = 440,
-            SizeToContent = SizeToContent.Height,
-            CanResize = false,
-            ShowInTaskbar = owner is null,
-            WindowStartupLocation = owner is null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,
-            Icon = AntennaDesigner.DialogKit.AppIcon,
-        };
+        var box = new Window();
+        AntennaDesigner.DialogKit.Dialog(box, string.IsNullOrEmpty(title) ? DefaultTitle : title, 440, resizable: false);
+        // A box without an owner stands on its own: centred on the screen, with a taskbar entry.
+        if (owner is null)
+            (box.ShowInTaskbar, box.WindowStartupLocation) = (true, WindowStartupLocation.CenterScreen);
         var result = MsgResult.None;
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
         void Add(string text, MsgResult value, bool isDefault = false, bool isCancel = false)
