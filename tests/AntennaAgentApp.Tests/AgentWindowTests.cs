@@ -6,15 +6,15 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
-using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+
+[assembly: AvaloniaTestApplication(typeof(AntennaAgentApp.App))]
 
 namespace AntennaAgentApp.Tests;
 
 /// <summary>The agent's window as App makes it, on the headless platform, against the relay stand-in hosted here.</summary>
 public sealed class AgentWindowTests : IDisposable
 {
-    static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(App));
     readonly Microsoft.AspNetCore.Builder.WebApplication _relay = Samples.StartServices();
     readonly List<string> _status = [];
     string Url => _relay.Urls.First();
@@ -25,18 +25,6 @@ public sealed class AgentWindowTests : IDisposable
     }
 
     public void Dispose() => _relay.StopAsync().Wait();
-
-    static void Ui(Func<Task> body) => Session.Dispatch(async () => { await body(); return 0; }, CancellationToken.None).GetAwaiter().GetResult();
-
-    static T First<T>(ILogical root, Func<T, bool>? match = null) => root.GetLogicalDescendants().OfType<T>().First(c => match?.Invoke(c) ?? true);
-
-    static void Click(ILogical root, string text) => First<Button>(root, b => b.Content as string == text).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-    static async Task Until(Func<bool> done)
-    {
-        for (int i = 0; i < 1200 && !done(); i++) await Task.Delay(50);
-        Assert.True(done());
-    }
 
     string Status => _status.LastOrDefault() ?? "";
 
@@ -50,7 +38,7 @@ public sealed class AgentWindowTests : IDisposable
         w.Show();
         var fields = w.GetLogicalDescendants().OfType<TextBox>().ToList(); // key, name, openEMS, server
         (fields[0].Text, fields[2].Text, fields[3].Text) = (key ?? agentKey, Samples.OpenEms, Url);
-        Click(w, "Start");
+        w.Click("Start");
         return (w, await api.UserKeyAsync("2026-01-01", default));
     }
 
@@ -58,60 +46,60 @@ public sealed class AgentWindowTests : IDisposable
     static Task<SimulationOutput> Send(string server, string key, int steps, CancellationToken ct = default) =>
         Samples.SendTiny(server, key, s => (s.FrequencyPoints, s.MaxTimesteps, s.EndCriteriaDb, s.FarField) = (41, steps, -300, false), null, ct);
 
-    static List<string> Drawn(MainWindow w) => First<GeometryView>(w).Inside(new(-50, -50), new(50, 50)).shapes;
+    static List<string> Drawn(MainWindow w) => w.First<GeometryView>().Inside(new(-50, -50), new(50, 50)).shapes;
 
     [Fact]
-    public void StartWaitsOnTheRelay() => Ui(async () =>
+    public void StartWaitsOnTheRelay() => Ui.Run(async () =>
     {
         var (w, _) = await Started();
-        await Until(() => Status.EndsWith("Waiting for simulations"));
+        await Ui.Until(() => Status.EndsWith("Waiting for simulations"), 60);
         Assert.True(File.Exists(AgentSettings.FilePath));
-        Assert.False(First<TextBox>(w).IsEnabled);
-        Click(w, "Stop");
+        Assert.False(w.First<TextBox>().IsEnabled);
+        w.Click("Stop");
     });
 
     [Fact]
-    public void AJobShowsWithItsPictureAndProgressThenLandsInTheHistoryAsDone() => Ui(async () =>
+    public void AJobShowsWithItsPictureAndProgressThenLandsInTheHistoryAsDone() => Ui.Run(async () =>
     {
         var (w, key) = await Started();
         await Send(Url, key, 300);
-        var history = First<ListBox>(w);
-        await Until(() => history.ItemCount > 0);
+        var history = w.First<ListBox>();
+        await Ui.Until(() => history.ItemCount > 0, 60);
         Assert.Contains("GARRETEC RF Studio Agent: Simulating Tiny", _status);
         Assert.Contains(_status, s => s.StartsWith("GARRETEC RF Studio Agent: Tiny ") && s.EndsWith('%'));
         Assert.Contains("Arm", Drawn(w));
         Assert.Contains("Tiny: done", history.Items[0]!.ToString());
-        First<GeometryView>(w).SetModel(null, null);
+        w.First<GeometryView>().SetModel(null, null);
         history.SelectedIndex = 0;
         Assert.Contains("Arm", Drawn(w));
-        Click(w, "Stop");
+        w.Click("Stop");
     });
 
     [Fact]
-    public void ExitWhileAJobRunsAsksFirstAndStopStopsTheJob() => Ui(async () =>
+    public void ExitWhileAJobRunsAsksFirstAndStopStopsTheJob() => Ui.Run(async () =>
     {
         var (w, key) = await Started();
         using var cancel = new CancellationTokenSource();
         var run = Send(Url, key, 1_000_000, cancel.Token);
-        await Until(() => Status.EndsWith('%'));
+        await Ui.Until(() => Status.EndsWith('%'), 60);
         var exit = w.ExitAsync();
-        Click(w.OwnedWindows.Single(), "Cancel");
+        w.OwnedWindows.Single().Click("Cancel");
         await exit;
         Assert.True(w.IsVisible);
-        Click(w, "Stop");
-        await Until(() => Status.EndsWith("Stopped"));
-        await Until(() => First<ListBox>(w).ItemCount > 0);
-        Assert.Contains("Tiny: failed", First<ListBox>(w).Items[0]!.ToString());
+        w.Click("Stop");
+        await Ui.Until(() => Status.EndsWith("Stopped"), 60);
+        await Ui.Until(() => w.First<ListBox>().ItemCount > 0, 60);
+        Assert.Contains("Tiny: failed", w.First<ListBox>().Items[0]!.ToString());
         cancel.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
     });
 
     [Fact]
-    public void ABadKeyIsRefusedBeforeStarting() => Ui(async () =>
+    public void ABadKeyIsRefusedBeforeStarting() => Ui.Run(async () =>
     {
         var (w, _) = await Started("lwg_0123");
         Assert.StartsWith("GARRETEC RF Studio Agent: Paste the agent key", Status);
-        Assert.Equal("Start", First<Button>(w, b => b.Content is "Start" or "Stop").Content);
+        Assert.Equal("Start", w.First<Button>(b => b.Content is "Start" or "Stop").Content);
         Assert.False(File.Exists(AgentSettings.FilePath));
     });
 }
