@@ -82,4 +82,14 @@ public class DesignerCoreTests
         server.StopAsync().Wait();
         Assert.Null(OsmBuildings.InBox(51.9999, 4.9999, 52.0003, 5.0012));
     }
+
+    [Fact]
+    public void APathOverAHillHasAFiniteDiffractionLoss()
+    {
+        // A 20 m hill a third of the way along a 342 m path whose ground rises 15 m, both antennas 2 m up.
+        var profile = TerrainPath.Profile((lat, lon) => 20 * Math.Exp(-Math.Pow((lon - 5.0015) / 0.0008, 2)) + 3000 * (lon - 5), 52, 5, 52, 5.005, 10);
+        var r = TerrainPath.Analyse(profile, 2, 2, 868e6);
+        Assert.False(r.LineOfSight);
+        Assert.InRange(r.DiffractionDb, 30, 45);
+    }
 }

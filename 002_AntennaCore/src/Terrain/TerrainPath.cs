@@ -119,7 +119,7 @@ public static class TerrainPath
                 double bulge = 500 * geomRefraction * d1 * d2;
                 StLow = Math.Max(StLow, (p[i].GroundM + bulge - rxA) / d2);
             }
-            double dd = (rxA - txA + StHigh * dKm) / (StHigh + StLow);
+            double dd = (rxA - txA + StLow * dKm) / (StHigh + StLow);
             // Height of the Bullington point above the Tx–Rx line, turned into v with the same
             // scaling as the single edge.
             diff = J((txA + StHigh * dd - (txA * (dKm - dd) + rxA * dd) / dKm)
