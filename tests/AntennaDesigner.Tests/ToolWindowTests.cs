@@ -1,7 +1,9 @@
+using System.Numerics;
 using AntennaCore.Geometry;
 using AntennaCore.Model;
 using AntennaCore.OpenEms;
 using Avalonia.Controls;
+using Avalonia.LogicalTree;
 using ScottPlot;
 
 namespace AntennaDesigner.Tests;
@@ -58,5 +60,33 @@ public class ToolWindowTests
         Assert.Contains(w.Result, p => p.Name == "Cap_Length" && p.Value == "6");
         var link = Assert.Single(w.Links);
         Assert.Equal((cap, arm, false, 1), (link.Shape, link.To, link.AlongX, link.Sign));
+    });
+
+    [Fact]
+    public void RoomViewComputesAndKeepsTheChosenReceiverPolarisation() => Ui.Run(() =>
+    {
+        // An upright dipole's pattern with a horizontal part as strong as 0.7 of its vertical one.
+        double[] theta = [.. Enumerable.Range(0, 19).Select(i => i * 10.0)], phi = [.. Enumerable.Range(0, 36).Select(i => i * 10.0)];
+        var (eTheta, ePhi) = (new Complex[19, 36], new Complex[19, 36]);
+        for (int i = 0; i < 19; i++)
+            for (int j = 0; j < 36; j++) (eTheta[i, j], ePhi[i, j]) = (Math.Sin(theta[i] * Math.PI / 180), 0.7 * Math.Sin(theta[i] * Math.PI / 180));
+        var far = new FarFieldResult { FrequencyHz = 2.4e9, ThetaDeg = theta, PhiDeg = phi, ETheta = eTheta, EPhi = ePhi, Efficiency = 1 };
+        RoomViewSettings? saved = null;
+        var w = new RoomViewWindow(far, 1, "Dipole");
+        w.SettingsClosed += s => saved = s;
+        w.Show();
+        string? Summary(Window v) => v.First<TextBlock>(t => t.Text?.StartsWith("Slice at") == true).Text;
+        // The list sits in the Radio button's flyout.
+        ComboBox Polarisation(Window v) => v.GetLogicalDescendants().OfType<Button>().Select(b => b.Flyout).OfType<Flyout>().Select(f => f.Content).OfType<ILogical>()
+            .SelectMany(p => p.GetLogicalDescendants()).OfType<ComboBox>().First(c => c.ItemsSource is string[] items && items.Contains("Vertical"));
+        var any = Summary(w);
+        Polarisation(w).SelectedItem = "Vertical";
+        var vertical = Summary(w);
+        Assert.NotEqual(any, vertical);
+        w.Close();
+        Assert.Equal(RxPolarisation.Vertical, saved!.RxPolarisation);
+        var again = new RoomViewWindow(far, 1, "Dipole", saved: saved);
+        again.Show();
+        Assert.Equal(("Vertical", vertical), (Polarisation(again).SelectedItem, Summary(again)));
     });
 }

@@ -5,11 +5,11 @@ public enum RxPolarisation
 {
     /// <summary>Parallel to the transmitter.</summary>
     Copolar,
-    /// <summary>At right angles to the transmitter.</summary>
-    Crosspolar,
     Vertical,
     HorizontalX,
     HorizontalY,
+    /// <summary>At right angles to the transmitter.</summary>
+    Crosspolar,
 }
 
 /// <summary>The room a propagation case is run in: its size, where the receiving
