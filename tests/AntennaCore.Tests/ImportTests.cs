@@ -51,6 +51,17 @@ public class ImportTests
     }
 
     [Fact]
+    public void AKiCadZoneRunningClockwiseStaysSolidAroundAVia()
+    {
+        // A B.Cu pour over the via, its points clockwise once y is turned over.
+        string board = File.ReadAllText(Data("board.kicad_pcb")).TrimEnd()[..^1], path = Samples.Temp("zone.kicad_pcb");
+        File.WriteAllText(path, board + """(zone (net 0) (layer "B.Cu") (polygon (pts (xy 1 1) (xy 19 1) (xy 19 9) (xy 1 9)))"""
+            + """ (filled_polygon (layer "B.Cu") (pts (xy 1 1) (xy 19 1) (xy 19 9) (xy 1 9)))))""");
+        var pour = Assert.Single(PcbImporter.ImportFile(path).Project.Shapes, s => s.Layer == "B.Cu");
+        Assert.Equal((ShapeKind.Rectangle, "18", "8"), (pour.Kind, pour.Length, pour.Width));
+    }
+
+    [Fact]
     public void GerberZipAndJobFileGiveTheSameBoard()
     {
         string zip = Samples.Temp("board.zip");

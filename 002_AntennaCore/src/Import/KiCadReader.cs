@@ -75,13 +75,13 @@ internal static class KiCadReader
             return;
         var filled = All(zone, "filled_polygon").ToList();
         foreach (var f in filled)
-            Copper(b, Str(Find(f, "layer"), 1), [Points(f, p => p)]);
+            Copper(b, Str(Find(f, "layer"), 1), [PcbGeometry.Positive(Points(f, p => p))]);
         if (filled.Count > 0 || Find(zone, "polygon") is not { } outline)
             return;
         // A zone never filled in KiCad has only its outline: that is taken as its copper.
         var layers = Find(zone, "layer") ?? Find(zone, "layers") ?? [];
         foreach (string l in layers.Skip(1).OfType<string>())
-            Copper(b, l, [Points(outline, p => p)]);
+            Copper(b, l, [PcbGeometry.Positive(Points(outline, p => p))]);
         b.Warnings.Add("A copper zone is not filled in the file: its outline is taken as its copper (fill the zones in KiCad for the exact copper)");
     }
 
