@@ -47,11 +47,12 @@ public sealed partial class ImpedanceAbPanel : UserControl
         // The design frequency, so the point marked on the curve is the one that matters.
         _designHz = designHz;
 
-        _speed = new ComboBox { Width = 220, SelectedIndex = 1 };
+        _speed = new ComboBox { Width = 220 };
         _speed.Items.Add("Fast estimate (a few minutes)");
         _speed.Items.Add("Quick (about 15 min)");
         _speed.Items.Add("Quick, detailed");
         _speed.Items.Add("Exactly as the Run page");
+        _speed.SelectedIndex = 1;
 
         _status = new TextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap };
 
