@@ -73,7 +73,7 @@ public partial class MainWindow : Window
     {
         if (_results == null) return null;
         var (report, context) = ResultsReportData();
-        return ResultsReportWindow.Build(report, _results, _project.Name, context);
+        return new Border { Background = Brushes.White, Child = ResultsReportWindow.Build(report, _results, _project.Name, context) };
     }
 
     private async void ExportPattern_Click(object? sender, RoutedEventArgs e)

@@ -178,7 +178,7 @@ public abstract partial class Orbit3DView : UserControl
     /// Adds a grey ambient term and a headlight. For scenes drawn in flat single colours,
     /// where the view direction would otherwise be the only source of shading.
     /// </summary>
-    protected bool DefaultLights { get; set; }
+    protected bool DefaultLights { get; set; } = true;
 
     /// <summary>
     /// Where the compass sits inside the viewport. The compass reopens the standard

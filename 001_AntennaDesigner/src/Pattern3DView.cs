@@ -61,6 +61,7 @@ public class Pattern3DView : Orbit3DView
         _seeThrough = new CheckBox { Name = "SeeThroughBox", Content = "See-through", Margin = new Thickness(0, 0, 12, 0), VerticalAlignment = VerticalAlignment.Center };
         ToolTip.SetTip(_atFeed, "The pattern is a gain per direction, with no position of its own: it is drawn at the feed of the antenna, else at the middle of the board");
 
+        SceneRadius = AxisLength;
         ShowViewCube = true;
         ViewCubeMargin = new Thickness(4, 4, 8, 4);
 

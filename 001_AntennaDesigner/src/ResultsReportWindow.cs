@@ -32,7 +32,7 @@ public sealed class ResultsReportWindow : Window
         DockPanel.SetDock(buttons, Dock.Right);
         var footer = new DockPanel { Margin = new Thickness(14, 0, 14, 14), Children = { buttons, dontShow } };
         DockPanel.SetDock(footer, Dock.Bottom);
-        Content = new DockPanel { Children = { footer, Build(report, results, projectName, context) } };
+        Content = new DockPanel { Children = { footer, new ScrollViewer { Content = Build(report, results, projectName, context) } } };
     }
 
     /// <summary>The report as a panel: heading, overall light, one row per figure, the radar chart and the sweep.</summary>
@@ -73,7 +73,7 @@ public sealed class ResultsReportWindow : Window
         if (report.Figures.Count >= 3) panel.Children.Add(Radar(report.Figures));
         panel.Children.Add(new TextBlock { Foreground = Brushes.DimGray, Text =
             $"Sweep {PerformanceReport.Ghz(results.FrequencyHz[0])} – {PerformanceReport.Ghz(results.FrequencyHz[^1])}, {results.FrequencyHz.Length} points, Z0 = {results.Z0:0.#} Ω" });
-        return new ScrollViewer { Content = panel };
+        return panel;
     }
 
     /// <summary>The traffic-light colour of a rating; grey when unrated.</summary>

@@ -194,6 +194,14 @@ public class MainWindowTests
         Assert.All(new[] { w.S11Plot, w.ZPlot, w.VswrPlot, w.SmithPlot, w.PatternXY }, p => Assert.NotEmpty(p.Plot.GetPlottables()));
         Assert.Contains("Directivity", w.PatternText.Text);
         Assert.True(w.Pattern3D.HasScene && w.Wave3D.HasScene);
+        // The gain surface and the current density are drawn in their colour scales, whose warm end the toolbars lack.
+        foreach (var (tab, view) in new (TabItem, Orbit3DView)[] { (w.Pattern3DTab, w.Pattern3D), (w.CurrentTab, w.CurrentView3D) })
+        {
+            w.ViewTabs.SelectedItem = tab;
+            await MainWindow.LetRenderSettleAsync();
+            using var shot = view.Snapshot(1);
+            Assert.True(Texture3D.FromBitmap(shot).Pixels.Count(p => ((p >> 16) & 255) > (p & 255) + 120) > 500, $"{tab.Header} has no colours");
+        }
     });
 
     [Fact]
@@ -352,6 +360,10 @@ public class MainWindowTests
         await Ui.Until(() => w.OwnedWindows.OfType<ReportWindow>().Any());
         Click(w.OwnedWindows.OfType<ReportWindow>().Single(), "Save PDF...");
         await Ui.Until(() => File.Exists(Path.Combine(dir, "r.pdf")), 60);
+        // The Results page, drawn off screen as the report draws it, holds the report's figures.
+        var panel = (Control)typeof(MainWindow).GetMethod("ResultsReportPanel", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(w, null)!;
+        using (var results = Report.Offscreen(panel, Report.ContentWidth))
+            Assert.True(Texture3D.FromBitmap(results).Pixels.Count(p => p >> 24 == 255 && p != 0xFFFFFFFF) > 5000);
         w.ViewTabs.SelectedIndex = 1;
         Picker.Paths.Enqueue(Path.Combine(dir, "s11.png"));
         Click(w, "Picture");
