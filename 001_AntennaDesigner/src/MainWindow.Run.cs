@@ -74,6 +74,9 @@ public partial class MainWindow
             if (p.LogLine != null) lock (_log) _log.AppendLine(p.LogLine);
             if (p.LogLine != null && MeshCoverage.ParseWarning(p.LogLine) is { } flagged)
                 _ = ExplainUnusedAsync(flagged.Name, flagged.Filter, sim);
+            // A report handled after the run has ended (its _cts cleared) leaves the results, the
+            // status and the mode line as the end of the run set them.
+            if (_cts is null) return;
             // The machine's load, as the runner measures it.
             var load = p.Load != null ? $"\n{p.Load}" : "";
             var budget = _runner?.LastMemoryBudget is { } b ? $"\nGPU memory: {b}" : "";
@@ -156,6 +159,7 @@ public partial class MainWindow
             PauseButton.Content = "⏸ Pause";
             RunButton.IsEnabled = true;
             StopButton.IsEnabled = false;
+            ModeText.Text = "";
             _logTimer.Stop();
             FlushLog();
         }

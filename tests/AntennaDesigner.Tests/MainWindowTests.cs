@@ -98,6 +98,8 @@ public class MainWindowTests
         await Ui.Until(() => !w.RunButton.IsEnabled);
         await Ui.Until(() => w.RunButton.IsEnabled, 300);
         await MainWindow.LetRenderSettleAsync();
+        // The run's last progress reports leave the S11 tab, the finished status and the mode line as the run's end set them.
+        Assert.Equal((1, true, ""), (w.ViewTabs.SelectedIndex, w.StatusText.Text!.StartsWith("Simulation finished"), w.ModeText.Text));
         return w;
     });
 
