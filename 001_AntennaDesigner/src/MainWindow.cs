@@ -301,6 +301,7 @@ public partial class MainWindow
         _project.Description = restored.Description;
         _project.Units = restored.Units;
         _project.GridSize = restored.GridSize;
+        _project.EdgeClearance = restored.EdgeClearance;
         Replace(_project.Parameters, restored.Parameters);
         Replace(_project.Stackup, restored.Stackup);
         Replace(_project.Shapes, restored.Shapes);

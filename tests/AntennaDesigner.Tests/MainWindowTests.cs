@@ -151,7 +151,7 @@ public class MainWindowTests
     });
 
     [Fact]
-    public void UndoAndRedoAnAddedParameter() => Ui.Run(async () =>
+    public void UndoAndRedoAnAddedParameterAndProjectProperties() => Ui.Run(async () =>
     {
         var w = await Open();
         Click(w.ParametersTab, "Add");
@@ -160,6 +160,18 @@ public class MainWindowTests
         Assert.Equal(1, Rows(w.ParametersGrid));
         w.KeyPress(Key.Y, RawInputModifiers.Control, PhysicalKey.Y, "y");
         Assert.Equal(2, Rows(w.ParametersGrid));
+        // Project properties: the grid and the edge clearance are undone and redone together.
+        var project = (AntennaProject)typeof(MainWindow).GetField("_project", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w)!;
+        Click(w, "Project _properties...");
+        await Ui.Until(() => w.OwnedWindows.OfType<ProjectPropertiesWindow>().Any());
+        var properties = w.OwnedWindows.OfType<ProjectPropertiesWindow>().Single();
+        (properties.First<TextBox>(t => t.Text == "1").Text, properties.First<TextBox>(t => t.Text == "0.25").Text) = ("0.5", "0.5");
+        properties.Click("OK");
+        await Ui.Until(() => project.EdgeClearance == 0.5);
+        w.KeyPress(Key.Z, RawInputModifiers.Control, PhysicalKey.Z, "z");
+        Assert.Equal((1, 0.25), (project.GridSize, project.EdgeClearance));
+        w.KeyPress(Key.Y, RawInputModifiers.Control, PhysicalKey.Y, "y");
+        Assert.Equal((0.5, 0.5), (project.GridSize, project.EdgeClearance));
     });
 
     [Fact]
