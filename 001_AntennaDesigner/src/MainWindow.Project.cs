@@ -366,6 +366,8 @@ public partial class MainWindow : Window
             e.Handled = true;
             return;
         }
+        // While the guided tour is open, Escape goes on to the tour, which ends
+        if (e.Key == Key.Escape && _tour != null) return;
         // Escape leaves the 3D slice tool for the select tool
         if (e.Key == Key.Escape && e.KeyModifiers == KeyModifiers.None && FocusManager?.GetFocusedElement() is not TextBox
             && Board3D.IsVisible && Tool3DSlice.IsChecked == true)

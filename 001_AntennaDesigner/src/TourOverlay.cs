@@ -78,6 +78,9 @@ public sealed partial class TourOverlay : Grid
         {
             Padding = new Thickness(16),
             Width = 340,
+            // Place sets the card's place as its margin from the top left, at its own height.
+            HorizontalAlignment = HorizontalAlignment.Left,
+            VerticalAlignment = VerticalAlignment.Top,
             CornerRadius = new CornerRadius(5),
             Background = DialogKit.PanelBrush,
             BorderBrush = new SolidColorBrush(Color.FromRgb(79, 163, 255), 1),
@@ -105,6 +108,7 @@ public sealed partial class TourOverlay : Grid
                             {
                                 Orientation = Orientation.Horizontal,
                                 HorizontalAlignment = HorizontalAlignment.Right,
+                                [Grid.ColumnProperty] = 1,
                                 Children = { _back, _next, _template, _skip }
                             }
                         }
@@ -208,11 +212,11 @@ public sealed partial class TourOverlay : Grid
         _dim.Hole = hole;
         _dim.InvalidateVisual();
         // The card is measured and a render pass is awaited so that its height reflects the new
-        // step text. The larger of DesiredSize and Bounds is used.
+        // step text. The larger of DesiredSize, less the margin it includes, and Bounds is used.
         _card.Measure(Bounds.Size);
         await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Render);
         var cw = _card.Width;
-        var ch = System.Math.Max(_card.DesiredSize.Height, _card.Bounds.Height);
+        var ch = System.Math.Max(_card.DesiredSize.Height - _card.Margin.Top, _card.Bounds.Height);
         var w = Bounds.Width;
         var h = Bounds.Height;
         const double map = 14;

@@ -412,4 +412,17 @@ public class MainWindowTests
         Assert.Contains("Shutdown", ((Lifetime)desktop).Calls);
         Assert.DoesNotContain("set_MainWindow", ((Lifetime)desktop).Calls);
     });
+
+    [Fact]
+    public void GuidedTourReachesTheResultTabsAndEscEndsIt() => Ui.Run(async () =>
+    {
+        var w = await Open();
+        Click(w, "_New");
+        Click(w, "Guided _tour");
+        await Ui.Until(() => w.Content is Grid { Children: [_, TourOverlay] });
+        for (int k = 0; k < 8; k++) w.KeyPress(Key.Right, RawInputModifiers.None, PhysicalKey.ArrowRight, null);
+        await Ui.Until(() => w.ViewTabs.SelectedIndex == 1);
+        w.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        await Ui.Until(() => w.Content is not Grid { Children: [_, TourOverlay] });
+    });
 }
