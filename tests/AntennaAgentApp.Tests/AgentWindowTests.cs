@@ -49,6 +49,23 @@ public sealed class AgentWindowTests : IDisposable
     static List<string> Drawn(MainWindow w) => w.First<GeometryView>().Inside(new(-50, -50), new(50, 50)).shapes;
 
     [Fact]
+    public void AHiddenBuiltInStartPairsAndWaitsWithItsWindowHidden() => Ui.Run(async () =>
+    {
+        // As the designer's "Share this PC's GPU" and the start at logon launch it.
+        File.WriteAllText(AgentSettings.FilePath, $$"""{ "Server": "{{Url}}", "OpenEms": "{{Samples.OpenEms}}" }""");
+        var desktop = new ClassicDesktopStyleApplicationLifetime { Args = ["--hidden", "--builtin"] };
+        var app = new App { ApplicationLifetime = desktop };
+        app.OnFrameworkInitializationCompleted();
+        var w = (MainWindow)typeof(App).GetField("_main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(app)!;
+        w.StatusChanged += _status.Add;
+        await Ui.Until(() => Status.EndsWith("Waiting for simulations"), 60);
+        // The lifetime would show a main window at its start.
+        Assert.Null(desktop.MainWindow);
+        Assert.False(w.IsVisible);
+        w.Click("Stop");
+    });
+
+    [Fact]
     public void StartWaitsOnTheRelay() => Ui.Run(async () =>
     {
         var (w, _) = await Started();

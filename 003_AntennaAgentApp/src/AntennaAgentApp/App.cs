@@ -34,7 +34,9 @@ public sealed class App : Application
             var appIcon = new WindowIcon(
                 Avalonia.Platform.AssetLoader.Open(new Uri("avares://RenlaTix/assets/lw-rf-studio.ico")));
             _main = new MainWindow(desktop) { Icon = appIcon };
-            desktop.MainWindow = _main;
+            bool hidden = desktop.Args?.Contains("--hidden") ?? false;
+            // The lifetime shows its main window at start, so a hidden start leaves it unset.
+            if (!hidden) desktop.MainWindow = _main;
 
             var show = new NativeMenuItem("Show");
             show.Click += (_, _) => ShowMain();
@@ -54,7 +56,6 @@ public sealed class App : Application
             // 120.
             _main.StatusChanged += text => _tray.ToolTipText = text.Length > 120 ? text[..120] : text;
 
-            bool hidden = desktop.Args?.Contains("--hidden") ?? false;
             bool builtIn = desktop.Args?.Contains("--builtin") ?? false;
             if (!hidden) _main.Show();
             // Runs whether or not the window was shown, so a '--hidden' launch still starts.
