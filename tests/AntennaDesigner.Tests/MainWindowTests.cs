@@ -425,4 +425,35 @@ public class MainWindowTests
         w.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
         await Ui.Until(() => w.Content is not Grid { Children: [_, TourOverlay] });
     });
+
+    [Fact]
+    public void TheAgentThatSharingStartsStandsInTheDesignersFolder()
+    {
+        // GpuAgentLauncher starts it from the folder of the running program; the designer's build puts it there, and so beside these tests.
+        Assert.All(new[] { "RenlaTix", "RenlaTix.dll", "RenlaTix.runtimeconfig.json" }, f => Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, f)), f));
+    }
+
+    [Fact]
+    public void RemotePcExportsAUserKeyThatItsImportFillsIn() => Ui.Run(async () =>
+    {
+        var w = await Open();
+        // This PC's agent settings name the relay of the services' stand-in.
+        var agent = Samples.Temp("agent.json");
+        File.WriteAllText(agent, $$"""{ "Server": "{{Environment.GetEnvironmentVariable("SELROREN_SERVICES")}}" }""");
+        Environment.SetEnvironmentVariable("SELROREN_AGENT_SETTINGS", agent);
+        Click(w, "Remote _PC...");
+        await Ui.Until(() => w.OwnedWindows.OfType<RemoteGpuWindow>().Any());
+        var remote = w.OwnedWindows.OfType<RemoteGpuWindow>().Single();
+        typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(remote, DispatchProxy.Create<IStorageProvider, Picker>());
+        var file = Samples.Temp("user key.txt");
+        Picker.Paths.Enqueue(file);
+        Picker.Paths.Enqueue(file);
+        remote.Click("Export user key...");
+        await Ui.Until(() => File.Exists(file));
+        var key = File.ReadAllLines(file).Single(l => l.StartsWith("Key: "))[5..];
+        remote.Click("Import user key...");
+        await Ui.Until(() => remote.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Text == key));
+        remote.Click("OK");
+        Assert.Equal((true, Environment.GetEnvironmentVariable("SELROREN_SERVICES"), key), (remote.RemoteEnabled, remote.Server, remote.Key));
+    });
 }
