@@ -557,7 +557,7 @@ public sealed class MainWindow : Window
     }
 
     /// <summary>The folder where the received projects are saved.</summary>
-    static string ReceivedFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "GARRETEC RF Studio Agent", "Received projects");
+    static string ReceivedFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create), "GARRETEC RF Studio Agent", "Received projects");
 
     /// <summary>
     /// Rebuilds the model from the parameters and shows it with GARRETEC RF Studio's own view. False when the project
