@@ -331,10 +331,12 @@ public abstract partial class Orbit3DView : UserControl
     {
         _colorBar.Children.Clear();
         double height = _colorBar.Bounds.Height;
-        // Nothing is drawn below 80 px of height, or when the range is empty or inverted.
-        if (_bar is not (var min, var max, var unit) || height < 80 || max <= min)
+        // Nothing is drawn below 150 px of height, or when the range is empty or inverted.
+        if (_bar is not (var min, var max, var unit) || height < 150 || max <= min)
             return;
-        const double margin = 40, pad = 6, width = 18;
+        // The ramp starts below the view cube, and its labels and title end 6 px from the right edge.
+        const double margin = 110, width = 18;
+        double pad = _colorBar.Bounds.Width - 80;
         double bottom = height - 30, top = margin;
         double span = max - min;
 
