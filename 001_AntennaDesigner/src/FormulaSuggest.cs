@@ -69,7 +69,7 @@ public sealed class FormulaSuggest
 
     public void Attach(TextBox box)
     {
-        Close();
+        Detach();
         _box = box;
         box.TextChanged += OnTextChanged;
         // Tunnel routing sees Up, Down and Tab before the textbox uses them for caret movement or
