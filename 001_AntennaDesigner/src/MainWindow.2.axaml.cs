@@ -159,7 +159,9 @@ public partial class MainWindow : Window
     {
         if (Shown3DView() is not { } view) return;
         var path = await ObnoTec.Dialogs.SaveFile(this, "Save animation", "GIF animation (*.gif)|*.gif", view.ImageName + ".gif");
-        if (path != null) await SaveGif(view, path);
+        if (path == null) return;
+        try { await SaveGif(view, path); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { await ObnoTec.Dialogs.Show(this, ex.Message, "Export failed", ObnoTec.MsgButtons.OK, ObnoTec.MsgIcon.Error, "Yes", "No"); }
     }
 
     /// <summary>

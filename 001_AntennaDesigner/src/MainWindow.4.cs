@@ -303,7 +303,8 @@ public partial class MainWindow : Window
         }
 
         // pdfPath stays null when printing.
-        await WriteReport(choose.Selected.ToList(), pdfPath);
+        try { await WriteReport(choose.Selected.ToList(), pdfPath); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { await Dialogs.Show(this, ex.Message, "Export failed", MsgButtons.OK, MsgIcon.Error, "Yes", "No"); }
     }
 
     /// <summary>The chosen pages of <see cref="ReportPages"/>, printed or written to

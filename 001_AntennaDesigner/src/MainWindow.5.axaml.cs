@@ -85,8 +85,12 @@ public partial class MainWindow : Window
         }
         var path = await ObnoTec.Dialogs.SaveFile(this, "Export radiation pattern", "CSV (*.csv)|*.csv", SafeName(_project.Name) + "_pattern.csv");
         if (path == null) return;
-        _farField.SaveCsv(path);
-        StatusText.Text = "Exported " + path;
+        try
+        {
+            _farField.SaveCsv(path);
+            StatusText.Text = "Exported " + path;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { await ObnoTec.Dialogs.Show(this, ex.Message, "Export failed", ObnoTec.MsgButtons.OK, ObnoTec.MsgIcon.Error, "Yes", "No"); }
     }
 
     private async void LoadReference_Click(object? sender, RoutedEventArgs e)
@@ -139,7 +143,9 @@ public partial class MainWindow : Window
     {
         // Called from background simulation threads as well as the UI.
         lock (_log) _log.AppendLine(line);
-        FlushLog();
+        // The Run tab's controls belong to the UI thread, so the flush always runs there.
+        if (Dispatcher.UIThread.CheckAccess()) FlushLog();
+        else Dispatcher.UIThread.Post(FlushLog);
     }
 
     /// <summary>Opens SmithMatch, bringing an already open session to the front.</summary>
