@@ -77,6 +77,7 @@ public partial class MainWindow : Window
         if (movable.Any(m => m.Item is FeedDef)) RefreshGrid(FeedsGrid);
         if (movable.Any(m => m.Item is ViaDef)) RefreshGrid(ViasGrid);
         if (movable.Any(m => m.Item is HoleDef)) RefreshGrid(HolesGrid);
+        if (movable.Any(m => m.Item is VolumeDef)) RefreshGrid(VolumesGrid);
         StatusText.Text = $"{what}: {movable.Count} item{(movable.Count == 1 ? "" : "s")} " +
                           (firstStays ? "moved to " + ItemName(picked[0]) : "lined up")
                           + (locked.Count > 0 ? "; " + string.Join(", ", locked) + " locked by a formula" : "");

@@ -447,6 +447,7 @@ public partial class MainWindow : Window
         if (items.Any(p => p.Item is FeedDef)) RefreshGrid(FeedsGrid);
         if (items.Any(p => p.Item is ViaDef)) RefreshGrid(ViasGrid);
         if (items.Any(p => p.Item is HoleDef)) RefreshGrid(HolesGrid);
+        if (items.Any(p => p.Item is VolumeDef)) RefreshGrid(VolumesGrid);
         StatusText.Text = $"Moved by {LengthUnits.Format(_project.Units, dx)}, "
                           + $"{LengthUnits.Format(_project.Units, dy)} {LengthUnits.Symbol(_project.Units)}";
     }

@@ -280,6 +280,8 @@ public partial class MainWindow
             RefreshGrid(ViasGrid);
         if (_moveOrigin.Any(m => m.Item1 is HoleDef))
             RefreshGrid(HolesGrid);
+        if (_moveOrigin.Any(m => m.Item1 is VolumeDef))
+            RefreshGrid(VolumesGrid);
         // Cleared so that a later MoveDelta without MoveStarted does nothing.
         _moveOrigin = [];
     }
