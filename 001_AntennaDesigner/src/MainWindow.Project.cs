@@ -130,9 +130,13 @@ public partial class MainWindow : Window
         var folder = await ObnoTec.Dialogs.PickFolder(this, "Folder for the openEMS model");
         if (folder == null) return;
         // HasErrors is false here, so _model is not null.
-        var mesh = OpenEmsRunner.Prepare(_model!, _project.Simulation, folder);
-        // Cells are shown in millions, for example 2 340 000 cells gives "2.34 M cells".
-        StatusText.Text = $"Wrote {Path.Combine(folder, "antenna.xml")} ({mesh.CellCount / 1e6:F2} M cells)";
+        try
+        {
+            var mesh = OpenEmsRunner.Prepare(_model!, _project.Simulation, folder);
+            // Cells are shown in millions, for example 2 340 000 cells gives "2.34 M cells".
+            StatusText.Text = $"Wrote {Path.Combine(folder, "antenna.xml")} ({mesh.CellCount / 1e6:F2} M cells)";
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { await ObnoTec.Dialogs.Show(this, ex.Message, "Export failed", ObnoTec.MsgButtons.OK, ObnoTec.MsgIcon.Error, "Yes", "No"); }
     }
 
     /// <summary>Exports the built-in shapes as a KiCad footprint, centred at the feed point.</summary>
