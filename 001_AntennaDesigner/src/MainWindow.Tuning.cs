@@ -307,9 +307,10 @@ public partial class MainWindow
         };
         menu.Opening += (_, _) =>
         {
-            // Only Parameter rows are handled. A row that is already selected keeps the whole
+            // Only rows of this table are handled. A row that is already selected keeps the whole
             // multi-selection, so Duplicate and Delete act on all selected rows.
-            if (clicked is not AntennaCore.Model.Parameter row || grid.SelectedItems.Contains(row)) return;
+            if (clicked is not { } row || grid.ItemsSource?.Cast<object>().Contains(row) != true
+                || grid.SelectedItems.Contains(row)) return;
             grid.SelectedItems.Clear();
             grid.SelectedItems.Add(row);
         };
@@ -505,7 +506,7 @@ public partial class MainWindow
             + $" at θ {peakTheta:F0}°, φ {peakPhi:F0}°";
         // One top level is used for all three cuts, so the polar charts share a scale.
         var top = Charts.PolarChart.TopDb(far);
-        var planeList = new[] { PatternPlane.ZeroPhi, PatternPlane.NinetyPhi, PatternPlane.Theta90 };
+        var planeList = new[] { PatternPlane.Theta90, PatternPlane.ZeroPhi, PatternPlane.NinetyPhi };
         // Index i pairs planes[i], planeList[i] and _patternTips[i], so the three arrays must keep
         // the same order.
         for (var i = 0; i < 3; i++)

@@ -207,6 +207,8 @@ public class MainWindowTests
         Assert.StartsWith("f₀ = ", w.ResonanceText.Text);
         Assert.All(new[] { w.S11Plot, w.ZPlot, w.VswrPlot, w.SmithPlot, w.PatternXY }, p => Assert.NotEmpty(p.Plot.GetPlottables()));
         Assert.Contains("Directivity", w.PatternText.Text);
+        // The XY chart is the horizontal cut, whose 90° mark stands on +y.
+        Assert.True(w.PatternXY.Plot.GetPlottables().OfType<ScottPlot.Plottables.Text>().Single(t => t.LabelText == "90°").Location.Y > 1);
         Assert.True(w.Pattern3D.HasScene && w.Wave3D.HasScene);
         // The gain surface and the current density are drawn in their colour scales, whose warm end the toolbars lack.
         foreach (var (tab, view) in new (TabItem, Orbit3DView)[] { (w.Pattern3DTab, w.Pattern3D), (w.CurrentTab, w.CurrentView3D) })
