@@ -159,7 +159,7 @@ internal static class MapTiles
                 data = await Http.GetByteArrayAsync(
                     $"https://tiles.maps.eox.at/wmts/1.0.0/{layer.Id}/default/g/{z}/{y}/{x}.{layer.Ext}", ct);
                 // A failed cache write still returns the downloaded tile.
-                try { Directory.CreateDirectory(Path.GetDirectoryName(file)!); await File.WriteAllBytesAsync(file, data, ct); }
+                try { Directory.CreateDirectory(Path.GetDirectoryName(file)!); await File.WriteAllBytesAsync(file, data, CancellationToken.None); }
                 catch (IOException) { }
                 catch (UnauthorizedAccessException) { }
             }
