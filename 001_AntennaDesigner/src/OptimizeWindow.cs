@@ -320,6 +320,10 @@ public sealed partial class OptimizeWindow : Window
         // with no overrides and zero clearance.
         bool onBoard = BoardFit.OffBoard(project, new Dictionary<string, double>(), 0) == null;
         var notes = new List<string>();
+        // Running from here, so a second Start or a close during the board check finds the run;
+        // stopped then, the optimiser ends before its first run.
+        _cts = new CancellationTokenSource();
+        SetRunning(true);
         if (onBoard)
         {
             _status.Text = "Checking where the copper stays on the board...";
@@ -367,8 +371,6 @@ public sealed partial class OptimizeWindow : Window
 
         _rows.Clear();
         _best = null;
-        _cts = new CancellationTokenSource();
-        SetRunning(true);
         int run = 1;
         var progress = new Progress<SimulationProgress>(p =>
         {

@@ -155,6 +155,7 @@ public sealed partial class TuneWindow : Window
 
         Grid form = new()
         {
+            [DockPanel.DockProperty] = Dock.Top,
             ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto,*"),
             Margin = new Thickness(14), RowDefinitions = new RowDefinitions
             {
@@ -309,6 +310,15 @@ public sealed partial class TuneWindow : Window
         _matchMin.IsEnabled = _matchMax.IsEnabled = match != null && match != None;
     }
 
+    /// <summary>Ends a start that stops before the tuning begins.</summary>
+    private void EndEarly(string status)
+    {
+        _cts?.Dispose(); _cts = null; SetRunning(false);
+        _apply.IsEnabled = _best != null;
+        _status.Text = status;
+        if (_closeWhenDone) Close();
+    }
+
     private async Task Start()
     {
         if (_length.SelectedItem is not string length) { _status.Text = "Choose the length parameter."; return; }
@@ -334,6 +344,8 @@ public sealed partial class TuneWindow : Window
         { _status.Text = $"The target must be inside the sweep ({sim.FStartGHz:0.###} to {sim.FStopGHz:0.###} GHz)."; return; }
 
         var narrowed = new List<string>();
+        _cts = new CancellationTokenSource();
+        SetRunning(true);
         // The ranges are narrowed only when the unchanged design (no overrides, zero clearance)
         // reports nothing off the board; otherwise the typed ranges are used as they stand.
         if (BoardFit.OffBoard(_project, new Dictionary<string, double>(), 0) == null)
@@ -345,8 +357,9 @@ public sealed partial class TuneWindow : Window
             narrowed.AddRange(new[] { n1, n2 }.OfType<string>());
             // Written as !(max > min) so that a NaN bound is rejected as well as an empty range.
             if (!(lmax > lmin) || (match != null && !(mmax > mmin)))
-            { _status.Text = "The copper leaves the board as soon as the parameter changes: check the board size."; return; }
+            { EndEarly("The copper leaves the board as soon as the parameter changes: check the board size."); return; }
         }
+        if (_cts.IsCancellationRequested) { EndEarly("The tuning was stopped before its first run."); return; }
 
         TuneSettings settings = new()
         {
@@ -365,8 +378,6 @@ public sealed partial class TuneWindow : Window
             2 => s => s.ApplyAccurate(), 1 => s => s.ApplyQuick(), 3 => _ => { }, _ => s => s.ApplyFastEstimate(),
         };
         _rows.Clear(); _best = null;
-        _cts = new CancellationTokenSource();
-        SetRunning(true);
         int runNumber = 1;
         IProgress<SimulationProgress> progress = new Progress<SimulationProgress>(p =>
         {

@@ -29,9 +29,12 @@ public class TuneTests
         w.First<ComboBox>(c => c.SelectedItem as string == "Fast estimate").SelectedIndex = 3;
         var start = w.First<Button>(b => b.Content as string == "Start");
         w.Click("Start");
-        await Ui.Until(() => !start.IsEnabled);
+        // Running from the click on, while the board is checked too, so no second tuning can start.
+        Assert.False(start.IsEnabled);
         await Ui.Until(() => start.IsEnabled, 300);
         var grid = w.First<DataGrid>();
+        // The results stand below the form, across the window.
+        Assert.Equal(0, grid.Bounds.X);
         // The last run's row is posted to the window and may arrive just after the tuner ends.
         await Ui.Until(() => grid.ItemsSource!.Cast<TuneWindow.Row>().Count() == 2, 10);
         var rows = grid.ItemsSource!.Cast<TuneWindow.Row>().ToList();
