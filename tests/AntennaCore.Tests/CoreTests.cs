@@ -34,6 +34,7 @@ public class RuleTests
         var scope = new ParameterScope(new Dictionary<string, string> { ["a"] = "2", ["b"] = "a * 3 + 1", ["c"] = "d", ["d"] = "c" });
         Assert.Equal(7, scope.Eval("b"));
         Assert.Throws<ExpressionException>(() => scope.Eval("nope + 1"));
+        Assert.Throws<ExpressionException>(() => scope.Eval("atan2(1)"));
         Assert.Throws<ExpressionException>(() => scope.Get("c"));
         var broken = Samples.Monopole();
         broken.Shapes[2].Width = "arm + missing";

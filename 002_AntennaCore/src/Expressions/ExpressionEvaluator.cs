@@ -396,6 +396,11 @@ public static class ExpressionEvaluator
                         throw new ExpressionException($"{name}() needs arguments");
                     }
 
+                    if (name is "atan2" or "mod" && args.Count < 2)
+                    {
+                        throw new ExpressionException($"{name}() takes 2 arguments, got {args.Count}");
+                    }
+
                     return builtIn([.. args]);
                 }
 
