@@ -1189,7 +1189,17 @@ public static partial class GeometryBuilder
                 continue;
             }
 
-            TriangleMesh mesh = TriangleMesh.Decode(v.MeshData);
+            TriangleMesh mesh;
+            try
+            {
+                mesh = TriangleMesh.Decode(v.MeshData);
+            }
+            catch (Exception ex) when (ex is FormatException or InvalidDataException or EndOfStreamException)
+            {
+                errors.Add(HostBoard.PartName(v.Name) + ": the mesh cannot be read (" + ex.Message + ")");
+                continue;
+            }
+
             // The design origin in host coordinates. The mesh is turned by -rot and moved there,
             // so it follows the same mapping as the host's shapes.
             Point2 origin = ToBoard(new Point2(0, 0));
