@@ -266,10 +266,10 @@ public class AntennaProject
         // changes and the results stay current. A hash already out of date is left as it is.
         var before = DesignHash();
         if (from < 2)   // a meander's origin is now at its own corner, not the centre of its run
-            foreach (var s in Shapes.Where(s => s.Kind == ShapeKind.Meander))
+            foreach (var s in Shapes.Concat(BoardRows.SelectMany(b => b.Parts!.Shapes)).Where(s => s.Kind == ShapeKind.Meander))
                 s.MoveOriginBackHalfAWidth();
         if (from < 3)   // the radius now applies to circles only
-            foreach (var s in Shapes.Where(s => s.Kind != ShapeKind.Circle))
+            foreach (var s in Shapes.Concat(BoardRows.SelectMany(b => b.Parts!.Shapes)).Where(s => s.Kind != ShapeKind.Circle))
                 s.Radius = "0";
         Format = CurrentFormat;
         if (Results is { } r && r.DesignHash == before) r.DesignHash = DesignHash();
