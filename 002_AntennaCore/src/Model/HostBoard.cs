@@ -52,13 +52,17 @@ public class HostBoard
         // Top-level vias come first, then each group's vias in shape order.
         var stackVias = project.Vias.Concat(project.Shapes.Where(
             s => s.Kind == ShapeKind.ImportedBoard && s.Parts != null).SelectMany(s => s.Parts.Vias)).ToList();
-        // Stackup and Holes hold the project's own collections, not copies, so edits to one show
-        // in the other.
+        // Each group's holes follow the top-level holes, in shape order.
+        var groupHoles = project.Shapes.Where(
+            s => s.Kind == ShapeKind.ImportedBoard && s.Parts != null).SelectMany(s => s.Parts.Holes).ToList();
+        // Stackup holds the project's own collection, not a copy, so edits to one show in the
+        // other. Holes does too when no group contributes holes.
         return new HostBoard
         {
             Source = file,
             Stackup = project.Stackup,
-            Parts = new ImportedBoard { Source = file, Shapes = new(stacked), Vias = new(stackVias), Holes = project.Holes }
+            Parts = new ImportedBoard { Source = file, Shapes = new(stacked), Vias = new(stackVias),
+                Holes = groupHoles.Count == 0 ? project.Holes : new(project.Holes.Concat(groupHoles)) }
         };
     }
 
