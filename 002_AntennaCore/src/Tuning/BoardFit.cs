@@ -48,7 +48,8 @@ public static class BoardFit
             var paths = start.On("Board").Select(s => Path(s.Polygon)).ToList();
             if (paths.Count > 0)
             {
-                PathsD startBoard = Clipper.Union(new PathsD(paths), new PathsD(), FillRule.NonZero, 6);
+                PathsD startBoard = Clipper.Difference(Clipper.Union(new PathsD(paths), new PathsD(), FillRule.NonZero, 6),
+                    new PathsD(start.On("Milling").Select(s => Path(s.Polygon))), FillRule.NonZero, 6);
                 PathsD startInner = Clipper.InflatePaths(startBoard, -clearance, JoinType.Miter, EndType.Polygon, 2.0, 6);
                 double tol0 = 1e-6 * Math.Max(Math.Abs(Clipper.Area(startBoard)), 1e-9);
                 atEdge = start.Shapes.Where(delegate(EvaluatedShape s)
@@ -56,7 +57,7 @@ public static class BoardFit
                     if (s.Polygon.Count < 3) return false;
                     var p = new PathsD { Path(s.Polygon) };
                     // A shape is at the edge when some of it lies outside the starting board
-                    // shrunk by the clearance. The starting board here is not cut by milling.
+                    // shrunk by the clearance. The starting board here is cut by its milling too.
                     return Math.Abs(Clipper.Area(Clipper.Difference(p, startInner, FillRule.NonZero, 6))) > tol0;
                 }).Select(x => x.Name).ToHashSet();
             }
