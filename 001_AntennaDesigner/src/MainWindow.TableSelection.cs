@@ -118,7 +118,7 @@ namespace AntennaDesigner
         }
 
 
-        /// <summary>Rubber-band selection: everything wholly inside the rectangle (shapes, feeds, vias, holes) moves together (Ctrl adds).</summary>
+        /// <summary>Rubber-band selection: everything wholly inside the rectangle (shapes, feeds, vias, holes) moves together (Shift adds).</summary>
         private void BoxSelect(Point2 min, Point2 max)
         {
             var (shapes, volumes, feeds, vias, holes) = Geometry.Inside(min, max);
@@ -135,10 +135,10 @@ namespace AntennaDesigner
                 (ViasGrid, _project.Vias.Where(v => vias.Contains(v.Name)).Cast<object>().ToList()),
                 (HolesGrid, _project.Holes.Where(h => holes.Contains(h.Name)).Cast<object>().ToList()),
             };
-            // With Ctrl, each grid's current selection comes first and the rectangle's items are
+            // With Shift, each grid's current selection comes first and the rectangle's items are
             // appended. Distinct drops items that were already selected, so a second box over the
             // same items adds nothing.
-            if (Ctrl)
+            if (ShiftHeld)
                 for (int i = 0; i < wanted.Length; i++)
                     wanted[i].Item2 = wanted[i].Item1.SelectedItems.Cast<object>().Concat(wanted[i].Item2).Distinct().ToList();
             void Apply()     // building the grids' SelectedItems while the tabs/layout are just made selects nothing: retry once those are up
@@ -153,7 +153,7 @@ namespace AntennaDesigner
             Apply();
             // Apply runs once now and again at Loaded priority, after the tab switch and layout.
             // It clears each grid before adding, so the second run only repeats the first. The
-            // Ctrl merge is done once, beforehand, so it is never applied twice.
+            // The Shift merge is done once, beforehand, so it is never applied twice.
             Dispatcher.UIThread.Post(Apply, DispatcherPriority.Loaded);     // once the tabs and the layout are in place
             Geometry.InvalidateVisual();
             int total = shapes.Count + volumes.Count + feeds.Count + vias.Count + holes.Count;
@@ -189,8 +189,8 @@ namespace AntennaDesigner
             EditorTabs.SelectedItem = FeedsTab;
             // A snap click selects this feed alone and snaps it; it does not toggle the selection.
             if (SnapClick) { FeedsGrid.SelectedItem = feed; SnapToGrid(feed); }       // snap it to the grid
-            else if (Ctrl)
-            {   // Ctrl+click a feed: add it to (or drop it from) the selection, like with shapes in the Shapes tab
+            else if (ShiftHeld)
+            {   // Shift+click a feed: add it to (or drop it from) the selection, like with shapes in the Shapes tab
                 if (FeedsGrid.SelectedItems.Contains(feed)) FeedsGrid.SelectedItems.Remove(feed);
                 else FeedsGrid.SelectedItems.Add(feed);
             }
@@ -208,8 +208,8 @@ namespace AntennaDesigner
             if (via == null) return;
             EditorTabs.SelectedItem = FeedsTab;
             if (SnapClick) { ViasGrid.SelectedItem = via; SnapToGrid(via); }          // snap it to the grid
-            else if (Ctrl)
-            {   // Ctrl+click a via: add it to (or drop it from) the selection, like with shapes in the Shapes tab
+            else if (ShiftHeld)
+            {   // Shift+click a via: add it to (or drop it from) the selection, like with shapes in the Shapes tab
                 if (ViasGrid.SelectedItems.Contains(via)) ViasGrid.SelectedItems.Remove(via);
                 else ViasGrid.SelectedItems.Add(via);
             }
@@ -224,8 +224,8 @@ namespace AntennaDesigner
         {
             TrackSelectionOrder(e);
             Geometry.HighlightVias = ViasGrid.SelectedItems.OfType<ViaDef>().Select(v => v.Name).ToList();
-            // a plain click replaces the selection in the other grids too: one kind at a time, Ctrl adds
-            if (!_syncingSelection && ViasGrid.SelectedItems.Count > 0 && !Ctrl)
+            // a plain click replaces the selection in the other grids too: one kind at a time, Shift adds
+            if (!_syncingSelection && ViasGrid.SelectedItems.Count > 0 && !ShiftHeld)
             {
                 // The flag keeps the SelectionChanged handlers fired by these Clear calls from
                 // starting their own round of clearing, which would wipe the grid being handled
@@ -245,8 +245,8 @@ namespace AntennaDesigner
             if (hole == null) return;
             EditorTabs.SelectedItem = FeedsTab;
             if (SnapClick) { HolesGrid.SelectedItem = hole; SnapToGrid(hole); }       // snap it to the grid
-            else if (Ctrl)
-            {   // Ctrl+click a hole / slot: add it to the selection, like with feeds and vias in the other grids
+            else if (ShiftHeld)
+            {   // Shift+click a hole / slot: add it to the selection, like with feeds and vias in the other grids
                 if (HolesGrid.SelectedItems.Contains(hole)) HolesGrid.SelectedItems.Remove(hole);
                 else HolesGrid.SelectedItems.Add(hole);
             }
@@ -261,7 +261,7 @@ namespace AntennaDesigner
         {
             TrackSelectionOrder(e);
             Geometry.HighlightHoles = HolesGrid.SelectedItems.OfType<HoleDef>().Select(h => h.Name).ToList();
-            if (!_syncingSelection && HolesGrid.SelectedItems.Count > 0 && !Ctrl)
+            if (!_syncingSelection && HolesGrid.SelectedItems.Count > 0 && !ShiftHeld)
             {
                 _syncingSelection = true;
                 ShapesGrid.SelectedItems.Clear();
@@ -276,7 +276,7 @@ namespace AntennaDesigner
         {
             TrackSelectionOrder(e);
             Geometry.HighlightFeeds = FeedsGrid.SelectedItems.OfType<FeedDef>().Select(f => f.Name).ToList();
-            if (!_syncingSelection && FeedsGrid.SelectedItems.Count > 0 && !Ctrl)
+            if (!_syncingSelection && FeedsGrid.SelectedItems.Count > 0 && !ShiftHeld)
             {
                 _syncingSelection = true;
                 ShapesGrid.SelectedItems.Clear();
@@ -298,7 +298,7 @@ namespace AntennaDesigner
             // Unlike the feed, via and hole grids, this clears the others only when one of them
             // still holds something. A selection change among volumes alone touches nothing else.
             if (!_syncingSelection && VolumesGrid.SelectedItems.Count > 0 &&
-                (ShapesGrid.SelectedItems.Count > 0 || FeedsGrid.SelectedItems.Count > 0 || ViasGrid.SelectedItems.Count > 0 || HolesGrid.SelectedItems.Count > 0) && !Ctrl)
+                (ShapesGrid.SelectedItems.Count > 0 || FeedsGrid.SelectedItems.Count > 0 || ViasGrid.SelectedItems.Count > 0 || HolesGrid.SelectedItems.Count > 0) && !ShiftHeld)
             {
                 _syncingSelection = true;
                 ShapesGrid.SelectedItems.Clear(); FeedsGrid.SelectedItems.Clear(); ViasGrid.SelectedItems.Clear(); HolesGrid.SelectedItems.Clear();
@@ -310,9 +310,9 @@ namespace AntennaDesigner
         private void ShapesGrid_SelectionChanged(object? sender, SelectionChangedEventArgs e)
         {
             TrackSelectionOrder(e);
-            // a plain click replaces the selection in the other grids too: one kind at a time, Ctrl adds
+            // a plain click replaces the selection in the other grids too: one kind at a time, Shift adds
             if (!_syncingSelection && ShapesGrid.SelectedItems.Count > 0 &&
-                (VolumesGrid.SelectedItems.Count > 0 || FeedsGrid.SelectedItems.Count > 0 || ViasGrid.SelectedItems.Count > 0 || HolesGrid.SelectedItems.Count > 0) && !Ctrl)
+                (VolumesGrid.SelectedItems.Count > 0 || FeedsGrid.SelectedItems.Count > 0 || ViasGrid.SelectedItems.Count > 0 || HolesGrid.SelectedItems.Count > 0) && !ShiftHeld)
             {
                 _syncingSelection = true;
                 VolumesGrid.SelectedItems.Clear(); FeedsGrid.SelectedItems.Clear(); ViasGrid.SelectedItems.Clear(); HolesGrid.SelectedItems.Clear();

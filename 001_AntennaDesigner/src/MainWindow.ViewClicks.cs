@@ -94,12 +94,12 @@ public partial class MainWindow
                           Math.Round(w.Y / _project.GridSize) * _project.GridSize);
     }
 
-    // A click on empty space clears the selection unless Ctrl is held
+    // A click on empty space clears the selection unless Shift is held
     private void OnVolumeClicked(string? name)
     {
         if (name == null)
         {
-            if (!Ctrl)
+            if (!ShiftHeld)
             {
                 ClearSelection();
             }
@@ -148,7 +148,7 @@ public partial class MainWindow
 
     private void OnGeometryEmpty()
     {
-        if (!Ctrl)
+        if (!ShiftHeld)
         {
             ClearSelection();
         }

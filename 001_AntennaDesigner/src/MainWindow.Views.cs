@@ -396,20 +396,20 @@ public partial class MainWindow : Window
         }
     }
 
-    /// <summary>Selects the named shape in the Shapes tab: snapped to the grid on a snap click, added to or taken from the selection with Ctrl, otherwise selected alone with its size in the status line.</summary>
+    /// <summary>Selects the named shape in the Shapes tab: snapped to the grid on a snap click, added to or taken from the selection with Shift, otherwise selected alone with its size in the status line.</summary>
     private void SelectShape(string name)
     {
         var shape = _project.Shapes.FirstOrDefault(s => s.Name == name);
         if (shape == null) return;
         EditorTabs.SelectedItem = ShapesTab;
-        // A snap click comes before Ctrl: it selects and snaps the one shape.
+        // A snap click comes before Shift: it selects and snaps the one shape.
         if (SnapClick)
         {
             ShapesGrid.SelectedItem = shape;
             SnapToGrid(shape);
             return;
         }
-        if (Ctrl)
+        if (ShiftHeld)
         {
             if (ShapesGrid.SelectedItems.Contains(shape)) ShapesGrid.SelectedItems.Remove(shape);
             else ShapesGrid.SelectedItems.Add(shape);
@@ -469,7 +469,7 @@ public partial class MainWindow : Window
             SnapToGrid(volume);
             return;
         }
-        if (Ctrl)
+        if (ShiftHeld)
         {
             if (VolumesGrid.SelectedItems.Contains(volume)) VolumesGrid.SelectedItems.Remove(volume);
             else VolumesGrid.SelectedItems.Add(volume);
@@ -478,7 +478,7 @@ public partial class MainWindow : Window
         {
             VolumesGrid.SelectedItem = volume;
             VolumesGrid.ScrollIntoView(volume, null);
-            // The 3D view marks the volume only on a plain click, not with Ctrl.
+            // The 3D view marks the volume only on a plain click, not with Shift.
             Board3D.SelectedVolume = name;
             StatusText.Text = "Selected volume " + name + ": drag it or use the arrow keys to move it";
         }

@@ -29,7 +29,7 @@ public partial class MainWindow : Window
     /// macOS uses the Command key (Meta) for shortcuts; other platforms use Control.
     /// </summary>
     static KeyModifiers CommandKey => OperatingSystem.IsMacOS() ? KeyModifiers.Meta : KeyModifiers.Control;
-    bool Ctrl => (_modifiers & KeyModifiers.Shift) != 0;
+    bool ShiftHeld => (_modifiers & KeyModifiers.Shift) != 0;
     // Snap: Control or Meta held, Shift not.
     bool SnapClick => (_modifiers & (KeyModifiers.Control | KeyModifiers.Meta)) != 0 && (_modifiers & KeyModifiers.Shift) == 0;
 
