@@ -104,7 +104,7 @@ public partial class MainWindow
     }
 
     /// <summary>Number of the handle on a side or a corner, from its direction.</summary>
-    private static int HandleId(int sx, int sy) => (sx + 1) * 3 + (sy + 1);
+    private static int HandleId(int sx, int sy) => (sx + 1) * HandleStride + (sy + 1);
 
     /// <summary>The resize cursor shown over the handle in a direction.</summary>
     private static Cursor CursorOf(int sx, int sy) => new(sx == 0 ? StandardCursorType.SizeNorthSouth

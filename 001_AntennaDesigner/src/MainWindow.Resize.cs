@@ -211,7 +211,7 @@ public partial class MainWindow : Window
         else if (_resizeVolume is { } vol)
         {
             // A drag moves one face: the opposite one stays put.
-            int gx = id / 3 - 1, gy = id % 3 - 1;
+            int gx = id / HandleStride - 1, gy = id % HandleStride - 1;
             // These values are the snapshot taken in ResizeStarted. Each call works from the drag
             // start, so repeated moves don't accumulate.
             double cx = _resizeOrigin[0], cy = _resizeOrigin[1];
@@ -271,7 +271,7 @@ public partial class MainWindow : Window
             {
                 // Handles 0..8 form a 3 x 3 grid, and gx and gy are each -1, 0 or 1. For example,
                 // 5 gives (0, 1) and 2 gives (-1, 1). On a rectangle, handle 4 changes nothing.
-                int gx = id / 3 - 1, gy = id % 3 - 1;
+                int gx = id / HandleStride - 1, gy = id % HandleStride - 1;
                 if (r.Kind is ShapeKind.Rectangle)
                 {
                     double cx = _resizeOrigin[0], cy = _resizeOrigin[1];

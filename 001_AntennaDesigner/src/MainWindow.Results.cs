@@ -375,7 +375,7 @@ public partial class MainWindow : Window
                     // A shape already listed keeps its first index, so repeated mentions link to
                     // the same entry.
                     if (index < 0) { _unusedShown.Add(u); index = _unusedShown.Count - 1; }
-                    _log.AppendLine($"       {'\u0001'}{index}{'\u0002'} {u.Summary}");
+                    _log.AppendLine($"       {LinkStart}{index}{LinkEnd} {u.Summary}");
                 }
             }
             // The advice is about the copper that was left out, so it goes with that.
@@ -446,9 +446,9 @@ public partial class MainWindow : Window
         var pos = 0;
         while (pos < text.Length)
         {
-            var mark = text.IndexOf('\u0001', pos);
+            var mark = text.IndexOf(LinkStart, pos);
             if (mark < 0) { Append(text[pos..]); break; }
-            var end = text.IndexOf('\u0002', mark);
+            var end = text.IndexOf(LinkEnd, mark);
             Append(text.Substring(pos, mark - pos));
             // The text between the markers must be an index into _unusedShown. An index that no
             // longer fits (the list is cleared for each run) is left out, with no link.

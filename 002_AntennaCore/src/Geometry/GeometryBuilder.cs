@@ -979,7 +979,7 @@ public static partial class GeometryBuilder
     internal static PathD ToPathD(IReadOnlyList<Point2> poly) => new(poly.Select(q => new PointD(q.X, q.Y)));
 
     /// <summary>A small piece of copper (under 20 mm²), not the host board's outline.</summary>
-    internal static bool SlotSmall(EvaluatedShape s) => s.Layer != "Host board" && PolyArea(s.Polygon) < 20d;
+    internal static bool SlotSmall(EvaluatedShape s) => s.Layer != "Host board" && PolyArea(s.Polygon) < HostBoard.PlaneArea;
 
     /// <summary>
     /// Adds the host board below the design: its stackup, enabled copper and outline shapes, mesh
@@ -1268,7 +1268,7 @@ public static partial class GeometryBuilder
             // The cell is floor(x/3), floor(y/3), so (4.5, -0.2) falls in (1, -1). The key
             // includes the layer pair as written, so From/To A to B and B to A are different keys.
             // The short-circuit only touches cells in simplified mode.
-            if (double.IsNaN(pos.X) || double.IsNaN(pos.Y) || (host.Simplified && !cells.Add(((long)Math.Floor(pos.X / 3), (long)Math.Floor(pos.Y / 3), fromL, toL))))
+            if (double.IsNaN(pos.X) || double.IsNaN(pos.Y) || (host.Simplified && !cells.Add(((long)Math.Floor(pos.X / HostBoard.ViaPitch), (long)Math.Floor(pos.Y / HostBoard.ViaPitch), fromL, toL))))
             {
                 continue;
             }

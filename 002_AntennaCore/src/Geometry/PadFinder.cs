@@ -182,7 +182,7 @@ public static class PadFinder
             }
         if (edges.Count == 0) return null;
         // The coarse pass takes 0.2 steps over 6 by 6, a grid of 31 by 31 points.
-        var far = Pole(q.X, q.Y, 3.0, 0.2);
+        var far = Pole(q.X, q.Y, SearchRadius, 0.2);
         if (far.reach < MinRadius) return null;
         // a finer search around the coarse pole
         var p2 = Pole(far.x, far.y, 0.2, 0.02);

@@ -45,7 +45,7 @@ public sealed class TriangleMesh
             var list = faces.ToList();
             var all = new SortedSet<double>(list);
             for (int i = 0; i + 1 < list.Count; i++)
-                if (list[i + 1] - list[i] <= 0.6) all.Add(Math.Round((list[i] + list[i + 1]) / 2 / MmBin) * MmBin);
+                if (list[i + 1] - list[i] <= MaxSheet) all.Add(Math.Round((list[i] + list[i + 1]) / 2 / MmBin) * MmBin);
             return all.ToList();
         }
 

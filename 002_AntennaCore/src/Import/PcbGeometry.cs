@@ -731,7 +731,7 @@ internal static class PcbGeometry
         // inside it.
         var over = Intersect(new PathsD(parts), other);
         PointD? best = null;
-        double bestD = 3.0;                         // mm: never move a feed further than this
+        double bestD = MaxFeedShift;                // mm: never move a feed further than this
         foreach (var region in over)
             for (int i = 0; i < region.Count; i++)
             {

@@ -28,7 +28,7 @@ public class SimulationSettings
     /// </summary>
     public bool       WholeBoardMesh    { get; set; } = true;
     public string     ExcitedFeed       { get; set; } = "";     // empty = first enabled feed
-    public double     AutoAirWavelengths{ get; set; } = 0.5;    // metal-to-air margin derived from the highest stop frequency
+    public double     AutoAirWavelengths{ get; set; } = DefaultAutoAirWavelengths;    // metal-to-air margin derived from the highest stop frequency
     public double     AirMargin         { get; set; }
     public BoundaryType Boundary        { get; set; } = BoundaryType.PML_8;
     public int        MaxTimesteps      { get; set; } = 300000;

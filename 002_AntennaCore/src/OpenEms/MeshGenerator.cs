@@ -48,7 +48,7 @@ public static class MeshGenerator
             || (to.X >= metal.MinX - 1e-9 && to.X <= metal.MaxX + 1e-9
                 && to.Y >= metal.MinY - 1e-9 && to.Y <= metal.MaxY + 1e-9);
         double wl = 299792458.0 / fCenter * 1000;
-        double auto = sim.AutoAirWavelengths > 0 ? sim.AutoAirWavelengths : 0.5;
+        double auto = sim.AutoAirWavelengths > 0 ? sim.AutoAirWavelengths : SimulationSettings.DefaultAutoAirWavelengths;
         if (sim.FarField)
             auto = Math.Max(auto, 0.5); // far-field needs at least half a wavelength of air
         // An explicit AirMargin wins. Otherwise the margin is at least 20 mm; at a 5.5 GHz centre,

@@ -476,7 +476,7 @@ public sealed class AntennaTuner
                               where s11dB[k] <= s11dB[k - 1] && s11dB[k] < s11dB[k + 1]
                               select k).ToList();
             // The window is a factor of 1.5 each way, so 2.4 GHz covers 1.6 to 3.6 GHz.
-            List<int> nearTarget = minima.Where((int k) => frequencyHz[k] >= t / 1.5 && frequencyHz[k] <= t * 1.5).ToList();
+            List<int> nearTarget = minima.Where((int k) => frequencyHz[k] >= t / TargetWindow && frequencyHz[k] <= t * TargetWindow).ToList();
             List<int> pool = ((nearTarget.Count > 0) ? nearTarget : minima);
             // Minima more than 6 dB above the deepest one in the window are ignored. Without any
             // in the window, the sweep's minimum sets the limit.
