@@ -152,9 +152,9 @@ public sealed class Board3DView : Orbit3DView
         // Shifts the stack down by half its drawn thickness so it is centred on scene z = 0.
         double zShift = thickness * s * zExaggeration / 2;
         double SceneZ(double z) => z * s * zExaggeration - zShift;
-        Point3D ScenePof(double x, double y, double zScene) =>
+        Point3D ScenePointOf(double x, double y, double zScene) =>
             new((x - cx) * s, (y - cy) * s, zScene);
-        Point3D PointOf(double x, double y, double z) => ScenePof(x, y, SceneZ(z));
+        Point3D PointOf(double x, double y, double z) => ScenePointOf(x, y, SceneZ(z));
         _mmToScene = (x, y, z) => new((x - cx) * s, (y - cy) * s, SceneZ(z));
         _sceneScale = s;
         var (zMin, zMax) = model.ZRange();
@@ -209,7 +209,7 @@ public sealed class Board3DView : Orbit3DView
             var sides = new MeshGeometry3D();
             foreach (var region in regions)
             {
-                Extrude(region, ScenePof, z0, z1, faces, sides);
+                Extrude(region, ScenePointOf, z0, z1, faces, sides);
             }
             if (Realistic)
             {
@@ -247,7 +247,7 @@ public sealed class Board3DView : Orbit3DView
             var sides = new MeshGeometry3D();
             foreach (var region in Regions(model.On(layer.Name).Select(sh => sh.Polygon), layer.Host ? hostHoles : designHoles))
             {
-                Extrude(region, ScenePof, z0, z1, faces, sides);
+                Extrude(region, ScenePointOf, z0, z1, faces, sides);
             }
 
             Material material;
@@ -293,7 +293,7 @@ public sealed class Board3DView : Orbit3DView
                     // the one Position added per triple.
                     for (int i = 0; i < vertices.Length; i += 3)
                     {
-                        sides.Positions.Add(ScenePof(vertices[i], vertices[i + 1],
+                        sides.Positions.Add(ScenePointOf(vertices[i], vertices[i + 1],
                             Height(vertices[i + 2])));
                     }
                     sides.TriangleIndices.AddRange(mesh.Faces);
@@ -303,17 +303,17 @@ public sealed class Board3DView : Orbit3DView
                     var ring = (c.Circle(c.Radius, 48), new List<List<Point2>>());
                     if (c.Wall <= 0)
                     {
-                        Extrude(ring, ScenePof, SceneZ(c.MinZ), SceneZ(c.MaxZ), sides, faces);
+                        Extrude(ring, ScenePointOf, SceneZ(c.MinZ), SceneZ(c.MaxZ), sides, faces);
                     }
                     else
                     {
                         // A hollow cylinder: a solid disc of wall thickness at each end and a ring
                         // between them, with inner radius Radius − Wall.
-                        Extrude(ring, ScenePof, SceneZ(c.MinZ), SceneZ(c.MinZ + c.Wall), sides, faces);
-                        Extrude(ring, ScenePof, SceneZ(c.MaxZ - c.Wall), SceneZ(c.MaxZ), sides, faces);
+                        Extrude(ring, ScenePointOf, SceneZ(c.MinZ), SceneZ(c.MinZ + c.Wall), sides, faces);
+                        Extrude(ring, ScenePointOf, SceneZ(c.MaxZ - c.Wall), SceneZ(c.MaxZ), sides, faces);
                         var hole = c.Circle(c.Radius - c.Wall, 48);
                         hole.Reverse();
-                        Extrude((c.Circle(c.Radius, 48), new List<List<Point2>> { hole }), ScenePof,
+                        Extrude((c.Circle(c.Radius, 48), new List<List<Point2>> { hole }), ScenePointOf,
                             SceneZ(c.MinZ + c.Wall), SceneZ(c.MaxZ - c.Wall), sides, faces);
                     }
                 }
@@ -325,7 +325,7 @@ public sealed class Board3DView : Orbit3DView
                         {
                             new(b.MinX, b.MinY), new(b.MaxX, b.MinY), new(b.MaxX, b.MaxY), new(b.MinX, b.MaxY)
                         };
-                        Extrude((ring, new List<List<Point2>>()), ScenePof, SceneZ(b.MinZ), SceneZ(b.MaxZ), sides, faces);
+                        Extrude((ring, new List<List<Point2>>()), ScenePointOf, SceneZ(b.MinZ), SceneZ(b.MaxZ), sides, faces);
                     }
                 }
                 // Metal goes in the opaque group. Other volumes go in the clear group, which is
@@ -428,7 +428,7 @@ public sealed class Board3DView : Orbit3DView
             }
             // Arrives in AddShadows as design = boards, boards = design and host outlines, copper
             // = height, boardTop = hostTop, designBottom = boardBottom and boardBottom = floor.
-            AddShadows(model, boards, boards.Concat(hostBoards).ToList(), ScenePof, s, height,
+            AddShadows(model, boards, boards.Concat(hostBoards).ToList(), ScenePointOf, s, height,
                        hostTop, boardBottom, floor, opaqueGroup, clearGroup);
         }
 
@@ -690,7 +690,7 @@ public sealed class Board3DView : Orbit3DView
                            (contour[b].Y - contour[a].Y) * (contour[c].X - contour[a].X);
             // Earcut's winding is not relied on. Each triangle is flipped so that, seen from +Z,
             // it is counter-clockwise for top faces and clockwise for bottom ones. This holds only
-            // while map keeps the XY orientation, as ScenePof does with positive s.
+            // while map keeps the XY orientation, as ScenePointOf does with positive s.
             if ((cross > 0) != up) (b, c) = (c, b);
             mesh.TriangleIndices.Add(offset + a);
             mesh.TriangleIndices.Add(offset + b);

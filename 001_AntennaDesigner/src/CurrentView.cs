@@ -218,7 +218,7 @@ public class CurrentView : Orbit3DView
         _stackBottom = sb;
 
         double ZScene(double z) => (z - mid) * zs;
-        double Z_for(double z)
+        double StretchedZ(double z)
         {
             // Continuous at t and sb: the stack uses zs, and beyond it each extra mm adds zv.
             if (z >= t) return ZScene(t) + (z - t) * zv;
@@ -232,7 +232,7 @@ public class CurrentView : Orbit3DView
             {
                 0 => (face.At, u, v), 1 => (u, face.At, v), _ => (u, v, face.At),
             };
-            return new Point3D((fx - _cx) * _scale, (fy - _cy) * _scale, Z_for(fz));
+            return new Point3D((fx - _cx) * _scale, (fy - _cy) * _scale, StretchedZ(fz));
         }
 
         // Fresh images on every rebuild, because LayerTexture recolours them in place.
@@ -279,7 +279,7 @@ public class CurrentView : Orbit3DView
             for (int i = 0; i < raw.Length; i += 3)
             {
                 geo.Positions.Add(new Point3D((raw[i] - _cx) * _scale, (raw[i + 1] - _cy) * _scale,
-                    Z_for(raw[i + 2])));
+                    StretchedZ(raw[i + 2])));
                 // Keeps the ramp coordinate just inside both ends of the texture.
                 geo.TextureCoordinates.Add(new Point(Math.Clamp(value(body.J[i / 3]), 0.002, 0.998), 0.5));
             }
@@ -292,7 +292,7 @@ public class CurrentView : Orbit3DView
         }
 
         if (_outline.IsChecked ?? false)
-            foreach (var edge in VolumeModels.Edges(_model, (x, y, z) => new Point3D((x - _cx) * _scale, (y - _cy) * _scale, Z_for(z)),
+            foreach (var edge in VolumeModels.Edges(_model, (x, y, z) => new Point3D((x - _cx) * _scale, (y - _cy) * _scale, StretchedZ(z)),
                          vol => coloured.Contains(vol.Name)))
                 group.Children.Add(Tube(edge, 0.004, Color.FromRgb(138, 122, 74)));
 
@@ -305,8 +305,8 @@ public class CurrentView : Orbit3DView
                                                     && Math.Abs(c.X - v.Position.X) < 1e-6
                                                     && Math.Abs(c.Y - v.Position.Y) < 1e-6);
             var g = Tube(
-                new[] { new Point3D((v.Position.X - _cx) * _scale, (v.Position.Y - _cy) * _scale, Z_for(v.Z1)),
-                        new Point3D((v.Position.X - _cx) * _scale, (v.Position.Y - _cy) * _scale, Z_for(v.Z2)) },
+                new[] { new Point3D((v.Position.X - _cx) * _scale, (v.Position.Y - _cy) * _scale, StretchedZ(v.Z1)),
+                        new Point3D((v.Position.X - _cx) * _scale, (v.Position.Y - _cy) * _scale, StretchedZ(v.Z2)) },
                 Math.Max(v.HalfSide * _scale, 0.006),
                 col is not null ? Jet(value(col.J)) : Color.FromRgb(48, 48, 48));
             group.Children.Add(g);

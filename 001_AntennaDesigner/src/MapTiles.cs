@@ -67,8 +67,8 @@ internal static class MapTiles
         int z = (int)Math.Clamp(Math.Ceiling(Math.Log2(156543.03 * Math.Cos(lat * Math.PI / 180.0) / mPerPx)), 1, layer.MaxZoom);
         while (true)
         {
-            (double wx0, double wy0) = World(Clp(0, 0), z);
-            (double wx1, double wy1) = World(Clp(w, h), z);
+            (double wx0, double wy0) = World(LatLonAt(0, 0), z);
+            (double wx1, double wy1) = World(LatLonAt(w, h), z);
             int tx0 = (int)Math.Floor(wx0 / 256), ty0 = (int)Math.Floor(wy0 / 256);
             int tx1 = (int)Math.Floor(wx1 / 256), ty1 = (int)Math.Floor(wy1 / 256);
             // Steps down one zoom at a time until at most 80 tiles cover the view. Zoom 1 is
@@ -110,7 +110,7 @@ internal static class MapTiles
                     {
                         // World (Mercator base pixel) of this screen pixel, then which tile and the
                         // offset within it. Nearest-neighbour sampling.
-                        (double wx, double wy) = World(Clp(x + 0.5, y + 0.5), z);
+                        (double wx, double wy) = World(LatLonAt(x + 0.5, y + 0.5), z);
                         int tx = (int)Math.Floor(wx / 256), ty = (int)Math.Floor(wy / 256);
                         if (!tiles.TryGetValue((tx, ty), out uint[]? t) || t == null) continue;
                         // Rounding at tile edges can land on 256 or -1, so the offset is clamped.
@@ -128,7 +128,7 @@ internal static class MapTiles
 
         // Pixel (x, y, top-left = NW, y south) of the view to (lat, lon), by equirectangular
         // metres about the view's centre.
-        (double lat, double lon) Clp(double x, double y) => (lat - (y - h / 2.0) * mPerPx / mLat, lon + (x - w / 2.0) * mPerPx / mLon);
+        (double lat, double lon) LatLonAt(double x, double y) => (lat - (y - h / 2.0) * mPerPx / mLat, lon + (x - w / 2.0) * mPerPx / mLon);
     }
 
     /// <summary>Web Mercator world pixel of a (lat, lon), base (unzoomed 256) pixels at zoom z.</summary>

@@ -12,9 +12,9 @@ internal sealed class RoomTopView : ZoomPanControl
     /// <summary>
     /// Stored at construction and held for the control's lifetime.
     /// </summary>
-    readonly RoomCoverage diz;
+    readonly RoomCoverage _coverage;
 
-    public RoomTopView(RoomCoverage room) { diz = room; _markText = ""; }
+    public RoomTopView(RoomCoverage room) { _coverage = room; _markText = ""; }
 
     public void Mark((double X, double Y)? at, string text) { _mark = at; _markText = text; InvalidateVisual(); }
 
@@ -23,7 +23,7 @@ internal sealed class RoomTopView : ZoomPanControl
 
     public void Show(RoomSetup setup, double z, double[,]? plane, PowerScale? scale)
     {
-        _setup = setup; _plane = plane; _scale = scale; _ = diz;
+        _setup = setup; _plane = plane; _scale = scale; _ = _coverage;
         _z = z;
         InvalidateVisual();
     }
@@ -71,9 +71,9 @@ internal sealed class RoomTopView : ZoomPanControl
         dc.DrawRectangle(new Pen(Brushes.Gray), _area);
 
         // setup.X and setup.Y are in room units, scaled onto the area like every other position.
-        var mouth = new Point(_area.X + setup.X / setup.Width * _area.Width,
+        var antenna = new Point(_area.X + setup.X / setup.Width * _area.Width,
                               _area.Y + setup.Y / setup.Depth * _area.Height);
-        dc.DrawEllipse(new SolidColorBrush(Color.FromRgb(0xD8, 0x5A, 0x30)), new Pen(Brushes.White, 1.5), mouth, 5, 5);
+        dc.DrawEllipse(new SolidColorBrush(Color.FromRgb(0xD8, 0x5A, 0x30)), new Pen(Brushes.White, 1.5), antenna, 5, 5);
         if (_mark is { } m)
         {
             // drawn larger, with a white ring, so it still reads against a bright or dark field

@@ -1,6 +1,6 @@
 namespace AntennaCore.Geometry;
 
-/// <summary>The output of phase 1: all numeric geometry, ready for a solver.</summary>
+/// <summary>The output of GeometryBuilder.Build: all numeric geometry, ready for a solver.</summary>
 public class EvaluatedModel
 {
     /// <summary>Conducting layers, bottom to top. Includes layers located on the host board (see <see cref="HasHost"/>).</summary>

@@ -244,9 +244,9 @@ public static partial class GeometryBuilder
         // stackup.
         foreach (ViaDef v in project.AllVias)
         {
-            double? z40 = MetalZ(model, v.Name, string.IsNullOrWhiteSpace(v.FromLayer) ? topLayer : v.FromLayer, result.Errors);
-            double? z41 = MetalZ(model, v.Name, string.IsNullOrWhiteSpace(v.ToLayer) ? bottomLayer : v.ToLayer, result.Errors);
-            if (z40 != null && z41 != null)
+            double? fromZ = MetalZ(model, v.Name, string.IsNullOrWhiteSpace(v.FromLayer) ? topLayer : v.FromLayer, result.Errors);
+            double? toZ = MetalZ(model, v.Name, string.IsNullOrWhiteSpace(v.ToLayer) ? bottomLayer : v.ToLayer, result.Errors);
+            if (fromZ != null && toZ != null)
             {
                 // A blank diameter means 0. A NaN or negative one is reported and set to 0, so the
                 // via is still added.
@@ -262,7 +262,7 @@ public static partial class GeometryBuilder
                 {
                     Name = v.Name,
                     Position = new Point2(Number(scope, v.Name + ".X", v.X, result.Errors), Number(scope, v.Name + ".Y", v.Y, result.Errors)),
-                    Z1 = Math.Min(z40.Value, z41.Value), Z2 = Math.Max(z40.Value, z41.Value), Diameter = diameter,
+                    Z1 = Math.Min(fromZ.Value, toZ.Value), Z2 = Math.Max(fromZ.Value, toZ.Value), Diameter = diameter,
                 });
             }
         }
@@ -1258,7 +1258,7 @@ public static partial class GeometryBuilder
             string toL = string.IsNullOrWhiteSpace(v.ToLayer) ? lastMetal : v.ToLayer;
             // Both ends must be known host copper rows at different heights; otherwise the via is
             // skipped silently.
-            if (!metalZ.TryGetValue(fromL, out double z40) || !metalZ.TryGetValue(toL, out double z41) || Math.Abs(z40 - z41) < 1e-12)
+            if (!metalZ.TryGetValue(fromL, out double fromZ) || !metalZ.TryGetValue(toL, out double toZ) || Math.Abs(fromZ - toZ) < 1e-12)
             {
                 continue;
             }
@@ -1276,7 +1276,7 @@ public static partial class GeometryBuilder
             double diameter = string.IsNullOrWhiteSpace(v.Diameter) ? 0 : eval(stem + ".Diameter", v.Diameter);
             // A NaN or non-positive diameter becomes 0, and the heights are sorted as for design
             // vias.
-            model.Vias.Add(new EvaluatedVia { Name = stem, Position = pos, Z1 = Math.Min(z40, z41), Z2 = Math.Max(z40, z41), Diameter = diameter > 0 ? diameter : 0 });
+            model.Vias.Add(new EvaluatedVia { Name = stem, Position = pos, Z1 = Math.Min(fromZ, toZ), Z2 = Math.Max(fromZ, toZ), Diameter = diameter > 0 ? diameter : 0 });
         }
     }
 

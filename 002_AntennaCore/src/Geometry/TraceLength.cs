@@ -291,7 +291,7 @@ public static class TraceLength
         {
             // Each via link joins the copper cells of its two parts nearest the via. A part with
             // no copper cells drops the link.
-            int A = The(a, at), B = The(b, at);
+            int A = NearestCopperCell(a, at), B = NearestCopperCell(b, at);
             if (A >= 0 && B >= 0)
             {
                 Add(A, B, h);
@@ -325,7 +325,7 @@ public static class TraceLength
             }
         }
         // Part 0 is the clicked island, so the start is its copper cell nearest the click.
-        int start = The(0, clicked);
+        int start = NearestCopperCell(0, clicked);
         if (start < 0)
         {
             start = first;
@@ -465,7 +465,7 @@ public static class TraceLength
         // pulls the path to the centre-line.
         double Cost(int n) => 1 + 3 * Math.Max(0, 1 - edge[n] / keep);
 
-        int The(int k, Point2 at)
+        int NearestCopperCell(int k, Point2 at)
         {
             int best = -1;
             double bd = double.MaxValue;

@@ -160,11 +160,11 @@ internal static class PcbGeometry
         // nothing.
         if (width <= 0 || polyline.Count < 2)
             return new PathsD();
-        var homeomorphs = new PathsD { new PathD(polyline) };
+        var paths = new PathsD { new PathD(polyline) };
         // The open path is offset by half the width on each side, so a 0.2 mm trace grows 0.1 mm
         // each way. The end type decides whether the caps are half-circles or flat at the
         // endpoints.
-        return Clipper.InflatePaths(homeomorphs,
+        return Clipper.InflatePaths(paths,
             width / 2.0, JoinType.Round,
             roundEnds ? EndType.Round : EndType.Butt, 2.0, Precision);
     }
@@ -242,7 +242,7 @@ internal static class PcbGeometry
 
         // For each outer contour, every hole is bridged in turn and then recursed into, so islands
         // inside holes come out as separate rings of their own.
-        static void Annul(PolyPathD node, ref List<PathD> result)
+        static void BridgeHoles(PolyPathD node, ref List<PathD> result)
         {
             for (int i = 0; i < node.Count; i++)
             {
@@ -257,7 +257,7 @@ internal static class PcbGeometry
                     // outer ring, the bridged ring's signed area is the outer area minus the
                     // holes.
                     outline = Bridge(outline, hole.Polygon);
-                    Annul(hole, ref result);
+                    BridgeHoles(hole, ref result);
                 }
 
                 // Rings whose area is effectively zero are dropped instead of becoming empty
@@ -266,7 +266,7 @@ internal static class PcbGeometry
                     result.Add(outline);
             }
         }
-        Annul(tree, ref result);
+        BridgeHoles(tree, ref result);
         return result;
     }
 

@@ -42,7 +42,7 @@ public static class OpenEmsModelWriter
         var (f0, fc) = ExcitationBand(sim);
         // Running ID counter for every element added to Properties. Each element takes the next
         // value, and the helpers below take it by ref, so IDs never repeat within the document.
-        var nyquistSteps = 0;
+        var nextId = 0;
         // endCriteria is 10^(dB/10), so -40 dB is written as 1e-4.
         var fdtd = new XElement("FDTD",
             new XAttribute("NumberOfTimesteps", sim.MaxTimesteps),
@@ -59,7 +59,7 @@ public static class OpenEmsModelWriter
             XElement material;
             if (volume.Material == VolumeMaterial.Metal)
             {
-                material = new XElement("Metal", new XAttribute("ID", nyquistSteps++), new XAttribute("Name", name),
+                material = new XElement("Metal", new XAttribute("ID", nextId++), new XAttribute("Name", name),
                     Fill(150, 150, 160, 200));
             }
             else
@@ -68,7 +68,7 @@ public static class OpenEmsModelWriter
                 // 2*pi*f0*eps0*epsR*tand. For example, f0 = 2.45e9, epsR = 4.4 and tand = 0.02
                 // give about 0.012 S/m, so the loss is exact only at f0.
                 var kappa = 2 * Math.PI * f0 * 8.8541878128e-12 * volume.EpsilonR * volume.LossTangent;
-                material = new XElement("Material", new XAttribute("ID", nyquistSteps++), new XAttribute("Name", name),
+                material = new XElement("Material", new XAttribute("ID", nextId++), new XAttribute("Name", name),
                     Fill(200, 190, 160, 70),
                     new XElement("Property", new XAttribute("Epsilon", F(volume.EpsilonR)), new XAttribute("Kappa", F(kappa))));
             }
@@ -93,7 +93,7 @@ public static class OpenEmsModelWriter
                 continue;
             }
             var kappa = 2 * Math.PI * f0 * 8.8541878128e-12 * layer.EpsilonR * layer.LossTangent;
-            var material = new XElement("Material", new XAttribute("ID", nyquistSteps++),
+            var material = new XElement("Material", new XAttribute("ID", nextId++),
                 new XAttribute("Name", "dielectric_" + layer.Name),
                 Fill(30, 140, 60, 120),
                 new XElement("Property", new XAttribute("Epsilon", F(layer.EpsilonR)), new XAttribute("Kappa", F(kappa))));
@@ -125,7 +125,7 @@ public static class OpenEmsModelWriter
                 continue;
             }
             var (r, g, b) = LayerColor(layer, model);
-            var metal = new XElement("Metal", new XAttribute("ID", nyquistSteps++), new XAttribute("Name", "metal_" + layer.Name),
+            var metal = new XElement("Metal", new XAttribute("ID", nextId++), new XAttribute("Name", "metal_" + layer.Name),
                 Fill(r, g, b, 255));
             var primitives = new XElement("Primitives");
             foreach (var shape in shapes)
@@ -150,7 +150,7 @@ public static class OpenEmsModelWriter
         // via barrels: PEC boxes between Z1 and Z2
         if (model.Vias.Count > 0)
         {
-            var viaMetal = new XElement("Metal", new XAttribute("ID", nyquistSteps++), new XAttribute("Name", "vias"),
+            var viaMetal = new XElement("Metal", new XAttribute("ID", nextId++), new XAttribute("Name", "vias"),
                 Fill(20, 20, 20, 255));
             var primitives = new XElement("Primitives");
             foreach (var via in model.Vias)
@@ -184,7 +184,7 @@ public static class OpenEmsModelWriter
             {
                 var z1 = dielZ.Min(d => d.ZBottom);
                 var z2 = dielZ.Max(d => d.ZTop);
-                var hole = new XElement("Material", new XAttribute("ID", nyquistSteps++), new XAttribute("Name", "holes"),
+                var hole = new XElement("Material", new XAttribute("ID", nextId++), new XAttribute("Name", "holes"),
                     Fill(255, 255, 255, 60), new XElement("Property", new XAttribute("Epsilon", "1"), new XAttribute("Kappa", "0")));
                 var primitives = new XElement("Primitives");
                 foreach (var h in model.Holes)
@@ -210,7 +210,7 @@ public static class OpenEmsModelWriter
             {
                 var z1 = dielZ.Min(d => d.ZBottom);
                 var z2 = dielZ.Max(d => d.ZTop);
-                var mill = new XElement("Material", new XAttribute("ID", nyquistSteps++), new XAttribute("Name", "milling"),
+                var mill = new XElement("Material", new XAttribute("ID", nextId++), new XAttribute("Name", "milling"),
                     Fill(255, 255, 255, 60), new XElement("Property", new XAttribute("Epsilon", "1"), new XAttribute("Kappa", "0")));
                 var primitives = new XElement("Primitives");
                 foreach (var shape in millShapes)
@@ -242,7 +242,7 @@ public static class OpenEmsModelWriter
             var sign = Math.Sign(st[dir] - s[dir]);
 
             props.Add(new XElement("LumpedElement",
-                new XAttribute("ID", nyquistSteps++), new XAttribute("Name", $"port_resist_{port}"),
+                new XAttribute("ID", nextId++), new XAttribute("Name", $"port_resist_{port}"),
                 new XAttribute("Direction", dir), new XAttribute("Caps", 1),
                 new XAttribute("R", F(feed.Impedance)),
                 new XElement("Primitives", Box(5, s, st))));
@@ -256,7 +256,7 @@ public static class OpenEmsModelWriter
                 // change with it to keep the probe polarity consistent with the source.
                 ex[dir] = -1 * sign;
                 props.Add(new XElement("Excitation",
-                    new XAttribute("ID", nyquistSteps++), new XAttribute("Name", $"port_excite_{port}"),
+                    new XAttribute("ID", nextId++), new XAttribute("Name", $"port_excite_{port}"),
                     new XAttribute("Number", 0), new XAttribute("Type", 0), new XAttribute("Frequency", 0),
                     new XAttribute("Delay", 0), new XAttribute("Excite", $"{F(ex[0])},{F(ex[1])},{F(ex[2])}"),
                     new XElement("Primitives", Box(5, s, st))));
@@ -273,7 +273,7 @@ public static class OpenEmsModelWriter
             var tip = (double[])mid.Clone(); tip[dir] = s[dir];
             var end = (double[])mid.Clone(); end[dir] = st[dir];
             props.Add(new XElement("ProbeBox",
-                new XAttribute("ID", nyquistSteps++), new XAttribute("Name", VoltageProbeName(port)),
+                new XAttribute("ID", nextId++), new XAttribute("Name", VoltageProbeName(port)),
                 new XAttribute("Number", 0), new XAttribute("Type", 0), new XAttribute("Weight", F(-sign)),
                 new XElement("Primitives", Box(0, tip, end))));
 
@@ -282,27 +282,27 @@ public static class OpenEmsModelWriter
             var ct = (double[])s.Clone(); ct[dir] = mid[dir];
             var ce = (double[])st.Clone(); ce[dir] = mid[dir];
             props.Add(new XElement("ProbeBox",
-                new XAttribute("ID", nyquistSteps++), new XAttribute("Name", CurrentProbeName(port)),
+                new XAttribute("ID", nextId++), new XAttribute("Name", CurrentProbeName(port)),
                 new XAttribute("Number", 0), new XAttribute("Type", 1), new XAttribute("Weight", F(sign)),
                 new XAttribute("NormDir", dir), new XElement("Primitives", Box(0, ct, ce))));
         }
 
         if (sim.FarField)
         {
-            AddNf2ffBox(props, mesh, sim, ref nyquistSteps);
+            AddNf2ffBox(props, mesh, sim, ref nextId);
         }
 
         if (sim.CurrentDistribution)
         {
-            AddCurrentPlanes(props, model, mesh, sim, ref nyquistSteps);
-            AddVolumeCurrentPlanes(props, model, mesh, sim, ref nyquistSteps);
-            AddViaCurrentProbes(props, model, mesh, ref nyquistSteps);
-            AddBodyCurrentBoxes(props, model, mesh, sim, ref nyquistSteps);
+            AddCurrentPlanes(props, model, mesh, sim, ref nextId);
+            AddVolumeCurrentPlanes(props, model, mesh, sim, ref nextId);
+            AddViaCurrentProbes(props, model, mesh, ref nextId);
+            AddBodyCurrentBoxes(props, model, mesh, sim, ref nextId);
         }
 
         if (sim.WaveField)
         {
-            AddWaveField(props, mesh, sim, ref nyquistSteps);
+            AddWaveField(props, mesh, sim, ref nextId);
         }
 
         // DeltaUnit 0.001 makes every coordinate in this file millimetres.

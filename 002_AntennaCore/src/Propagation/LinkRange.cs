@@ -82,8 +82,8 @@ public static class LinkRange
         var lReflect = Math.Sqrt(dM * dM + (h1e + h2e) * (h1e + h2e));
         // This is the sine of the grazing angle above ground, which is what ReflectionCoefficient
         // expects.
-        var cosInc = (h1e + h2e) / lReflect;
-        var r = ReflectionCoefficient(cosInc, fHz, ground, vertical);
+        var sinGrazing = (h1e + h2e) / lReflect;
+        var r = ReflectionCoefficient(sinGrazing, fHz, ground, vertical);
 
         // The reflected ray is scaled by the path-length ratio and phase-shifted by the extra path
         // length.

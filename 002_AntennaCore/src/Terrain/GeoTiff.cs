@@ -386,16 +386,16 @@ public static class GeoTiff
 
     private sealed class Reader
     {
-        private byte[] book;
+        private byte[] _data;
 
         public Reader(byte[] data)
         {
-            book = data;
-            if (book.Length < 4 || (book[0] != (byte)'I' && book[0] != (byte)'M'))
+            _data = data;
+            if (_data.Length < 4 || (_data[0] != (byte)'I' && _data[0] != (byte)'M'))
             {
                 throw new InvalidDataException("This is not a TIFF file.");
             }
-            Little = book[0] == 'I';
+            Little = _data[0] == 'I';
             Ascii = [];
         }
 
@@ -405,17 +405,17 @@ public static class GeoTiff
 
         private ushort U16(int at)
             => Little
-                ? System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(book.AsSpan(at))
-                : System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(book.AsSpan(at));
+                ? System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(_data.AsSpan(at))
+                : System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(_data.AsSpan(at));
 
         private uint U32(int at)
             => Little
-                ? System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(book.AsSpan(at))
-                : System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(book.AsSpan(at));
+                ? System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(_data.AsSpan(at))
+                : System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(_data.AsSpan(at));
         private double F64(int at)
             => BitConverter.Int64BitsToDouble(Little
-                ? System.Buffers.Binary.BinaryPrimitives.ReadInt64LittleEndian(book.AsSpan(at))
-                : System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(book.AsSpan(at)));
+                ? System.Buffers.Binary.BinaryPrimitives.ReadInt64LittleEndian(_data.AsSpan(at))
+                : System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(_data.AsSpan(at)));
 
         public Dictionary<int, double[]> FirstIfd()
         {
@@ -443,14 +443,14 @@ public static class GeoTiff
                 };
                 var size = (long)unit * n;
                 var value = size <= 4 ? entry + 8 : (int)U32(entry + 8);
-                if (n < 0 || value < 0 || value + size > book.Length)
+                if (n < 0 || value < 0 || value + size > _data.Length)
                 {
                     throw new InvalidDataException(
                         $"The value of TIFF tag {tag} runs past the end of the file.");
                 }
                 if (type == 2)
                 {
-                    Ascii[tag] = System.Text.Encoding.ASCII.GetString(book, value, n);
+                    Ascii[tag] = System.Text.Encoding.ASCII.GetString(_data, value, n);
                 }
                 else
                 {
@@ -460,7 +460,7 @@ public static class GeoTiff
                         var at2 = value + k * unit;
                         numbers[k] = type switch
                         {
-                            1 or 7 => book[at2],
+                            1 or 7 => _data[at2],
                             3 => U16(at2),
                             4 => U32(at2),
                             8 => (short)U16(at2),
