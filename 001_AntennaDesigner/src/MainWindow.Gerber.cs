@@ -65,7 +65,7 @@ public partial class MainWindow : Window
         // and it is not a polyhedron, so the posts follow later moves of the body; otherwise the
         // numbers are fixed now.
         var named = Regex.IsMatch(name, @"^[A-Za-z_][A-Za-z0-9_]*$") && host.Shape != VolumeShape.Mesh;
-        EvaluatedLayer above;
+        EvaluatedLayer copper;
         bool below;
         string baseZ, topZ;
         // On top of the upper copper the gap is to the copper under the body; under the lower copper, to the
@@ -78,7 +78,7 @@ public partial class MainWindow : Window
                 await ObnoTec.Dialogs.Show(this, $"{name} already stands on the top copper: it needs no ground.", $"Add grounds", ObnoTec.MsgButtons.OK);
                 return;
             }
-            above = layers.First(m => m.Z == top);
+            copper = layers.First(m => m.Z == top);
             below = false;
             baseZ = FormatLength(top);
             // The post height is the gap, e.g. copper at 1.6 and body bottom at 3.6 give a 2.0
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
                 await ObnoTec.Dialogs.Show(this, $"{name} already touches the bottom copper: it needs no ground.", $"Add grounds", ObnoTec.MsgButtons.OK);
                 return;
             }
-            above = layers.First(m => m.Z == bottom);
+            copper = layers.First(m => m.Z == bottom);
             below = true;
             // Under the board the post starts at the body's top face and rises to the bottom
             // copper.
@@ -104,11 +104,11 @@ public partial class MainWindow : Window
             await ObnoTec.Dialogs.Show(this, $"{name} goes through the board: there is no gap to bridge with a ground.", $"Add grounds", ObnoTec.MsgButtons.OK);
             return;
         }
-        var onTop = _model!.On(above.Name).Select(s => s.Polygon).ToList();
-        var dlg = new GroundWindow(name, new Bounds(minX, minY, maxX, maxY), onTop, above.Name, below,
+        var onTop = _model!.On(copper.Name).Select(s => s.Polygon).ToList();
+        var dlg = new GroundWindow(name, new Bounds(minX, minY, maxX, maxY), onTop, copper.Name, below,
                                     _model!.On("Board").Select(b => b.Polygon),
                                     _model!.On("Milling").Select(b => b.Polygon),
-                                    GeometryView.LayerStyle(above.MetalIndex, layers.Count));
+                                    GeometryView.LayerStyle(copper.MetalIndex, layers.Count));
         await dlg.ShowDialog(this);
         if (!dlg.Applied || dlg.Posts.Count == 0)
             return;
@@ -171,7 +171,7 @@ public partial class MainWindow : Window
         foreach (var d in made)
             VolumesGrid.SelectedItems.Add(d);
         MarkDirty();
-        ScheduleRebuild(); StatusText.Text = $@"{dlg.Posts.Count} ground(s) added between {name} and {above.Name}: {string.Join(", ", made.Select(a => a.Name))}.";
+        ScheduleRebuild(); StatusText.Text = $@"{dlg.Posts.Count} ground(s) added between {name} and {copper.Name}: {string.Join(", ", made.Select(a => a.Name))}.";
     }
 
     private async void ImportGerber_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)

@@ -34,15 +34,15 @@ public partial class MainWindow
 
         // Builds a throwaway project from the host's stackup, shapes and vias only to get its
         // geometry. A null model leaves both the outline and copper lists empty.
-        var eval = GeometryBuilder.Build(new AntennaProject
+        var hostModel = GeometryBuilder.Build(new AntennaProject
         {
             Stackup = h.Stackup, Shapes = h.Parts.Shapes, Vias = h.Parts.Vias,
         }).Model;
-        var board = eval?.On("Board").Select(s => s.Polygon).ToList() ?? new();
+        var board = hostModel?.On("Board").Select(s => s.Polygon).ToList() ?? new();
         // Only the first metal layer is drawn as the host's copper. With no metal layer, the
         // copper list stays empty.
-        var copper = eval is null ? null : eval.MetalLayers.FirstOrDefault()?.Name;
-        var coppers = copper is null ? new() : eval!.On(copper).Select(s => s.Polygon).ToList();
+        var copper = hostModel is null ? null : hostModel.MetalLayers.FirstOrDefault()?.Name;
+        var coppers = copper is null ? new() : hostModel!.On(copper).Select(s => s.Polygon).ToList();
 
         // The design's own board outline, or the box around its copper
         // when it has none.
@@ -129,19 +129,19 @@ public partial class MainWindow
         {
             // Vias are left out, since only the "Board" outline is needed here.
             var built = GeometryBuilder.Build(new AntennaProject { Stackup = host.Stackup, Shapes = host.Parts.Shapes });
-            var eval = built.Model;
-            var hostCopper = eval?.On("Board").SelectMany(s => s.Polygon).ToList() ?? new();
-            var mine = _model?.On("Board").SelectMany(s => s.Polygon).ToList() ?? new();
+            var hostModel = built.Model;
+            var hostOutline = hostModel?.On("Board").SelectMany(s => s.Polygon).ToList() ?? new();
+            var designOutline = _model?.On("Board").SelectMany(s => s.Polygon).ToList() ?? new();
             // A host without a "Board" outline keeps offsets of "0".
-            if (hostCopper.Count > 0)
+            if (hostOutline.Count > 0)
             {
-                Geometry.Bounds hc = AntennaCore.Geometry.Bounds.Of(hostCopper);
+                Geometry.Bounds hostBox = AntennaCore.Geometry.Bounds.Of(hostOutline);
                 // The design outline is used, then its metal bounds, then a zero box at the
                 // origin.
-                Geometry.Bounds mc = mine.Count > 0 ? AntennaCore.Geometry.Bounds.Of(mine) : _model?.MetalBounds() ?? new Geometry.Bounds(0, 0, 0, 0);
+                Geometry.Bounds designBox = designOutline.Count > 0 ? AntennaCore.Geometry.Bounds.Of(designOutline) : _model?.MetalBounds() ?? new Geometry.Bounds(0, 0, 0, 0);
                 // Offset is host centre minus design centre. For example, host X 0..40 (centre 20)
                 // and design X 10..20 (centre 15) give cx = 5.
-                double cx = (hc.MinX + hc.MaxX) / 2 - (mc.MinX + mc.MaxX) / 2, cy = (hc.MinY + hc.MaxY) / 2 - (mc.MinY + mc.MaxY) / 2;
+                double cx = (hostBox.MinX + hostBox.MaxX) / 2 - (designBox.MinX + designBox.MaxX) / 2, cy = (hostBox.MinY + hostBox.MaxY) / 2 - (designBox.MinY + designBox.MaxY) / 2;
                 host.X = Mm(cx);
                 host.Y = Mm(cy);
             }

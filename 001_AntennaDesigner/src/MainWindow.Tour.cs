@@ -148,7 +148,7 @@ public partial class MainWindow : Window
         double centreY = (bounds.MinY + bounds.MaxY) / 2.0;
         // This is true only when exactly one shape or volume is selected. It is passed to the
         // shape transforms, but not to the volume transform.
-        bool soleMirror = shapes.Count + volumes.Count == 1;
+        bool inPlace = shapes.Count + volumes.Count == 1;
         // Everything until EndGroup forms one history group, so the whole rotate or mirror over
         // several items is kept as a single step. EndGroup comes after the rebuild.
         _history.BeginGroup();
@@ -157,10 +157,10 @@ public partial class MainWindow : Window
         {
             bool ok = sel switch
             {
-                "RotateLeft" => Transform.Rotate(shape, 90.0, centreX, centreY, soleMirror),
-                "RotateRight" => Transform.Rotate(shape, -90.0, centreX, centreY, soleMirror),
-                "MirrorX" => Transform.Mirror(shape, true, centreX, soleMirror),
-                _ => Transform.Mirror(shape, false, centreY, soleMirror),
+                "RotateLeft" => Transform.Rotate(shape, 90.0, centreX, centreY, inPlace),
+                "RotateRight" => Transform.Rotate(shape, -90.0, centreX, centreY, inPlace),
+                "MirrorX" => Transform.Mirror(shape, true, centreX, inPlace),
+                _ => Transform.Mirror(shape, false, centreY, inPlace),
             };
             // An item whose transform returns false keeps its place. It is named in the status
             // line as locked by a formula.

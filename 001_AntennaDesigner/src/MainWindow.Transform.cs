@@ -111,14 +111,14 @@ public partial class MainWindow : Window
         CommitEdits();
         var values = _model!.ParameterValues;
         // A position with its parameters' values; null when it does not evaluate.
-        double? Dbl(string expr)
+        double? Evaluated(string expr)
         {
             try { return ExpressionEvaluator.Evaluate(expr, n => values.TryGetValue(n, out var p) ? p : throw new ExpressionException(n)); }
             catch (ExpressionException) { return null; }
         }
-        // If Dbl yields nothing for any of X, Y or Z, the move is dropped even though pending
+        // If Evaluated yields nothing for any of X, Y or Z, the move is dropped even though pending
         // edits have already been committed.
-        if (Dbl(v.X) is not { } x || Dbl(v.Y) is not { } y || Dbl(v.Z) is not { } z) return;
+        if (Evaluated(v.X) is not { } x || Evaluated(v.Y) is not { } y || Evaluated(v.Z) is not { } z) return;
         bool mesh = v.Shape == VolumeShape.Mesh;
         string status;
 
