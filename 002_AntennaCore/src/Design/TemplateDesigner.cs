@@ -47,11 +47,11 @@ public static class TemplateDesigner
         if (quick)
         {
             // Interactive design: a coarse random sample, a millisecond, enough to reposition a shape while it is edited
-            var fq = Enumerable.Range(0, 120).Select(_ => free.Select(_ => rng.NextDouble()).ToArray())
+            var predictedHz = Enumerable.Range(0, 120).Select(_ => free.Select(_ => rng.NextDouble()).ToArray())
                 .Select(u => model.Predict(Values(u)).Hz).MinBy(hz => Math.Abs(Math.Log(hz) - lnT));
             // Returns no values, only the predicted frequency and whether it is within 1 %.
-            return new DesignProposal(new Dictionary<string, double>(), fq, 0, 0, true, null,
-                Math.Abs(fq / targetHz - 1) <= .01);
+            return new DesignProposal(new Dictionary<string, double>(), predictedHz, 0, 0, true, null,
+                Math.Abs(predictedHz / targetHz - 1) <= .01);
         }
         // Enough so that nothing more cheaply reaching f0 is hidden on the way
         var cands = Enumerable.Range(0, 3000).Select(_ => free.Select(_ => rng.NextDouble()).ToArray())
@@ -131,11 +131,11 @@ public static class TemplateDesigner
 
     /// <summary>The target cannot be reached on this board: find out what size of board the template would need instead.</summary>
     static string Unreachable(DesignSpec spec, TemplateModel model, double targetHz, IReadOnlyDictionary<string, double> board,
-        IReadOnlyDictionary<string, double> prefer, int seed, double phz, bool suggestBoard)
+        IReadOnlyDictionary<string, double> prefer, int seed, double reachedHz, bool suggestBoard)
     {
         var ci = CultureInfo.InvariantCulture;
         var why = string.Format(ci, "Not possible on this board: the antenna reaches {0:0.###} GHz at best, not {1:0.###} GHz.",
-            phz / 1e9, targetHz / 1e9);
+            reachedHz / 1e9, targetHz / 1e9);
         if (!suggestBoard) return why;
 
         // For each board constant, the nearest size that would reach the target (roughly)

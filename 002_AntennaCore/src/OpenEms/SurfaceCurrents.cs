@@ -75,14 +75,14 @@ public static class SurfaceCurrents
 		double frequency = 0;
 		double volts = 0; // the feed voltage, from its probe
 
-		double Volts(double fy)
+		double Volts(double hz)
 		{
 			// Zero means the probe has not been read yet. The voltage is read once, at the first
 			// frequency asked for, and reused by every later call.
 			if (volts == 0)
 			{
-				var (hit, hlt) = PortResults.ReadProbe(Path.Combine(simDir, voltageProbe));
-				volts = (PortResults.Dft(hit, hlt, [fy])[0] * 2).Magnitude;
+				var (t, v) = PortResults.ReadProbe(Path.Combine(simDir, voltageProbe));
+				volts = (PortResults.Dft(t, v, [hz])[0] * 2).Magnitude;
 				// The throw means the divisions by the voltage below never divide by zero.
 				if (volts <= 0)
 					throw new InvalidDataException("no voltage at the feed at this frequency");
@@ -195,20 +195,18 @@ public static class SurfaceCurrents
 				// Only I/O, format and data errors are swallowed; anything else propagates.
 				try
 				{
-					double[] fhi, fhl;
 					// The feed probe's transform is read at most once and reused for every via. It
 					// is not doubled here, because a via's value is the plain ratio of the two
 					// transforms.
 					if (source == null)
 					{
-						var (hi, hl) = PortResults.ReadProbe(Path.Combine(simDir, voltageProbe));
-						(fhi, fhl) = (hi, hl);
-						source = PortResults.Dft(fhi, fhl, [frequency])[0];
+						var (t, v) = PortResults.ReadProbe(Path.Combine(simDir, voltageProbe));
+						source = PortResults.Dft(t, v, [frequency])[0];
 					}
-					var (vhi, vhl) = PortResults.ReadProbe(path);
+					var (viaT, viaV) = PortResults.ReadProbe(path);
 					// A silent feed gives zero amps instead of a division by zero.
 					var amps = source.Value.Magnitude > 0
-						? (PortResults.Dft(vhi, vhl, [frequency])[0] / source.Value).Magnitude
+						? (PortResults.Dft(viaT, viaV, [frequency])[0] / source.Value).Magnitude
 						: 0;
 					var via = model.Vias[i];
 					// With the 0.3 default, the circumference is π·0.3/1000 ≈ 0.000942, so 1 A

@@ -181,12 +181,12 @@ public static class BoardFit
                 // For example, start 2 and far 8 tests 2.5, 3, ... 8. The last step equals far,
                 // which is known not to fit, so the walk always finds a bad value.
                 double v = start + (far - start) * i / steps;
-                var v0 = Fits(v);
-                if (v0 == RangeStop.None) good = v;
+                var found = Fits(v);
+                if (found == RangeStop.None) good = v;
                 else
                 {
                     bad = v;
-                    stop = v0;
+                    stop = found;
                     break;
                 }
             }
