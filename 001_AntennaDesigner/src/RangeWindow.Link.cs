@@ -133,8 +133,7 @@ public sealed partial class RangeWindow
             // The Earth's bulge at 4/3 of its radius is d1·d2 / (2kR). With km in and metres out
             // this becomes 500·d1·d2 / (kR). At the middle of a 20 km path: 500 × 10 × 10 / 8495 ≈
             // 5.9 m.
-            double z = (double.IsNaN(p.GroundM) ? 0 : p.GroundM) + 500.0 * (p.DistanceM / 1000) * (km - p.DistanceM / 1000) / (6371 * 4.0 / 3);
-            return z;
+            return (double.IsNaN(p.GroundM) ? 0 : p.GroundM) + 500.0 * (p.DistanceM / 1000) * (km - p.DistanceM / 1000) / (6371 * 4.0 / 3);
         }).ToArray();
         // 10 m under the lowest of the ground and both antennas, so the fill has a floor under
         // everything drawn.

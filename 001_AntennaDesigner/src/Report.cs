@@ -165,7 +165,7 @@ public static class Report
         /// bounds.
         /// </summary>
         public override void Render(DrawingContext context) =>
-            context.DrawImage(bitmap, new Rect(0, 0, bitmap.PixelSize.Width, (double)bitmap.PixelSize.Height), new Rect(Bounds.Size));
+            context.DrawImage(bitmap, new Rect(0, 0, bitmap.PixelSize.Width, bitmap.PixelSize.Height), new Rect(Bounds.Size));
     }
 
     /// <summary>

@@ -391,7 +391,7 @@ public static class GeoTiff
         public Reader(byte[] data)
         {
             _data = data;
-            if (_data.Length < 4 || (_data[0] != (byte)'I' && _data[0] != (byte)'M'))
+            if (_data.Length < 4 || (_data[0] != 'I' && _data[0] != 'M'))
             {
                 throw new InvalidDataException("This is not a TIFF file.");
             }

@@ -443,7 +443,7 @@ public sealed class AntennaTuner
             band.GetValueOrDefault().Item1) : double.NaN);
         // The mean spacing of the sweep, or 0 when the sweep has a single point.
         double frequencyStepHz = (results.FrequencyHz.Length <= 1) ? 0.0 : ((results.FrequencyHz[results.FrequencyHz.Length - 1] -
-            results.FrequencyHz[0]) / (double)(results.FrequencyHz.Length - 1));
+            results.FrequencyHz[0]) / (results.FrequencyHz.Length - 1));
         TuneSample sample = new TuneSample(run, step, values, resonanceHz, inSweep, s11Db, (1.0 + reflection) / (1.0 -
             reflection), bandwidthHz, frequencyStepHz);
         this._samples.Add(sample);
