@@ -94,5 +94,5 @@ public static class EagleLibraryWriter
     public static int LayerNumber(int metalIndex, int metalCount) =>
         metalIndex <= 0 ? Top : metalIndex < metalCount - 1 ? Top + Math.Min(metalIndex, 14) : Bottom;
 
-    private static XAttribute A(string name, double v) => new(name, ImportedBoard.Aft(v));
+    private static XAttribute A(string name, double v) => new(name, ImportedBoard.Format6(v));
 }

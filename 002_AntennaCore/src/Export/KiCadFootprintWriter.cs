@@ -40,7 +40,7 @@ public static class KiCadFootprintWriter
             {
                 for (int i = 0; i < shape.Polygon.Count; i++)
                 {
-                    Line($"(fp_line (start {Xy(g, shape.Polygon[i])}) (end {Xy(g, shape.Polygon[(i + 1) % shape.Polygon.Count])}) (stroke (width {ImportedBoard.Aft(OutlineWidth)}) (type solid)) (layer {Q(kicad)}))");
+                    Line($"(fp_line (start {Xy(g, shape.Polygon[i])}) (end {Xy(g, shape.Polygon[(i + 1) % shape.Polygon.Count])}) (stroke (width {ImportedBoard.Format6(OutlineWidth)}) (type solid)) (layer {Q(kicad)}))");
                 }
             }
         }
@@ -58,13 +58,13 @@ public static class KiCadFootprintWriter
         if (model.Feeds.Count > 0)
         {
             string side = LayerName(g.FeedMetalIndex, g.MetalCount) == "B.Cu" ? "B.Cu" : "F.Cu";
-            Line($"(pad \"1\" smd rect (at {Xy(g, model.Feeds[0].Start)}) (size {ImportedBoard.Aft(FeedPadSize)} {ImportedBoard.Aft(FeedPadSize)}) (layers {Q(side)}))");
+            Line($"(pad \"1\" smd rect (at {Xy(g, model.Feeds[0].Start)}) (size {ImportedBoard.Format6(FeedPadSize)} {ImportedBoard.Format6(FeedPadSize)}) (layers {Q(side)}))");
         }
 
         foreach (EvaluatedVia via in model.Vias)
         {
-            string d = ImportedBoard.Aft(ExportGeometry.PadDiameter(via));
-            Line($"(pad \"2\" thru_hole circle (at {Xy(g, via.Position)}) (size {d} {d}) (drill {ImportedBoard.Aft(ExportGeometry.Drill(via))}) (layers \"*.Cu\"))");
+            string d = ImportedBoard.Format6(ExportGeometry.PadDiameter(via));
+            Line($"(pad \"2\" thru_hole circle (at {Xy(g, via.Position)}) (size {d} {d}) (drill {ImportedBoard.Format6(ExportGeometry.Drill(via))}) (layers \"*.Cu\"))");
         }
 
         return sb.Append(")\n").ToString();
@@ -78,7 +78,7 @@ public static class KiCadFootprintWriter
     private static string Xy(ExportGeometry g, Point2 p)
     {
         Point2 local = g.Local(p);
-        return ImportedBoard.Aft(local.X) + " " + ImportedBoard.Aft(-local.Y);
+        return ImportedBoard.Format6(local.X) + " " + ImportedBoard.Format6(-local.Y);
     }
 
     private static string Q(string s) => "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n") + "\"";

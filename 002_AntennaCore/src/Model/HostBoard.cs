@@ -91,8 +91,8 @@ public class HostBoard
                 : new StackLayer
                 {
                     Name = layer.Name, Kind = StackKind.Dielectric,
-                    Thickness = Afs(layer.Thickness), EpsilonR = Afs(layer.EpsilonR),
-                    LossTangent = Afs(layer.LossTangent)
+                    Thickness = Format9(layer.Thickness), EpsilonR = Format9(layer.EpsilonR),
+                    LossTangent = Format9(layer.LossTangent)
                 });
         // Shapes on the board outline or a copper layer, as polygons.
         var metals = layout.MetalLayers.ToList();
@@ -115,7 +115,7 @@ public class HostBoard
                 Layer = shape.Layer,
                 X = "0", Y = "0",
                 Points = string.Join("; ",
-                    shape.Polygon.Select(p => Afs(p.X) + ", " + Afs(p.Y))),
+                    shape.Polygon.Select(p => Format9(p.X) + ", " + Format9(p.Y))),
             });
         }
         foreach (var via in layout.Vias)
@@ -126,16 +126,16 @@ public class HostBoard
             if (from == null || to == null) continue;
             host.Parts.Vias.Add(new ViaDef
             {
-                Name = via.Name, X = Afs(via.Position.X), Y = Afs(via.Position.Y),
+                Name = via.Name, X = Format9(via.Position.X), Y = Format9(via.Position.Y),
                 FromLayer = from, ToLayer = to,
-                Diameter = via.Diameter > 0 ? Afs(via.Diameter) : ""
+                Diameter = via.Diameter > 0 ? Format9(via.Diameter) : ""
             });
         }
         foreach (var hole in layout.Holes)
             host.Parts.Holes.Add(new HoleDef
             {
-                Name = hole.Name, X = Afs(hole.Position.X), Y = Afs(hole.Position.Y),
-                Diameter = Afs(hole.Diameter)
+                Name = hole.Name, X = Format9(hole.Position.X), Y = Format9(hole.Position.Y),
+                Diameter = Format9(hole.Diameter)
             });
         // Set here because the Parts created with the host start with an empty Source.
         host.Parts.Source = file;
@@ -180,13 +180,13 @@ public class HostBoard
             (host.Volumes ??= new ObservableCollection<VolumeDef>()).Add(new VolumeDef
             {
                 Name = volume.Name, Shape = VolumeShape.Mesh,
-                Material = volume.Material, EpsilonR = Afs(volume.EpsilonR),
-                LossTangent = Afs(volume.LossTangent),
+                Material = volume.Material, EpsilonR = Format9(volume.EpsilonR),
+                LossTangent = Format9(volume.LossTangent),
                 X = "0", Y = "0", Z = "0",
                 Rotation = "0",
                 // The box fields hold the mesh's own extent.
-                Length = Afs(bMaxX - bMinX), Width = Afs(bMaxY - bMinY),
-                Height = Afs(bMaxZ - bMinZ), Wall = "",
+                Length = Format9(bMaxX - bMinX), Width = Format9(bMaxY - bMinY),
+                Height = Format9(bMaxZ - bMinZ), Wall = "",
                 MeshData = mesh.Encode()
             });
         }
@@ -199,7 +199,7 @@ public class HostBoard
     /// <summary>
     /// Rounded to 9 decimals in invariant culture with no trailing zeros: 0.1 + 0.2 gives "0.3".
     /// </summary>
-    internal static string Afs(double v) => Math.Round(v, 9).ToString("0.#########", CultureInfo.InvariantCulture);
+    internal static string Format9(double v) => Math.Round(v, 9).ToString("0.#########", CultureInfo.InvariantCulture);
 
 }
 
@@ -406,9 +406,9 @@ public class ImportedBoard
                 {
                     Name = P(part.Name), Enabled = part.Enabled, Kind = ShapeKind.Milling,
                     Layer = part.Layer,
-                    X = Aft(mcx), Y = Aft(mcy),
-                    Length = Aft(length), Width = Aft(width),
-                    Radius = part.Radius, Rotation = Aft(angle)
+                    X = Format6(mcx), Y = Format6(mcy),
+                    Length = Format6(length), Width = Format6(width),
+                    Radius = part.Radius, Rotation = Format6(angle)
                 });
             }
             else
@@ -426,9 +426,9 @@ public class ImportedBoard
                         Name = built.Count == 1 ? P(part.Name) : $"{P(part.Name)}_{++extra}", Enabled = part.Enabled,
                         Kind = ShapeKind.Polygon,
                         Layer = part.Layer,
-                        X = Aft(anchor.X), Y = Aft(anchor.Y), Rotation = "0",
+                        X = Format6(anchor.X), Y = Format6(anchor.Y), Rotation = "0",
                         Points = string.Join("; ",
-                            comp.Polygon.Select(p => Aft(p.X - anchor.X) + ", " + Aft(p.Y - anchor.Y)))
+                            comp.Polygon.Select(p => Format6(p.X - anchor.X) + ", " + Format6(p.Y - anchor.Y)))
                     });
                 }
             }
@@ -443,7 +443,7 @@ public class ImportedBoard
             return m == null ? v.Renamed(P(v.Name))
                 : new ViaDef
                 {
-                    Name = P(v.Name), X = Aft(m.Position.X), Y = Aft(m.Position.Y),
+                    Name = P(v.Name), X = Format6(m.Position.X), Y = Format6(m.Position.Y),
                     FromLayer = v.FromLayer, ToLayer = v.ToLayer, Diameter = v.Diameter
                 };
         }).ToList();
@@ -455,7 +455,7 @@ public class ImportedBoard
             return m == null ? h.Renamed(P(h.Name))
                 : new HoleDef
                 {
-                    Name = P(h.Name), X = Aft(m.Position.X), Y = Aft(m.Position.Y),
+                    Name = P(h.Name), X = Format6(m.Position.X), Y = Format6(m.Position.Y),
                     Diameter = h.Diameter
                 };
         }).ToList();
@@ -464,8 +464,8 @@ public class ImportedBoard
 
     /// <summary>
     /// Adding 0d turns a negative zero from rounding, such as Math.Round(-0.0000001, 6), into +0
-    /// before formatting. Values keep 6 decimals, against Afs's 9.
+    /// before formatting. Values keep 6 decimals, against Format9's 9.
     /// </summary>
-    internal static string Aft(double v) => (Math.Round(v, 6) + 0d).ToString("0.######", CultureInfo.InvariantCulture);
+    internal static string Format6(double v) => (Math.Round(v, 6) + 0d).ToString("0.######", CultureInfo.InvariantCulture);
 
 }
