@@ -68,12 +68,12 @@ public partial class MainWindow : Window
         }
         /// <summary>
         /// Splits on commas, trims each part and evaluates it. "w/2, h" becomes "(" plus both
-        /// results formatted by asu plus ")". An unknown name in any part fails the whole point.
+        /// results formatted by FormatLength plus ")". An unknown name in any part fails the whole point.
         /// </summary>
         internal string EvaluatePoint(string p)
             => "(" + string.Join(", ", p.Split(',', StringSplitOptions.TrimEntries).Select(EvaluateComponent)) + ")";
         internal string EvaluateComponent(string c)
-            => asu(ExpressionEvaluator.Evaluate(c, Lookup));
+            => FormatLength(ExpressionEvaluator.Evaluate(c, Lookup));
     }
     private sealed class SelectionScope
     {
@@ -236,7 +236,7 @@ public partial class MainWindow : Window
         /// Offsets are taken from the first point, so abs must hold at least one point.
         /// </summary>
         internal string FormatRelative(Point2 p)
-            => atl(p.X - abs[0].X) + ", " + atl(p.Y - abs[0].Y);
+            => FormatLength(p.X - abs[0].X) + ", " + FormatLength(p.Y - abs[0].Y);
     }
     private sealed class TabScrollScope
     {
@@ -325,15 +325,15 @@ public partial class MainWindow : Window
         /// When named, a coordinate is written as an expression on the volume; otherwise it is a
         /// plain number. The delta is rounded to 3 decimals first, so a difference below 0.0005
         /// yields the bare "n.X". Example: n "Sub", value 12.5 and centre 11 give "Sub.X + "
-        /// followed by atr(1.5).
+        /// followed by FormatLength(1.5).
         /// </summary>
         internal string Coordinate(string axis, double value, double centre)
         {
             var delta = Math.Round(value - centre, 3);
             return named
                 ? delta == 0 ? n + "." + axis
-                    : $"{n}.{axis} {(delta < 0 ? "-" : "+")} {MainWindow.atr(Math.Abs(delta))}"
-                : MainWindow.atr(value);
+                    : $"{n}.{axis} {(delta < 0 ? "-" : "+")} {MainWindow.FormatLength(Math.Abs(delta))}"
+                : MainWindow.FormatLength(value);
         }
         /// <summary>
         /// Z and Height are used as given. X and Y go through Coordinate, and length and width are
@@ -344,7 +344,7 @@ public partial class MainWindow : Window
             {
                 Name = name, Shape = VolumeShape.Box, Material = VolumeMaterial.Dielectric,
                 X = Coordinate("X", x, cx), Y = Coordinate("Y", y, cy),
-                Length = atr(Math.Round(length, 3)), Width = atr(Math.Round(width, 3)),
+                Length = FormatLength(Math.Round(length, 3)), Width = FormatLength(Math.Round(width, 3)),
                 Z = bz, Height = bh, Wall = "",
             };
     }
