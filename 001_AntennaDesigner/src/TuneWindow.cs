@@ -310,12 +310,14 @@ public sealed partial class TuneWindow : Window
         _matchMin.IsEnabled = _matchMax.IsEnabled = match != null && match != None;
     }
 
-    /// <summary>Ends a start that stops before the tuning begins.</summary>
-    private void EndEarly(string status)
+    /// <summary>Ends a run, or a start that stops before the tuning begins: frees the token, unlocks the settings and closes the window when a close waited for the run.</summary>
+    private void EndRun()
     {
+        // SetRunning(false) turns apply off, so its state is set again right after.
         _cts?.Dispose(); _cts = null; SetRunning(false);
         _apply.IsEnabled = _best != null;
-        _status.Text = status;
+        // _cts is already null here, so the Closing handler lets this second close through
+        // instead of cancelling it again.
         if (_closeWhenDone) Close();
     }
 
@@ -357,9 +359,9 @@ public sealed partial class TuneWindow : Window
             narrowed.AddRange(new[] { n1, n2 }.OfType<string>());
             // Written as !(max > min) so that a NaN bound is rejected as well as an empty range.
             if (!(lmax > lmin) || (match != null && !(mmax > mmin)))
-            { EndEarly("The copper leaves the board as soon as the parameter changes: check the board size."); return; }
+            { _status.Text = "The copper leaves the board as soon as the parameter changes: check the board size."; EndRun(); return; }
         }
-        if (_cts.IsCancellationRequested) { EndEarly("The tuning was stopped before its first run."); return; }
+        if (_cts.IsCancellationRequested) { _status.Text = "The tuning was stopped before its first run."; EndRun(); return; }
 
         TuneSettings settings = new()
         {
@@ -444,12 +446,7 @@ public sealed partial class TuneWindow : Window
         }
         finally
         {
-            // SetRunning(false) turns apply off, so its state is set again right after.
-            _cts.Dispose(); _cts = null; SetRunning(false);
-            _apply.IsEnabled = _best != null;
-            // _cts is already null here, so the Closing handler lets this second close through
-            // instead of cancelling it again.
-            if (_closeWhenDone) Close();
+            EndRun();
         }
     }
 }

@@ -53,8 +53,7 @@ public class HostBoard
         var stackVias = project.Vias.Concat(project.Shapes.Where(
             s => s.Kind == ShapeKind.ImportedBoard && s.Parts != null).SelectMany(s => s.Parts.Vias)).ToList();
         // Each group's holes follow the top-level holes, in shape order.
-        var groupHoles = project.Shapes.Where(
-            s => s.Kind == ShapeKind.ImportedBoard && s.Parts != null).SelectMany(s => s.Parts.Holes).ToList();
+        var groupHoles = project.BoardRows.SelectMany(s => s.Parts!.Holes).ToList();
         // Stackup holds the project's own collection, not a copy, so edits to one show in the
         // other. Holes does too when no group contributes holes.
         return new HostBoard
