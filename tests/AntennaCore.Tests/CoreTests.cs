@@ -60,6 +60,8 @@ public class RuleTests
         Assert.Equal(port.Coupling[0].S, r.Coupling[0].S);
         Assert.Equal(6.0206, back.FarField!.ToResult().PeakGain().GainDbi, 3);
         Assert.Equal(p.DesignHash(), back.DesignHash);
+        p.Holes.Add(new HoleDef { X = "5", Y = "5" });
+        Assert.NotEqual(back.DesignHash, p.DesignHash());
         Assert.Equal("series L 4.7 nH; shunt C 1.2 pF", MatchingNetwork.Parse(back.Matching!).ToString());
         Assert.Null(StoredResults.Capture(null, null, null, null, "", "", default));
 

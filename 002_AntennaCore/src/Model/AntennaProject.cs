@@ -112,9 +112,9 @@ public class AntennaProject
     public StoredResults?           Results  { get; set; }
 
     /// <summary>
-    /// Only the members below feed the hash, so name, description, holes, units or stored results
-    /// can change without altering it. Volumes are left out when empty, so such a design hashes as
-    /// if the member did not exist.
+    /// Only the members below feed the hash, so name, description, units or stored results
+    /// can change without altering it. Volumes and holes are left out when empty, so such a design
+    /// hashes as if the member did not exist.
     /// </summary>
     public string DesignHash()
     {
@@ -122,6 +122,8 @@ public class AntennaProject
             ? new { Parameters, Stackup, Shapes, Feeds, Vias, Simulation, Volumes }
             : new { Parameters, Stackup, Shapes, Feeds, Vias, Simulation };
         var bytes = JsonSerializer.SerializeToUtf8Bytes(payload, JsonOptions);
+        // Holes are drilled through the simulated board, so they count too.
+        if (Holes.Count != 0) bytes = [.. bytes, .. JsonSerializer.SerializeToUtf8Bytes(Holes, JsonOptions)];
         // Keeps the first 16 hex digits of the SHA-256, which is 64 bits.
         return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes))[..16];
     }
