@@ -104,7 +104,8 @@ public partial class MainWindow : Window
     void ApplyVolumeMove(Board3DView.VolumeMove m)
     {
         var v = _project.Volumes.FirstOrDefault(v => v.Name == m.Name);
-        var evaluated = _model?.Volumes.FirstOrDefault(c => c.Name == m.Name);
+        // An unnamed volume is evaluated under "Volume", as in AddGrounds.
+        var evaluated = _model?.Volumes.FirstOrDefault(c => c.Name == (string.IsNullOrEmpty(m.Name) ? "Volume" : m.Name));
         // The centre below takes Min/Max over Boxes, which would throw on an empty list, so a
         // volume with no evaluated boxes is ignored.
         if (v is null || evaluated is null || evaluated.Boxes.Count == 0) return;
