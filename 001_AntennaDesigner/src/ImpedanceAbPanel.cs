@@ -120,6 +120,8 @@ public sealed partial class ImpedanceAbPanel : UserControl
         {
             0 => s => s.ApplyFastEstimate(),
             1 => s => s.ApplyQuick(),
+            // Quick, with the fine mesh over the whole board, so a gap away from the antenna is fine too.
+            2 => s => { s.ApplyQuick(); s.WholeBoardMesh = true; },
             _ => null
         };
 

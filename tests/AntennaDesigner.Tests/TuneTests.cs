@@ -1,9 +1,13 @@
+using System.Xml.Linq;
+using AntennaCore.Geometry;
 using AntennaCore.Model;
+using AntennaCore.OpenEms;
+using AntennaCore.Tuning;
 using Avalonia.Controls;
 
 namespace AntennaDesigner.Tests;
 
-/// <summary>Tuning with the real solver (Debian's openEMS through stubs/openems) on a tiny monopole.</summary>
+/// <summary>Tuning, and the impedance across a gap, with the real solver (Debian's openEMS through stubs/openems) on small monopoles.</summary>
 public class TuneTests
 {
     [Fact]
@@ -43,5 +47,33 @@ public class TuneTests
         Assert.NotEmpty(grid.Columns);
         w.Click("Use these values");
         Assert.InRange(w.AppliedValues!["arm"], 6, 12);
+    });
+
+    [Fact]
+    public void ImpedanceAcrossAGapMeshesTheWholeBoardWhenQuickDetailed() => Ui.Run(async () =>
+    {
+        var p = Samples.Monopole();
+        // A pad over the ground, away from the antenna: only a mesh over the whole board makes it fine.
+        p.Shapes.Add(new ShapeDef { Name = "Pad", Layer = "Top", X = "4", Y = "5", Length = "1", Width = "1" });
+        var probe = ImpedanceBetween.Prepare(p, GeometryBuilder.Build(p).Model!, new Point2(15, 19), new Point2(15, 20));
+        // The x lines of the model that the chosen speed writes; the run is stopped once it is written.
+        async Task<int> XLines(string speed)
+        {
+            var folder = Samples.Temp("ab");
+            var panel = new ImpedanceAbPanel(probe, Samples.OpenEms, null, folder, 3e9);
+            var w = new Window { Content = panel };
+            w.Show();
+            panel.First<ComboBox>().SelectedItem = speed;
+            w.Click("Run");
+            var xml = Path.Combine(folder, "impedance_ab", OpenEmsModelWriter.ModelFileName);
+            await Ui.Until(() => File.Exists(xml), 60);
+            w.Click("Stop");
+            await Ui.Until(() => !panel.Running, 60);
+            w.Close();
+            return XDocument.Load(xml).Descendants("XLines").Single().Value.Split(',').Length;
+        }
+        var (quick, detailed, asRunPage) = (await XLines("Quick (about 15 min)"), await XLines("Quick, detailed"), await XLines("Exactly as the Run page"));
+        // Finer than Quick, over the whole board, yet coarser than the Run page's own settings.
+        Assert.True(quick < detailed && detailed < asRunPage, $"{quick}, {detailed}, {asRunPage}");
     });
 }
